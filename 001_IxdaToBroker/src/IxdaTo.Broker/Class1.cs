@@ -1,0 +1,6 @@
+namespace IxdaTo.Broker;
+
+public class Class1
+{
+
+}

@@ -1,0 +1,58 @@
+using System;
+
+namespace IxdaTo.WinForms;
+
+/// <summary>
+/// Kebijakan pemindaian port serial: memutuskan tindakan untuk satu port dari fase,
+/// jawaban bind, keheningan port, jenis port dan chip yang terdeteksi.
+/// </summary>
+internal static class UsbScanPolicy
+{
+    /// <summary>
+    /// Jendela keheningan minimum (ms) sebelum port boleh ditanya.
+    /// </summary>
+    public const int QuietWindowMs = 8000;
+
+    public enum Phase
+    {
+        /// <summary>Fase awal: port baru diperiksa.</summary>
+        Probing,
+        /// <summary>Chip sudah diperiksa — tunggu port hening.</summary>
+        AwaitingQuiet,
+    }
+
+    public enum Decision
+    {
+        /// <summary>Jawaban ber-bind — sambut perkakasnya, chip-nya tak penting.</summary>
+        BindAnswered,
+        /// <summary>Keheningan belum tercapai — tunggu.</summary>
+        WaitQuiet,
+        /// <summary>Deteksi chip di port ini.</summary>
+        DetectChip,
+        /// <summary>Hening tercapai, chip ESP32 — tawari provisioning.</summary>
+        OfferProvision,
+        /// <summary>Hening tercapai tapi port ini SUDAH pernah menjawab — jangan menawari berulang; diam saja.</summary>
+        KnownDeviceSilent,
+        /// <summary>Bukan port USB — lewati.</summary>
+        ForeignPort,
+        /// <summary>Port ini bukan ESP32 — lewati.</summary>
+        NoChip,
+    }
+
+    public static Decision Decide(
+        Phase phase,
+        bool bindAnswered,
+        bool quietElapsed,
+        string? chipName,
+        bool portIsUsb,
+        bool thisPortEverAnswered)
+    {
+        if (bindAnswered) return Decision.BindAnswered;
+        if (!portIsUsb) return Decision.ForeignPort;
+        if (phase == Phase.Probing) return Decision.DetectChip;
+        if (!quietElapsed) return Decision.WaitQuiet;
+        if (string.IsNullOrWhiteSpace(chipName) || chipName.IndexOf("ESP32", StringComparison.OrdinalIgnoreCase) < 0)
+            return Decision.NoChip;
+        return thisPortEverAnswered ? Decision.KnownDeviceSilent : Decision.OfferProvision;
+    }
+}

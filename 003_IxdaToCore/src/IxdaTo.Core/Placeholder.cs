@@ -1,0 +1,5 @@
+namespace IxdaTo.Core;
+
+public class Placeholder
+{
+}
