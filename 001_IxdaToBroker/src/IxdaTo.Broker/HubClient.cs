@@ -63,7 +63,6 @@ public sealed class HubClient : IDisposable
         finally
         {
             _discovery.HubDiscovered -= OnHubDiscovered;
-            _discovery.Stop();
         }
 
         return hubs.Values.ToList().AsReadOnly();

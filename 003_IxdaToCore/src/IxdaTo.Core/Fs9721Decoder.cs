@@ -132,7 +132,8 @@ public static class Fs9721Decoder
         if (g.Ohm) return "OHM";
         if (g.Hz) return "FREQ";
         if (g.Pct) return "DUTY";
-        if (g.Farads || g.Celsius) return "TEMP";
+        if (g.Farads) return "CAP";
+        if (g.Celsius) return "TEMP";
         return "";
     }
 

@@ -1,0 +1,42 @@
+using IxdaTo.Broker;
+using IxdaTo.Core;
+
+namespace IxdaTo.Tests;
+
+public class BrokerTests
+{
+    [Fact]
+    public void InstallIdentity_PersistsInAppData()
+    {
+        var id = InstallIdentity.InstallId;
+        Assert.True(Guid.TryParse(id, out _));
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "ZentaTia", "Measurement", "install_identity.json");
+        Assert.Contains(id, File.ReadAllText(file));
+        Assert.Equal(id, InstallIdentity.InstallId);
+    }
+
+    // Dijalankan dalam network namespace tanpa LAN (lihat README): broadcast tidak keluar mesin.
+    [Fact]
+    public async Task HubBeacon_IsDiscovered_AgainOnSecondSearch()
+    {
+        using var announcer = new DiscoveryAnnouncer();
+        announcer.UpdateBeacon("hub-1", "KONTER A", 9180, HubSecurity.ComputeTokenHash("rahasia"));
+        announcer.Start(TimeSpan.FromMilliseconds(200));
+        using var client = new HubClient();
+
+        var first = await client.DiscoverAsync(TimeSpan.FromSeconds(1.5));
+        var second = await client.DiscoverAsync(TimeSpan.FromSeconds(1.5));
+
+        foreach (var hubs in new[] { first, second })
+        {
+            var hub = Assert.Single(hubs);
+            Assert.Equal("hub-1", hub.HubId);
+            Assert.Equal("KONTER A", hub.DisplayName);
+            Assert.Equal(9180, hub.HttpPort);
+            Assert.Equal(HubSecurity.ComputeTokenHash(" rahasia "), hub.StoreTokenHash);
+        }
+        announcer.Dispose();
+        Assert.Throws<ObjectDisposedException>(() => announcer.Start());
+    }
+}
