@@ -3,6 +3,8 @@ using IxdaTo.Core;
 
 namespace IxdaTo.Tests;
 
+// Satu koleksi untuk semua test yang memakai port UDP LAN tetap (19036 beacon, 8890 pengumuman alat).
+[Collection("Jaringan")]
 public class BrokerTests
 {
     [Fact]
