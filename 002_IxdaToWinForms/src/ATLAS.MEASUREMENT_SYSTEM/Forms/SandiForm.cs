@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using ZENTATIA_MANAGEMENT.Licensing;
 
 namespace IxdaTo.WinForms;
 

@@ -1,0 +1,148 @@
+using System.Text.Json;
+using System.Windows.Forms;
+using IxdaTo.WinForms;
+
+namespace IxdaTo.Tests;
+
+[Collection("Awan")]
+public class AccountTests
+{
+    readonly CloudStub _cloud;
+    public AccountTests(CloudStub cloud) => _cloud = cloud;
+
+    static string NewEmail() => "teknisi" + Guid.NewGuid().ToString("N")[..8] + "@toko.id";
+
+    async Task<string> OtpFor(string email)
+    {
+        using var doc = JsonDocument.Parse(await _cloud.GetAsync("/stub/outbox?email=" + email));
+        return doc.RootElement.GetProperty("code").GetString()!;
+    }
+
+    [Fact]
+    public async Task LoginDialog_SignUpVerifyActivateOtp_ThenLicenceIsRefused()
+    {
+        var installId = Guid.NewGuid().ToString();
+        var email = NewEmail();
+        var form = Ui.Show(() => new AmsLoginForm("", installId));
+        var status = (Label)Ui.Field(form, "_lblStatus")!;
+        var txtEmail = (TextBox)Ui.Field(form, "_txtEmail")!;
+        var txtPass = (TextBox)Ui.Field(form, "_txtPass")!;
+
+        Ui.Click(form, "LOGIN");
+        Ui.WaitFor(() => status.Text == "Email dan password wajib diisi.", "tolak kosong");
+
+        Ui.Run(() => { txtEmail.Text = email; txtPass.Text = "rahasia1"; return 0; });
+        Ui.Click(form, "DAFTAR");
+        Ui.WaitFor(() => status.Text.StartsWith("Akun dibuat. Link verifikasi dikirim ke " + email), "daftar");
+        Ui.Click(form, "SUDAH VERIFIKASI");
+        Ui.WaitFor(() => status.Text.StartsWith("Email belum terverifikasi"), "belum verifikasi");
+
+        await _cloud.GetAsync("/stub/verify?email=" + email);   // teknisi membuka link di email
+        Ui.Click(form, "SUDAH VERIFIKASI");
+        Ui.WaitFor(() => status.Text.Contains("belum diaktifkan untuk AMS"), "akun AMS belum ada");
+        Ui.Click(form, "AKTIFKAN AKUN AMS");
+        Ui.WaitFor(() => Ui.Run(() => ((TextBox)Ui.Field(form, "_txtOtp")!).Visible) && status.Text.Contains("dikirim ke"), "tahap OTP");
+
+        var txtOtp = (TextBox)Ui.Field(form, "_txtOtp")!;
+        Ui.Run(() => { txtOtp.Text = "000000"; return 0; });
+        Ui.Click(form, "VERIFIKASI");
+        Ui.WaitFor(() => status.Text == "Kode OTP salah atau kedaluwarsa.", "OTP salah");
+        var code = await OtpFor(email);
+        Ui.Run(() => { txtOtp.Text = code; return 0; });
+        Ui.Click(form, "VERIFIKASI");
+        Ui.WaitFor(() => form.IsDisposed || !form.Visible, "dialog selesai");
+        Assert.Equal(DialogResult.OK, Ui.Run(() => form.DialogResult));
+
+        Assert.True(AmsAccount.LoggedIn && AmsAccount.EmailVerified);
+        Assert.Equal(email, AmsAccount.StoredActivationEmail(installId));
+        Assert.True(AmsAccount.IsActivated(installId));
+        // Server lisensi pengganti selalu menolak; tanpa token sah tidak ada lisensi.
+        Assert.Null(await AmsAccount.RefreshLicenseAsync(installId));
+        Assert.Null(AmsAccount.LoadLicense(installId, email));
+
+        // Sesi tersimpan dipulihkan (token diperbarui ke server).
+        Assert.True(await AmsAccount.TryRestoreAsync());
+        Assert.Equal(email, AmsAccount.Email);
+        AmsAccount.Logout();
+        Assert.False(await AmsAccount.TryRestoreAsync());
+    }
+
+    [Fact]
+    public async Task LoginDialog_WrongPasswordRefused_BukaTerbatasGivesLimitedMode()
+    {
+        var email = NewEmail();
+        await AmsAccount.SignUpAsync(email, "benar123");
+        var form = Ui.Show(() => new AmsLoginForm(email, Guid.NewGuid().ToString()));
+        var status = (Label)Ui.Field(form, "_lblStatus")!;
+        Ui.Run(() => { ((TextBox)Ui.Field(form, "_txtPass")!).Text = "salah999"; return 0; });
+        Ui.Click(form, "LOGIN");
+        Ui.WaitFor(() => status.Text == "Email atau password salah.", "password salah");
+        Ui.Click(form, "Buka Terbatas");
+        Ui.WaitFor(() => form.IsDisposed || !form.Visible, "dialog ditutup");
+        Assert.Equal(DialogResult.Ignore, Ui.Run(() => form.DialogResult));
+    }
+
+    [Fact]
+    public async Task Provisioning_NeedsOtpActivation_ThenDeviceKeysAndRegistryBelongToAccount()
+    {
+        var email = NewEmail();
+        var installId = Guid.NewGuid().ToString();
+        await AmsAccount.SignUpAsync(email, "benar123");
+        await _cloud.GetAsync("/stub/verify?email=" + email);
+        await AmsAccount.ActivateAmsAccountAsync();
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => AmsAccount.RequestProvisionAsync(email, installId));
+        Assert.Contains("aktivasi", ex.Message);   // MainForm memicu OTP ulang dari kata ini
+
+        Assert.StartsWith("Kode 6 angka dikirim ke", await AmsAccount.RequestOtpAsync(email, installId));
+        await AmsAccount.VerifyOtpAsync(email, installId, await OtpFor(email));
+        var prov = await AmsAccount.RequestProvisionAsync(email, installId);
+        AmsAccount.SaveProvisionedDevice(installId, prov.DeviceId);
+        Assert.Equal(prov.DeviceId, AmsAccount.StoredDeviceId(installId));
+
+        await AmsAccount.FetchDeviceKeyAsync(prov.DeviceId, installId);
+        Assert.Equal(prov.SigSecret, DeviceKeyStore.SigSecret(prov.DeviceId));
+        Assert.Equal(prov.DeviceSecret, DeviceKeyStore.DeviceSecret(prov.DeviceId));
+        var reg = await AmsAccount.FetchDeviceRegistryAsync(prov.DeviceId);
+        Assert.Equal((email, "active"), (reg!.Email, reg.Status));
+        Assert.Null(await AmsAccount.FetchDeviceRegistryAsync("ATL-TIDAKADA"));
+
+        Assert.Null(await AmsAccount.FetchBindingAsync(installId));
+        await _cloud.PostAsync("/stub/binding", $"{{\"installId\":\"{installId}\",\"kodeKonter\":\"KTR-7\",\"status\":\"active\"}}");
+        var b = await AmsAccount.FetchBindingAsync(installId);
+        Assert.Equal(("KTR-7", true, "AKTIF"), (b!.KodeKonter, b.IsActive, b.StatusText));
+    }
+
+    [Fact]
+    public void SandiForm_SetTwiceMin4_VerifyThreeTriesThenAbort()
+    {
+        var installId = Guid.NewGuid().ToString();
+        var set = Ui.Show(() => new SandiForm(SandiForm.Mode.Set, installId));
+        var pass = (TextBox)Ui.Field(set, "_pass")!;
+        var pass2 = (TextBox)Ui.Field(set, "_pass2")!;
+        Ui.Run(() => { pass.Text = "abc"; pass2.Text = "abc"; return 0; });
+        Ui.Click(set, "SIMPAN");
+        Assert.Contains("Sandi minimal 4 karakter.", Ui.AnswerNotify());
+        Ui.Run(() => { pass.Text = "kunci99"; pass2.Text = "kunci98"; return 0; });
+        Ui.Click(set, "SIMPAN");
+        Assert.Contains("Konfirmasi sandi tidak sama.", Ui.AnswerNotify());
+        Assert.False(AmsAccount.HasSandi(installId));
+        Ui.Run(() => { pass.Text = "kunci99"; pass2.Text = "kunci99"; return 0; });
+        Ui.Click(set, "SIMPAN");
+        Ui.WaitFor(() => AmsAccount.HasSandi(installId), "sandi tersimpan");
+        Ui.Run(() => { set.Close(); return 0; });
+        Assert.True(AmsAccount.VerifySandi(installId, "kunci99"));
+
+        var verify = Ui.Show(() => new SandiForm(SandiForm.Mode.Verify, installId));
+        var vpass = (TextBox)Ui.Field(verify, "_pass")!;
+        for (int i = 2; i >= 0; i--)
+        {
+            Ui.Run(() => { vpass.Text = "salah"; return 0; });
+            Ui.Click(verify, "BUKA");
+            Assert.Contains(i > 0 ? $"Sisa percobaan: {i}×" : "Sandi salah 3× — AMS ditutup.", Ui.AnswerNotify());
+        }
+        Ui.WaitFor(() => verify.DialogResult == DialogResult.Abort, "Abort");
+        AmsAccount.ClearSandi(installId);
+        Assert.False(AmsAccount.HasSandi(installId));
+    }
+}
