@@ -14,7 +14,9 @@ public class LicenseGateTests
     [Fact]
     public async Task Announce_ValidSig_NeedsChallenge_UntilTcpChallengePasses()
     {
-        using var gate = new HardwareLicenseGate { DeviceKeyResolver = Resolver };
+        // Kunci alat dari DeviceKeyStore (DPAPI), seperti MainForm memasangnya.
+        IxdaTo.WinForms.DeviceKeyStore.Save("ATL-TEST01", Kunci, null);
+        using var gate = new HardwareLicenseGate { DeviceKeyResolver = IxdaTo.WinForms.DeviceKeyStore.SigSecret };
         int changed = 0;
         gate.DevicesChanged += (_, _) => Interlocked.Increment(ref changed);
         gate.Start();
@@ -146,9 +148,7 @@ public class LicenseGateTests
 
     static Process StartDevice(string id, string sig, string install, int port)
     {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "IxdaTo.sln"))) dir = Path.GetDirectoryName(dir)!;
-        var script = Path.Combine(dir, "stubs", "device", "atlas_device.py");
+        var script = Path.Combine(Stub.RepoRoot, "stubs", "device", "atlas_device.py");
         var args = $"\"{script}\" --id {id} --sig {sig} --port {port} --announce-port 8890 --host 127.0.0.1 --fw 2.2.0"
                    + (install.Length > 0 ? " --install " + install : "");
         return Process.Start(new ProcessStartInfo("python3", args) { UseShellExecute = false })!;
