@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 
-namespace ZALDELIA.Forms;
+namespace ZENTATIA_MANAGEMENT.Forms;
 
 /// <summary>
 /// Bar "nota aktif" yang IDENTIK di tiap tab AMS. Memilih nota di mana saja → semua tab

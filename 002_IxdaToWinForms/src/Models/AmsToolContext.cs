@@ -1,4 +1,4 @@
-namespace ZALDELIA;
+namespace ZENTATIA_MANAGEMENT;
 
 /// <summary>
 /// Konteks tool yang dibuka langsung oleh teknisi (modus standalone).

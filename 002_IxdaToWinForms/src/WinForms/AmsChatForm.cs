@@ -36,6 +36,14 @@ public sealed class AmsChatForm : Form
 
         _lst.Dock = DockStyle.Fill;
         _lst.Font = new Font("Consolas", 9f);
+        // Item pesan dua baris (Render): tinggi item mengikuti teks, kalau tidak baris pesan terpotong.
+        _lst.DrawMode = DrawMode.OwnerDrawVariable;
+        _lst.MeasureItem += (_, e) => e.ItemHeight = TextRenderer.MeasureText(_lst.Items[e.Index].ToString(), _lst.Font).Height + 4;
+        _lst.DrawItem += (_, e) =>
+        {
+            e.DrawBackground();
+            if (e.Index >= 0) TextRenderer.DrawText(e.Graphics, _lst.Items[e.Index].ToString(), _lst.Font, e.Bounds, e.ForeColor, TextFormatFlags.Left);
+        };
 
         // Panel input di bawah.
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 105, Padding = new Padding(8) };
@@ -143,6 +151,7 @@ public sealed class AmsChatForm : Form
                     WaSentBy = item.TryGetProperty("wa_sent_by", out var wb) ? wb.GetString() ?? "" : "",
                     Ts = item.TryGetProperty("ts", out var tsEl) && DateTime.TryParse(tsEl.GetString(), out var ts) ? ts.ToLocalTime() : DateTime.Now,
                 };
+                if (m.Seq <= _lastSeq) continue; // poll lain (timer/kirim) sudah menambahkannya
                 _lst.Items.Add(Render(m));
                 if (m.Seq > _lastSeq) _lastSeq = m.Seq;
                 added = true;

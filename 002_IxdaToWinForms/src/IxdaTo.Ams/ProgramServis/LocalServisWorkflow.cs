@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace ZALDELIA.ProgramServis;
+namespace ZENTATIA_MANAGEMENT.ProgramServis;
 
 public static class LocalServisWorkflow
 {

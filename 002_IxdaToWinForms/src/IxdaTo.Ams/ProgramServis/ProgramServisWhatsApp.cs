@@ -1,4 +1,4 @@
-namespace ZALDELIA.ProgramServis;
+namespace ZENTATIA_MANAGEMENT.ProgramServis;
 
 /// <summary>AMS: WhatsApp konfirmasi = fitur Manajemen Servis, bukan pengukuran.</summary>
 public static class ProgramServisWhatsApp

@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace ZALDELIA.ProgramServis;
+namespace ZENTATIA_MANAGEMENT.ProgramServis;
 
 /// <summary>Folder dokumentasi per nota (dokumentasi/servis).</summary>
 public static class ServisDokStore

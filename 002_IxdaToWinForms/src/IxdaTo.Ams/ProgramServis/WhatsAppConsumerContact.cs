@@ -1,4 +1,4 @@
-namespace ZALDELIA.ProgramServis;
+namespace ZENTATIA_MANAGEMENT.ProgramServis;
 
 public static class WhatsAppConsumerContact
 {

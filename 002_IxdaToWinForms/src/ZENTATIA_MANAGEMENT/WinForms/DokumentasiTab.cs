@@ -32,6 +32,7 @@ public sealed class DokumentasiTab : UserControl
     private readonly ListView _lvKerja = new();
     private readonly ListView _lvHasil = new();
     private readonly Label _lblStatus = new();
+    private bool _loading; // LoadServisRecord sedang mengisi field: jangan simpan setengah jadi
 
 
 
@@ -223,7 +224,7 @@ public sealed class DokumentasiTab : UserControl
         var p = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 2 };
         p.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
         p.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        p.Controls.Add(new Label { Text = title, Dock = DockStyle.Fill, ForeColor = Acc, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0) }, 0, 0);
+        p.Controls.Add(new Label { Text = title, UseMnemonic = false, Dock = DockStyle.Fill, ForeColor = Acc, Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0) }, 0, 0);
         p.Controls.Add(lv, 0, 1);
         host.Controls.Add(p, 0, row);
     }
@@ -273,9 +274,9 @@ public sealed class DokumentasiTab : UserControl
     }
 
     private string ServisDir() => Path.Combine(_docDir, "servis");
-    private static string SafeNota(string n) => string.Concat(n.Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_'));
+    private static string SafeNota(string n) => ZENTATIA_MANAGEMENT.ProgramServis.ServisDokStore.SafeNotaName(n);
     private static string StageFolder(string stage)
-        => ProgramServis.ServisDokStore.PhaseFromStage(stage);
+        => ZENTATIA_MANAGEMENT.ProgramServis.ServisDokStore.PhaseFromStage(stage);
 
     private string NotaMediaDir(string nota, string stage)
     {
@@ -331,15 +332,20 @@ public sealed class DokumentasiTab : UserControl
     {
         var r = ReadServisRecord(nota);
         if (r == null) return;
+        _loading = true;
+        try
+        {
         _txtNama.Text = r.Nama; _txtAlamat.Text = r.Alamat; _txtWa.Text = r.Wa;
         _cmbJenis.Text = r.Jenis; _cmbMerk.Text = r.Merk; _cmbTipe.Text = r.Tipe;
         _txtKerusakan.Text = r.Kerusakan;
+        }
+        finally { _loading = false; }
     }
 
     private void SaveServisRecord()
     {
         var nota = _txtNota.Text.Trim();
-        if (nota.Length == 0) return;
+        if (nota.Length == 0 || _loading) return;
         try
         {
             var p = NotaRecordPath(nota);

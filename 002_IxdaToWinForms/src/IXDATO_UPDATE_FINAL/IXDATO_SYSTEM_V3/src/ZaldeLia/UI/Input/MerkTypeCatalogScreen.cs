@@ -159,19 +159,22 @@ public static class LocalMerkTypeCatalog
         => string.IsNullOrWhiteSpace(jenis) ||
            string.Equals(entryJenis ?? "", jenis, StringComparison.OrdinalIgnoreCase);
 
+    private static bool MatchSource(Entry e, bool onlyLainnyaManual)
+        => !onlyLainnyaManual || string.Equals(e.Source, "lainnya-manual", StringComparison.OrdinalIgnoreCase);
+
     /// <summary>Daftar unik MERK dari katalog lokal.</summary>
-    public static List<string> ListDistinctMerks(string? jenis)
+    public static List<string> ListDistinctMerks(string? jenis, bool onlyLainnyaManual = false)
         => LoadAll()
-            .Where(e => MatchJenis(e.Jenis, jenis) && !string.IsNullOrWhiteSpace(e.Merk))
+            .Where(e => MatchJenis(e.Jenis, jenis) && MatchSource(e, onlyLainnyaManual) && !string.IsNullOrWhiteSpace(e.Merk))
             .Select(e => e.Merk.Trim())
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(x => x, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
     /// <summary>Daftar unik TYPE untuk satu MERK.</summary>
-    public static List<string> ListTypesForMerk(string merk, string? jenis)
+    public static List<string> ListTypesForMerk(string merk, string? jenis, bool onlyLainnyaManual = false)
         => LoadAll()
-            .Where(e => MatchJenis(e.Jenis, jenis)
+            .Where(e => MatchJenis(e.Jenis, jenis) && MatchSource(e, onlyLainnyaManual)
                         && string.Equals(e.Merk, merk, StringComparison.OrdinalIgnoreCase)
                         && !string.IsNullOrWhiteSpace(e.Type))
             .Select(e => e.Type.Trim())

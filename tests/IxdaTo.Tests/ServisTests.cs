@@ -1,0 +1,265 @@
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Text.Json;
+using System.Windows.Forms;
+using IxdaTo.WinForms;
+using Microsoft.Data.Sqlite;
+using ZENTATIA_MANAGEMENT;
+using ZENTATIA_MANAGEMENT.ProgramServis;
+
+namespace IxdaTo.Tests;
+
+/// <summary>
+/// DB MANAJEMEN SERVIS untuk test: dibuat dari skema yang dikirim bersama program (MsServisDb.schema.sql)
+/// dan ditunjuk lewat data/config/ms_servis_db.txt, tempat pertama yang dicari MsServisDb.
+/// </summary>
+public static class MsDb
+{
+    public static readonly string FilePath = Create();
+
+    static string Create()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "ixdato-ms-" + Guid.NewGuid().ToString("N")[..8], "ZentaTia", "MANAJEMEN SERVIS");
+        Directory.CreateDirectory(dir);
+        var path = Path.Combine(dir, "program-servis-local.db");
+        using (var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path }.ToString()))
+        {
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = File.ReadAllText(Path.Combine(Stub.RepoRoot, "002_IxdaToWinForms/src/MsServisDb.schema.sql")) + """
+                INSERT INTO servis_lokal(cloud_doc_id, nomer_kasus, no_nota, jenis, merk, type, kerusakan, status, nama_pemilik, kondisi_device, payload_json)
+                VALUES ('doc-1', 'MS-0001', 'N-0001', 'HP', 'Samsung', 'Galaxy A12', 'MATI TOTAL', 'PROSES', 'Budi', '',
+                        '{"estimasiPengerjaan":"2 hari","analisaItems":"[{\"nama\":\"IC power\"}]","estimasiBiaya":350000}');
+                INSERT INTO servis_lokal(cloud_doc_id, nomer_kasus, no_nota, jenis, merk, type, kerusakan, status, nama_pemilik, kondisi)
+                VALUES ('doc-2', 'MS-0002', 'N-0002', 'LAPTOP', 'Asus', 'X441MA', 'NO DISPLAY', 'ANTRI', 'Sari', 'hidup');
+                INSERT INTO servis_lokal(cloud_doc_id, nomer_kasus, no_nota, jenis, merk, type, kerusakan, status, nama_pemilik)
+                VALUES ('doc-3', 'MS-0003', 'TOKO/N-0003', 'HP', 'Oppo', 'A57', 'LCD', 'SELESAI', 'Andi');
+                """;
+            cmd.ExecuteNonQuery();
+        }
+        var cfg = Path.Combine(AppDataPaths.Root, "config", "ms_servis_db.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
+        File.WriteAllText(cfg, path);
+        return path;
+    }
+}
+
+[CollectionDefinition("MsServis")]
+public sealed class MsServisCollection { }
+
+[Collection("MsServis")]
+public class ServisDbTests
+{
+    public ServisDbTests() => _ = MsDb.FilePath;
+
+    static bool Available() =>
+        (bool)typeof(LocalServisDb).Assembly.GetType("ZENTATIA_MANAGEMENT.MsServisDb")!
+            .GetProperty("Available", BindingFlags.Public | BindingFlags.Static)!.GetValue(null)!;
+
+    [Fact]
+    public void ServisDb_ListsNewestFirst_FindsByDocKasusOrNota_MissingDbIsEmpty()
+    {
+        var all = LocalServisDb.ListRecent();
+        Assert.Equal(new[] { "MS-0003", "MS-0002", "MS-0001" }, all.Select(r => r.NomerKasus));
+        var a12 = all[2];
+        Assert.Equal(("HP", "Samsung", "Galaxy A12", "MATI TOTAL", "Budi", "Budi"),
+            (a12.Jenis, a12.Merk, a12.Type, a12.Kerusakan, a12.NamaPelanggan, a12.NamaPemilik));
+        Assert.Equal("", a12.StoreName); // NULL dibaca ""
+        Assert.Equal(new[] { "MS-0003", "MS-0002" }, LocalServisDb.ListRecent(2).Select(r => r.NomerKasus));
+
+        Assert.Equal("MS-0002", LocalServisDb.FindForCase("doc-2", null)?.NomerKasus);
+        Assert.Equal("MS-0001", LocalServisDb.FindForCase(null, "MS-0001")?.NomerKasus);
+        Assert.Equal("MS-0002", LocalServisDb.FindForCase(null, "N-0002")?.NomerKasus);
+        Assert.Equal("MS-0003", LocalServisDb.FindForCase(null, "N-0003")?.NomerKasus); // no_nota LIKE
+        Assert.Null(LocalServisDb.FindForCase(null, "MS-9999"));
+        Assert.Null(LocalServisDb.FindForCase(" ", ""));
+
+        // Gabung payload: AMS tidak menulis ke DB MANAJEMEN SERVIS.
+        Assert.True(LocalServisDb.TryMergePayloadFields("doc-1", "MS-0001", new() { ["estimasiPengerjaan"] = "5 hari" }));
+        Assert.Equal("2 hari", LocalServisWorkflow.ReadPayloadString(LocalServisDb.FindForCase("doc-1", null)!, "estimasiPengerjaan"));
+
+        File.Move(MsDb.FilePath, MsDb.FilePath + ".off");
+        try
+        {
+            Assert.False(Available());
+            Assert.Empty(LocalServisDb.ListRecent());
+            Assert.Null(LocalServisDb.FindForCase("doc-1", "MS-0001"));
+        }
+        finally { File.Move(MsDb.FilePath + ".off", MsDb.FilePath); }
+        Assert.True(Available());
+    }
+}
+
+public class ServisRulesTests
+{
+    [Fact]
+    public void PayloadString_ReadsOnlyStringFields()
+    {
+        var rec = new LocalServisRecord { PayloadJson = """{"estimasiAlasan":"tunggu part","analisaItems":"[{\"nama\":\"IC\"}]","estimasiBiaya":350000}""" };
+        Assert.Equal("tunggu part", LocalServisWorkflow.ReadPayloadString(rec, "estimasiAlasan"));
+        Assert.Equal("""[{"nama":"IC"}]""", LocalServisWorkflow.ReadPayloadString(rec, "analisaItems"));
+        Assert.Equal("", LocalServisWorkflow.ReadPayloadString(rec, "estimasiBiaya"));
+        Assert.Equal("", LocalServisWorkflow.ReadPayloadString(rec, "exServisRiwayat"));
+        Assert.Equal("", LocalServisWorkflow.ReadPayloadString(new LocalServisRecord { PayloadJson = "{rusak" }, "estimasiAlasan"));
+        Assert.Equal("", LocalServisWorkflow.ReadPayloadString(new LocalServisRecord(), "estimasiAlasan"));
+    }
+
+    [Fact]
+    public void DokStore_PhaseFoldersAndFileNames()
+    {
+        Assert.Equal(new[] { "ANALISA", "ANALISA", "ANALISA", "KONFIRMASI", "PENGERJAAN", "BERHASIL", "GAGAL", "ANALISA" },
+            new[] { "PRA_SERVIS", "PRA SERVIS", "kerusakan", "KONFIRMASI", " pengerjaan ", "BERHASIL", "GAGAL", null }
+                .Select(ServisDokStore.PhaseFromStage));
+
+        var nota = "UJI/" + Guid.NewGuid().ToString("N")[..6];
+        var dir = ServisDokStore.PhaseDir(nota, ServisDokStore.PhasePengerjaan);
+        Assert.True(Directory.Exists(dir));
+        Assert.Equal(Path.Combine(AppDataPaths.Root, "dokumentasi", "servis", nota.Replace('/', '-'), "PENGERJAAN"), dir);
+        Assert.EndsWith(Path.Combine("servis", "tanpa-nota", "ANALISA"), ServisDokStore.PhaseDir(" ", "ANALISA"));
+
+        Assert.Equal("MS-1_Budi_A12_LCD-pecah_ANALISA", ServisDokStore.FileBase("MS-1", "Budi", " ", "A12", "LCD/pecah", "ANALISA"));
+    }
+
+    [Fact]
+    public void Rupiah_FormatParseAndLiveTextBox()
+    {
+        Assert.Equal("Rp1.234.567", CurrencyHelper.FormatRupiah(1234567));
+        Assert.Equal(1234567d, CurrencyHelper.ParseRupiahToDouble("Rp 1.234.567"));
+        Assert.Equal(0d, CurrencyHelper.ParseRupiahToDouble("gratis"));
+
+        var texts = Ui.Run(() =>
+        {
+            var tb = new TextBox { Text = "150" };
+            CurrencyHelper.EnableRealtimeRupiah(tb);
+            var first = tb.Text;
+            tb.Text = "Rp 150.0009";
+            var typed = tb.Text;
+            tb.Text = "Rp ";
+            return (first, typed, tb.Text);
+        });
+        Assert.Equal(("Rp 150", "Rp 1.500.009", ""), texts);
+    }
+
+    [Fact]
+    public void LocalCatalog_AddUpdateDelete_LainnyaManualFilter()
+    {
+        var jenis = "uji-" + Guid.NewGuid().ToString("N")[..6];
+        LocalMerkTypeCatalog.UpsertLocal(jenis, "Samsung", "A12");
+        LocalMerkTypeCatalog.UpsertLocal(jenis, "Samsung", "A99", "lainnya-manual");
+        LocalMerkTypeCatalog.UpsertLocal(jenis, "Vivo", "", "lainnya-manual");
+        LocalMerkTypeCatalog.UpsertLocal(jenis, "Xiaomi", "Note 10");
+
+        Assert.Contains(jenis.ToUpperInvariant(), LocalMerkTypeCatalog.DaftarJenis());
+        Assert.Equal(new[] { "Samsung", "Vivo", "Xiaomi" }, LocalMerkTypeCatalog.ListDistinctMerks(jenis));
+        Assert.Equal(new[] { "Samsung", "Vivo" }, LocalMerkTypeCatalog.ListDistinctMerks(jenis, onlyLainnyaManual: true));
+        Assert.Equal(new[] { "A12", "A99" }, LocalMerkTypeCatalog.ListTypesForMerk("samsung", jenis));
+        Assert.Equal(new[] { "A99" }, LocalMerkTypeCatalog.ListTypesForMerk("Samsung", jenis, onlyLainnyaManual: true));
+
+        LocalMerkTypeCatalog.UpdateLocal(jenis, "Samsung", "A99", jenis, "Samsung", "A100", "lainnya-manual");
+        LocalMerkTypeCatalog.DeleteLocal(jenis, "Xiaomi", "Note 10");
+        Assert.Equal(new[] { "A100" }, LocalMerkTypeCatalog.ListTypesForMerk("Samsung", jenis, onlyLainnyaManual: true));
+        Assert.Equal(new[] { "Samsung", "Vivo" }, LocalMerkTypeCatalog.ListDistinctMerks(jenis));
+    }
+}
+
+[Collection("Awan")]
+public class ServisCloudTests
+{
+    readonly CloudStub _cloud;
+    public ServisCloudTests(CloudStub cloud) => _cloud = cloud;
+
+    static string NewEmail() => "teknisi" + Guid.NewGuid().ToString("N")[..8] + "@toko.id";
+
+    async Task<string> TokenOfNewAccount()
+    {
+        var res = await _cloud.Http.PostAsync("https://ams-api.example/api/ams/auth/signup",
+            new StringContent($$"""{"email":"{{NewEmail()}}","password":"rahasia1"}""", System.Text.Encoding.UTF8, "application/json"));
+        using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync());
+        return doc.RootElement.GetProperty("idToken").GetString()!;
+    }
+
+    async Task PostAs(string token, string url, string json)
+    {
+        using var req = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+        req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        (await _cloud.Http.SendAsync(req)).EnsureSuccessStatusCode();
+    }
+
+    [Fact]
+    public async Task Catalog_PullFromManagementApi_OnlyWhenLoggedOrLinked()
+    {
+        AmsAccount.Logout();
+        AmsAccount.LinkedToStore = false;
+        var refused = await AtlasManagementApiClient.ListMasterMerkTypeAsync();
+        Assert.False(refused.Ok);
+        Assert.StartsWith("Akun AMS belum ditautkan", refused.Error);
+
+        var merk = "Merk" + Guid.NewGuid().ToString("N")[..6];
+        await _cloud.Http.PostAsync("https://management-api.example/api/atlas-management/stub/master_merk_type",
+            new StringContent($$"""{"items":[{"jenis":"hp","merk":"{{merk}}","type":"T1","ram":"4","rom":"64"}]}""", System.Text.Encoding.UTF8, "application/json"));
+        AmsAccount.LinkedToStore = true;  // terikat ke store tapi tanpa login: server menolak
+        var noToken = await AtlasManagementApiClient.ListMasterMerkTypeAsync();
+        Assert.False(noToken.Ok);
+        Assert.Contains("login", noToken.Error);
+
+        await AmsAccount.SignUpAsync(NewEmail(), "rahasia1");
+        var updated = 0;
+        EventHandler h = (_, _) => updated++;
+        KatalogHostinger.Updated += h;
+        try
+        {
+            Assert.True(await KatalogHostinger.TarikAsync(paksa: true));
+            Assert.False(await KatalogHostinger.TarikAsync(paksa: false, umurMaksMenit: 10)); // baru saja ditarik
+        }
+        finally { KatalogHostinger.Updated -= h; AmsAccount.LinkedToStore = false; }
+        Assert.Equal(1, updated);
+        var e = Assert.Single(LocalMerkTypeCatalog.LoadAllWithSource(), x => x.Merk == merk);
+        Assert.Equal(("HP", "T1", "4", "64", "hostinger"), (e.Jenis, e.Type, e.Ram, e.Rom, e.Source));
+        var laptop = (await AtlasManagementApiClient.ListMasterMerkTypeAsync(jenis: "Laptop")).Items;
+        Assert.NotEmpty(laptop);
+        Assert.All(laptop, i => Assert.Equal("Laptop", i.Jenis));
+    }
+
+    [Fact]
+    public async Task TeamChat_SendAndPoll_NoDuplicates_RefusedWithoutLogin()
+    {
+        await AmsAccount.SignUpAsync(NewEmail(), "rahasia1");
+        var store = "K-" + Guid.NewGuid().ToString("N")[..6];
+        var form = Ui.Show(() => new AmsChatForm(store));
+        try
+        {
+            var lst = (ListBox)Ui.Field(form, "_lst")!;
+            var txt = (TextBox)Ui.Field(form, "_txt")!;
+            var status = (Label)Ui.Field(form, "_lblStatus")!;
+            string[] Items() => Ui.Run(() => lst.Items.Cast<string>().ToArray());
+
+            Ui.Run(() => { txt.Text = "unit A12 sudah selesai diukur"; return 0; });
+            Ui.Click(form, "KIRIM");
+            Ui.WaitFor(() => Items().Any(i => i.Contains("unit A12 sudah selesai diukur")), "pesan sendiri tampil");
+            Assert.Contains("→ SEMUA", Items().Single());
+            Assert.True(Ui.Run(() => lst.GetItemHeight(0) >= 2 * lst.Font.Height), "teks pesan (baris kedua) terlihat");
+            Assert.Equal("", Ui.Run(() => txt.Text));
+
+            Ui.Run(() => { txt.Text = "Kak, unit sudah bisa diambil"; ((CheckBox)Ui.Field(form, "_chkWa")!).Checked = true; return 0; });
+            Ui.Click(form, "KIRIM");
+            Ui.WaitFor(() => Items().Length == 2, "draft WA tampil");
+            Assert.Contains("→ DRAFT WA → ADMIN [DRAFT WA]", Items()[1]);
+
+            // Admin membalas; dua poll sekaligus (timer + sesudah kirim) tidak menggandakan pesan.
+            var admin = await TokenOfNewAccount();
+            await PostAs(admin, "https://team-chat.example/api/internal-chat/send",
+                $$"""{"store":"{{store}}","name":"Admin Rina","role":"admin","to":"all","toLabel":"SEMUA TIM","text":"oke, saya kabari"}""");
+            var poll = form.GetType().GetMethod("PollAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            await Ui.Run(() => Task.WhenAll((Task)poll.Invoke(form, null)!, (Task)poll.Invoke(form, null)!));
+            Assert.Single(Items(), i => i.Contains("Admin Rina (admin)") && i.Contains("oke, saya kabari"));
+            Assert.Equal(3, Items().Length);
+
+            AmsAccount.Logout();
+            Ui.Run(() => { txt.Text = "tanpa login"; return 0; });
+            Ui.Click(form, "KIRIM");
+            Ui.WaitFor(() => status.Text == "Kirim gagal: HTTP 401", "ditolak tanpa login");
+        }
+        finally { Ui.Run(() => { form.Close(); return 0; }); }
+    }
+}
