@@ -231,7 +231,7 @@ namespace ZALDELIA
                 || System.Text.RegularExpressions.Regex.IsMatch(seriesOnly, @"\bX(S|R)?MAX\b")
                 || System.Text.RegularExpressions.Regex.IsMatch(seriesOnly, @"\b10\b"))
                 return true;
-            if (System.Text.RegularExpressions.Regex.IsMatch(seriesOnly, @"(?:^|[^\d])(1[1-9]|[2-9]\d)(?!\d)"))
+            if (System.Text.RegularExpressions.Regex.IsMatch(seriesOnly, @"(?:^|[^\d])(1[1-9]|[2-9]\d)(?!\d|\s*[GT]B)"))
                 return true;
             return false;
         }
@@ -1736,7 +1736,7 @@ namespace ZALDELIA
                 "GANTI BATERAI",
                 "GANTI PCB CHARGER / KONEKTOR",
                 "GANTI FLEXIBEL CHARGER",
-                "GANTI FLEXIBEL MESIN\\",
+                "GANTI FLEXIBEL MESIN",
             };
 
         public static readonly System.Collections.Generic.IReadOnlyList<string> SmartphoneGantiIc =
