@@ -264,7 +264,7 @@ public static class GoogleMarketPriceExtract
             var end = tail.Length;
             foreach (var st in stops)
             {
-                var si = tail.IndexOf(st, 80, StringComparison.OrdinalIgnoreCase);
+                var si = tail.IndexOf(st, Math.Min(80, tail.Length), StringComparison.OrdinalIgnoreCase);
                 if (si > 120 && si < end) end = si;
             }
             return (tail[..end], true);
