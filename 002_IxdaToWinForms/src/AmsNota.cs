@@ -20,7 +20,7 @@ public static class AmsNota
         {
             return MatiTotal;
         }
-        if (t.Contains(Menyala) || t.Contains("HIDUP") || t.Contains("ON"))
+        if (t.Contains(Menyala) || t.Contains("HIDUP") || System.Text.RegularExpressions.Regex.IsMatch(t, @"\bON\b"))
         {
             return Menyala;
         }

@@ -45,17 +45,14 @@ public static class MsDb
     }
 }
 
-[CollectionDefinition("MsServis")]
+// DB MANAJEMEN SERVIS, AmsNota (konteks statis satu proses) dan hub (beacon UDP 19036): tidak paralel dengan apa pun.
+[CollectionDefinition("MsServis", DisableParallelization = true)]
 public sealed class MsServisCollection { }
 
 [Collection("MsServis")]
 public class ServisDbTests
 {
     public ServisDbTests() => _ = MsDb.FilePath;
-
-    static bool Available() =>
-        (bool)typeof(LocalServisDb).Assembly.GetType("ZENTATIA_MANAGEMENT.MsServisDb")!
-            .GetProperty("Available", BindingFlags.Public | BindingFlags.Static)!.GetValue(null)!;
 
     [Fact]
     public void ServisDb_ListsNewestFirst_FindsByDocKasusOrNota_MissingDbIsEmpty()
@@ -82,12 +79,15 @@ public class ServisDbTests
         File.Move(MsDb.FilePath, MsDb.FilePath + ".off");
         try
         {
-            Assert.False(Available());
+            Assert.False(MsServisDb.Available);
             Assert.Empty(LocalServisDb.ListRecent());
             Assert.Null(LocalServisDb.FindForCase("doc-1", "MS-0001"));
+            using var bar = Ui.Run(() => new ZENTATIA_MANAGEMENT.Forms.AmsNotaBar());
+            Assert.Equal("MS tidak ditemukan", Ui.Run(() => ((Label)Ui.Field(bar, "_lblState")!).Text));
+            Assert.Equal(1, Ui.Run(() => ((ComboBox)Ui.Field(bar, "_cmb")!).Items.Count)); // hanya "— tanpa nota —"
         }
         finally { File.Move(MsDb.FilePath + ".off", MsDb.FilePath); }
-        Assert.True(Available());
+        Assert.True(MsServisDb.Available);
     }
 }
 
@@ -261,5 +261,111 @@ public class ServisCloudTests
             Ui.WaitFor(() => status.Text == "Kirim gagal: HTTP 401", "ditolak tanpa login");
         }
         finally { Ui.Run(() => { form.Close(); return 0; }); }
+    }
+}
+
+[Collection("MsServis")]
+public class NotaContextTests
+{
+    public NotaContextTests() { _ = MsDb.FilePath; AmsNota.Select(""); AmsNota.SelectDevice("", "", ""); }
+
+    [Fact]
+    public void Kondisi_NormalisedOrDeducedFromKerusakan()
+    {
+        Assert.Equal(new[] { "MATI TOTAL", "MATI TOTAL", "MENYALA", "MENYALA", "MENYALA", "", "", "" },
+            new[] { "mati total", "OFF", "hidup", "on", "Menyala normal", "KONDISI NORMAL", "CASING BONYOK", null }.Select(AmsNota.NormalKondisi));
+
+        string Efektif(string kondisi, string kerusakan) =>
+            AmsNota.KondisiEfektif(new AmsNota.DeviceContext { Kondisi = kondisi, Kerusakan = kerusakan });
+        Assert.Equal("MATI TOTAL", Efektif("", "1. LCD PECAH; 2. HARDWARE - MATI TOTAL"));
+        Assert.Equal("MENYALA", Efektif("", "SOFTWARE - BOOTLOOP\nLCD"));
+        Assert.Equal("MENYALA", Efektif("hidup", "MATI TOTAL"));   // field kondisi menang
+        Assert.Equal("", Efektif("", "LCD PECAH"));
+    }
+
+    [Fact]
+    public void NotaAndDevice_ChangedReachesListeners_EffectiveDeviceFollowsRecordOrManual()
+    {
+        var changes = 0;
+        EventHandler h = (_, _) => changes++;
+        AmsNota.Changed += h;
+        try
+        {
+            AmsNota.SelectDevice("HP", " Samsung ", "A12", "off");
+            AmsNota.SelectDevice("HP", "Samsung", "A12", "mati");  // sama setelah normalisasi: tidak ada event
+            Assert.Equal(1, changes);
+            Assert.Equal(("HP", "Samsung", "A12", "MATI TOTAL"), Dev(AmsNota.EffectiveDevice()));
+
+            var rec = LocalServisDb.FindForCase(null, "MS-0002")!;
+            AmsNota.Select(" MS-0002 ", rec);
+            Assert.Equal(2, changes);
+            Assert.Equal(("MS-0002", "LAPTOP", "Asus", "X441MA", "MENYALA"),
+                (AmsNota.Current, AmsNota.EffectiveDevice().Jenis, AmsNota.EffectiveDevice().Merk, AmsNota.EffectiveDevice().Type, AmsNota.EffectiveDevice().Kondisi));
+            Assert.Equal("NO DISPLAY", AmsNota.EffectiveDevice().Kerusakan);
+
+            AmsNota.Select("");
+            Assert.Null(AmsNota.CurrentRecord);
+            Assert.Equal(("HP", "Samsung", "A12", "MATI TOTAL"), Dev(AmsNota.EffectiveDevice()));
+            Assert.Equal(3, changes);
+        }
+        finally { AmsNota.Changed -= h; }
+    }
+
+    static (string, string, string, string) Dev(AmsNota.DeviceContext d) => (d.Jenis, d.Merk, d.Type, d.Kondisi);
+
+    [Fact]
+    public void NotaBar_ListsActiveQueue_PicksNota_DevicePickerPushesAndClears()
+    {
+        var jenis = "UJIBAR" + Guid.NewGuid().ToString("N")[..4].ToUpperInvariant();
+        LocalMerkTypeCatalog.UpsertLocal(jenis, "Samsung", "Galaxy A12");
+        LocalMerkTypeCatalog.UpsertLocal(jenis + "2", "Asus", "X441MA");
+        var form = Ui.Show(() =>
+        {
+            var f = new Form { Width = 1300, Height = 200 };
+            f.Controls.Add(new ZENTATIA_MANAGEMENT.Forms.AmsNotaBar());
+            f.Controls.Add(new ZENTATIA_MANAGEMENT.Forms.AmsNotaBar(jenisOnly: new[] { "LAPTOP" }));
+            return f;
+        });
+        try
+        {
+            var bars = Ui.Run(() => form.Controls.OfType<ZENTATIA_MANAGEMENT.Forms.AmsNotaBar>().ToArray());
+            T F<T>(int bar, string name) => (T)Ui.Field(bars[bar], name)!;
+            var cmb = F<ComboBox>(0, "_cmb");
+            var info = F<Label>(0, "_lblInfo");
+            Assert.Equal("terhubung MS", Ui.Run(() => F<Label>(0, "_lblState").Text));
+            var items = Ui.Run(() => cmb.Items.Cast<object>().Select(o => o.ToString()).ToArray());
+            Assert.Equal(3, items.Length); // MS-0003 SELESAI tidak ikut antrian
+            Assert.StartsWith("MS-0002 · Sari · LAPTOP Asus X441MA", items[1]);
+
+            Ui.Run(() => cmb.SelectedIndex = 2);
+            Assert.Equal(("MS-0001", "Galaxy A12"), (AmsNota.Current, AmsNota.CurrentRecord?.Type));
+            Assert.Equal("HP · Samsung Galaxy A12 · MATI TOTAL", Ui.Run(() => info.Text));
+            Assert.False(Ui.Run(() => F<Panel>(0, "_devRow").Visible));   // ada nota: baris DEVICE tersembunyi
+            var cmb2 = F<ComboBox>(1, "_cmb");
+            Ui.WaitFor(() => cmb2.SelectedIndex == 2, "bar lain ikut nota aktif");
+
+            Ui.Run(() => cmb.SelectedIndex = 0);
+            Assert.Equal("", AmsNota.Current);
+            Ui.WaitFor(() => F<Panel>(0, "_devRow").Visible, "baris DEVICE tampil");
+
+            var (cJenis, cKondisi, cMerk, cType) = (F<ComboBox>(0, "_cmbJenis"), F<ComboBox>(0, "_cmbKondisi"), F<ComboBox>(0, "_cmbMerk"), F<ComboBox>(0, "_cmbType"));
+            Ui.Run(() =>
+            {
+                cJenis.SelectedItem = jenis;
+                cMerk.Text = "Samsung";
+                cType.Text = "Galaxy A12";
+                cKondisi.SelectedIndex = 1;
+                return 0;
+            });
+            Ui.WaitFor(() => F<Label>(1, "_lblInfo").Text == $"KONTEKS {jenis} TIDAK DIPAKAI DI TAB INI — pilih LAPTOP", "tab LAPTOP menolak konteks lain");
+            Assert.Equal("Samsung", Ui.Run(() => F<ComboBox>(1, "_cmbMerk").Text));   // bar lain ikut, tanpa mendorong balik
+            Assert.Equal((jenis, "Samsung", "Galaxy A12", "MENYALA"), Dev(AmsNota.ManualDevice));
+            Assert.Equal(new[] { "Galaxy A12" }, Ui.Run(() => cType.Items.Cast<string>().ToArray()));
+
+            Ui.Run(() => cJenis.SelectedItem = jenis + "2");   // ganti jenis: MERK/TYPE jenis lama dikosongkan
+            Assert.Equal((jenis + "2", "", "", "MENYALA"), Dev(AmsNota.ManualDevice));
+            Assert.Equal(new[] { "Asus" }, Ui.Run(() => cMerk.Items.Cast<string>().ToArray()));
+        }
+        finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.SelectDevice("", "", ""); }
     }
 }

@@ -229,7 +229,8 @@ public sealed class AmsNotaBar : Panel
 
     private void ReloadMerk(bool keepText = false)
     {
-        var txt = keepText ? _cmbMerk.Text : _cmbMerk.Text;
+        var txt = keepText ? _cmbMerk.Text : "";
+        var was = _sync; // bisa dipanggil di dalam SyncDeviceRow: jangan lepas _sync-nya
         _sync = true;
         try
         {
@@ -238,12 +239,13 @@ public sealed class AmsNotaBar : Panel
                 _cmbMerk.Items.Add(m);
             _cmbMerk.Text = txt;
         }
-        finally { _sync = false; }
+        finally { _sync = was; }
     }
 
     private void ReloadType(bool keepText = false)
     {
-        var txt = _cmbType.Text;
+        var txt = keepText ? _cmbType.Text : "";
+        var was = _sync; // bisa dipanggil di dalam SyncDeviceRow: jangan lepas _sync-nya
         _sync = true;
         try
         {
@@ -252,7 +254,7 @@ public sealed class AmsNotaBar : Panel
                 _cmbType.Items.Add(t);
             _cmbType.Text = txt;
         }
-        finally { _sync = false; }
+        finally { _sync = was; }
     }
 
     private string _key(AmsNota.DeviceContext d) => $"{d.Jenis}|{d.Kondisi}|{d.Merk}|{d.Type}";
