@@ -369,3 +369,82 @@ public class NotaContextTests
         finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.SelectDevice("", "", ""); }
     }
 }
+
+[Collection("MsServis")]
+public class DokumentasiTests
+{
+    public DokumentasiTests() { _ = MsDb.FilePath; AmsNota.Select(""); }
+
+    /// <summary>Jawab dialog "Pilih foto/video" (OpenFileDialog Mono) dengan path lengkap, lalu tekan Open.</summary>
+    static void AnswerOpenFile(string path)
+    {
+        Form? dlg = null;
+        Ui.WaitFor(() => (dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Pilih foto/video dokumentasi")) != null, "dialog pilih media");
+        Ui.Run(() => dlg!.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path);
+        Ui.Click(dlg!, "Open");
+    }
+
+    [Fact]
+    public async Task Dokumentasi_NewNota_PhotoFromPc_SavedInNotaFoldersAndSentToHub()
+    {
+        using var hub = new IxdaTo.Broker.MeasurementHub(new IxdaTo.Broker.HubOptions { Port = 19195, StoreToken = "tok-dok", InstallId = "inst-dok" });
+        hub.Start();
+        var photo = Path.Combine(Path.GetTempPath(), "pcb-" + Guid.NewGuid().ToString("N")[..6] + ".jpg");
+        File.WriteAllBytes(photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 });
+
+        var form = Ui.Show(() => { var f = new Form { Width = 1200, Height = 800 }; f.Controls.Add(new DokumentasiTab(hub)); return f; });
+        try
+        {
+            var tab = Ui.Run(() => form.Controls.OfType<DokumentasiTab>().Single());
+            T F<T>(string name) => (T)Ui.Field(tab, name)!;
+            var (nota, status) = (F<TextBox>("_txtNota"), F<Label>("_lblStatus"));
+
+            Ui.Click(tab, "BARU");
+            Ui.WaitFor(() => nota.Text.StartsWith("X-"), "nota baru");
+            var a = Ui.Run(() => nota.Text);
+            Ui.Run(() =>
+            {
+                F<ComboBox>("_cmbJenis").Text = "HP"; F<ComboBox>("_cmbMerk").Text = "Samsung"; F<ComboBox>("_cmbTipe").Text = "A12";
+                F<TextBox>("_txtNama").Text = "Budi"; F<TextBox>("_txtKerusakan").Text = "LCD PECAH";
+                F<ComboBox>("_cmbStage").SelectedItem = "PENGERJAAN"; F<TextBox>("_txtCaption").Text = "ganti lcd";
+                return 0;
+            });
+            Ui.Click(tab, "Dari PC…");
+            AnswerOpenFile(photo);
+            Ui.WaitFor(() => F<Label>("_lblPhoto").Text == Path.GetFileName(photo), "foto terpilih");
+            Ui.Click(tab, "SIMPAN");
+            Ui.WaitFor(() => status.Text == $"Dokumentasi PENGERJAAN untuk nota {a} tersimpan + terkirim ke Hub.", "simpan + hub");
+
+            var media = Assert.Single(Directory.GetFiles(ServisDokStore.PhaseDir(a, ServisDokStore.PhasePengerjaan)));
+            Assert.Matches(@"^\d{8}-\d{6}_PENGERJAAN_ganti_lcd_[0-9a-f]{6}\.jpg$", Path.GetFileName(media));
+            Assert.Equal(File.ReadAllBytes(photo), File.ReadAllBytes(media));
+            var notaJson = Path.Combine(AppDataPaths.Root, "dokumentasi", "servis", a, "nota.json");
+            using (var rec = JsonDocument.Parse(File.ReadAllText(notaJson)))
+                Assert.Equal(("Budi", "HP", "Samsung", "A12", "LCD PECAH"), (rec.RootElement.GetProperty("Nama").GetString(), rec.RootElement.GetProperty("Jenis").GetString(),
+                    rec.RootElement.GetProperty("Merk").GetString(), rec.RootElement.GetProperty("Tipe").GetString(), rec.RootElement.GetProperty("Kerusakan").GetString()));
+            Assert.Contains(Ui.Run(() => F<ListView>("_lvKerja").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text + "|" + i.SubItems[2].Text).ToArray()), x => x == a + "|Budi / Samsung A12");
+
+            using var client = new IxdaTo.Broker.HubClient(storeToken: "tok-dok");
+            var doc = Assert.Single(await client.GetDocsAsync($"http://127.0.0.1:{hub.ActualPort}", a));
+            Assert.Equal(("PENGERJAAN", "ganti lcd", Convert.ToBase64String(File.ReadAllBytes(photo))), (doc.Stage, doc.Caption, doc.PhotoBase64));
+
+            // Nota lain lalu kembali ke nota pertama: rekaman nota pertama tidak tertimpa isi nota lain saat dimuat.
+            var before = File.ReadAllText(notaJson);
+            Ui.Run(() =>
+            {
+                nota.Text = "L-UJI-" + Guid.NewGuid().ToString("N")[..6];
+                F<ComboBox>("_cmbJenis").Text = "LAPTOP"; F<ComboBox>("_cmbMerk").Text = "Asus"; F<ComboBox>("_cmbTipe").Text = "X441MA";
+                F<TextBox>("_txtKerusakan").Text = "NO DISPLAY";
+                nota.Text = a;
+                return 0;
+            });
+            Assert.Equal(before, File.ReadAllText(notaJson));
+            Assert.Equal("LCD PECAH", Ui.Run(() => F<TextBox>("_txtKerusakan").Text));
+
+            // Nota aktif bersama (AmsNota) ikut ke tab ini.
+            AmsNota.Select("MS-0001", LocalServisDb.FindForCase(null, "MS-0001"));
+            Ui.WaitFor(() => nota.Text == "MS-0001", "nota aktif ikut");
+        }
+        finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.Select(""); }
+    }
+}
