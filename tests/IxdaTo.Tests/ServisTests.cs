@@ -379,8 +379,13 @@ public class DokumentasiTests
     static void AnswerOpenFile(string path)
     {
         Form? dlg = null;
-        Ui.WaitFor(() => (dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Pilih foto/video dokumentasi")) != null, "dialog pilih media");
-        Ui.Run(() => dlg!.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = path);
+        Ui.WaitFor(() => (dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Pilih foto/video dokumentasi" && f.Visible)) != null, "dialog pilih media");
+        var name = Ui.Run(() => dlg!.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown));
+        // Buka dulu foldernya (folder terakhir dialog Mono bisa saja sudah tidak ada), lalu pilih berkasnya.
+        Ui.Run(() => name.Text = Path.GetDirectoryName(path));
+        Ui.Click(dlg!, "Open");
+        Ui.WaitFor(() => name.Text == "", "folder berkas terbuka");
+        Ui.Run(() => name.Text = path);
         Ui.Click(dlg!, "Open");
     }
 
@@ -446,5 +451,28 @@ public class DokumentasiTests
             Ui.WaitFor(() => nota.Text == "MS-0001", "nota aktif ikut");
         }
         finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.Select(""); }
+    }
+}
+
+[Collection("MsServis")]
+public class ServisLauncherTests
+{
+    [Fact]
+    public void Sbr_WritesNotaContextThenSaysNotInstalled_WhatsAppIsManajemenServisFeature()
+    {
+        bool? opened = null;
+        Ui.Post(() => opened = SbrLauncher.OpenNota(null, new SbrLauncher.NotaKonteks("MS-0001", "Samsung", "A12", "HP")));
+        Assert.Contains("SCHEMATIC BOARDVIEW READER belum terinstal", Ui.AnswerNotify());
+        Ui.WaitFor(() => opened == false, "OpenNota selesai");
+        Assert.Equal("""{"nota":"MS-0001","merk":"Samsung","type":"A12","jenis":"HP"}""", File.ReadAllText(SbrLauncher.NotaFile));
+        SbrLauncher.SetNotaContext(new SbrLauncher.NotaKonteks(" ", null, "", "HP"));
+        Assert.Equal("-", File.ReadAllText(SbrLauncher.NotaFile));
+
+        var owner = Ui.Show(() => new Form());
+        bool? sent = null;
+        Ui.Post(() => sent = ProgramServisWhatsApp.OpenAnalisaFromRecord(owner, new LocalServisRecord { NomerKasus = "MS-0001" }, "IC power"));
+        Assert.StartsWith("Kirim konfirmasi via WhatsApp adalah fitur MANAJEMEN SERVIS.", Ui.AnswerNotify());
+        Ui.WaitFor(() => sent == false, "AMS tidak mengirim WA");
+        Ui.Run(() => { owner.Close(); return 0; });
     }
 }

@@ -127,8 +127,8 @@ public sealed class AiAssistantService : IDisposable
         if (_dataCache.ContainsKey("board_normal"))
         {
             dynamic data = _dataCache["board_normal"];
-            var verified = ((IEnumerable<dynamic>)data).Count(r => r.Status == "Terverifikasi");
-            var pending = ((IEnumerable<dynamic>)data).Count(r => r.Status == "Belum diverifikasi");
+            var verified = ((IEnumerable<dynamic>)data).Count(r => r.status == "Terverifikasi");
+            var pending = ((IEnumerable<dynamic>)data).Count(r => r.status == "Belum diverifikasi");
             summary.Add($"Board Normal: {data.Count} rekaman ({verified} terverifikasi, {pending} pending)");
         }
 
