@@ -312,7 +312,7 @@ public class BgaSocPrinterTests
 }
 
 /// <summary>Katalog spek lokal di data/MANAJEMEN SERVIS/katalog (satu kelas: berkasnya dipakai bergantian).</summary>
-public class SpecCatalogFileTests
+public partial class SpecCatalogFileTests
 {
     static string Katalog(string name) => Path.Combine(AppDataPaths.Root, "MANAJEMEN SERVIS", "katalog", name);
 
