@@ -56,6 +56,7 @@ public sealed class DataBoardNormalForm : Form
         top.Controls.Add(_btnDelete);
         Btn("Kirim ke Admin", async () => await KirimAsync());
         Btn("Ambil data terverifikasi", async () => await AmbilAsync(), 160);
+        Btn("Admin AMS", AdminMenu, 90);
         _btnApprove.Text = "Setujui (Terverifikasi)";
         _btnApprove.Width = 150;
         _btnApprove.Height = 26;
@@ -348,7 +349,7 @@ public sealed class DataBoardNormalForm : Form
         }
 
         _adminKey = open.Value.Key;
-        _adminName = open.Value.Name;
+        _adminName = open.Value.Nama;
         UpdateAdminUi();
     }
 
