@@ -56,13 +56,6 @@ public class BoardNormalTests : IDisposable
         return (DataBoardNormalForm)WaitForm(f => f is DataBoardNormalForm, "Data Board Normal");
     }
 
-    /// <summary>Ui.AnswerNotify setelah kotak pesan benar-benar tampil (tombolnya baru terlihat saat loop modalnya berjalan).</summary>
-    static string Answer(string button = "OK")
-    {
-        WaitForm(f => f is AmsNotify, "AmsNotify tampil");
-        return Ui.AnswerNotify(button);
-    }
-
     /// <summary>Isi dialog Prompt (PIN/nama) milik DataBoardNormalForm lalu OK.</summary>
     static void AnswerPrompt(string label, string text)
     {
@@ -92,7 +85,7 @@ public class BoardNormalTests : IDisposable
         Ui.Run(() => ((TextBox)Ui.Field(form, "_model")!).Text = "SM-A075F");
         Ui.Run(() => ((TextBox)Ui.Field(form, "_tek")!).Text = "Budi");
         Ui.Click(form, "Simpan");
-        Assert.StartsWith("Tersimpan sebagai 'Belum diverifikasi'", Answer());
+        Assert.StartsWith("Tersimpan sebagai 'Belum diverifikasi'", Ui.AnswerNotify());
         var r = Assert.Single(BoardNormalDb.Load());
         Assert.Equal(("Ohm", 12500d, "12.50 kΩ", "PP1V8_S2", BoardNormalDb.Pending), (r.Mode, r.NilaiBase!.Value, r.NilaiTampil, r.Net, r.Status));
         Assert.Equal(32, r.Id.Length);
@@ -105,7 +98,7 @@ public class BoardNormalTests : IDisposable
             Ui.Run(() => { ((ComboBox)Ui.Field(form, "_mode")!).SelectedItem = mode; return ((TextBox)Ui.Field(form, "_nilai")!).Text = typed; });
             Assert.Equal("SM-A075F", Ui.Run(() => ((TextBox)Ui.Field(form, "_model")!).Text)); // model terakhir diingat
             Ui.Click(form, "Simpan");
-            var msg = Answer();
+            var msg = Ui.AnswerNotify();
             if (double.IsNaN(expected)) { Assert.Equal("Nilai tidak valid.", msg); continue; }
             var last = BoardNormalDb.Load().Last();
             Assert.Equal((mode, expected, typed), (last.Mode, last.NilaiBase!.Value, last.NilaiTampil));
@@ -136,24 +129,24 @@ public class BoardNormalTests : IDisposable
         string json = Path.Combine(dir, "ekspor.json"), csv = Path.Combine(dir, "ekspor.csv");
         Ui.Click(form, "Ekspor JSON");
         AnswerFileDialog(json, "Save");
-        Assert.Equal("3 data diekspor.", Answer());
+        Assert.Equal("3 data diekspor.", Ui.AnswerNotify());
         Assert.Equal(new[] { c.Id, b.Id, a.Id }, BoardNormalDb.ImportJson(json).Select(r => r.Id));
         Ui.Click(form, "Ekspor CSV");
         AnswerFileDialog(csv, "Save");
-        Assert.Equal("3 data diekspor.", Answer());
+        Assert.Equal("3 data diekspor.", Ui.AnswerNotify());
         Assert.Contains("\"Belum diverifikasi\"", File.ReadAllLines(csv).Single(l => l.Contains("CSI0_RDP")));
 
         // hapus a
         Ui.Run(() => { foreach (ListViewItem i in ((ListView)Ui.Field(form, "_list")!).Items) i.Selected = ((BoardNormalRecord)i.Tag!).Id == a.Id; return 0; });
         Ui.Click(form, "Hapus");
-        Assert.Equal("Hapus 1 data dari komputer ini?", Answer("Ya"));
+        Assert.Equal("Hapus 1 data dari komputer ini?", Ui.AnswerNotify("Ya"));
         Ui.WaitFor(() => BoardNormalDb.Load().Count == 2, "terhapus");
         Assert.True(File.Exists(BoardNormalDb.DataPath + ".bak"));
 
         // impor CSV: a kembali dengan nilai dan tanggal yang sama; yang sudah ada tidak diganda
         Ui.Click(form, "Impor JSON/CSV");
         AnswerFileDialog(csv, "Open");
-        Assert.StartsWith("Impor selesai: 1 data baru, 0 diperbarui.", Answer());
+        Assert.StartsWith("Impor selesai: 1 data baru, 0 diperbarui.", Ui.AnswerNotify());
         var back = BoardNormalDb.Load().Single(r => r.Id == a.Id);
         Assert.Equal((a.NilaiBase, a.Canonical()), (back.NilaiBase, back.Canonical()));
 
@@ -162,7 +155,7 @@ public class BoardNormalTests : IDisposable
         File.WriteAllText(json, JsonSerializer.Serialize(new[] { forged }));
         Ui.Click(form, "Impor JSON/CSV");
         AnswerFileDialog(json, "Open");
-        Assert.StartsWith("Impor selesai: 1 data baru, 0 diperbarui.", Answer());
+        Assert.StartsWith("Impor selesai: 1 data baru, 0 diperbarui.", Ui.AnswerNotify());
         var stored = BoardNormalDb.Load().Single(r => r.Id == forged.Id);
         Assert.Equal((BoardNormalDb.Pending, "", ""), (stored.Status, stored.TandaTangan, stored.DisetujuiOleh));
         Assert.Equal(4, Statuses(form).Length);
@@ -173,7 +166,7 @@ public class BoardNormalTests : IDisposable
     {
         var form = OpenDataForm();
         Ui.Click(form, "Admin AMS");
-        Assert.StartsWith("Belum ada kunci Admin AMS", Answer("Ya"));
+        Assert.StartsWith("Belum ada kunci Admin AMS", Ui.AnswerNotify("Ya"));
         AnswerPrompt("Nama Admin AMS:", "Rina");
         AnswerPrompt("Buat PIN/sandi admin (min. 6 karakter):", "rahasia1");
         AnswerPrompt("Ulangi PIN:", "rahasia1");
@@ -184,11 +177,11 @@ public class BoardNormalTests : IDisposable
 
         Ui.Click(form, "Admin AMS");
         AnswerPrompt("PIN Admin AMS:", "salah99");
-        Assert.Equal("PIN salah.", Answer());
+        Assert.Equal("PIN salah.", Ui.AnswerNotify());
         // PIN benar, tetapi kunci ini bukan kunci resmi yang tertanam: mode admin tidak dibuka
         Ui.Click(form, "Admin AMS");
         AnswerPrompt("PIN Admin AMS:", "rahasia1");
-        Assert.Contains("BUKAN kunci Admin AMS resmi", Answer("Tidak"));
+        Assert.Contains("BUKAN kunci Admin AMS resmi", Ui.AnswerNotify("Tidak"));
         Assert.Equal("Mode teknisi", Ui.Run(() => ((Label)Ui.Field(form, "_lblAdmin")!).Text));
         Assert.False(Ui.Run(() => ((Button)Ui.Field(form, "_btnApprove")!).Enabled));
 
@@ -227,19 +220,19 @@ public class BoardNormalTests : IDisposable
         BoardNormalDb.Save([Rec("SM-A075F", "pp1v8_s2"), Rec("SM-A075F", "VBAT", hariLalu: 1), Rec("SM-A075F", "VDD", status: BoardNormalDb.Rejected)]);
         var form = OpenDataForm();
         Ui.Click(form, "Kirim ke Admin");
-        Assert.Equal("Kirim 2 data ke Admin AMS untuk diverifikasi?", Answer("Ya"));
-        Assert.Equal("Login akun AMS terlebih dahulu.", Answer());
+        Assert.Equal("Kirim 2 data ke Admin AMS untuk diverifikasi?", Ui.AnswerNotify("Ya"));
+        Assert.Equal("Login akun AMS terlebih dahulu.", Ui.AnswerNotify());
         Ui.Click(form, "Ambil data terverifikasi");
-        Assert.Equal("Login akun AMS terlebih dahulu.", Answer());
+        Assert.Equal("Login akun AMS terlebih dahulu.", Ui.AnswerNotify());
 
         var email = "teknisi" + Guid.NewGuid().ToString("N")[..8] + "@toko.id";
         await AmsAccount.SignUpAsync(email, "rahasia1");
         Ui.Click(form, "Kirim ke Admin");
-        Answer("Ya");
-        Assert.Equal("Terkirim: 2\nSudah pernah dikirim: 0\nGagal: 0", Answer());
+        Ui.AnswerNotify("Ya");
+        Assert.Equal("Terkirim: 2\nSudah pernah dikirim: 0\nGagal: 0", Ui.AnswerNotify());
         Ui.Click(form, "Kirim ke Admin");
-        Answer("Ya");
-        Assert.Equal("Terkirim: 0\nSudah pernah dikirim: 2\nGagal: 0", Answer());
+        Ui.AnswerNotify("Ya");
+        Assert.Equal("Terkirim: 0\nSudah pernah dikirim: 2\nGagal: 0", Ui.AnswerNotify());
 
         async Task<JsonElement> Firestore(string path, object body)
         {
@@ -268,7 +261,7 @@ public class BoardNormalTests : IDisposable
             ["approvedBy"] = new { stringValue = v.DisetujuiOleh }, ["approvedAt"] = new { stringValue = v.DisetujuiPada }, ["signature"] = new { stringValue = v.TandaTangan },
         } });
         Ui.Click(form, "Ambil data terverifikasi");
-        Assert.Equal("Data terverifikasi diterima: 0 (baru 0, diperbarui 0).\n1 data ditolak karena tanda tangan tidak sah.", Answer());
+        Assert.Equal("Data terverifikasi diterima: 0 (baru 0, diperbarui 0).\n1 data ditolak karena tanda tangan tidak sah.", Ui.AnswerNotify());
         Assert.Equal(3, BoardNormalDb.Load().Count);
         AmsAccount.Logout();
     }

@@ -56,7 +56,8 @@ public static class Ui
     public static string AnswerNotify(string button = "OK")
     {
         Form? dlg = null;
-        WaitFor(() => (dlg = Application.OpenForms.OfType<AmsNotify>().FirstOrDefault()) != null, "AmsNotify");
+        // Tombolnya baru bereaksi saat loop modalnya berjalan (form sudah tampil).
+        WaitFor(() => (dlg = Application.OpenForms.OfType<AmsNotify>().FirstOrDefault(f => f.Visible)) != null, "AmsNotify");
         var text = Run(() => string.Join("\n", dlg!.Controls.OfType<Label>().Select(l => l.Text)));
         Click(dlg!, button);
         WaitFor(() => !Application.OpenForms.OfType<AmsNotify>().Any(), "AmsNotify tertutup");
