@@ -5,6 +5,7 @@ using Snap = ZENTATIA_MANAGEMENT.GsmArenaMemoryVariants.PhoneSnapshot;
 namespace IxdaTo.Tests;
 
 /// <summary>LocalDeviceSpecCatalog (data/MANAJEMEN SERVIS/katalog/device_spec_local.json); butuh LocalServisDb (nota/servis).</summary>
+[Collection("MsServis")] // DB MANAJEMEN SERVIS dipakai bergantian dengan test nota/servis (MsDb)
 public partial class SpecCatalogFileTests
 {
     [Fact]
@@ -57,19 +58,12 @@ public partial class SpecCatalogFileTests
         py.WaitForExit();
         Assert.Equal(0, py.ExitCode);
 
-        var cfg = Path.Combine(AppDataPaths.Root, "config", "ms_servis_db.txt");
-        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
-        File.WriteAllText(cfg, db);
-        try
+        MsDb.With(db, () =>
         {
             Assert.Equal(1, LocalDeviceSpecCatalog.SeedFromLocalServis());
             var e = LocalDeviceSpecCatalog.Find("vivo", "Vivo Y" + id)!;
             Assert.Equal(("Helio P35", "153", "Waterdrop", "sqlite-local"), (e.SocType, e.StorageBga, e.DisplayShape, e.Source));
             Assert.Null(LocalDeviceSpecCatalog.Find("Epson", "L" + id));
-        }
-        finally
-        {
-            File.Delete(cfg);
-        }
+        });
     }
 }

@@ -38,10 +38,26 @@ public static class MsDb
                 """;
             cmd.ExecuteNonQuery();
         }
-        var cfg = Path.Combine(AppDataPaths.Root, "config", "ms_servis_db.txt");
-        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
-        File.WriteAllText(cfg, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
+        File.WriteAllText(ConfigPath, path);
         return path;
+    }
+
+    static string ConfigPath => Path.Combine(AppDataPaths.Root, "config", "ms_servis_db.txt");
+
+    /// <summary>Jalankan <paramref name="body"/> dengan <paramref name="otherDb"/> sebagai DB MANAJEMEN SERVIS, lalu kembali ke DB test.
+    /// Berkas yang tidak dipakai disingkirkan agar cache path MsServisDb (10 detik) tidak menunjuk ke DB yang salah.</summary>
+    public static void With(string otherDb, Action body)
+    {
+        File.Move(FilePath, FilePath + ".off");
+        File.WriteAllText(ConfigPath, otherDb);
+        try { body(); }
+        finally
+        {
+            File.Delete(otherDb);
+            File.WriteAllText(ConfigPath, FilePath);
+            File.Move(FilePath + ".off", FilePath);
+        }
     }
 }
 
@@ -394,8 +410,9 @@ public class DokumentasiTests
     {
         using var hub = new IxdaTo.Broker.MeasurementHub(new IxdaTo.Broker.HubOptions { Port = 19195, StoreToken = "tok-dok", InstallId = "inst-dok" });
         hub.Start();
-        var photo = Path.Combine(Path.GetTempPath(), "pcb-" + Guid.NewGuid().ToString("N")[..6] + ".jpg");
-        File.WriteAllBytes(photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 });
+        var photo = Path.Combine(Path.GetTempPath(), "ixdato-dok-" + Guid.NewGuid().ToString("N")[..6], "pcb.jpg");
+        Directory.CreateDirectory(Path.GetDirectoryName(photo)!);
+        using (var bmp = new System.Drawing.Bitmap(4, 4)) bmp.Save(photo, System.Drawing.Imaging.ImageFormat.Jpeg);
 
         var form = Ui.Show(() => { var f = new Form { Width = 1200, Height = 800 }; f.Controls.Add(new DokumentasiTab(hub)); return f; });
         try
@@ -450,7 +467,12 @@ public class DokumentasiTests
             AmsNota.Select("MS-0001", LocalServisDb.FindForCase(null, "MS-0001"));
             Ui.WaitFor(() => nota.Text == "MS-0001", "nota aktif ikut");
         }
-        finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.Select(""); }
+        finally
+        {
+            Ui.Run(() => { form.Close(); return 0; });
+            AmsNota.Select("");
+            Directory.Delete(Path.GetDirectoryName(photo)!, true);
+        }
     }
 }
 
