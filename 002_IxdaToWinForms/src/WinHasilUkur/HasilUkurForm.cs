@@ -674,12 +674,13 @@ public sealed class HasilUkurForm : Form
 
 	internal static VideoCapture? TryOpenUsb(int index)
 	{
-		foreach (var api in new[] { VideoCaptureAPIs.DSHOW, VideoCaptureAPIs.MSMF })
+		foreach (var api in new[] { VideoCaptureAPIs.DSHOW, VideoCaptureAPIs.MSMF, VideoCaptureAPIs.ANY })
 		{
 			VideoCapture? cap = null;
 			try
 			{
-				cap = new VideoCapture(index, api);
+				string berkas = api == VideoCaptureAPIs.ANY && index == 0 ? KameraBerkas() : "";
+				cap = berkas.Length > 0 ? new VideoCapture(berkas) : new VideoCapture(index, api);
 				if (!cap.IsOpened())
 				{
 					cap.Dispose();
@@ -723,6 +724,20 @@ public sealed class HasilUkurForm : Form
 			}
 		}
 		return null;
+	}
+
+	/// <summary>Pengganti kamera #0 (berkas video) dari <c>data/config/kamera_mikroskop.txt</c>; "" = tidak ada.</summary>
+	private static string KameraBerkas()
+	{
+		try
+		{
+			string cfg = Path.Combine(AppDataPaths.Root, "config", "kamera_mikroskop.txt");
+			return File.Exists(cfg) ? File.ReadAllText(cfg).Trim() : "";
+		}
+		catch
+		{
+			return "";
+		}
 	}
 
 	internal Bitmap? KlipAmbilKamera()
@@ -1307,8 +1322,8 @@ public sealed class HasilUkurForm : Form
 				no++;
 			}
 			File.WriteAllText(Path.Combine(folder, "hasil_ukur.txt"), sb.ToString());
-			Process.Start(new ProcessStartInfo("explorer.exe", $"\"{folder}\"") { UseShellExecute = true });
 			_lblStabil.Text = $"laporan tersimpan: {no - 1} titik → {folder}";
+			try { Process.Start(new ProcessStartInfo("explorer.exe", $"\"{folder}\"") { UseShellExecute = true }); } catch { }
 		}
 		catch (Exception ex)
 		{
@@ -1745,7 +1760,10 @@ public sealed class HasilUkurForm : Form
 		rec.ModeAmbil = mode;
 		HasilUkurDb.Add(rec);
 		_saved.Add(rec);
-		_grid.Rows.Add(rec.NilaiTeks + " " + rec.Unit, ThumbOf(rec.FotoPath), rec.NamaTitik);
+		// Baris tersimpan tetap di atas baris yang menunggu SIMPAN (indeks grid = indeks _saved).
+		_grid.Rows.Insert(_saved.Count - 1, rec.NilaiTeks + " " + rec.Unit, ThumbOf(rec.FotoPath), rec.NamaTitik);
+		if (_pendingRow >= 0)
+			_pendingRow++;
 		_txtTitik.Text = "";
 		_lblStabil.Text = $"tersimpan ({mode}) — {rec.NilaiTeks} {rec.Unit}";
 	}
