@@ -28,7 +28,6 @@ public sealed class HasilUkurPasifForm : Form
 		SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false
 	};
 	private readonly System.Windows.Forms.Timer _tmr = new() { Interval = 120 };
-	private readonly HasilBacaTabelPin _tabel = new();
 
 	/// <summary>Kamera mikroskop jendela ini sedang terbuka.</summary>
 	public bool KameraAktif => _cap != null;
@@ -61,7 +60,6 @@ public sealed class HasilUkurPasifForm : Form
 		};
 		btnBaca.Click += (_, _) => BacaDariBorneo();
 		btnCatat.Click += (_, _) => CatatPin();
-		_cmbIc.TextChanged += (_, _) => _tabel.IcDiminta = _cmbIc.Text.Trim();
 
 		_grid.Columns.Add("pin", "PIN");
 		_grid.Columns.Add("net", "NET");
@@ -194,8 +192,7 @@ public sealed class HasilUkurPasifForm : Form
 		bool adaRef = double.TryParse(baris.DiodaRef.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double acuan);
 		bool adaUkur = double.TryParse(teks.Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out double ukur);
 		baris.Periksa = adaRef && (!adaUkur || Math.Abs(ukur - acuan) > Math.Abs(acuan) * 0.1);
-		_tabel.Baris.RemoveAll(b => b.Ic == ic && b.Pin == pin);
-		_tabel.Baris.Add(baris);
+		row.Tag = baris;
 		HasilUkurDb.Add(new HasilUkurRecord
 		{
 			SesiMerk = AmsToolContext.ArgMerk ?? "",
