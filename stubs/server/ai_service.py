@@ -1,7 +1,7 @@
 # STAND-IN (stub) module of stubs/server/atlas_stub.py: the AI assistant at
 # https://ai-service.example/api/ai-assistant (AiAssistantService). No language model here: POST /ask answers
 # from what it is sent - a count of the local data (dataCache: hasil_ukur, board_normal, servis_lokal), the
-# active nota/device, and the records whose fields contain words of the question.
+# store (konterKode), the active nota/device, and the records whose fields contain words of the question.
 # A Bearer token of the ATLAS account stand-in (ams_api.py) is required.
 import re
 from ams_api import AMS
@@ -26,8 +26,9 @@ def answer(req):
              f"({verified} terverifikasi), {len(rows['servis_lokal'])} nota servis."]
     dev = req.get("currentDevice") or {}
     device = " ".join(str(dev.get(k) or "") for k in ("jenis", "merk", "type")).strip()
-    if req.get("currentNota") or device:
-        lines.append(f"Konteks: nota {req.get('currentNota') or '-'}, device {device or '-'}"
+    if req.get("currentNota") or device or req.get("konterKode"):
+        lines.append("Konteks: " + (f"konter {req['konterKode']}, " if req.get("konterKode") else "")
+                     + f"nota {req.get('currentNota') or '-'}, device {device or '-'}"
                      + (f" ({dev['kondisi']})" if dev.get("kondisi") else "") + ".")
     words = {w for w in re.findall(r"\w+", question.lower()) if len(w) >= 3}
     found = 0

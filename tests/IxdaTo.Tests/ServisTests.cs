@@ -238,6 +238,52 @@ public class ServisCloudTests
     }
 
     [Fact]
+    public async Task AiAssistant_AnswersWithLocalData_ClearChat_NeedsLogin()
+    {
+        _ = MsDb.FilePath;
+        await AmsAccount.SignUpAsync(NewEmail(), "rahasia1");
+        var net = "VBAT_" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
+        BoardNormalDb.Add(new BoardNormalRecord { Model = "A12", Net = net, Mode = "Dioda", NilaiBase = 0.452, NilaiTampil = "0.452 V", Teknisi = "Budi" });
+        var boardCount = BoardNormalDb.Load().Count;
+        AmsNota.Select("MS-0001", LocalServisDb.FindForCase(null, "MS-0001"));
+        AiAssistantService.SetBindings(new AmsAccount.BindingInfo { KodeKonter = "KONTER-7" }, null); // oleh jendela utama
+        var form = Ui.Show(() => { var f = new Form { Width = 900, Height = 600 }; f.Controls.Add(new AiAssistantTab()); return f; });
+        try
+        {
+            var tab = Ui.Run(() => form.Controls.OfType<AiAssistantTab>().Single());
+            var (chat, question) = ((RichTextBox)Ui.Field(tab, "_rtbChat")!, (TextBox)Ui.Field(tab, "_txtQuestion")!);
+            string Chat() => Ui.Run(() => chat.Text);
+
+            Ui.Run(() => question.Text = $"berapa nilai {net} di Samsung?");
+            Ui.Click(tab, "Kirim (Ctrl+Enter)");
+            Ui.WaitFor(() => Chat().Contains("[AI] "), "jawaban AI");
+            var answer = Chat().Substring(Chat().IndexOf("[AI] "));
+            Assert.Matches($@"Data diterima: \d+ hasil ukur, {boardCount} board normal \(0 terverifikasi\), 3 nota servis\.", answer);
+            Assert.Contains("Konteks: konter KONTER-7, nota MS-0001, device HP Samsung Galaxy A12.", answer);
+            Assert.Contains($"- Board normal: A12 · {net} · Dioda · 0.452 V · Belum diverifikasi", answer);
+            Assert.Contains("- Nota: N-0001 · MS-0001 · HP · Samsung · Galaxy A12 · MATI TOTAL · PROSES", answer);
+            Assert.Contains($"[Anda] berapa nilai {net} di Samsung?", Chat());
+            // Ringkasan data setelah cache terisi (status board normal dibaca dari nama propertinya sendiri).
+            var summary = Ui.Run(() => ((AiAssistantService)Ui.Field(tab, "_aiService")!).GetDataSummary());
+            Assert.Matches($@"^Hasil Ukur: \d+ rekaman, Board Normal: {boardCount} rekaman \(0 terverifikasi, {boardCount} pending\), Servis Lokal: 3 nota$", summary);
+
+            Ui.Click(tab, "Hapus Chat");
+            Ui.WaitFor(() => Chat() == "[Sistem] Chat dihapus.\n\n", "chat dihapus");
+
+            AmsAccount.Logout();
+            Ui.Run(() => question.Text = "halo");
+            Ui.Click(tab, "Kirim (Ctrl+Enter)");
+            Ui.WaitFor(() => Chat().Contains("[AI] Silakan login ke AMS terlebih dahulu untuk menggunakan AI Assistant."), "butuh login");
+        }
+        finally
+        {
+            Ui.Run(() => { form.Close(); return 0; });
+            AiAssistantService.SetBindings(null, null);
+            AmsNota.Select("");
+        }
+    }
+
+    [Fact]
     public async Task TeamChat_SendAndPoll_NoDuplicates_RefusedWithoutLogin()
     {
         await AmsAccount.SignUpAsync(NewEmail(), "rahasia1");
@@ -397,8 +443,9 @@ public class DokumentasiTests
         Form? dlg = null;
         Ui.WaitFor(() => (dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Pilih foto/video dokumentasi" && f.Visible)) != null, "dialog pilih media");
         var name = Ui.Run(() => dlg!.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown));
-        // Buka dulu foldernya (folder terakhir dialog Mono bisa saja sudah tidak ada), lalu pilih berkasnya.
-        Ui.Run(() => name.Text = Path.GetDirectoryName(path));
+        // Pindah dulu ke folder data (folder terakhir dialog Mono bisa saja sudah tidak ada), lalu ketik path berkasnya.
+        // Folder data tidak berisi gambar: pembuat thumbnail dialog Mono bisa macet saat dialog ditutup.
+        Ui.Run(() => name.Text = AppDataPaths.Root);
         Ui.Click(dlg!, "Open");
         Ui.WaitFor(() => name.Text == "", "folder berkas terbuka");
         Ui.Run(() => name.Text = path);
@@ -410,7 +457,7 @@ public class DokumentasiTests
     {
         using var hub = new IxdaTo.Broker.MeasurementHub(new IxdaTo.Broker.HubOptions { Port = 19195, StoreToken = "tok-dok", InstallId = "inst-dok" });
         hub.Start();
-        var photo = Path.Combine(Path.GetTempPath(), "ixdato-dok-" + Guid.NewGuid().ToString("N")[..6], "pcb.jpg");
+        var photo = Path.Combine(AppDataPaths.Root, "uji-foto", "pcb-" + Guid.NewGuid().ToString("N")[..6] + ".jpg");
         Directory.CreateDirectory(Path.GetDirectoryName(photo)!);
         using (var bmp = new System.Drawing.Bitmap(4, 4)) bmp.Save(photo, System.Drawing.Imaging.ImageFormat.Jpeg);
 
@@ -471,7 +518,7 @@ public class DokumentasiTests
         {
             Ui.Run(() => { form.Close(); return 0; });
             AmsNota.Select("");
-            Directory.Delete(Path.GetDirectoryName(photo)!, true);
+            File.Delete(photo);
         }
     }
 }
