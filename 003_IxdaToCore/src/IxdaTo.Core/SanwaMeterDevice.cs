@@ -87,6 +87,9 @@ public sealed class SanwaMeterDevice : IMeasurementDevice, IDisposable
         }
     }
 
+    /// <summary>Hand a snapshot built by the UI (e.g. "Simpan ke Nota") to the listeners (hub).</summary>
+    public void PublishSnapshot(MeasurementSnapshot snapshot) => SnapshotReceived?.Invoke(this, snapshot);
+
     void SetStatus(DeviceConnectionStatus status)
     {
         if (Status == status) return;

@@ -127,6 +127,7 @@ public sealed class OscilloscopeTab : UserControl
 
         RefreshPorts();
         RefreshModeVisibility();
+        _btnRun.Enabled = _btnSingle.Enabled = _btnSave.Enabled = false;
     }
 
     private void RefreshModeVisibility()
@@ -287,9 +288,10 @@ public sealed class OscilloscopeTab : UserControl
                 ["scope_duty_pct"] = m.DutyPercent,
                 ["scope_rise_s"] = m.RiseTimeS
             },
-            Note = $"Scope {SelectedSampleRate / 1e6:F1} MS/s, {SelectedSamples} samples"
+            Note = $"Scope {SelectedSampleRate / 1e6:F1} MS/s, {SelectedSamples} samples",
+            NotaId = ZENTATIA_MANAGEMENT.AmsNota.Current ?? "",
         };
-        _deviceManager.Add(_device);
+        _device.PublishSnapshot(snap);
         Log($"Snapshot disimpan: Vpp={m.Vpp:F2}V Freq={(m.HasValidFreq ? m.FrequencyHz.ToString("F0") + " Hz" : "-")}");
     }
 

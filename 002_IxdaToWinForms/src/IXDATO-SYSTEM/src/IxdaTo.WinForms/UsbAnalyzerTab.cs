@@ -110,9 +110,8 @@ public class UsbAnalyzerTab : UserControl
     {
         if (_device != null)
         {
-            _deviceManager.Remove(_device);
             await _device.DisconnectAsync();
-            _device.Dispose();
+            _deviceManager.Remove(_device); // Remove membuang (Dispose) perangkatnya
             _device = null;
             _btnConnect.Text = "Connect";
             Log("Disconnected.");

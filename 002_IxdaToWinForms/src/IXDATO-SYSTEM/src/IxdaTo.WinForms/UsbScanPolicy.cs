@@ -16,15 +16,15 @@ internal static class UsbScanPolicy
     public enum Phase
     {
         /// <summary>Fase awal: port baru diperiksa.</summary>
-        Probing,
+        Fresh,
         /// <summary>Chip sudah diperiksa — tunggu port hening.</summary>
-        AwaitingQuiet,
+        Armed,
     }
 
     public enum Decision
     {
         /// <summary>Jawaban ber-bind — sambut perkakasnya, chip-nya tak penting.</summary>
-        BindAnswered,
+        Bind,
         /// <summary>Keheningan belum tercapai — tunggu.</summary>
         WaitQuiet,
         /// <summary>Deteksi chip di port ini.</summary>
@@ -41,18 +41,18 @@ internal static class UsbScanPolicy
 
     public static Decision Decide(
         Phase phase,
-        bool bindAnswered,
+        bool answered,
         bool quietElapsed,
-        string? chipName,
-        bool portIsUsb,
-        bool thisPortEverAnswered)
+        string? returnedChip,
+        bool chipLooksAtlas,
+        bool portEverAnswered)
     {
-        if (bindAnswered) return Decision.BindAnswered;
-        if (!portIsUsb) return Decision.ForeignPort;
-        if (phase == Phase.Probing) return Decision.DetectChip;
+        if (answered) return Decision.Bind;
+        if (!chipLooksAtlas) return Decision.ForeignPort;
+        if (phase == Phase.Fresh) return Decision.DetectChip;
         if (!quietElapsed) return Decision.WaitQuiet;
-        if (string.IsNullOrWhiteSpace(chipName) || chipName.IndexOf("ESP32", StringComparison.OrdinalIgnoreCase) < 0)
+        if (string.IsNullOrWhiteSpace(returnedChip) || returnedChip.IndexOf("ESP32", StringComparison.OrdinalIgnoreCase) < 0)
             return Decision.NoChip;
-        return thisPortEverAnswered ? Decision.KnownDeviceSilent : Decision.OfferProvision;
+        return portEverAnswered ? Decision.KnownDeviceSilent : Decision.OfferProvision;
     }
 }

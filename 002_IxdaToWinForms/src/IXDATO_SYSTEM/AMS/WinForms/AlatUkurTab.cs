@@ -441,6 +441,7 @@ public sealed class AlatUkurTab : UserControl
         // Dock order: Fill dulu (terakhir supaya dapat sisa ruang), baru Bottom/Top.
         Controls.Add(_gauge);
         Controls.Add(_lblRate);
+        Controls.Add(_txtLog);
         Controls.Add(reading);
         Controls.Add(asBar);
         Controls.Add(top);
@@ -953,9 +954,10 @@ public sealed class AlatUkurTab : UserControl
                 ["meter_ac"] = reading.Ac ? 1 : 0,
             },
             Note = $"DMM {reading.Function} {reading.DisplayText} {reading.Unit}".Trim(),
+            NotaId = ZENTATIA_MANAGEMENT.AmsNota.Current ?? "",
         };
         Log($"Snapshot DMM: {reading.DisplayText} {reading.Unit} — dikirim ke Hub (bila aktif).");
-        _device!.FeedBytes(Array.Empty<byte>());
+        _device!.PublishSnapshot(snap);
     }
 
     private void Log(string msg)
