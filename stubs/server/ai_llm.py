@@ -5,7 +5,8 @@
 #   "NET: <name>"        -> KEPANJANGAN/PENJELASAN lines built from the name's tokens (small glossary below);
 #   "V: .. A: .." lines  -> charging status from the measured voltage/current (and the sample list);
 #   anything else        -> a short echo of the question.
-# A request without a key is refused like the real services do (GLM 401, Gemini 403).
+# A request without a key is refused like the real services do (GLM 401, Gemini 403), and so is a model name
+# that is not one of theirs (GLM: not "glm-..." -> 400 code 1211; Gemini: not "gemini-..." -> 404).
 import re
 
 HOSTS = ["open.bigmodel.cn", "generativelanguage.googleapis.com"]
@@ -83,6 +84,8 @@ def handle(method, path, query, body, headers):
         auth = (headers.get("Authorization") or "").removeprefix("Bearer ").strip()
         if not auth:
             return 401, {"error": {"code": "1000", "message": "Authentication parameter not received"}}
+        if not str(body.get("model") or "").startswith("glm-"):
+            return 400, {"error": {"code": "1211", "message": "Unknown Model, please check the model code."}}
         users = [m.get("content") or "" for m in body.get("messages") or [] if m.get("role") == "user"]
         return 200, {"model": body.get("model"), "choices": [
             {"index": 0, "finish_reason": "stop", "message": {"role": "assistant", "content": compose(users[-1] if users else "")}}]}
@@ -91,6 +94,9 @@ def handle(method, path, query, body, headers):
         key = (headers.get("x-goog-api-key") or (query.get("key") or [""])[0]).strip()
         if not key:
             return 403, {"error": {"code": 403, "message": "Method doesn't allow unregistered callers.", "status": "PERMISSION_DENIED"}}
+        if not m.group(1).startswith("gemini-"):
+            return 404, {"error": {"code": 404, "message": f"models/{m.group(1)} is not found for API version v1beta",
+                                   "status": "NOT_FOUND"}}
         text = "".join(p.get("text") or "" for c in body.get("contents") or [] for p in c.get("parts") or [])
         return 200, {"modelVersion": m.group(1), "candidates": [
             {"finishReason": "STOP", "content": {"role": "model", "parts": [{"text": compose(text)}]}}]}

@@ -73,7 +73,7 @@ public static class JalurMatcher
         // awalan (CS1~0_ vs CS1~)
         if (q.StartsWith(tok) || tok.StartsWith(q))
             return 70 - Math.Min(20, Math.Abs(q.Length - tok.Length));
-        if (NoDigit(q).StartsWith(NoDigit(tok)) || NoDigit(tok).StartsWith(NoDigit(q)))
+        if (NoDigit(q).Length > 0 && NoDigit(tok).Length > 0 && (NoDigit(q).StartsWith(NoDigit(tok)) || NoDigit(tok).StartsWith(NoDigit(q))))
             return 60;
 
         if (tok.Length >= 3 && q.Contains(tok)) return 55;
