@@ -368,3 +368,42 @@ public class UsbScanDanSuaraTests
         Assert.False(TtsCache.HasCache(teks, "SAPI"));
     }
 }
+
+/// <summary>Tab USB Type-C analyzer lewat UDP 8888 (hanya di dalam `unshare -rn`: perintahnya di-broadcast).</summary>
+[Collection("Jaringan")]
+public class UsbAnalyzerTabTests
+{
+    [Fact]
+    public void UsbAnalyzerTab_UdpBacaanLaluDisconnect()
+    {
+        var dm = new DeviceManager();
+        int removed = 0;
+        dm.DeviceRemoved += (_, _) => removed++;
+        UsbAnalyzerTab tab = null!;
+        var form = Ui.Show(() =>
+        {
+            var f = new Form { Width = 900, Height = 600 };
+            f.Controls.Add(tab = new UsbAnalyzerTab(dm));
+            return f;
+        });
+        Ui.Click(tab, "Connect");
+        Ui.WaitFor(() => ((Button)Ui.Field(tab, "_btnConnect")!).Text == "Disconnect", "analyzer tersambung");
+        using var esp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var line = System.Text.Encoding.UTF8.GetBytes("{\"mode\":\"charger\",\"voltage\":5.02,\"current\":\"1.234\",\"power\":6.19,\"shunt_mv\":12.3}");
+        var vbus = (Label)Ui.Field(tab, "_lblVbus")!;
+        Ui.WaitFor(() =>
+        {
+            esp.Send(line, line.Length, new IPEndPoint(IPAddress.Loopback, 8888));
+            return vbus.Text.Replace(',', '.') == "VBUS: 5.020 V";
+        }, "paket ESP");
+        Assert.Equal("Arus: 1.2340 A", Ui.Run(() => ((Label)Ui.Field(tab, "_lblCurrent")!).Text.Replace(',', '.')));
+        Assert.Equal("Shunt: 12.30 mV", Ui.Run(() => ((Label)Ui.Field(tab, "_lblShunt")!).Text.Replace(',', '.')));
+        Assert.Equal("WiFi: ESP online", Ui.Run(() => ((Label)Ui.Field(tab, "_lblWifi")!).Text));
+
+        Ui.Click(tab, "Disconnect");
+        Ui.WaitFor(() => ((Button)Ui.Field(tab, "_btnConnect")!).Text == "Connect", "analyzer terputus");
+        Assert.Equal((1, 0), (removed, dm.Devices.Count));
+        Assert.Contains("Disconnected.", Ui.Run(() => ((TextBox)Ui.Field(tab, "_txtLog")!).Text));
+        Ui.Run(() => { form.Close(); return 0; });
+    }
+}

@@ -392,7 +392,7 @@ public sealed class AlatUkurTab : UserControl
 
         // Overlay asisten jalur (cek open/short/jalur on-board).
         _askOverlay = new Panel { Dock = DockStyle.Fill, Visible = false, BackColor = Color.FromArgb(10, 14, 24) };
-        _askCard = new Panel { Size = new Size(560, 240), BackColor = Color.FromArgb(24, 32, 50), BorderStyle = BorderStyle.FixedSingle };
+        _askCard = new Panel { Size = new Size(560, 240), BackColor = Color.FromArgb(24, 32, 50), BorderStyle = BorderStyle.FixedSingle, Visible = false };
         _askCard.Controls.Add(new Label { Text = "ASISTEN PENGUKURAN", Dock = DockStyle.Top, Height = 40, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = Color.FromArgb(255, 210, 120) });
         _askText = new Label { Dock = DockStyle.Top, Height = 120, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 11), ForeColor = Color.White, Padding = new Padding(16, 4, 16, 0) };
         _askCard.Controls.Add(_askText);
@@ -400,7 +400,7 @@ public sealed class AlatUkurTab : UserControl
         var btnYes = new Button { Text = "Ya", Width = 160, Height = 34, Left = 130, Top = 10, ForeColor = Color.Black, Font = new Font("Segoe UI", 10, FontStyle.Bold), BackColor = Color.FromArgb(120, 255, 160) };
         var btnNo = new Button { Text = "Tidak", Width = 160, Height = 34, Left = 300, Top = 10, ForeColor = Color.Black, BackColor = Color.FromArgb(230, 230, 235), Font = new Font("Segoe UI", 10) };
         btnYes.Click += (_, _) => { _askCard.Visible = false; ShowAsistenPanel(_pendingBacaan, _pendingReading, _pendingJenis); };
-        btnNo.Click += (_, _) => { _askOverlay.Visible = false; Log("[ASISTEN] teknisi menolak bantuan."); };
+        btnNo.Click += (_, _) => { _askCard.Visible = false; _askOverlay.Visible = false; Log("[ASISTEN] teknisi menolak bantuan."); };
         askRow.Controls.Add(btnYes);
         askRow.Controls.Add(btnNo);
         _askCard.Controls.Add(askRow);
