@@ -303,8 +303,8 @@ public class MeasureTests : IDisposable
     }
 }
 
-/// <summary>Tabel keputusan pemindaian USB, ingatan port, log scan, cache suara.</summary>
-public class UsbScanDanSuaraTests
+/// <summary>Layanan untuk pemanggil lain: keputusan pemindaian USB, ingatan port, log scan, cache suara, program kamera thermal.</summary>
+public class MeasureServicesTests
 {
     [Theory]
     [InlineData(true, false, false, null, false, false, "Bind")]            // jawaban bind menang atas apa pun
@@ -366,6 +366,18 @@ public class UsbScanDanSuaraTests
         }
         finally { File.Delete(path); }
         Assert.False(TtsCache.HasCache(teks, "SAPI"));
+    }
+
+    [Fact]
+    public async Task ThermalVendor_TanpaPcbClient_TidakDitemukan()
+    {
+        Assert.Null(ThermalVendorClient.CariExe());
+        Assert.Null(await ThermalVendorClient.DapatkanAsync()); // tab thermal: "vendor tidak ditemukan"
+        using var polos = new System.Drawing.Bitmap(64, 48);
+        using (var g = System.Drawing.Graphics.FromImage(polos)) g.Clear(System.Drawing.Color.Black);
+        Assert.True(ThermalVendorClient.Seragam(polos)); // tangkapan hitam = jendela belum tergambar
+        polos.SetPixel(40, 30, System.Drawing.Color.Orange);
+        Assert.False(ThermalVendorClient.Seragam(polos));
     }
 }
 
