@@ -4,7 +4,8 @@
 # Mail the real server would send (verification link, OTP code) goes to an outbox readable at
 # GET https://ams-api.example/api/ams/stub/outbox?email=..; "clicking" the link: GET /api/ams/stub/verify?email=..
 # What other programs do (owner binds the install in MANAJEMEN SERVIS, admin sets the running text):
-# POST /api/ams/stub/binding {installId, kodeKonter, status, boundUntilUtc}, POST /api/ams/stub/announcement {text}.
+# POST /api/ams/stub/binding {installId, kodeKonter, status, boundUntilUtc}, POST /api/ams/stub/announcement {text},
+# POST /api/ams/stub/update {version, mandatory, url, notes} (release of a new program version).
 import secrets, time
 
 HOSTS = ["ams-api.example"]
@@ -16,6 +17,7 @@ class AmsApi:
         self.users, self.tokens, self.refresh, self.outbox = {}, {}, {}, {}
         self.otps, self.activations, self.devices, self.bindings = {}, {}, {}, {}
         self.announcement = ""
+        self.update = {"version": "0.0.0", "mandatory": False, "url": "", "notes": ""}
 
     def mail(self, email, **msg):
         self.outbox[email.lower()] = msg
@@ -75,6 +77,11 @@ class AmsApi:
         if path == "/stub/announcement":  # admin ATLAS mengisi running text
             self.announcement = body.get("text") or ""
             return 200, {}
+        if path == "/stub/update":        # admin ATLAS merilis versi program
+            self.update = {**self.update, **body}
+            return 200, {}
+        if path == "/update":
+            return 200, self.update
         if path == "/stub/outbox":
             return (200, self.outbox[q["email"][0].lower()]) if q.get("email", [""])[0].lower() in self.outbox else err(404, "Tidak ada email.")
         if u is None:
