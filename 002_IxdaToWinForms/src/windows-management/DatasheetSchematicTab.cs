@@ -550,8 +550,8 @@ public sealed class DatasheetSchematicTab : UserControl
             {
                 using var res = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(true);
                 res.EnsureSuccessStatusCode();
-                await using var remote = await res.Content.ReadAsStreamAsync().ConfigureAwait(true);
-                await using var local = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
+                using var remote = await res.Content.ReadAsStreamAsync().ConfigureAwait(true);
+                using var local = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
                 await remote.CopyToAsync(local).ConfigureAwait(true);
             }
 
@@ -754,8 +754,8 @@ public sealed class DatasheetSchematicTab : UserControl
         var contentType = res.Content.Headers.ContentType?.MediaType;
         var ext = GuessExt(url, contentType);
         var tempPath = Path.Combine(Path.GetTempPath(), "ams-ref-" + Guid.NewGuid().ToString("N") + ext);
-        await using var remote = await res.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        await using var local = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
+        using var remote = await res.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using var local = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
         await remote.CopyToAsync(local, ct).ConfigureAwait(false);
         return (tempPath, contentType);
     }

@@ -805,7 +805,7 @@ internal static class BoardViewerLauncher
             return false;
         }
 
-        SendMessagePtr(combo, CbSetCurSel, idx, IntPtr.Zero);
+        SendMessagePtr(combo, CbSetCurSel, (IntPtr)idx, IntPtr.Zero);
 
         var parent = GetParent(combo);
         int ctrlId = GetDlgCtrlID(combo) & 0xFFFF;
