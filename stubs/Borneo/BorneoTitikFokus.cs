@@ -1,7 +1,6 @@
 // STAND-IN: otomasi jendela Borneo Schematics (program Windows pihak ketiga, tidak dibangun ulang).
-// Terbuka() mencari jendela utama "Borneo" di daftar proses (di Linux/Mono judul jendela selalu kosong → false);
+// Terbuka() memakai pencarian jendela milik program (BorneoAlat, user32; di luar Windows → false);
 // pencarian label titik tidak bisa dilakukan tanpa otomasi UI Borneo: Sorot selalu melapor "tidak ditemukan".
-using System.Diagnostics;
 
 namespace IxdaTo.WinForms;
 
@@ -11,19 +10,7 @@ public static class BorneoTitikFokus
 	/// <summary>Apakah jendela Borneo Schematics sedang terbuka.</summary>
 	public static bool Terbuka()
 	{
-		try
-		{
-			return Process.GetProcesses().Any(p =>
-			{
-				try { return p.MainWindowTitle.IndexOf("Borneo", StringComparison.OrdinalIgnoreCase) >= 0; }
-				catch { return false; }
-				finally { p.Dispose(); }
-			});
-		}
-		catch
-		{
-			return false;
-		}
+		return ZALDELIA.BorneoAlat.Terbuka();
 	}
 
 	/// <summary>

@@ -117,7 +117,7 @@ public sealed class DatasheetSchematicTab : UserControl
             head.Controls.Add(btnOpenLocal);
         }
 
-        _lblHint.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+        _lblHint.Anchor = AnchorStyles.Top | AnchorStyles.Left;
         _lblHint.SetBounds(610, 33, 400, 30);
         _lblHint.Font = new Font("Segoe UI", 8F);
         _lblHint.ForeColor = Color.DimGray;
@@ -125,7 +125,7 @@ public sealed class DatasheetSchematicTab : UserControl
 
         head.Controls.AddRange(new Control[] { title, lblSearch, _txtSearch, _btnReload, _lblHint });
 
-        var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 280 };
+        var split = new SplitContainer { Dock = DockStyle.Fill, Width = 1000, FixedPanel = FixedPanel.Panel1, SplitterDistance = 280 };
         split.Panel1.Padding = new Padding(8, 4, 4, 8);
         split.Panel2.Padding = new Padding(4, 4, 8, 8);
 
@@ -196,7 +196,7 @@ public sealed class DatasheetSchematicTab : UserControl
         {
             UseWaitCursor = true;
             _lblHint.Text = "Memuat katalog…";
-            var all = await FetchCatalogAsync().ConfigureAwait(true);
+            var all = await FetchCatalogAsync(forceReload).ConfigureAwait(true);
             _loaded = true;
             RebuildTree(all);
             int n = all.Count(i => string.Equals(i.Kind, _kind, StringComparison.OrdinalIgnoreCase));
@@ -215,12 +215,12 @@ public sealed class DatasheetSchematicTab : UserControl
         }
     }
 
-    private static async Task<List<RefItem>> FetchCatalogAsync()
+    private static async Task<List<RefItem>> FetchCatalogAsync(bool forceReload = false)
     {
         await CacheLock.WaitAsync().ConfigureAwait(false);
         try
         {
-            if (_cache != null)
+            if (_cache != null && !forceReload)
                 return _cache;
 
             List<RefItem> list = new();
@@ -583,7 +583,7 @@ public sealed class DatasheetSchematicTab : UserControl
         if (dlg.ShowDialog(this) != DialogResult.OK)
             return;
 
-        if (SbrLauncher.Open(FindForm(), new[] { dlg.FileName }))
+        if (SbrLauncher.FindExe() != null && SbrLauncher.Open(FindForm(), new[] { dlg.FileName }))
             return;
 
         _dsForm = OpenLocalBoardview(FindForm(), _dsForm, datasheetMode: true);
