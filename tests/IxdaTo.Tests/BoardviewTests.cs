@@ -29,6 +29,8 @@ static class DialogFile
     }
 }
 
+/// <summary>Form diklik lewat PerformClick: satu koleksi dengan test lain yang membuka dialog modal (dialog modal menonaktifkan form lain).</summary>
+[Collection("Awan")]
 public class PetaBolaTests
 {
     static PinBorneo Pin(string kaki, string pin, string net, string nilai = "") => new() { Footprint = kaki, Pin = pin, Net = net, Nilai = nilai };
@@ -142,7 +144,9 @@ public class PetaBolaTests
     }
 }
 
-/// <summary>Penampil boardview: exe Board Viewer di board-viewer.json dan stand-in stubs/boardviewer/BoardViewer.exe.</summary>
+/// <summary>Penampil boardview: exe Board Viewer di board-viewer.json dan stand-in stubs/boardviewer/BoardViewer.exe.
+/// Satu koleksi dengan test tab datasheet (keduanya membuka SchematicBoardviewForm).</summary>
+[Collection("Awan")]
 public class BoardViewerTests
 {
     static readonly string Settings = Path.Combine(AppDataPaths.Root, "ZentaTia", "MANAJEMEN SERVIS", "board-viewer.json");
@@ -156,6 +160,20 @@ public class BoardViewerTests
         File.Copy(Path.Combine(Stub.RepoRoot, "stubs", "boardviewer", "BoardViewer.exe"), exe);
         Process.Start("chmod", $"+x \"{exe}\"")!.WaitForExit();
         return exe;
+    }
+
+    /// <summary>Proses sudah selesai: tidak ada lagi di /proc, atau tinggal zombie yang belum dipungut.</summary>
+    static bool Berakhir(int pid)
+    {
+        try
+        {
+            var stat = File.ReadAllText($"/proc/{pid}/stat");
+            return stat[stat.LastIndexOf(')') + 2] == 'Z';
+        }
+        catch (IOException)
+        {
+            return true;
+        }
     }
 
     static void Bersihkan()
@@ -223,7 +241,7 @@ public class BoardViewerTests
             Ui.WaitFor(() => status.Text.Contains("dibuka di Board Viewer (jendela sendiri"), "viewer tidak ditempel");
             var pid = ((Process)Ui.Field(form, "_viewer")!).Id;
             Ui.Run(() => { form.Close(); return 0; });   // menutup penampil menutup viewer-nya
-            Ui.WaitFor(() => { try { return Process.GetProcessById(pid).HasExited; } catch (ArgumentException) { return true; } }, "viewer ditutup");
+            Ui.WaitFor(() => Berakhir(pid), "viewer ditutup");
             Directory.Delete(Path.GetDirectoryName(exe)!, true);
         }
         finally
@@ -243,8 +261,10 @@ public class DatasheetSchematicTests
 
     static readonly string Berkas = Path.Combine(Stub.RepoRoot, "stubs", "server", "service_files");
 
+    /// <summary>Tab baru seperti saat program baru mulai: katalog statis belum dimuat.</summary>
     static (Form Host, DatasheetSchematicTab Tab) TampilTab(string kind) => Ui.Run(() =>
     {
+        typeof(DatasheetSchematicTab).GetField("_cache", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
         var host = new Form { Width = 1100, Height = 700 };
         var tab = new DatasheetSchematicTab(kind);
         host.Controls.Add(tab);
@@ -271,7 +291,6 @@ public class DatasheetSchematicTests
         var target = Path.Combine(Path.GetTempPath(), "ds-" + Guid.NewGuid().ToString("N")[..8] + ".png");
         try
         {
-            Ui.Click(host, "MUAT ULANG");   // katalog statis bisa sudah terisi test lain
             Ui.WaitFor(() => hint.Text == "Katalog dimuat (3 item). Pilih item untuk pratinjau, lalu DOWNLOAD.", "katalog layanan");
             Assert.Equal(new[] { "SOC", "EMMC (1)", "UFS", "IC Power (1)", "IC Charging (1)", "IC WiFi/Bluetooth", "IC PD", "IC Light", "Lainnya" }, Simpul(tab));
             // Status tetap terlihat di kepala tab; pohon selebar 280 px, pratinjau mendapat sisanya.
@@ -316,7 +335,6 @@ public class DatasheetSchematicTests
         var (host, tab) = TampilTab("datasheet");
         try
         {
-            Ui.Click(host, "MUAT ULANG");
             Ui.WaitFor(() => Simpul(tab).Contains("UFS (1)") && Simpul(tab).Contains("Lainnya (1)"), "katalog lokal");
             Pilih(tab, "UFS", "KLUDG4UHDC");
             Ui.WaitFor(() => ((Label)Ui.Field(tab, "_lblPreviewHint")!).Text == "Item ini belum memiliki file.", "tanpa file");

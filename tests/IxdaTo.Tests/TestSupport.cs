@@ -60,7 +60,8 @@ public static class Ui
         WaitFor(() => (dlg = Application.OpenForms.OfType<AmsNotify>().FirstOrDefault(f => f.Visible)) != null, "AmsNotify");
         var text = Run(() => string.Join("\n", dlg!.Controls.OfType<Label>().Select(l => l.Text)));
         Click(dlg!, button);
-        WaitFor(() => !Application.OpenForms.OfType<AmsNotify>().Any(), "AmsNotify tertutup");
+        // Hanya dialog ini: pesan berikutnya bisa langsung terbuka begitu yang ini ditutup.
+        WaitFor(() => dlg!.IsDisposed || !dlg.Visible, "AmsNotify tertutup");
         return text;
     }
 }
