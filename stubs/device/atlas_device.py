@@ -7,7 +7,11 @@
 # --meter-ms ms satu baris `METER <28 hex>` = frame FS9721_LP3 dari bacaan yang diatur). Pengatur (bukan perintah
 # PC): `meter set text=0.452 fn=DIODE [prefix=k|m|M|u|n] [auto=1] [hold=0] [rel=0] [batt=0]`, `meter off`,
 # `scope signal hz= duty= volt=` - dipakai test/operator untuk mengganti bacaan yang dikirim.
-import argparse, base64, hashlib, hmac, ipaddress, math, socket, socketserver, struct, sys, threading, time
+# Kabel USB (--serial PATH): perintah yang sama lewat pty; PATH menjadi tautan ke pty itu (mis. /dev/ttyUSB9 ->
+# PATH agar SerialPort.GetPortNames melihatnya). Mono butuh stubs/serial/libptyshim.so (LD_PRELOAD) untuk membuka pty.
+# Di sana juga: `scope provision device= dsec= sig=` -> PROV_OK (alat --unprovisioned), `wifi scan` -> SCAN list=,
+# `wifi sta ssid= pass=` -> WIFI ssid= (password kosong = AUTH_FAIL di status).
+import argparse, base64, hashlib, hmac, ipaddress, math, os, socket, socketserver, struct, sys, threading, time
 
 ap = argparse.ArgumentParser(description="Pengganti alat ATLAS (loopback saja)")
 ap.add_argument("--id", default="ATL-TEST01")
@@ -24,11 +28,14 @@ ap.add_argument("--scope-hz", type=float, default=1000.0)
 ap.add_argument("--scope-duty", type=float, default=25.0)
 ap.add_argument("--scope-volt", type=float, default=12.0, help="tegangan puncak sinyal di probe (V)")
 ap.add_argument("--scope-att", type=float, default=10.0, help="faktor atenuasi probe (3,3 V ADC x att = skala penuh)")
+ap.add_argument("--serial", default="", help="jalur tautan ke pty kabel USB (kosong = tanpa USB)")
+ap.add_argument("--unprovisioned", action="store_true", help="firmware generik tanpa identitas")
 args = ap.parse_args()
 if not ipaddress.IPv4Address(args.host).is_loopback:
     sys.exit("atlas_device.py: hanya loopback (127.0.0.1) yang diizinkan")
 
-state = {"install": args.install, "meter": None,
+state = {"install": args.install, "meter": None, "id": None if args.unprovisioned else args.id, "sig": args.sig,
+         "ssid": "TOKO", "sta_err": "-",
          "scope": {"hz": args.scope_hz, "duty": args.scope_duty, "volt": args.scope_volt}}
 lock = threading.Lock()
 clients = set()  # koneksi TCP yang menerima aliran METER
@@ -107,11 +114,18 @@ def reply(line):
     kv = dict(w.split("=", 1) for w in words if "=" in w)
     cmd = " ".join(w for w in words if "=" not in w).lower()
     with lock:
-        bound = state["install"]
+        bound, dev = state["install"], state["id"]
+        if cmd == "scope provision":
+            if dev:
+                return "SERR provision: alat sudah beridentitas"
+            state["id"], state["sig"] = kv.get("device", ""), kv.get("sig", "")
+            return f"PROV_OK device={state['id']}"
+        if dev is None and cmd.startswith("scope"):
+            return f"BIND UNPROVISIONED fw={args.fw}" if cmd == "scope bindstatus" else "SERR alat belum beridentitas"
         if cmd == "scope challenge":
             nonce = kv.get("nonce", "")
-            sig = hmac16(args.sig, f"chal|{nonce}|{args.id}|{bound}")
-            return f"CHAL device={args.id} install={bound or '(kosong)'} sig={sig}"
+            sig = hmac16(state["sig"], f"chal|{nonce}|{dev}|{bound}")
+            return f"CHAL device={dev} install={bound or '(kosong)'} sig={sig}"
         if cmd == "scope bind":
             inst = kv.get("install", "")
             if not inst:
@@ -119,11 +133,17 @@ def reply(line):
             if bound not in ("", inst):
                 return "SERR bind: terikat ke install lain, perlu scope unbind key=<kode>"
             state["install"] = inst
-            return f"BIND_OK device={args.id} install={inst}"
+            return f"BIND_OK device={dev} install={inst}"
         if cmd == "scope bindstatus":
-            return f"BIND device={args.id} install={bound or '(kosong)'} fw={args.fw}"
+            return f"BIND device={dev} install={bound or '(kosong)'} fw={args.fw}"
         if cmd == "status":
-            return f"STATUS mode=STA ip={args.host} ssid=TOKO fw={args.fw} rssi=-50"
+            return f"STATUS mode=STA ip={args.host} ssid={state['ssid']} fw={args.fw} sta_err={state['sta_err']} rssi=-50"
+        if cmd == "wifi scan":
+            return f"SCAN n=1 list=-48,6,02:00:00:00:00:01,{state['ssid'].encode().hex().upper()}"
+        if cmd == "wifi sta":
+            state["sta_err"] = "AUTH_FAIL" if not kv.get("pass") else "-"
+            state["ssid"] = kv.get("ssid", state["ssid"]) if kv.get("pass") else state["ssid"]
+            return f"WIFI ssid={kv.get('ssid', '')}"
         if cmd == "scope capture":
             try:
                 sr, n = int(kv.get("sr", "0")), int(kv.get("n", "0"))
@@ -189,10 +209,28 @@ def announce():
         while True:
             with lock:
                 bound = state["install"]
-            sig = hmac16(args.sig, f"{args.id}|{bound}")
+            sig = hmac16(state["sig"], f"{args.id}|{bound}")
             msg = f"ANNOUNCE device={args.id} port={args.port} install={bound} sig={sig} name={name} fw={args.fw}"
             s.sendto(msg.encode(), (args.host, args.announce_port))
             time.sleep(1)
+
+
+def serial_loop():
+    """Sisi alat dari kabel USB: pty yang slave-nya ditautkan ke --serial."""
+    import pty, tty
+    master, slave = pty.openpty()
+    tty.setraw(slave)
+    if os.path.lexists(args.serial):
+        os.unlink(args.serial)
+    os.symlink(os.ttyname(slave), args.serial)
+    buf = b""
+    while True:
+        buf += os.read(master, 1024)
+        while b"\n" in buf:
+            raw, buf = buf.split(b"\n", 1)
+            line = raw.decode("utf-8", "replace").strip()
+            if line:
+                os.write(master, (reply(line) + "\n").encode())
 
 
 socketserver.ThreadingTCPServer.allow_reuse_address = True
@@ -204,5 +242,9 @@ if args.meter:
 if args.announce_port:
     threading.Thread(target=announce, daemon=True).start()
 threading.Thread(target=meter_stream, daemon=True).start()
-print(f"DEVICE {args.id} tcp={args.host}:{server.server_address[1]}", flush=True)
+if args.serial:
+    threading.Thread(target=serial_loop, daemon=True).start()
+    while not os.path.lexists(args.serial):
+        time.sleep(0.05)
+print(f"DEVICE {args.id} tcp={args.host}:{server.server_address[1]}" + (f" serial={args.serial}" if args.serial else ""), flush=True)
 server.serve_forever()
