@@ -1,11 +1,8 @@
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Wave;
 using OpenCvSharp;
 using ZALDELIA;
-using ZALDELIA.Print;
 using ZALDELIA.ProgramServis;
 using System;
 using System.Collections.Generic;
@@ -19,7 +16,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Text.Json;
 
-namespace ZALDELIA.Forms
+namespace ZENTATIA_MANAGEMENT.Forms
 {
     public sealed partial class VideoRekamServisForm : Form
     {
@@ -135,7 +132,7 @@ namespace ZALDELIA.Forms
 
             if (_analisaRows.Count == 0)
             {
-                var items = ZALDELIA.Print.PrintHelper.SplitKerusakanItems(rec.Kerusakan);
+                var items = KerusakanHardcode.SplitKerusakanParts(rec.Kerusakan);
                 if (items.Count > 0)
                     foreach (var k in items)
                         AddAnalisaRow(k, null, "", "");
@@ -311,7 +308,7 @@ namespace ZALDELIA.Forms
                         rec,
                         ComposeAnalisaText(),
                         TotalBiayaRp(),
-                        showConfirm: true))
+                        announceVideo: true))
                 {
                     MarkWaitingKonfirmasi(rec);
                     ShowVideoManualSend(rec);

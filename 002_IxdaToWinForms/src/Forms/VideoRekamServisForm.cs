@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using OpenCvSharp;
+using Size = System.Drawing.Size;
 
 namespace ZENTATIA_MANAGEMENT.Forms;
 
@@ -197,7 +198,7 @@ public sealed partial class VideoRekamServisForm : Form
 
         // Form tertanam (bukan top-level): reset ke keadaan awal supaya bisa
         // rekam lagi tanpa tutup-buka jendela.
-        if (TopLevel) { DialogResult = DialogResult.OK; Close(); }
+        if (TopLevel && Volatile.Read(ref _encodeAntre) == 0) { DialogResult = DialogResult.OK; Close(); }
         else ResetToInitialState();
     }
 

@@ -2,10 +2,11 @@ using System.Data.Common;
 using System.Diagnostics;
 using System.Net.Http;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 using System.Threading;
 using IxdaTo.Core;
 
-namespace ZALDELIA.Forms;
+namespace ZENTATIA_MANAGEMENT.Forms;
 
 /// <summary>
 /// Rekam Servis — merekam hingga 4 sumber video (kamera + layar), satu per sel.
@@ -66,8 +67,8 @@ public sealed partial class VideoRekamServisForm : Form
         _lblStatus.Text = "Mendeteksi kamera…";
         _btnStart.Enabled = false;
 
-        // COM dshow dikerjakan di thread latar.
-        var names = await Task.Run(DshowCameraNames);
+        // COM dshow dikerjakan di thread latar (hanya Windows: di Mono COM dshow menggugurkan proses).
+        var names = await Task.Run(() => DiWindows ? DshowCameraNames() : KameraNonWindows());
         if (IsDisposed) return;
 
         // Mikroskop dipakai atau tanpa kamera fisik → sumber virtual.
@@ -127,7 +128,7 @@ public sealed partial class VideoRekamServisForm : Form
         // virtual semua sel mulai dari "tidak dipakai".
         for (int i = 0; i < 4; i++)
             _cmbCam[i].SelectedIndex = adaVirtual ? 0
-                : (i < deviceIdx.Count ? i + 1 : deviceIdx.Count + 1);
+                : (i < deviceIdx.Count ? i + 1 : deviceIdx.Count < 3 ? deviceIdx.Count + 1 : 0);
         _lblStatus.Text = adaVirtual ? "Sumber virtual siap — pilih sumber tiap sel di daftar."
             : deviceIdx.Count + " kamera terdeteksi — REKAM untuk mulai.";
         _btnStart.Enabled = true;
@@ -458,16 +459,21 @@ public sealed partial class VideoRekamServisForm : Form
     private static OpenCvSharp.VideoCapture? TryOpen(int index, bool setFormat = true)
     {
         // DSHOW dulu, MSMF cadangan — urutan idx sama, hanya API backend yang berubah.
+        // ANY (V4L2 di Linux) terakhir; berkas video pengganti kamera dibuka lewat ANY.
+        var berkas = KameraBerkas();
         foreach (var api in new[]
         {
             OpenCvSharp.VideoCaptureAPIs.DSHOW,
             OpenCvSharp.VideoCaptureAPIs.MSMF,
+            OpenCvSharp.VideoCaptureAPIs.ANY,
         })
         {
             OpenCvSharp.VideoCapture? cap = null;
             try
             {
-                cap = new OpenCvSharp.VideoCapture(index, api);
+                cap = api == OpenCvSharp.VideoCaptureAPIs.ANY && index < berkas.Count
+                    ? new OpenCvSharp.VideoCapture(berkas[index])
+                    : new OpenCvSharp.VideoCapture(index, api);
                 if (!cap.IsOpened()) { cap.Dispose(); continue; }
 
                 // Webcam USB bisa butuh beberapa grab pertama sebelum frame mulai

@@ -74,7 +74,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
             try
             {
                 if (tab != null && !tab.IsDisposed)
-                    snap = tab.Invoke(SnapshotAlatUkurComposite);
+                    snap = (System.Drawing.Bitmap?)tab.Invoke(SnapshotAlatUkurComposite);
             }
             catch { }
             var bmp = new System.Drawing.Bitmap(w, h);
@@ -117,7 +117,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
             {
                 var tab = IxdaTo.WinForms.AlatUkurTab.Current;
                 if (tab != null && !tab.IsDisposed)
-                    snap = tab.Invoke(SnapshotAlatUkurComposite);
+                    snap = (System.Drawing.Bitmap?)tab.Invoke(SnapshotAlatUkurComposite);
             }
             catch { }
             var bmp = new System.Drawing.Bitmap(w, h);
@@ -216,10 +216,10 @@ namespace ZENTATIA_MANAGEMENT.Forms
         /// aktif dan sementara diganti gambar penggantinya.</summary>
         private OpenCvSharp.Mat CaptureUsbAnalyzerWindow(int slot, int w, int h)
         {
-            ZENTATIA_MANAGEMENT.ProgramServis.UsbAnalyzerForm? usb = null;
+            ZALDELIA.ProgramServis.UsbAnalyzerForm? usb = null;
             foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms)
             {
-                if (f is ZENTATIA_MANAGEMENT.ProgramServis.UsbAnalyzerForm uf && !uf.IsDisposed && uf.IsHandleCreated)
+                if (f is ZALDELIA.ProgramServis.UsbAnalyzerForm uf && !uf.IsDisposed && uf.IsHandleCreated)
                 { usb = uf; break; }
             }
             if (usb == null)

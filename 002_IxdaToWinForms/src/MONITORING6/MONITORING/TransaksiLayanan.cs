@@ -7,7 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Timer = System.Threading.Timer;
 
-namespace ZALDELIA.Forms
+namespace ZENTATIA_MANAGEMENT.Forms
 {
     internal sealed class RecordingAudioCapture : IDisposable
     {

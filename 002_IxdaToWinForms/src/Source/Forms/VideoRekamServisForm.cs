@@ -2,11 +2,9 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
-using ZALDELIA.Backup;
-using ZALDELIA.HP.Scheduled;
 using OpenCvSharp;
 
-namespace ZALDELIA.Forms {
+namespace ZENTATIA_MANAGEMENT.Forms {
     /// <summary>Perekam Video di Teknisi &amp; Servis.</summary>
     public sealed partial class VideoRekamServisForm : Form {
         private const int MaxCam = 4;
@@ -149,8 +147,8 @@ namespace ZALDELIA.Forms {
         }
 
         public static void SetPsuReading(double v, double i) {
-            _psuV = v < 0.25 ? 0 : v;
-            _psuI = _psuV == 0 || i < 0.02 ? 0 : i;
+            if (!double.IsNaN(v)) _psuV = v < 0.25 ? 0 : v;
+            if (!double.IsNaN(i)) _psuI = _psuV == 0 || i < 0.02 ? 0 : i;
             _psuAt = DateTime.Now;
         }
 

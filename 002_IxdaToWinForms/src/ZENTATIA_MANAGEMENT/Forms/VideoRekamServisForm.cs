@@ -135,12 +135,8 @@ namespace ZENTATIA_MANAGEMENT.Forms
                             if (string.IsNullOrWhiteSpace(_tipe)) _tipe = (local.Type ?? "").Trim();
                             if (string.IsNullOrWhiteSpace(_kerusakan)) _kerusakan = (local.Kerusakan ?? "").Trim();
                         }
-                        else
-                        {
-                            _nota = maybeNota;
-                        }
                     }
-                    catch { _nota = maybeNota; }
+                    catch { }
                 }
             }
             Text = string.IsNullOrWhiteSpace(_fileNameBase) ? "Rekam Video Pengerjaan (multi kamera)" : "Rekam Video — " + _fileNameBase;

@@ -7,9 +7,9 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using ZALDELIA.ProgramServis;
+using ZENTATIA_MANAGEMENT.ProgramServis;
 
-namespace ZALDELIA.Forms
+namespace ZENTATIA_MANAGEMENT.Forms
 {
     public sealed partial class VideoRekamServisForm : Form
     {

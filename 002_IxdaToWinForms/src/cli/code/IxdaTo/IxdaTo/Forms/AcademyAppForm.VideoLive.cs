@@ -1,4 +1,3 @@
-using ZENTATIA_MANAGEMENT.Services;
 using WinUIDrawing = System.Drawing;
 
 namespace ZENTATIA_MANAGEMENT.Forms
@@ -105,7 +104,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
                 return;
             }
 
-            Selected = i == 0 ? VideoLiveTargetKind.StreamingChatUmum : VideoLiveTargetKind.SocialLain;
+            Selected = i == 0 ? VideoLiveTargetKind.StreamingVideoServiceDatabaseChat : VideoLiveTargetKind.LiveSosialMediaLain;
             DialogResult = Forms.DialogResult.OK;
             Close();
         }
