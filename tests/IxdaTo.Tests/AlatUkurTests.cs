@@ -9,7 +9,7 @@ namespace IxdaTo.Tests;
 
 /// <summary>Tab ALAT UKUR dengan bridge meter pengganti (stubs/device/atlas_device.py --meter), asisten, narator.
 /// Berkas setting pustaka_jalur_setting.json di folder program dipakai bersama: satu koleksi berurutan.</summary>
-[Collection("Awan")]
+[Collection("AlatUkur")]
 public class AlatUkurTests : IDisposable
 {
     static string SettingPath => Path.Combine(AppContext.BaseDirectory, "pustaka_jalur_setting.json");
