@@ -318,8 +318,8 @@ namespace ZALDELIA.Forms
             double i = double.IsNaN(_liveI) ? PsuTelemetry.Current : _liveI;
             if (!double.IsNaN(v) || !double.IsNaN(i))
             {
-                _lblLive.Text = $"{v:0.00} V   {i:0.000} A";
-                _histV.Enqueue(v); _histI.Enqueue(i);
+                _lblLive.Text = (double.IsNaN(v) ? "-- V" : $"{v:0.00} V") + "   " + (double.IsNaN(i) ? "-- A" : $"{i:0.000} A");
+                _histV.Enqueue(double.IsNaN(v) ? 0 : v); _histI.Enqueue(double.IsNaN(i) ? 0 : i);
                 if (_histV.Count > 500) _histV.Dequeue();
                 if (_histI.Count > 500) _histI.Dequeue();
             }

@@ -232,7 +232,7 @@ public sealed partial class UsbAnalyzerForm : Form
         FitAiResultSection();
     }
 
-    private void FitDiagGridSection(DataGridView grid, Panel host, int minHeight)
+    private void FitDiagGridSection(DataGridView grid, Panel host, int minHeight = 60)
     {
         if (grid == null || host == null || grid.IsDisposed || host.IsDisposed)
             return;
@@ -391,6 +391,131 @@ public sealed partial class UsbAnalyzerForm : Form
         public TextBox txtInput;
         public Button btnSimpan;
         public string[] editingOldValue;
+    }
+
+    private sealed partial class LainnyaManagerState
+    {
+        const string SumberManual = "lainnya-manual";
+
+        bool JenisCocok(LocalMerkTypeCatalog.Entry e)
+            => string.IsNullOrWhiteSpace(katalog) || string.Equals((e.Jenis ?? "").Trim(), katalog.Trim(), StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Baris katalog lokal milik item (MERK: semua baris merk itu; TYPE: baris merk+type).</summary>
+        List<LocalMerkTypeCatalog.Entry> BarisItem(string nilai)
+            => LocalMerkTypeCatalog.LoadAllWithSource()
+                .Where(e => JenisCocok(e) && (isMerk
+                    ? string.Equals((e.Merk ?? "").Trim(), nilai, StringComparison.OrdinalIgnoreCase)
+                    : string.Equals((e.Merk ?? "").Trim(), parentMerk ?? "", StringComparison.OrdinalIgnoreCase)
+                      && string.Equals((e.Type ?? "").Trim(), nilai, StringComparison.OrdinalIgnoreCase)))
+                .ToList();
+
+        /// <summary>Isi daftar: item yang hanya ada dari Hostinger ditandai [Hostinger] (tidak bisa diubah).</summary>
+        public void ReloadList()
+        {
+            lst.Items.Clear();
+            var nilai = isMerk
+                ? LocalMerkTypeCatalog.ListDistinctMerks(katalog)
+                : LocalMerkTypeCatalog.ListTypesForMerk(parentMerk ?? "", katalog);
+            foreach (var n in nilai)
+            {
+                bool lokal = BarisItem(n).Any(e => !IsProtectedSource(e.Source));
+                lst.Items.Add(lokal ? n : "[Hostinger] " + n);
+            }
+        }
+
+        public void OnTambahClick(object sender, EventArgs e)
+        {
+            string val = txtInput.Text.Trim();
+            if (val.Length == 0)
+            {
+                AmsNotify.Show(dlg, "Isi dulu kolom input.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (BarisItem(val).Count > 0)
+            {
+                AmsNotify.Show(dlg, (isMerk ? "Merk" : "Type") + " sudah ada.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (isMerk) LocalMerkTypeCatalog.UpsertLocal(katalog, val, "", SumberManual);
+            else LocalMerkTypeCatalog.UpsertLocal(katalog, parentMerk ?? "", val, SumberManual);
+            txtInput.Clear();
+            ReloadList();
+        }
+
+        public void OnEditClick(object sender, EventArgs e)
+        {
+            if (lst.SelectedItem == null)
+            {
+                AmsNotify.Show(dlg, "Pilih item dulu.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            string selected = lst.SelectedItem.ToString() ?? "";
+            if (IsLockedHostingerValue(selected))
+            {
+                AmsNotify.Show(dlg, "Data Hostinger tidak bisa diedit.\nGunakan MASTER DATA.", "Tidak Bisa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            editingOldValue[0] = StripLainnyaSuffix(selected);
+            txtInput.Text = editingOldValue[0];
+            txtInput.Focus();
+            txtInput.SelectAll();
+            btnSimpan.Enabled = true;
+        }
+
+        public void OnSimpanClick(object sender, EventArgs e)
+        {
+            string lama = editingOldValue[0] ?? "";
+            string baru = txtInput.Text.Trim();
+            if (lama.Length == 0) return;
+            if (baru.Length == 0)
+            {
+                AmsNotify.Show(dlg, "Nilai baru tidak boleh kosong.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            foreach (var r in BarisItem(lama).Where(r => !IsProtectedSource(r.Source)))
+            {
+                if (isMerk) LocalMerkTypeCatalog.UpdateLocal(r.Jenis, r.Merk, r.Type, r.Jenis, baru, r.Type);
+                else LocalMerkTypeCatalog.UpdateLocal(r.Jenis, r.Merk, r.Type, r.Jenis, r.Merk, baru);
+            }
+            editingOldValue[0] = null;
+            txtInput.Clear();
+            btnSimpan.Enabled = false;
+            ReloadList();
+        }
+
+        public void OnHapusClick(object sender, EventArgs e)
+        {
+            if (lst.SelectedItem == null)
+            {
+                AmsNotify.Show(dlg, "Pilih item dulu.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            string selected = lst.SelectedItem.ToString() ?? "";
+            if (IsLockedHostingerValue(selected))
+            {
+                AmsNotify.Show(dlg, "Data Hostinger tidak bisa dihapus.\nGunakan MASTER DATA.", "Tidak Bisa", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            string val = StripLainnyaSuffix(selected);
+            if (AmsNotify.Show(dlg, $"Hapus '{val}'?", "Konfirmasi", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            foreach (var r in BarisItem(val).Where(r => !IsProtectedSource(r.Source)))
+                LocalMerkTypeCatalog.DeleteLocal(r.Jenis, r.Merk, r.Type);
+            ReloadList();
+        }
+
+        public void OnTutupClick(object sender, EventArgs e) => dlg.Close();
+
+        public void OnDialogKeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Escape) dlg.Close();
+        }
+
+        public void OnDialogClosed(object sender, FormClosedEventArgs e)
+        {
+            _ = owner.LoadMerkDropdownAsync();
+            if (!isMerk) _ = owner.LoadTypeDropdownAsync();
+        }
     }
 
     private async Task LoadMerkDropdownAsync()

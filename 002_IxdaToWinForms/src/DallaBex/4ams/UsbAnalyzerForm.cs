@@ -118,6 +118,7 @@ namespace ZALDELIA.ProgramServis
 
             btnSimpan.Click += (_, _) =>
             {
+                if (editingOldValue[0] != null) return; // mode edit: disimpan oleh handler SIMPAN EDIT di bawah
                 try
                 {
                     var val = txtInput.Text.Trim();
@@ -185,8 +186,7 @@ namespace ZALDELIA.ProgramServis
                 {
                     if (string.IsNullOrEmpty(editingOldValue[0]))
                     {
-                        AmsNotify.Show(dlg, "Klik EDIT dulu.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                        return;
+                        return; // mode tambah: sudah disimpan handler pertama
                     }
                     var newVal = txtInput.Text.Trim();
                     if (string.IsNullOrWhiteSpace(newVal))
@@ -204,7 +204,6 @@ namespace ZALDELIA.ProgramServis
                     }
                     txtInput.Clear();
                     editingOldValue[0] = null;
-                    btnSimpan.Enabled = false;
                     btnSimpan.Text = "SIMPAN";
                     LoadLainnya();
                 }
@@ -280,6 +279,20 @@ namespace ZALDELIA.ProgramServis
 
             LoadLainnya();
             dlg.ShowDialog();
+        }
+
+        /// <summary>Tombol datar kecil yang selalu di atas kontrol lain di dialog (menumpuk kotak input/cari).</summary>
+        private static Button MkBtnOver(string text, Color back, Point location)
+        {
+            var btn = new Button
+            {
+                Text = text, Location = location, Size = new Size(62, 28),
+                BackColor = back, ForeColor = Color.White, FlatStyle = FlatStyle.Flat,
+                Font = new Font("Segoe UI", 8.5f, FontStyle.Bold), UseVisualStyleBackColor = false
+            };
+            btn.FlatAppearance.BorderSize = 0;
+            btn.ParentChanged += (_, _) => { if (btn.Parent != null) btn.BringToFront(); };
+            return btn;
         }
     }
 

@@ -1,5 +1,3 @@
-using ZALDELIA.ProgramServis.Comm;
-using ZALDELIA.ProgramServis.Core;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -280,7 +280,7 @@ public sealed partial class UsbAnalyzerForm : Form
                 psuV = root.TryGetProperty("psu_v", out var pvEl) ? pvEl.GetDouble() : double.NaN;
                 psuI = root.TryGetProperty("psu_i", out var piEl) ? piEl.GetDouble() : double.NaN;
                 PsuTelemetry.Set(psuV, psuI);
-                ZALDELIA.Forms.VideoRekamServisForm.SetPsuReading(psuV, psuI);
+                ZENTATIA_MANAGEMENT.Forms.VideoRekamServisForm.SetPsuReading(psuV, psuI);
             }
 
             // Override voltage/current dengan psu_v dan arus PSU di mode M3005D.

@@ -9,11 +9,6 @@ using System.IO.Ports;
 using System.Linq;
 using System.Resources;
 using System.Windows.Forms;
-using ZALDELIA.Print;
-using ZALDELIA.Izin;
-using ZALDELIA.ProgramServis.Models;
-using ZALDELIA.ProgramServis.Services;
-using ZALDELIA.Tools;
 
 namespace ZALDELIA.ProgramServis
 {
@@ -324,7 +319,8 @@ namespace ZALDELIA.ProgramServis
                                 string nota = null, string merk = null, string tipe = null, string kerusakan = null,
                                 UsbAiAnalyzer.DeviceSpecContext deviceSpec = null)
         {
-            string logPath = Path.Combine(Models.AppDataPaths.Root, "MANAJEMEN_SERVIS_usb_analyzer.log");
+            string logPath = Path.Combine(AppDataPaths.Root, "MANAJEMEN_SERVIS_usb_analyzer.log");
+            Directory.CreateDirectory(AppDataPaths.Root);
             try
             {
                 File.AppendAllText(logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Open(nota={nota}, merk={merk}, tipe={tipe}) called\n");
@@ -363,7 +359,7 @@ namespace ZALDELIA.ProgramServis
                     string firstProd = null;
                     try
                     {
-                        foreach (string p in PrintHelper.SplitKerusakanItems(kerusakanStr))
+                        foreach (string p in KerusakanHardcode.SplitKerusakanParts(kerusakanStr))
                         {
                             if (string.IsNullOrWhiteSpace(p)) continue;
                             if (firstProd == null) firstProd = p;
@@ -418,9 +414,9 @@ namespace ZALDELIA.ProgramServis
             "SHORT SETELAH CHARGER"
         };
 
-        internal static string CleanDetailLabel(string s) => !string.IsNullOrWhiteSpace(s) && !s.StartsWith("(pilih", StringComparison.Ordinal) && !s.Equals("Lainnya", StringComparison.OrdinalIgnoreCase) ? s.Trim() : "";
-        internal static bool IsHostingerSource(string s) => s != null && s.Contains("hostinger", StringComparison.OrdinalIgnoreCase);
-        internal static bool IsHostingerItem(string item) => item != null && item.StartsWith("[Hostinger]", StringComparison.OrdinalIgnoreCase);
-        internal static string StripSourcePrefix(string item) { if (string.IsNullOrEmpty(item)) return ""; int i = item.IndexOf(']'); return i < 0 || i + 1 >= item.Length ? item.Trim() : item.Substring(i + 1).Trim(); }
+        private static string SelectionOrEmpty(string? s) => !string.IsNullOrWhiteSpace(s) && !s.StartsWith("(pilih", StringComparison.Ordinal) && !s.Equals("Lainnya", StringComparison.OrdinalIgnoreCase) ? s.Trim() : "";
+        private static bool IsProtectedSource(string s) => s != null && s.Contains("hostinger", StringComparison.OrdinalIgnoreCase);
+        private static bool IsLockedHostingerValue(string item) => item != null && item.StartsWith("[Hostinger]", StringComparison.OrdinalIgnoreCase);
+        private static string StripLainnyaSuffix(string item) { if (string.IsNullOrEmpty(item)) return ""; int i = item.IndexOf(']'); return i < 0 || i + 1 >= item.Length ? item.Trim() : item.Substring(i + 1).Trim(); }
     }
 }

@@ -13,11 +13,12 @@ using ZENTATIA_MANAGEMENT;
 using ManajemenServis.Core.Models;
 using Microsoft.Win32;
 using ZENTATIA_MANAGEMENT.Forms;
+using ZALDELIA.Forms;
 using IxdaTo.Core;
 using IxdaTo.WinForms;
 using IxdaTo.Broker;
 
-namespace ZENTATIA_MANAGEMENT.ProgramServis
+namespace ZALDELIA.ProgramServis
 {
     public sealed partial class UsbAnalyzerForm : Form
     {
@@ -309,10 +310,11 @@ namespace ZENTATIA_MANAGEMENT.ProgramServis
                 try
                 {
                     var bmp = new Bitmap(this.Width, this.Height);
+                    var asal = Parent == null ? Location : Parent.PointToScreen(Location);
                     using (var g = Graphics.FromImage(bmp))
                     {
                         g.CopyFromScreen(
-                            this.Location.X, this.Location.Y,
+                            asal.X, asal.Y,
                             0, 0,
                             bmp.Size);
                     }
