@@ -4,9 +4,12 @@
 # No language model here: the answer is computed from the prompt it is sent -
 #   "NET: <name>"        -> KEPANJANGAN/PENJELASAN lines built from the name's tokens (small glossary below);
 #   "V: .. A: .." lines  -> charging status from the measured voltage/current (and the sample list);
+#   "SPEK CHARGING: <merk> <type>" -> a ```json object with the phone's charging spec from the small table SPEK
+#                           below (what the model "knows"); {"found": false} for a phone not in it;
 #   anything else        -> a short echo of the question.
 # A request without a key is refused like the real services do (GLM 401, Gemini 403), and so is a model name
 # that is not one of theirs (GLM: not "glm-..." -> 400 code 1211; Gemini: not "gemini-..." -> 404).
+import json
 import re
 
 HOSTS = ["open.bigmodel.cn", "generativelanguage.googleapis.com"]
@@ -21,6 +24,27 @@ KATA = {
     "SPI": "Serial Peripheral Interface", "TX": "Transmit", "RX": "Receive", "UART": "UART", "USB": "USB",
     "VBUS": "USB Bus Voltage", "VDD": "Supply Voltage", "VPH": "Phone Power (rel sistem)", "PWR_ON": "Power On",
 }
+
+
+# Charging spec per phone (merk + type, lower case): SoC, battery, standard and fast charge (W @ V), technology.
+SPEK = {
+    "samsung galaxy a52": ("Snapdragon 720G", 4500, 10, 5, 25, 9, "Super Fast Charging (USB-PD PPS)"),
+    "xiaomi redmi note 10": ("Snapdragon 678", 5000, 10, 5, 33, 11, "Quick Charge 3+ 33W"),
+    "oppo a5s": ("Helio P35", 4230, 10, 5, 0, 0, "5V 2A (tanpa fast charging)"),
+    "apple iphone 11": ("A13 Bionic", 3110, 5, 5, 18, 9, "USB-PD 18W"),
+    "vivo y12": ("Helio P22", 5000, 10, 5, 0, 0, "5V 2A (tanpa fast charging)"),
+    "infinix hot 10": ("Helio G70", 5200, 10, 5, 18, 9, "18W fast charge (QC)"),
+}
+
+
+def spec_answer(phone):
+    key = " ".join(phone.lower().split())
+    if key not in SPEK:
+        return '```json\n{"found": false, "catatan": "tipe tidak dikenal"}\n```'
+    soc, mah, sw, sv, fw, fv, tech = SPEK[key]
+    obj = {"found": True, "soc": soc, "battery_mah": mah, "standard_w": sw, "standard_v": sv,
+           "fast_w": fw, "fast_v": fv, "charging_tech": tech, "catatan": "spek pabrikan"}
+    return "```json\n" + json.dumps(obj, ensure_ascii=False) + "\n```"
 
 
 def net_answer(net):
@@ -69,6 +93,9 @@ def compose(prompt):
     m = re.search(r"^NET:\s*(\S+)", prompt, re.M)
     if m:
         return net_answer(m.group(1))
+    m = re.search(r"^SPEK CHARGING:\s*(.+)$", prompt, re.M)
+    if m:
+        return spec_answer(m.group(1))
     v = re.search(r"^V:\s*(-?[\d.]+)", prompt, re.M)
     a = re.search(r"^A:\s*(-?[\d.]+)", prompt, re.M)
     if v and a:

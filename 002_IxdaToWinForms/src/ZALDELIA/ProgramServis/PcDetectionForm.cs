@@ -170,7 +170,7 @@ public sealed class PcDetectionForm : Form
             r.DiagnosisHint = "Samsung Download Mode (Odin): bootloader hidup — masalah firmware/OS.";
             r.NextSteps = new List<string> { "Flash firmware resmi lewat Odin (BL/AP/CP/CSC)", "Cek binary/bootloader versi sebelum flash", "Bila gagal di tahap write: cek UFS/eMMC" };
         }
-        else if (adbInterface || nama.Contains("ADB", StringComparison.OrdinalIgnoreCase))
+        else if (adbInterface || Regex.IsMatch(nama, @"\bADB\b", RegexOptions.IgnoreCase))
         {
             r.Type = DeviceType.AndroidAdb;
             r.DiagnosisHint = "Android ADB: OS/recovery sudah jalan — HP tidak mati total secara board, cek layar/backlight.";

@@ -121,8 +121,8 @@ public static class PowerSequenceLibrary
     /// <summary>Deviasi suspect terhadap baseline per metrik (%); ABNORMAL bila salah satu melewati ±40%.</summary>
     public static CompareResult Compare(Profile baseline, Profile suspect)
     {
-        var b = baseline.Stats ?? ComputeSummary(baseline.Samples);
-        var s = suspect.Stats ?? ComputeSummary(suspect.Samples);
+        var b = baseline.Stats;
+        var s = suspect.Stats;
         var r = new CompareResult
         {
             IdleDevPct = Deviasi(b.IdleAvgA, s.IdleAvgA),

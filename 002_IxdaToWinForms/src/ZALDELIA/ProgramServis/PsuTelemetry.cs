@@ -7,8 +7,10 @@ namespace ZALDELIA.ProgramServis;
 /// </summary>
 public static class PsuTelemetry
 {
+    /// <summary>Umur paket (detik) yang masih dianggap pembacaan hidup untuk <see cref="Voltage"/>/<see cref="Current"/>.</summary>
+    const int DetikHidup = 3;
+
     static readonly object Gate = new();
-    static double _rawV = double.NaN;
     static double _v = double.NaN, _i = double.NaN;
     static DateTime _at = DateTime.MinValue;
 
@@ -17,9 +19,8 @@ public static class PsuTelemetry
     {
         lock (Gate)
         {
-            _rawV = v;
-            if (!double.IsNaN(v)) _v = v;
-            if (!double.IsNaN(i)) _i = i;
+            _v = v;
+            _i = i;
             _at = DateTime.Now;
         }
     }
@@ -30,14 +31,14 @@ public static class PsuTelemetry
         lock (Gate) return _at != DateTime.MinValue && (DateTime.Now - _at).TotalSeconds <= seconds;
     }
 
-    /// <summary>psu_v paket terakhir apa adanya (NaN bila paket itu tanpa psu_v).</summary>
-    public static double RawVoltage { get { lock (Gate) return _rawV; } }
+    /// <summary>psu_v paket terakhir apa adanya, berapa pun umurnya (NaN bila paket itu tanpa psu_v).</summary>
+    public static double RawVoltage { get { lock (Gate) return _v; } }
 
-    /// <summary>Tegangan terakhir yang pernah terkirim (NaN bila belum pernah).</summary>
-    public static double Voltage { get { lock (Gate) return _v; } }
+    /// <summary>Tegangan hidup: psu_v paket terakhir bila umurnya ≤ 3 detik, selain itu NaN.</summary>
+    public static double Voltage => Fresh(DetikHidup) ? RawVoltage : double.NaN;
 
-    /// <summary>Arus terakhir yang pernah terkirim (NaN bila ESP tidak mengirim psu_i).</summary>
-    public static double Current { get { lock (Gate) return _i; } }
+    /// <summary>Arus hidup: psu_i paket terakhir bila umurnya ≤ 3 detik (NaN bila ESP tidak mengirim psu_i).</summary>
+    public static double Current { get { lock (Gate) return Fresh(DetikHidup) ? _i : double.NaN; } }
 
     /// <summary>Waktu paket terakhir (DateTime.MinValue = belum ada).</summary>
     public static DateTime LastAt { get { lock (Gate) return _at; } }

@@ -13,7 +13,7 @@ namespace ZENTATIA_MANAGEMENT.Forms;
 public sealed class PsuM3005DForm : Form
 {
     const int MaxSampel = 240;          // 60 dtk @ 250 ms
-    const int DetikSegar = 6;           // sama dengan pengawas M3005D di USB Analyzer
+    const int DetikSegar = 3;           // umur pembacaan hidup PsuTelemetry.Voltage/Current
 
     static PsuM3005DForm? _current;
 
@@ -131,8 +131,7 @@ public sealed class PsuM3005DForm : Form
     {
         var inv = CultureInfo.InvariantCulture;
         bool segar = PsuTelemetry.Fresh(DetikSegar);
-        double v = segar ? PsuTelemetry.Voltage : double.NaN;
-        double i = segar ? PsuTelemetry.Current : double.NaN;
+        double v = PsuTelemetry.Voltage, i = PsuTelemetry.Current;
         _lblV.Text = double.IsNaN(v) ? "—" : v.ToString("0.00", inv) + " V";
         _lblI.Text = double.IsNaN(i) ? "—" : i.ToString("0.000", inv) + " A";
         _lblP.Text = double.IsNaN(v) || double.IsNaN(i) ? "—" : (v * i).ToString("0.00", inv) + " W";
