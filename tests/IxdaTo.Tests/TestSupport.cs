@@ -124,3 +124,8 @@ public sealed class CloudStub : IDisposable
 
 [CollectionDefinition("Awan")]
 public sealed class CloudCollection : ICollectionFixture<CloudStub> { }
+
+// ALAT UKUR, HASIL UKUR, REKAM VIDEO: statis AlatUkurTab/HasilUkurForm, kamera dan perekam berat di thread UI bersama —
+// berjalan sendiri setelah koleksi paralel supaya tunggu-tunggu test lain tidak kehabisan waktu.
+[CollectionDefinition("AlatUkur", DisableParallelization = true)]
+public sealed class AlatUkurCollection { }

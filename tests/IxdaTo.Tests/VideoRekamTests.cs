@@ -43,9 +43,17 @@ public class VideoRekamTests : IDisposable
     static ComboBox Cmb(VideoRekamServisForm f, int i) => F<ComboBox[]>(f, "_cmbCam")[i];
     static string Status(VideoRekamServisForm f) => Ui.Run(() => F<Label>(f, "_lblStatus").Text);
 
-    static VideoRekamServisForm Buka(string dir, string? nota = null)
+    static VideoRekamServisForm Buka(string dir, string? nota = null, bool tertanam = false)
     {
-        var f = Ui.Show(() => new VideoRekamServisForm(dir, nota ?? "rekam", null, nota, null, null, null, null));
+        VideoRekamServisForm f = null!;
+        if (tertanam)   // seperti tab REKAM VIDEO jendela utama (EmbedForm)
+            Ui.Show(() =>
+            {
+                f = new VideoRekamServisForm(dir, nota ?? "rekam", null, nota, null, null, null, null)
+                    { TopLevel = false, FormBorderStyle = FormBorderStyle.None, MinimumSize = System.Drawing.Size.Empty, Dock = DockStyle.Fill, Visible = true };
+                return new Form { Width = 1100, Height = 800, Controls = { f } };
+            });
+        else f = Ui.Show(() => new VideoRekamServisForm(dir, nota ?? "rekam", null, nota, null, null, null, null));
         Ui.WaitFor(() => Cmb(f, 0).Items.Count > 5 && F<bool>(f, "_daftarSumberSiap"), "daftar sumber");
         return f;
     }
@@ -101,6 +109,7 @@ public class VideoRekamTests : IDisposable
         var q = Ui.Run(() => QuadviewPreviewForm.ShowFor(f, f));
         Ui.Click(q, "● REKAM");
         Ui.WaitFor(() => f.SedangMerekam, "mulai rekam");
+        var jam = Stopwatch.StartNew();
         Thread.Sleep(1500);
         Ui.Click(f, "PAUSE");
         Thread.Sleep(1000);
@@ -114,6 +123,7 @@ public class VideoRekamTests : IDisposable
         Assert.Equal(2, f.PresentActiveSlots().Count(s => f.SnapshotPresent(s.slotIndex) != null));
 
         Ui.Click(q, "■ STOP");
+        var detik = jam.Elapsed.TotalSeconds;
         Jawab("Rekaman selesai", "SIMPAN");
         Jawab("Rekaman tersimpan — uji_rekam_1", "TUTUP");
         Ui.WaitFor(() => F<int>(f, "_encodeAntre") == 0 && Status(f).StartsWith("H.264 selesai"), "encode H.264", 120000);
@@ -123,10 +133,10 @@ public class VideoRekamTests : IDisposable
         Assert.Equal("uji_rekam_1.mp4", berkas[0]);
         Assert.StartsWith("uji_rekam_1_cam1_", berkas[1]);
         Assert.StartsWith("uji_rekam_1_layar2_", berkas[2]);
-        // Kolase 2 sel 1280x480 H.264; frame = durasi rekam tanpa jeda × 15 (±)
+        // Kolase 2 sel 1280x480 H.264; frame = durasi rekam tanpa jeda (±1 s) × 15
         var kolase = Probe(Path.Combine(dir, berkas[0]), "stream=codec_name,width,height,nb_read_frames").Split(',');
         Assert.Equal(new[] { "h264", "1280", "480" }, kolase.Take(3));
-        Assert.InRange(int.Parse(kolase[3]), 40, 80);
+        Assert.InRange((double)int.Parse(kolase[3]), (detik - 1.5) * 15 - 8, (detik - 0.5) * 15 + 8);
         Assert.Equal(kolase[3], Probe(Path.Combine(dir, berkas[1]), "stream=nb_read_frames"));
         Assert.True(Ui.Run(() => F<Button>(f, "_btnStart").Enabled));   // form tetap terbuka, siap rekam lagi
     }
@@ -134,7 +144,7 @@ public class VideoRekamTests : IDisposable
     [Fact]
     public void Rekam_DenganNotaTanpaRecord_NamaDanFolderNota_Hapus()
     {
-        var f = Buka(Path.Combine(AppDataPaths.Root, "uji-umum"), "UJI-77");
+        var f = Buka(Path.Combine(AppDataPaths.Root, "uji-umum"), "UJI-77", tertanam: true);
         Assert.Equal("UJI-77", f.PresentNota);
         Pilih(f, 0, "MULTIMETER SANWA CD800a");
         Ui.WaitFor(() => F<PictureBox[]>(f, "_preview")[0].Image != null, "preview multimeter");
@@ -149,6 +159,7 @@ public class VideoRekamTests : IDisposable
         Ui.WaitFor(() => Status(f) == "Rekaman dihapus.", "dihapus");
         Assert.False(File.Exists(quad));
         Assert.Empty(f.RecordedPaths);
+        Ui.Run(() => { ((Form)f.Parent!).Close(); return 0; });
     }
 
     [Fact]
