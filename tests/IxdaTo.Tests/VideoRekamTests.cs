@@ -295,3 +295,50 @@ public class VideoRekamTests : IDisposable
         Assert.Equal((0.0, 0.0), (Psu("_psuV"), Psu("_psuI")));
     }
 }
+
+/// <summary>Panel nota REKAM VIDEO dengan DB MANAJEMEN SERVIS test (MsDb).</summary>
+[Collection("MsServis")]
+public class VideoRekamNotaTests
+{
+    static T F<T>(object o, string name) => (T)Ui.Field(o, name)!;
+
+    [Fact]
+    public void PanelNota_PilihNota_BarisAnalisaBiaya_EstimasiAlasan_SimpanAnalisa()
+    {
+        _ = MsDb.FilePath;
+        var f = Ui.Show(() => new VideoRekamServisForm(Path.Combine(AppDataPaths.Root, "uji-panel"), "rekam", null, null, null, null, null, null));
+        try
+        {
+            var cmb = F<ComboBox>(f, "_cmbNota");
+            var isi = Ui.Run(() => cmb.Items.Cast<object>().Select(o => o.ToString()!).ToList());
+            Assert.Contains("MS-0001 · Samsung Galaxy A12 · Budi", isi);
+            Assert.DoesNotContain(isi, s => s.StartsWith("MS-0003"));   // SELESAI tidak menunggu analisa
+            Ui.Run(() => cmb.SelectedIndex = isi.IndexOf("MS-0001 · Samsung Galaxy A12 · Budi"));
+
+            Assert.Equal("MS-0001", f.PresentNota);
+            Assert.Equal("MS-0001", AmsNota.Current);
+            Assert.False(Ui.Run(() => F<TextBox>(f, "_txtCustomName").Enabled));   // nama dari nota, bukan kustom
+            Assert.Equal(ServisDokStore.PhaseDir("MS-0001", "ANALISA"), Ui.Run(() => F<string>(f, "_saveDir")));
+            Assert.StartsWith("MS-0001_Budi_Samsung_Galaxy_A12_MATI_TOTAL", Ui.Run(() => F<string>(f, "_fileNameBase")));
+            Assert.Equal((2m, "hari"), Ui.Run(() => (F<NumericUpDown>(f, "_numEstimasi").Value, F<ComboBox>(f, "_cmbEstimasiUnit").Text)));
+
+            var wa = F<Button>(f, "_btnWaKonfirmasi");
+            Assert.False(Ui.Run(() => wa.Enabled));
+            var baris = Ui.Run(() => ((System.Collections.IList)F<object>(f, "_analisaRows"))[0]!);
+            TextBox Kotak(string n) => (TextBox)baris.GetType().GetField(n)!.GetValue(baris)!;
+            Ui.Run(() => { Kotak("Analisa").Text = "short sebelum on 0,3A"; Kotak("Biaya").Text = "350000"; return 0; });
+            Assert.Equal("Rp 350.000", Ui.Run(() => Kotak("Biaya").Text));
+            Assert.True(Ui.Run(() => wa.Enabled));
+
+            Ui.Run(() => F<NumericUpDown>(f, "_numEstimasi").Value = 5);
+            Assert.True(Ui.Run(() => F<Control>(f, "_alasanRow").Visible));   // > 3 hari: alasan wajib tampil
+
+            Ui.Click(f, "SIMPAN ANALISA");
+            Ui.WaitFor(() => F<Label>(f, "_lblStatus").Text == "Analisa kerusakan tersimpan ke nota MS-0001", "simpan analisa");
+        }
+        finally
+        {
+            Ui.Run(() => { f.Close(); AmsNota.Select(""); return 0; });
+        }
+    }
+}
