@@ -812,7 +812,7 @@ namespace ZALDELIA.ProgramServis
                 b.Dock = DockStyle.Fill;
             }
 
-            _lblCalCurrent.Text = "Cal I: +0.20A"; _lblCalCurrent.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
+            _lblCalCurrent.Text = "Cal I: +0.00A"; _lblCalCurrent.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
             _lblCalCurrent.ForeColor = Color.FromArgb(80, 255, 140); _lblCalCurrent.Dock = DockStyle.Fill; _lblCalCurrent.TextAlign = ContentAlignment.MiddleRight;
             _lblCalCurrent.Margin = new Padding(0, 0, 4, 0);
 
