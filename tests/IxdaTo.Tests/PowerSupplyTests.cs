@@ -37,6 +37,7 @@ public class PowerSupplyTests
     [Fact]
     public void PanelPsu_TampilkanTelemetri_OpenIkatNota_TutupLepasPort()
     {
+        Ui.Run(() => { foreach (var x in Application.OpenForms.OfType<PsuM3005DForm>().ToList()) x.Close(); return 0; });
         using var esp = new EspStub("--scenario psu --psu-v 19.0 --psu-i 1.35 --cmd-port 0");
         var psu = Ui.Show(() => new PsuM3005DForm());
         Ui.WaitFor(() => Teks(psu, "_lblI") == "1.350 A", "psu_i dari ESP");

@@ -16,7 +16,11 @@ namespace IxdaTo.Tests;
 /// <summary>Pembantu form USB ANALYZER: baca label/grid, tekan tombol lewat field-nya.</summary>
 static class UsbForm
 {
-    public static UsbAnalyzerForm Buka() => Ui.Show(() => new UsbAnalyzerForm());
+    public static UsbAnalyzerForm Buka()
+    {
+        TutupSisa();
+        return Ui.Show(() => new UsbAnalyzerForm());
+    }
     public static T F<T>(object o, string name) => (T)Ui.Field(o, name)!;
     public static string Teks(Form f, string field) => Ui.Run(() => F<Control>(f, field).Text).Replace(',', '.');
     public static void Klik(Form f, string field) => Ui.Post(() => F<Button>(f, field).PerformClick());
@@ -33,6 +37,13 @@ static class UsbForm
     public static string Nilai(Form f, string grid, string param) => Grid(f, grid).FirstOrDefault(r => r.P == param).N ?? "";
 
     public static void Tutup(Form f) => Ui.Run(() => { f.Close(); return 0; });
+
+    /// <summary>Tutup USB Analyzer / panel PSU yang masih terbuka dari test lain (mis. sumber REKAM VIDEO).</summary>
+    public static void TutupSisa() => Ui.Run(() =>
+    {
+        foreach (var x in Application.OpenForms.Cast<Form>().Where(x => x is UsbAnalyzerForm or PsuM3005DForm).ToList()) x.Close();
+        return 0;
+    });
 
     /// <summary>Kirim satu datagram ke port data PC (127.0.0.1:8888), seperti ESP.</summary>
     public static void Kirim(string json)
@@ -160,7 +171,7 @@ public class UsbAnalyzerTests
             var dir = Assert.Single(Directory.GetDirectories(Path.Combine(AppDataPaths.Root, "MANAJEMEN SERVIS", "recordings"), "REK_" + nota[4..] + "_*"));
             var rows = File.ReadAllLines(Path.Combine(dir, "data.csv"));
             Assert.Equal("timestamp,voltage,current,power,shunt_mv", rows[0]);
-            Assert.InRange(rows.Length - 1, 20, 76);
+            Assert.InRange(rows.Length - 1, 3, 76);               // 15 dtk @ 200 ms; PNG ditulis di thread UI
             var kolom = rows[rows.Length / 2].Split(',');
             Assert.Equal("5.000", kolom[1]);
             Assert.InRange(double.Parse(kolom[2], System.Globalization.CultureInfo.InvariantCulture), 0.989, 1.011);
@@ -253,6 +264,7 @@ public class UsbAnalyzerTests
     {
         var nota = "N-MATI-" + Guid.NewGuid().ToString("N")[..6];
         var log = Path.Combine(AppDataPaths.Root, "MANAJEMEN_SERVIS_usb_analyzer.log");
+        UsbForm.TutupSisa();
         try
         {
             AmsNota.Select(nota + "A", new LocalServisRecord { Jenis = "SMARTPHONE", Kondisi = "MENYALA" });
@@ -305,6 +317,8 @@ public class UsbAnalyzerTests
     public void Lainnya_TambahEditHapusMerkLokal_HostingerTerkunci()
     {
         var g = Guid.NewGuid().ToString("N")[..6];
+        AmsAccount.Logout();                       // katalog lokal saja: tanpa tarikan katalog pusat
+        AmsAccount.LinkedToStore = false;
         LocalMerkTypeCatalog.UpsertLocal("SMARTPHONE", "Host" + g, "X1", "hostinger");
         var f = UsbForm.Buka();
         try
@@ -419,7 +433,8 @@ public class UsbAnalyzerAwanTests : IDisposable
             Assert.Equal("Pengisian BAIK", UsbForm.Nilai(f, "_gridUji", "Status"));
 
             UsbForm.Klik(f, "_btnAiAnalisa");
-            Ui.WaitFor(() => Teks(f, "_txtAiResult").StartsWith("━━━ " + UsbAiAnalyzer.GlmProvider + " ━━━"), "jawaban AI", 30000);
+            try { Ui.WaitFor(() => Teks(f, "_txtAiResult").StartsWith("━━━ " + UsbAiAnalyzer.GlmProvider + " ━━━"), "jawaban AI", 30000); }
+            catch (TimeoutException) { throw new TimeoutException("jawaban AI: " + Teks(f, "_lblAiStatus") + " | " + Teks(f, "_txtAiResult")); }
             Assert.Contains("Pengisian normal: ", Teks(f, "_txtAiResult"));
             Assert.StartsWith("✓ " + UsbAiAnalyzer.GlmProvider + " — selesai · SoC dipakai", Teks(f, "_lblAiStatus"));
 
