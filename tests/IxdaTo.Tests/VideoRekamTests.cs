@@ -30,6 +30,9 @@ public class VideoRekamTests : IDisposable
 
     public void Dispose()
     {
+        // Encode H.264 latar yang masih jalan membuat penutupan bertanya (modal): tunggu selesai dulu.
+        foreach (var r in Ui.Run(() => Application.OpenForms.OfType<VideoRekamServisForm>().ToList()))
+            try { Ui.WaitFor(() => F<int>(r, "_encodeAntre") == 0, "encode selesai", 120000); } catch (TimeoutException) { }
         Ui.Run(() =>
         {
             foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f is VideoRekamServisForm or QuadviewPreviewForm or PresentasiFullscreenForm).ToList()) f.Close();
@@ -109,10 +112,12 @@ public class VideoRekamTests : IDisposable
         var q = Ui.Run(() => QuadviewPreviewForm.ShowFor(f, f));
         Ui.Click(q, "● REKAM");
         Ui.WaitFor(() => f.SedangMerekam, "mulai rekam");
-        var jam = Stopwatch.StartNew();
         Thread.Sleep(1500);
         Ui.Click(f, "PAUSE");
-        Thread.Sleep(1000);
+        Ui.WaitFor(() => F<Button>(f, "_btnPause").Text == "LANJUTKAN", "jeda");
+        var jeda = Ui.Run(() => (F<Stopwatch>(f, "_recordSw").Elapsed, F<int>(f, "_quadFramesWritten")));
+        Thread.Sleep(1000);   // selama jeda jam rekam dan frame tidak bertambah, preview tetap jalan
+        Assert.Equal(jeda, Ui.Run(() => (F<Stopwatch>(f, "_recordSw").Elapsed, F<int>(f, "_quadFramesWritten"))));
         Ui.Click(f, "LANJUTKAN");
         Thread.Sleep(1500);
         Assert.Equal((1280, 480), Ui.Run(() => (F<int>(f, "_quadW"), F<int>(f, "_quadH"))));
@@ -123,8 +128,9 @@ public class VideoRekamTests : IDisposable
         Assert.Equal(2, f.PresentActiveSlots().Count(s => f.SnapshotPresent(s.slotIndex) != null));
 
         Ui.Click(q, "■ STOP");
-        var detik = jam.Elapsed.TotalSeconds;
         Jawab("Rekaman selesai", "SIMPAN");
+        TungguDialog("Rekaman tersimpan — uji_rekam_1");
+        var detik = Ui.Run(() => F<Stopwatch>(f, "_recordSw").Elapsed.TotalSeconds);   // durasi rekam tanpa jeda
         Jawab("Rekaman tersimpan — uji_rekam_1", "TUTUP");
         Ui.WaitFor(() => F<int>(f, "_encodeAntre") == 0 && Status(f).StartsWith("H.264 selesai"), "encode H.264", 120000);
 
@@ -133,10 +139,10 @@ public class VideoRekamTests : IDisposable
         Assert.Equal("uji_rekam_1.mp4", berkas[0]);
         Assert.StartsWith("uji_rekam_1_cam1_", berkas[1]);
         Assert.StartsWith("uji_rekam_1_layar2_", berkas[2]);
-        // Kolase 2 sel 1280x480 H.264; frame = durasi rekam tanpa jeda (±1 s) × 15
+        // Kolase 2 sel 1280x480 H.264; frame = durasi rekam tanpa jeda × 15
         var kolase = Probe(Path.Combine(dir, berkas[0]), "stream=codec_name,width,height,nb_read_frames").Split(',');
         Assert.Equal(new[] { "h264", "1280", "480" }, kolase.Take(3));
-        Assert.InRange((double)int.Parse(kolase[3]), (detik - 1.5) * 15 - 8, (detik - 0.5) * 15 + 8);
+        Assert.InRange((double)int.Parse(kolase[3]), detik * 15 - 2, detik * 15 + 2);
         Assert.Equal(kolase[3], Probe(Path.Combine(dir, berkas[1]), "stream=nb_read_frames"));
         Assert.True(Ui.Run(() => F<Button>(f, "_btnStart").Enabled));   // form tetap terbuka, siap rekam lagi
     }
