@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using IxdaTo.Broker;
 using IxdaTo.Core;
-using FlaUI.Core.Input;
 using Microsoft.Win32;
 using SystemDrawing = System.Drawing.Graphics;
 using ZENTATIA_MANAGEMENT.Forms;
@@ -134,7 +133,6 @@ public partial class MainForm : Form
         _tickerPanel = new Panel { Dock = DockStyle.Fill, BackColor = Color.Transparent };
         _tickerLabel = new Label { AutoSize = false, BackColor = Color.Transparent, ForeColor = Color.FromArgb(140, 90, 0), Font = new Font("Segoe UI", 9f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft };
         _tickerPanel.Controls.Add(_tickerLabel);
-        _manualTicker = LoadManualTicker();
         SetTickerText(TickerText());
         strip.Controls.Add(_tickerPanel);
         _btnSplit = new Button { Text = "SPLIT L/R", Dock = DockStyle.Right, Width = 78, FlatStyle = FlatStyle.Flat };

@@ -177,7 +177,7 @@ public partial class MainForm : Form
                 AmsAccount.SaveProvisionedDevice(installId, prov.DeviceId);
                 await AfterProvisionAsync(port2, prov);
             }
-            FirmwareFlashService.ResetViaSerial(port);
+            FirmwareFlashService.ResetViaSerial(port2);
             _provisionDonePorts.Add(port);
             _provisionDonePorts.Add(port2);
             _handledPorts.Remove(port2);

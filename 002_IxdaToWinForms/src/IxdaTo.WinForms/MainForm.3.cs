@@ -22,6 +22,7 @@ public partial class MainForm : Form
             if (string.IsNullOrWhiteSpace(kode) && _hub.Binding?.IsActive == true)
                 kode = _hub.Binding.KodeKonter;
             AmsAccount.LinkedToStore = !string.IsNullOrWhiteSpace(kode);
+            AiAssistantService.SetBindings(_fsBinding, _hub.Binding);
             RefreshBindingLabel();
         }
         catch { }
@@ -215,7 +216,7 @@ public partial class MainForm : Form
                     if (st.Contains("mode=STA", StringComparison.OrdinalIgnoreCase))
                     {
                         var ip = Core.FwVersion.KeyValue(st, "ip");
-                        if (ip.Length > 0 && ip != "0.0.0.0")
+                        if (!string.IsNullOrEmpty(ip) && ip != "0.0.0.0")
                         {
                             _wifiFoundHost = $"{ip}:8090";
                             if (_btnWifiUse != null) _btnWifiUse.Enabled = true;
@@ -509,7 +510,7 @@ public partial class MainForm : Form
 
     // ---------- Tombol ringkas ----------
 
-    internal static Button CompactButton(string t, bool on = true) =>
-        new() { Text = t, Width = 173, Height = 26, Margin = new Padding(0, 0, 4, 3), Enabled = on };
+    internal static Button MakeWifiBtn(string t, bool enabled = true) =>
+        new() { Text = t, Width = 173, Height = 26, Margin = new Padding(0, 0, 4, 3), Enabled = enabled };
 
 }

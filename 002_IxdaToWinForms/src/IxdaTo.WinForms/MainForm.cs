@@ -299,7 +299,10 @@ public partial class MainForm : Form
         _btnWifiAp.Enabled = false;
         _txtWifi.Text = $"Menyambungkan PC ke {_wifiAtlasSsid}…";
         var target = _wifiAtlasSsid;
-        var (ok, msg) = await Task.Run(() => WifiNet.ConnectToAp(target, "AP_PASSWORD_PLACEHOLDER"));
+        // Password hotspot per unit: dari secret alat yang disiapkan di PC ini (sama dengan HotspotPassText).
+        var dsec = DeviceKeyStore.DeviceSecret(AmsAccount.StoredDeviceId(_gate.InstallId) ?? "");
+        var pass = string.IsNullOrEmpty(dsec) ? WifiNet.ApPassword : DeviceCrypto.HotspotPassword(dsec);
+        var (ok, msg) = await Task.Run(() => WifiNet.ConnectToAp(target, pass));
         _txtWifi.Text = ok
             ? $"PC tersambung ke {target}.\r\n\r\nPerangkat ada di 192.168.4.1:8090 — pakai alamat itu di ALAT UKUR (WiFi/TCP)."
             : $"Gagal menyambung ke {target}:\r\n{msg}";
@@ -356,7 +359,7 @@ public partial class MainForm : Form
         sb.AppendLine($"Status alat ({port}):");
         sb.AppendLine("  " + line.Trim());
         sb.AppendLine();
-        if (string.Equals(mode, "STA", StringComparison.OrdinalIgnoreCase) && ip.Length > 0 && ip != "0.0.0.0")
+        if (string.Equals(mode, "STA", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(ip) && ip != "0.0.0.0")
         {
             sb.AppendLine($"Alat join WiFi '{ssid}' — IP {ip}:8090.");
             sb.AppendLine("Klik PAKAI IP DI ALAT UKUR untuk mengisi kotak host otomatis.");

@@ -14,7 +14,7 @@ public partial class MainForm : Form
 {
     private readonly IxdaTo.Broker.MeasurementHub _hub;
 
-    private ZENTATIA_MANAGEMENT.ProgramServis.UsbAnalyzerForm? _usbForm;
+    private ZALDELIA.ProgramServis.UsbAnalyzerForm? _usbForm;
 
     private readonly IxdaTo.Core.DeviceManager _deviceManager = new();
     private readonly Dictionary<Panel, Form> _floatTabs = new();
@@ -63,7 +63,7 @@ public partial class MainForm : Form
     private bool _serialScanBusy;
     private readonly Dictionary<string, string> _usbDevices = new(StringComparer.OrdinalIgnoreCase); // port → deviceId (USB terverifikasi)
     private readonly Dictionary<Form, FloatCtx> _floatCtx = new();   // jendela tab pisah
-    private readonly List<(string Title, TabPage Page, Panel Body)> _hwTabRefs = new(); // referensi tab hardware
+    private readonly List<(string Title, TabPage Page, Panel Holder)> _hwTabRefs = new(); // referensi tab hardware
     private Panel? _lockScreen;                  // tampilan terkunci
     private TextBox? _lockPass;
     private readonly List<Panel> _lockOverlays = new();   // overlay terkunci per jendela
@@ -168,9 +168,9 @@ public partial class MainForm : Form
         _deviceManager.DeviceRemoved += (_, d) => _hub.UnregisterDevice(d);
 
         _tabs = new TabControl { Dock = DockStyle.Fill };
-        _tabs.TabPages.Add(HardwareTab("USB ANALYZER", EmbedForm(_usbForm = new ZENTATIA_MANAGEMENT.ProgramServis.UsbAnalyzerForm()), labelPengukuran: new[] { "SMARTPHONE", "LAPTOP" }));
+        _tabs.TabPages.Add(HardwareTab("USB ANALYZER", EmbedForm(_usbForm = new ZALDELIA.ProgramServis.UsbAnalyzerForm()), jenisOnly: new[] { "SMARTPHONE", "LAPTOP" }));
         _tabs.TabPages.Add(HardwareTab("POWER SUPPLY (M3005D)", EmbedForm(new ZENTATIA_MANAGEMENT.Forms.PsuM3005DForm())));
-        _tabs.TabPages.Add(HardwareTab("POWER SEQUENCE", EmbedForm(new ZENTATIA_MANAGEMENT.Forms.PowerSequenceForm())));
+        _tabs.TabPages.Add(HardwareTab("POWER SEQUENCE", EmbedForm(new ZALDELIA.Forms.PowerSequenceForm())));
         _tabs.TabPages.Add(HardwareTab("OSILOSKOP", new OscilloscopeTab(_deviceManager)));
         _alatUkur = new AlatUkurTab(_deviceManager);
         _tabs.TabPages.Add(HardwareTab("ALAT UKUR", _alatUkur));
@@ -182,10 +182,12 @@ public partial class MainForm : Form
             sendiri, "rekam", null, null, null, null, null, null);
         _tabs.TabPages.Add(new TabPage("REKAM VIDEO") { Controls = { EmbedForm(_rekamForm) } });
         _tabs.TabPages.Add(new TabPage("DOKUMENTASI") { Controls = { new DokumentasiTab(_hub) } });
+        _tabs.TabPages.Add(new TabPage("AI ASSISTANT") { Controls = { new AiAssistantTab() } });
         // SBR — bisa "tab pisah".
         _tabs.TabPages.Add(DetachableTab("SBR", new SbrTab()));
         _tabs.TabPages.Add(new TabPage("SNAP APLIKASI") { Controls = { new SnapAppTab() } });
         ZENTATIA_MANAGEMENT.AmsNota.Changed += (_, _) => PushNotaToForms();
+        _manualTicker = LoadManualTicker();   // dibaca halaman PERANGKAT (kotak RUNNING TEXT)
         _tabs.TabPages.Add(CreateHubPage());
 
         _statusLabel = new Label
@@ -427,4 +429,25 @@ public partial class MainForm : Form
         }
         finally { _serialScanBusy = false; }
     }
+
+    // Alat ATLAS yang menjawab di port USB adalah alat ukur: tab ALAT UKUR yang memakainya.
+    private bool HardwareTabForPort(string port, out UserControl? h)
+    {
+        h = _alatUkur;
+        return h != null;
+    }
+
+    private void SetDetectedPort(UserControl? h, string port)
+        => SetDetectedPort(port, $"{port}  via USB  alat ATLAS ({_hwTabRefs.FirstOrDefault(r => r.Holder.Contains(h)).Title ?? "-"})", "");
+
+    // Baris deteksi USB di panel PERANGKAT (Scan Ulang mengosongkannya lagi).
+    private void SetDetectedPort(string portOrTabTitle, string text, string tag)
+    {
+        _usbDetectLine = text;
+        RefreshDevicePanel();
+    }
+
+    // Port belum ber-identitas ("unprov") atau chip ESP32 yang tetap diam setelah masa tenang ("chip").
+    private void OfferLaneProvision(string port)
+        => _ = MaybeOfferProvisionAsync(port, _usbTrack.ContainsKey(port) ? "chip" : "unprov");
 }

@@ -15,6 +15,51 @@ public partial class ThermalKameraTab : UserControl
     /// <summary>Tab THERMAL KAMERA sedang hidup (dibuat dan belum dibuang).</summary>
     public static bool TabHidup { get; protected set; }
 
+    private readonly Panel _host = new() { Dock = DockStyle.Fill, BackColor = Color.Black };
+    private readonly Label _status = new() { Dock = DockStyle.Top, Height = 26, TextAlign = ContentAlignment.MiddleLeft };
+
+    public ThermalKameraTab()
+    {
+        Dock = DockStyle.Fill;
+        var btn = new Button { Text = "BUKA PROGRAM THERMAL", Dock = DockStyle.Top, Height = 30 };
+        btn.Click += async (_, _) => await TanamDiTabAsync();
+        _host.Resize += (_, _) => { if (_klien?.Tertanam == true && _selRekam == IntPtr.Zero) TanamKeTab(); };
+        Controls.Add(_host);
+        Controls.Add(_status);
+        Controls.Add(btn);
+        TabHidup = true;
+        _status.Text = ThermalVendorClient.CariExe() == null && !ThermalVendorClient.SedangJalan
+            ? "Program kamera thermal " + ThermalVendorClient.NamaExe + " tidak ditemukan (folder PCB* di drive F/E/D/C)."
+            : "Klik BUKA PROGRAM THERMAL untuk menampilkan kamera thermal di tab ini.";
+    }
+
+    private async Task TanamDiTabAsync()
+    {
+        _status.Text = "Menyiapkan program kamera thermal…";
+        var k = _klien?.Siap == true ? _klien : await ThermalVendorClient.DapatkanAsync();
+        if (k == null)
+        {
+            _status.Text = "Program kamera thermal " + ThermalVendorClient.NamaExe + " tidak ditemukan / tidak bisa dijalankan.";
+            return;
+        }
+        _klien = k;
+        if (ModeAsalAktif)
+        {
+            _status.Text = "Kamera thermal berjalan di jendelanya sendiri (mode asal).";
+            return;
+        }
+        TanamKeTab();
+        _status.Text = "Kamera thermal tampil di tab ini.";
+    }
+
+    private void TanamKeTab() => _klien?.Tanam(_host.Handle, 0, 0, _host.ClientSize.Width, _host.ClientSize.Height);
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) TabHidup = false;
+        base.Dispose(disposing);
+    }
+
     /// <summary>Lampirkan ke program vendor, atau jalankan bila belum ada (latar belakang).</summary>
     public static void PastikanVendorJalan()
     {

@@ -94,7 +94,7 @@ public sealed class ToolHostForm : Form
     public static ToolHostForm UsbAnalyzer()
     {
         AmsToolContext.ToolName = "usb-analyzer";
-        var form = new ZENTATIA_MANAGEMENT.ProgramServis.UsbAnalyzerForm();
+        var form = new ZALDELIA.ProgramServis.UsbAnalyzerForm();
         var host = new ToolHostForm(EmbedForm(form), "USB ANALYZER · IXDATO SYSTEM", 1180, 800);
         host._pushNota.Add(() =>
         {

@@ -408,7 +408,7 @@ public partial class MainForm : Form
         if (_usbDetectLine != null) sb.AppendLine(_usbDetectLine);
         foreach (var d in _gate.Devices)
         {
-            var state = !d.SigValid ? "SIG TIDAK VALID"
+            var state = !d.SigValid && !d.UsbVerified ? "SIG TIDAK VALID"
                 : string.IsNullOrEmpty(d.BoundInstall) ? "BELUM TERIKAT"
                 : d.BoundInstall == _gate.InstallId
                     ? (_gate.IsEmailVerified(d.DeviceId) ? "TERIKAT + EMAIL TERVERIFIKASI ✓" : "TERIKAT — MENUNGGU VERIFIKASI EMAIL")

@@ -11,12 +11,6 @@ public partial class MainForm : Form
 {
     private sealed partial record UsbPortTrack;
 
-    private sealed class FloatCtx
-    {
-        public SplitContainer? Split;
-        public Button? BtnPlus;
-    }
-
     private sealed record WifiAp(string Ssid, int Rssi, int Ch, string Auth)
     {
         public override string ToString()
@@ -33,7 +27,7 @@ public partial class MainForm : Form
 
     // Device already verified or licensed → done; otherwise ask the registry whether the
     // device is active and bound to the signed-in account's e-mail.
-    private async Task VerifyDeviceEmailAsync(string deviceId)
+    private async Task EnsureOwnershipAsync(string deviceId)
     {
         if (_gate.IsEmailVerified(deviceId)) return;
         if (_gate.License?.DeviceIds.Contains(deviceId, StringComparer.OrdinalIgnoreCase) == true)
@@ -51,7 +45,7 @@ public partial class MainForm : Form
     }
 
     // WiFi diagnostics: current SSID/IP, visible networks, and a recommendation on how to reach the device.
-    private async Task RefreshWifiDiagAsync()
+    private async Task WifiScanReportAsync()
     {
         if (_txtWifi == null) return;
         _txtWifi.Text = "Memindai WiFi…";
