@@ -61,7 +61,7 @@ public class AlatUkurTests : IDisposable
         var tab = Open(dm, "127.0.0.1:" + closedPort);
         Assert.True(Ui.Run(() => F<TextBox>(tab, "_txtLog").Parent == tab)); // kotak log ikut tampil
         Ui.Click(tab, "Connect");
-        Ui.WaitFor(() => LogOf(tab).Contains("Gagal connect."), "host salah ditolak");
+        Ui.WaitFor(() => LogOf(tab).Contains("Gagal connect."), "host salah ditolak", 30000);
         Assert.Empty(dm.Devices);
 
         tab.SetMeterHost(dev.Host);

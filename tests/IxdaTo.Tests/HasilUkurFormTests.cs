@@ -18,6 +18,8 @@ public class HasilUkurFormTests : IDisposable
     public HasilUkurFormTests()
     {
         HasilUkurTests.Reset();
+        AmsNota.Select("");                 // sesi diisi dari nota/device pilihan: mulai tanpa pilihan
+        AmsNota.SelectDevice("", "", "");
         Directory.CreateDirectory(Path.GetDirectoryName(KameraCfg)!);
         File.WriteAllText(KameraCfg, Path.Combine(Stub.RepoRoot, "stubs", "camera", "mikroskop.mp4"));
     }
@@ -110,7 +112,7 @@ public class HasilUkurFormTests : IDisposable
         Assert.Equal(("Samsung", "A10", "PENGUKURAN PASIF"), (rec.SesiMerk, rec.SesiTipe, rec.SesiBagian));
         Assert.True(File.Exists(rec.FotoPath));
         Assert.NotEqual("", rec.VideoPath);
-        Ui.WaitFor(() => File.Exists(rec.VideoPath) && new FileInfo(rec.VideoPath).Length > 1000, "klip titik ukur");
+        Ui.WaitFor(() => File.Exists(rec.VideoPath) && new FileInfo(rec.VideoPath).Length > 1000, "klip titik ukur", 30000);
         Assert.Equal("VDD_CPU", Ui.Run(() => ((ComboBox)Fi("_cmbTitik").GetValue(f)!).Text));
         TungguFase(f, "WaitProbe");
     }

@@ -107,6 +107,8 @@ public class ServisDbTests
     }
 }
 
+// Katalog lokal satu berkas: sekoleksi dengan test awan yang juga menulisnya (tarik katalog management).
+[Collection("Awan")]
 public class ServisRulesTests
 {
     [Fact]
@@ -370,7 +372,7 @@ public class NotaContextTests
             Assert.Equal(("HP", "Samsung", "A12", "MATI TOTAL"), Dev(AmsNota.EffectiveDevice()));
             Assert.Equal(3, changes);
         }
-        finally { AmsNota.Changed -= h; }
+        finally { AmsNota.Changed -= h; AmsNota.SelectDevice("", "", ""); }
     }
 
     static (string, string, string, string) Dev(AmsNota.DeviceContext d) => (d.Jenis, d.Merk, d.Type, d.Kondisi);
@@ -422,11 +424,11 @@ public class NotaContextTests
             Ui.WaitFor(() => F<Label>(1, "_lblInfo").Text == $"KONTEKS {jenis} TIDAK DIPAKAI DI TAB INI — pilih LAPTOP", "tab LAPTOP menolak konteks lain");
             Assert.Equal("Samsung", Ui.Run(() => F<ComboBox>(1, "_cmbMerk").Text));   // bar lain ikut, tanpa mendorong balik
             Assert.Equal((jenis, "Samsung", "Galaxy A12", "MENYALA"), Dev(AmsNota.ManualDevice));
-            Assert.Equal(new[] { "Galaxy A12" }, Ui.Run(() => cType.Items.Cast<string>().ToArray()));
+            Ui.WaitFor(() => cType.Items.Cast<string>().SequenceEqual(new[] { "Galaxy A12" }), "daftar TYPE");
 
             Ui.Run(() => cJenis.SelectedItem = jenis + "2");   // ganti jenis: MERK/TYPE jenis lama dikosongkan
             Assert.Equal((jenis + "2", "", "", "MENYALA"), Dev(AmsNota.ManualDevice));
-            Assert.Equal(new[] { "Asus" }, Ui.Run(() => cMerk.Items.Cast<string>().ToArray()));
+            Ui.WaitFor(() => cMerk.Items.Cast<string>().SequenceEqual(new[] { "Asus" }), "daftar MERK");
         }
         finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.SelectDevice("", "", ""); }
     }

@@ -1,0 +1,219 @@
+using System.Windows.Forms;
+using IxdaTo.WinForms;
+using ZENTATIA_MANAGEMENT;
+
+namespace IxdaTo.Tests;
+
+/// <summary>
+/// Jendela utama dari awal program. Menutup MainForm mengakhiri proses (keluar bersih), jadi sesudah tiap test
+/// jendela dilepas seperti saat ditutup (OnFormClosing: timer, gerbang lisensi, perangkat, hub) tanpa Close.
+/// </summary>
+[Collection("Jaringan")]
+public class MainFormTests : IDisposable
+{
+    MainForm? _utama;
+    const string PortUsb = "/dev/ttyUSB9";   // tautan ke pty alat pengganti (testhost berjalan sebagai root di namespace-nya)
+
+    MainForm Utama()
+    {
+        if (_utama != null) return _utama;
+        // OnShown membuka dialog login modal: tampilkan lewat Post agar test bisa menekan tombolnya.
+        var f = _utama = (MainForm)Ui.Run(() => Program.BukaJendela(Array.Empty<string>())!);
+        Ui.Post(() => f.Show());
+        var login = (Form)null!;
+        Ui.WaitFor(() => (login = Application.OpenForms.OfType<AmsLoginForm>().FirstOrDefault(f => f.Visible)!) != null, "dialog login");
+        Ui.Click(login, "Buka Terbatas");
+        Ui.WaitFor(() => Status(_utama).StartsWith("Mode terbatas"), "modus terbatas");
+        return _utama;
+    }
+
+    static IEnumerable<Control> Semua(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(Semua));
+
+    public void Dispose()
+    {
+        if (_utama == null) return;
+        var f = _utama;
+        Ui.Run(() =>
+        {
+            // Form tertanam (PSU, USB ANALYZER, REKAM VIDEO) melepas port/kamera saat ditutup.
+            foreach (var t in f.Controls.Cast<Control>().SelectMany(Semua).OfType<Form>().ToList()) t.Close();
+            typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(f, new object[] { new FormClosingEventArgs(CloseReason.UserClosing, false) });
+            foreach (var x in Application.OpenForms.Cast<Form>().Where(x => x.Text.StartsWith("AMS — ")).ToList()) x.Dispose();
+            f.Hide();
+            f.Dispose();
+            return 0;
+        });
+    }
+
+    /// <summary>Konteks launcher kembali ke awal proses (statis, dibaca form lain).</summary>
+    static void KosongkanKonteks()
+    {
+        AmsToolContext.ToolName = AmsToolContext.SyaratKerja = AmsToolContext.ArgSoc = "";
+        AmsToolContext.ArgNota = AmsToolContext.ArgMerk = AmsToolContext.ArgType = AmsToolContext.ArgKerusakan = null!;
+        AmsToolContext.SyaratPasif = false;
+    }
+
+    static string Status(MainForm f) => Ui.Run(() => ((Label)Ui.Field(f, "_statusLabel")!).Text);
+    static TabControl Tabs(MainForm f) => (TabControl)Ui.Field(f, "_tabs")!;
+
+    /// <summary>Overlay TERKUNCI tampil di tiap tab hardware (Visible hanya benar untuk tab yang sedang dipilih).</summary>
+    static bool TerkunciSemua(MainForm f) => Ui.Run(() =>
+    {
+        var overlay = (List<Panel>)Ui.Field(f, "_lockOverlays")!;
+        var pilih = Tabs(f).SelectedIndex;
+        var hasil = Enumerable.Range(0, 8).All(i => { Tabs(f).SelectedIndex = i; return overlay[i].Visible; });
+        Tabs(f).SelectedIndex = pilih;
+        return hasil;
+    });
+
+    [Fact]
+    public void Mulai_BukaTerbatas_TabHardwareTerkunci_CekUlangMenyebutAlasan()
+    {
+        var f = Utama();
+        var judul = Ui.Run(() => Tabs(f).TabPages.Cast<TabPage>().Select(p => p.Text).ToArray());
+        Assert.Equal(new[] { "USB ANALYZER", "POWER SUPPLY (M3005D)", "POWER SEQUENCE", "OSILOSKOP", "ALAT UKUR", "INJEKSI TEGANGAN",
+            "BOOST REGULATOR", "THERMAL KAMERA", "REKAM VIDEO", "DOKUMENTASI", "AI ASSISTANT", "SBR", "SNAP APLIKASI", "PERANGKAT" }, judul);
+        var overlay = (List<Panel>)Ui.Field(f, "_lockOverlays")!;
+        Assert.Equal(8, overlay.Count);
+        Assert.True(TerkunciSemua(f));
+        Assert.StartsWith("IXDATO SYSTEM v", Ui.Run(() => f.Text));
+
+        // Status bisa langsung ditimpa event gerbang/scan: catat setiap teksnya.
+        var teks = new List<string>();
+        Ui.Run(() => { var l = (Label)Ui.Field(f, "_statusLabel")!; l.TextChanged += (_, _) => teks.Add(l.Text); return Tabs(f).SelectedIndex = 4; });
+        Ui.Click(overlay[4], "CEK ULANG");
+        Ui.WaitFor(() => teks.Any(t => t.StartsWith("Masih terkunci: token aktivasi")), "alasan terkunci", 30000);
+        Assert.True(TerkunciSemua(f));
+    }
+
+    [Fact]
+    public void RunningText_Simpan_TerbacaLagiSaatJendelaDibuatUlang()
+    {
+        var f = Utama();
+        var teks = "Promo servis " + Guid.NewGuid().ToString("N")[..6];
+        Ui.Run(() => { Tabs(f).SelectedIndex = 13; return ((TextBox)Ui.Field(f, "_txtTickerSet")!).Text = teks; });
+        var simpan = Ui.Find<Button>(((TextBox)Ui.Field(f, "_txtTickerSet")!).Parent!, b => b.Text == "SIMPAN");
+        Ui.Post(() => simpan.PerformClick());
+        Ui.WaitFor(() => ((Label)Ui.Field(f, "_tickerLabel")!).Text.StartsWith(teks), "ticker memakai teks manual");
+
+        // Mulai ulang: halaman PERANGKAT dibangun setelah teks dimuat, jadi kotaknya berisi teks tersimpan.
+        var baru = Ui.Run(() => new MainForm());
+        try { Assert.Equal(teks, Ui.Run(() => ((TextBox)Ui.Field(baru, "_txtTickerSet")!).Text)); }
+        finally { Ui.Run(() => { baru.Dispose(); return 0; }); }
+    }
+
+    [Fact]
+    public void Nota_DidorongKeUsbAnalyzerDanRekamVideo_TabBisaSplitDanDilepas()
+    {
+        var f = Utama();
+        var nota = "N-UTAMA-" + Guid.NewGuid().ToString("N")[..5];
+        Ui.Run(() => { AmsNota.Select(nota); return 0; });
+        Assert.Equal(nota, Ui.Run(() => (string)Ui.Field(Ui.Field(f, "_usbForm")!, "_serviceNota")!));
+        Assert.Equal(nota, Ui.Run(() => (string)Ui.Field(Ui.Field(f, "_rekamForm")!, "_nota")!));
+
+        Ui.Click(f, "SPLIT L/R");
+        Ui.WaitFor(() => Ui.Field(f, "_tabsRight") is TabControl { Parent: not null }, "panel kanan");
+        Ui.Click(f, "GABUNG");
+        Ui.WaitFor(() => Tabs(f).TabCount == 14, "tab kembali satu");
+
+        // SBR: "⧉ LEPAS" → isi tab pindah ke jendela sendiri; "KEMBALIKAN KE TAB" → kembali ke tempatnya.
+        Ui.Run(() => Tabs(f).SelectedIndex = 11);
+        var sbr = Ui.Run(() => Tabs(f).TabPages[11]);
+        var isi = Ui.Run(() => sbr.Controls.OfType<Panel>().Single());
+        Ui.Click(f, "⧉ LEPAS");
+        Ui.WaitFor(() => Application.OpenForms.Cast<Form>().Any(x => x.Text == "AMS — SBR" && isi.FindForm() == x), "jendela SBR");
+        Ui.Click(sbr, "KEMBALIKAN KE TAB");
+        Ui.WaitFor(() => isi.Parent == sbr, "SBR kembali");
+        Ui.Run(() => { AmsNota.Select(""); return 0; });
+    }
+
+    [Fact]
+    public void ScanUsb_AlatPengganti_DibuktikanLaluDiikat()
+    {
+        // Port USB alat pengganti hanya selama test ini (DETEKSI HP di USB ANALYZER memindai port yang sama).
+        File.Delete(PortUsb);
+        using (var ln = System.Diagnostics.Process.Start("ln", "-s /tmp/atlas-ttyUSB9 " + PortUsb)!) { ln.WaitForExit(); Assert.Equal(0, ln.ExitCode); }
+        var id = "ATL-USB" + new Random().Next(100, 999);
+        DeviceKeyStore.Save(id, "sig-usb-test", null);   // kunci SIG dari server (di sini diisi test)
+        var (dev, _) = Stub.Python("stubs/device/atlas_device.py", $"--id {id} --sig sig-usb-test --port 0 --announce-port 0 --serial /tmp/atlas-ttyUSB9", "DEVICE ");
+        try
+        {
+            var f = Utama();
+            var devices = (TextBox)Ui.Field(f, "_txtDevices")!;
+            Ui.WaitFor(() => devices.Text.Contains(PortUsb + "  via USB  alat ATLAS (ALAT UKUR)"), "port USB terdeteksi", 30000);
+            Ui.WaitFor(() => devices.Text.Contains(id) && devices.Text.Contains(id + "  :0  BELUM TERIKAT"), "alat terbukti lewat USB", 30000);
+            // Alat yang belum terikat diikat ke Install ID PC ini.
+            var install = Ui.Run(() => ((IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!).InstallId);
+            Assert.Equal($"BIND device={id} install={install} fw=2.2.0",
+                FirmwareFlashService.ProbeBindStatusAsync(PortUsb, 1, 1500).GetAwaiter().GetResult());
+            // Tanpa lisensi + login, alat yang terbukti pun tidak membuka tab hardware.
+            Assert.True(TerkunciSemua(f));
+        }
+        finally
+        {
+            dev.Kill();
+            File.Delete(PortUsb);
+        }
+    }
+
+    [Fact]
+    public void ModusAlat_ArgumenLauncher_TanpaLisensiDitolak_JendelaAlatMemakaiKonteks()
+    {
+        Ui.Post(() => Program.BukaJendela(new[] { "alat-ukur", "nota=N-ALAT1", "merk=SAMSUNG", "type=A105F", "syarat=PMIC", "pasif", "soc=SDM450" }));
+        try
+        {
+            Assert.Contains("Lisensi hardware belum aktif", Ui.AnswerNotify());
+            Assert.Equal(("N-ALAT1", "SAMSUNG", "A105F", "PMIC", true, "SDM450"),
+                (AmsToolContext.ArgNota, AmsToolContext.ArgMerk, AmsToolContext.ArgType, AmsToolContext.SyaratKerja, AmsToolContext.SyaratPasif, AmsToolContext.ArgSoc));
+            Assert.Equal("", AmsNota.Current);   // ditolak sebelum nota dipilih
+        }
+        finally { KosongkanKonteks(); }
+
+        Ui.Post(() => Program.BukaJendela(new[] { "osiloskop" }));
+        Assert.Contains("Perintah tidak dikenal: osiloskop", Ui.AnswerNotify());
+    }
+
+    [Fact]
+    public void JendelaAlat_JudulSyaratDanNotaKeUsbAnalyzer()
+    {
+        Program.BacaArgumen(new[] { "syarat=lcd", "pasif", "merk=XIAOMI", "type=M2006" });
+        var alat = Ui.Show(() => ToolHostForm.AlatUkur());
+        var usb = Ui.Show(() => ToolHostForm.UsbAnalyzer());
+        try
+        {
+            Assert.Equal("ALAT UKUR — SYARAT KERJA LCD (PASIF) · IXDATO SYSTEM", Ui.Run(() => alat.Text));
+            Ui.Run(() => { AmsNota.Select("N-USB-ALAT"); return 0; });
+            var form = Ui.Run(() => Application.OpenForms.OfType<ZALDELIA.ProgramServis.UsbAnalyzerForm>().First(x => x.TopLevelControl == usb));
+            Assert.Equal(("N-USB-ALAT", "XIAOMI", "M2006"), Ui.Run(() =>
+                ((string)Ui.Field(form, "_serviceNota")!, (string)Ui.Field(form, "_pendingMerk")!, (string)Ui.Field(form, "_pendingType")!)));
+        }
+        finally
+        {
+            Ui.Run(() => { alat.Close(); usb.Close(); return 0; });
+            AmsNota.Select("");
+            KosongkanKonteks();
+        }
+    }
+
+    [Fact]
+    public void Kunci_BukaHanyaDenganSandiPemilik()
+    {
+        var f = Utama();
+        var install = Ui.Run(() => ((IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!).InstallId);
+        AmsAccount.SaveSandi(install, "4321");
+        try
+        {
+            Ui.Click(f, "KUNCI");
+            Ui.WaitFor(() => Ui.Field(f, "_lockScreen") != null && !Tabs(f).Enabled, "layar kunci");
+            Ui.Run(() => ((TextBox)Ui.Field(f, "_lockPass")!).Text = "1111");
+            Ui.Click(f, "BUKA");
+            Assert.Equal("Sandi/password salah.", Ui.AnswerNotify());
+            Assert.False(Ui.Run(() => Tabs(f).Enabled));
+            Ui.Run(() => ((TextBox)Ui.Field(f, "_lockPass")!).Text = "4321");
+            Ui.Click(f, "BUKA");
+            Ui.WaitFor(() => Ui.Field(f, "_lockScreen") == null && Tabs(f).Enabled, "terbuka");
+        }
+        finally { AmsAccount.ClearSandi(install); }
+    }
+}
