@@ -17,6 +17,7 @@ public class MainFormTests : IDisposable
     MainForm Utama()
     {
         if (_utama != null) return _utama;
+        AmsAccount.Logout();   // mulai seperti PC tanpa login tersimpan (test akun lain bisa meninggalkan login)
         // OnShown membuka dialog login modal: tampilkan lewat Post agar test bisa menekan tombolnya.
         var f = _utama = (MainForm)Ui.Run(() => Program.BukaJendela(Array.Empty<string>())!);
         Ui.Post(() => f.Show());

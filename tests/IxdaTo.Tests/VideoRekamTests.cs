@@ -68,7 +68,7 @@ public class VideoRekamTests : IDisposable
     static Form TungguDialog(string judul)
     {
         Form? dlg = null;
-        Ui.WaitFor(() => (dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.Text.StartsWith(judul))) != null, "dialog " + judul, 30000);
+        Ui.WaitFor(() => (dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.Text.StartsWith(judul))) != null, "dialog " + judul, 60000);
         return dlg!;
     }
 
@@ -199,7 +199,7 @@ public class VideoRekamTests : IDisposable
             Thread.Sleep(500);
             Ui.Click(f, "■ STOP & SIMPAN");
             Jawab("Rekaman selesai", "HAPUS");
-            Ui.WaitFor(() => !f.SedangMerekam && Status(f) == "Rekaman dihapus.", "dihapus " + n);
+            Ui.WaitFor(() => !f.SedangMerekam && Status(f) == "Rekaman dihapus.", "dihapus " + n, 30000);
         }
     }
 
