@@ -136,6 +136,7 @@ public static class LocalMerkTypeCatalog
 
     private static List<Entry> LoadAll()
     {
+        lock (FileLock)   // tanpa kunci, baca saat tarik katalog sedang menulis berkas = katalog kosong
         try
         {
             if (!File.Exists(FilePath)) return new List<Entry>();
