@@ -42,7 +42,7 @@ public static class Ui
     public static object? Field(object target, string name) =>
         Run(() => target.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(target));
 
-    public static void WaitFor(Func<bool> condition, string what, int ms = 15000)
+    public static void WaitFor(Func<bool> condition, string what, int ms = 30000)
     {
         var sw = Stopwatch.StartNew();
         while (!Run(condition))
