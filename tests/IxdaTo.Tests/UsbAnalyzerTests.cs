@@ -217,6 +217,8 @@ public class UsbAnalyzerTests
         }
         finally
         {
+            // Pesan yang tak terjawab (MULAI gagal) jangan menahan dialog test berikutnya.
+            Ui.Run(() => { foreach (var n in Application.OpenForms.OfType<AmsNotify>().ToList()) n.Close(); return 0; });
             UsbForm.Tutup(f);
             if (psu != null) UsbForm.Tutup(psu);
         }
