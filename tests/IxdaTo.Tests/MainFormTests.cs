@@ -146,8 +146,11 @@ public class MainFormTests : IDisposable
             Ui.WaitFor(() => devices.Text.Contains(id) && devices.Text.Contains(id + "  :0  BELUM TERIKAT"), "alat terbukti lewat USB", 30000);
             // Alat yang belum terikat diikat ke Install ID PC ini.
             var install = Ui.Run(() => ((IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!).InstallId);
-            Assert.Equal($"BIND device={id} install={install} fw=2.2.0",
-                FirmwareFlashService.ProbeBindStatusAsync(PortUsb, 1, 1500).GetAwaiter().GetResult());
+            // Perintah ikat dari scan bisa masih berjalan (jawaban BIND_OK-nya terbaca probe ini): tanya sampai terikat.
+            var status = "";
+            for (int i = 0; i < 10 && status != $"BIND device={id} install={install} fw=2.2.0"; i++)
+                status = FirmwareFlashService.ProbeBindStatusAsync(PortUsb, 1, 1500).GetAwaiter().GetResult() ?? "";
+            Assert.Equal($"BIND device={id} install={install} fw=2.2.0", status);
             // Tanpa lisensi + login, alat yang terbukti pun tidak membuka tab hardware.
             Assert.True(TerkunciSemua(f));
         }

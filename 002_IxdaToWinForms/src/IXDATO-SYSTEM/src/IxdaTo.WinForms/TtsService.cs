@@ -306,15 +306,23 @@ public static class TtsService
                     }
                     else
                     {
-                        System.Media.SystemSounds.Beep.Play();
+                        Beep();
                     }
                 }
             }
             catch
             {
-                System.Media.SystemSounds.Beep.Play();
+                Beep();
             }
         });
+    }
+
+    // Di Mono tanpa perangkat suara SystemSounds memutar ulang tanpa henti di thread pool (satu core penuh tiap beep):
+    // di luar Windows bunyi lonceng konsol.
+    private static void Beep()
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) System.Media.SystemSounds.Beep.Play();
+        else Console.Beep();
     }
 
     public static void ClearCache()
