@@ -331,7 +331,7 @@ public class ServisCloudTests
 [Collection("MsServis")]
 public class NotaContextTests
 {
-    public NotaContextTests() { _ = MsDb.FilePath; AmsNota.Select(""); AmsNota.SelectDevice("", "", ""); }
+    public NotaContextTests() { _ = MsDb.FilePath; Ui.LepasPendengarNotaMati(); AmsNota.Select(""); AmsNota.SelectDevice("", "", ""); }
 
     [Fact]
     public void Kondisi_NormalisedOrDeducedFromKerusakan()

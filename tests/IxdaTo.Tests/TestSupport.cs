@@ -52,6 +52,15 @@ public static class Ui
         }
     }
 
+    /// <summary>Jendela yang sudah dilepas test lain tetap mendengar AmsNota.Changed (di program jendela utama hidup sampai
+    /// proses selesai) dan mendorong konteks device-nya lagi: lepas pendengar milik kontrol yang sudah di-dispose.</summary>
+    public static void LepasPendengarNotaMati()
+    {
+        var changed = (Delegate?)typeof(ZENTATIA_MANAGEMENT.AmsNota).GetField("Changed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null);
+        foreach (var d in changed?.GetInvocationList() ?? Array.Empty<Delegate>())
+            if (d.Target is Control { IsDisposed: true }) ZENTATIA_MANAGEMENT.AmsNota.Changed -= (EventHandler)d;
+    }
+
     /// <summary>Tunggu AmsNotify terbuka, kembalikan teksnya, lalu tekan tombolnya.</summary>
     public static string AnswerNotify(string button = "OK")
     {
