@@ -66,7 +66,8 @@ public static class Ui
     {
         Form? dlg = null;
         // Tombolnya baru bereaksi saat loop modalnya berjalan (form sudah tampil).
-        WaitFor(() => (dlg = Application.OpenForms.OfType<AmsNotify>().FirstOrDefault(f => f.Visible)) != null, "AmsNotify");
+        // Yang terbaru: pesan yang tak terjawab di test gagal tetap terbuka di bawahnya dan baru tertutup setelah yang di atasnya.
+        WaitFor(() => (dlg = Application.OpenForms.OfType<AmsNotify>().LastOrDefault(f => f.Visible)) != null, "AmsNotify");
         var text = Run(() => string.Join("\n", dlg!.Controls.OfType<Label>().Select(l => l.Text)));
         Click(dlg!, button);
         // Hanya dialog ini: pesan berikutnya bisa langsung terbuka begitu yang ini ditutup.

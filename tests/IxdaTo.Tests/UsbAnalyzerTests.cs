@@ -19,7 +19,11 @@ static class UsbForm
     public static UsbAnalyzerForm Buka()
     {
         TutupSisa();
-        return Ui.Show(() => new UsbAnalyzerForm());
+        // Jenis HP (sumber USB) seperti teknisi memilihnya: katalog lokal bisa mendahulukan LAPTOP (sumber pindah ke M3005D).
+        LocalMerkTypeCatalog.UpsertLocal("SMARTPHONE", "UjiHp", "H1");
+        var f = Ui.Show(() => new UsbAnalyzerForm());
+        Ui.Run(() => F<ComboBox>(f, "_cmbJenisDevice").SelectedItem = "SMARTPHONE");
+        return f;
     }
     public static T F<T>(object o, string name) => (T)Ui.Field(o, name)!;
     public static string Teks(Form f, string field) => Ui.Run(() => F<Control>(f, field).Text).Replace(',', '.');
@@ -229,7 +233,6 @@ public class UsbAnalyzerTests
     public void JenisLaptop_SumberIkutJenis_MulaiDenganUsbDipindahKeM3005D()
     {
         LocalMerkTypeCatalog.UpsertLocal("LAPTOP", "UjiLaptop", "L1");
-        LocalMerkTypeCatalog.UpsertLocal("SMARTPHONE", "UjiHp", "H1");
         var f = UsbForm.Buka();
         var jenis = UsbForm.F<ComboBox>(f, "_cmbJenisDevice");
         var auto = UsbForm.F<CheckBox>(f, "_chkSumberAuto");
