@@ -131,8 +131,9 @@ public class VideoRekamTests : IDisposable
         Jawab("Rekaman selesai", "SIMPAN");
         TungguDialog("Rekaman tersimpan — uji_rekam_1");
         var detik = Ui.Run(() => F<Stopwatch>(f, "_recordSw").Elapsed.TotalSeconds);   // durasi rekam tanpa jeda
-        Jawab("Rekaman tersimpan — uji_rekam_1", "TUTUP");
         Ui.WaitFor(() => F<int>(f, "_encodeAntre") == 0 && Status(f).StartsWith("H.264 selesai"), "encode H.264", 120000);
+        Jawab("Rekaman tersimpan — uji_rekam_1", "TUTUP");
+        Ui.WaitFor(() => f.IsDisposed, "jendela REKAM tertutup setelah SIMPAN");
 
         var berkas = Directory.GetFiles(dir, "*.mp4").Select(Path.GetFileName).OrderBy(n => n).ToList();
         Assert.Equal(3, berkas.Count);
@@ -144,11 +145,10 @@ public class VideoRekamTests : IDisposable
         Assert.Equal(new[] { "h264", "1280", "480" }, kolase.Take(3));
         Assert.InRange((double)int.Parse(kolase[3]), detik * 15 - 2, detik * 15 + 2);
         Assert.Equal(kolase[3], Probe(Path.Combine(dir, berkas[1]), "stream=nb_read_frames"));
-        Assert.True(Ui.Run(() => F<Button>(f, "_btnStart").Enabled));   // form tetap terbuka, siap rekam lagi
     }
 
     [Fact]
-    public void Rekam_DenganNotaTanpaRecord_NamaDanFolderNota_Hapus()
+    public void Rekam_DenganNotaTanpaRecord_FolderNota_Hapus()
     {
         var f = Buka(Path.Combine(AppDataPaths.Root, "uji-umum"), "UJI-77", tertanam: true);
         Assert.Equal("UJI-77", f.PresentNota);
@@ -158,7 +158,7 @@ public class VideoRekamTests : IDisposable
         Ui.WaitFor(() => f.SedangMerekam, "mulai rekam");
         var quad = Ui.Run(() => F<string>(f, "_quadPath"));
         Assert.Equal(ServisDokStore.PhaseDir("UJI-77", "ANALISA"), Path.GetDirectoryName(quad));
-        Assert.StartsWith("UJI-77", Path.GetFileName(quad));   // nama dari nota tetap, bukan video-<waktu>
+        Assert.StartsWith("video-", Path.GetFileName(quad));   // tanpa record dan nama kustom: nama otomatis
         Thread.Sleep(800);
         Ui.Click(f, "■ STOP & SIMPAN");
         Jawab("Rekaman selesai", "HAPUS");

@@ -198,7 +198,7 @@ public sealed partial class VideoRekamServisForm : Form
 
         // Form tertanam (bukan top-level): reset ke keadaan awal supaya bisa
         // rekam lagi tanpa tutup-buka jendela.
-        if (TopLevel && Volatile.Read(ref _encodeAntre) == 0) { DialogResult = DialogResult.OK; Close(); }
+        if (TopLevel) { DialogResult = DialogResult.OK; Close(); }
         else ResetToInitialState();
     }
 

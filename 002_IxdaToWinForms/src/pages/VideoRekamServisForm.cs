@@ -282,7 +282,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
     void StartRecord()
     {
         if (_recording) return;
-        if (_record == null && string.IsNullOrWhiteSpace(_nota)) ApplyCustomRecordName();   // auto sesaat sebelum rekam; manual tetap dipakai
+        if (_record == null) ApplyCustomRecordName();   // auto sesaat sebelum rekam; manual tetap dipakai
         var ts = DateTime.Now.ToString("yyyyMMdd-HHmmss");
         var any = false;
         DiagLog("=== REKAM mulai " + ts);

@@ -629,7 +629,7 @@ public sealed partial class VideoRekamServisForm : Form
             if (overlay != null)
                 args += $"-loop 1 -i \"{overlay}\" -filter_complex \"[0:v][1:v]overlay=x=0:y=main_h-overlay_h:format=auto:shortest=1[v]\" -map \"[v]\" -map 0:a? ";
 
-            args += "-c:v libx264 -preset veryfast -crf 23 -profile:v baseline -level 4.0 -pix_fmt yuv420p "
+            args += "-c:v libx264 -preset veryfast -crf 23 -profile:v baseline -level 3.1 -pix_fmt yuv420p "
                   + "-c:a copy -movflags +faststart " + (overlay != null ? "-shortest " : "")
                   + $"\"{tmp}\"";
 
