@@ -265,7 +265,7 @@ public class UsbAnalyzerTests
     }
 
     [Fact]
-    public void Open_PilihKerusakanUsb_MatiTotalShort_AnalisaProfil_DeteksiPc()
+    public void Open_PilihKerusakanUsb_MatiTotalShort_DeteksiPc()
     {
         var nota = "N-MATI-" + Guid.NewGuid().ToString("N")[..6];
         var log = Path.Combine(AppDataPaths.Root, "MANAJEMEN_SERVIS_usb_analyzer.log");
@@ -288,14 +288,6 @@ public class UsbAnalyzerTests
             Assert.Contains($"Open(nota={nota}A, merk=, tipe=) called", isiLog);
             Assert.Contains($"Form rebound + activated, Nota={nota}", isiLog);
 
-            // Arus naik-turun (boot loop) tanpa merk/type/spek: grid MATI TOTAL tetap dianalisa.
-            using (new EspStub("--scenario mati-pulsa --cmd-port 0"))
-            {
-                Ui.Click(f, "MULAI");
-                Ui.WaitFor(() => UsbForm.Grid(f, "_gridUjiMati").Any(r => r.N.Contains("BERPULSIR")), "profil arus berpulsir");
-            }
-            Assert.StartsWith("[SHORT SETELAH CHARGER] MATI TOTAL", UsbForm.Nilai(f, "_gridUjiMati", "Kategori"));
-            Assert.Contains(UsbForm.Grid(f, "_gridUjiMati"), r => r.P == "→" && r.N.StartsWith("⚡") && r.N.Contains("SHORT SETELAH CHARGER"));
             Assert.Equal("ANALISA PENGISIAN DAYA - SHORT SETELAH CHARGER", Teks(f, "_lblHeaderUjiMati"));
 
             // DETEKSI HP DI PC: tidak ada HP di USB PC ini → hasil "tidak dikenal" dengan langkah cek.
@@ -451,6 +443,21 @@ public class UsbAnalyzerAwanTests : IDisposable
             Assert.DoesNotContain("##", teks);
             Ui.Click(lihat, "TUTUP");
             Ui.WaitFor(() => !lihat.Visible, "penampil ditutup");
+
+            // MATI TOTAL (short) dengan merk/type dan spek terisi: arus naik-turun (boot loop) → profil dianalisa.
+            Ui.Click(f, "STOP");
+            Ui.WaitFor(() => !UsbForm.Jalan(f), "berhenti");
+            esp.Dispose();
+            UsbForm.Klik(f, "_btnClear");
+            Ui.Run(() => UsbForm.F<ComboBox>(f, "_cmbModeHp").SelectedItem = "MATI TOTAL");
+            Ui.Run(() => UsbForm.F<ComboBox>(f, "_cmbKerusakanHp").SelectedItem = "SHORT SETELAH CHARGER");
+            using (new EspStub("--scenario mati-pulsa --cmd-port 0"))
+            {
+                Ui.Click(f, "MULAI");
+                Ui.WaitFor(() => UsbForm.Grid(f, "_gridUjiMati").Any(r => r.N.Contains("BERPULSIR")), "profil arus berpulsir");
+            }
+            Assert.StartsWith("[SHORT SETELAH CHARGER] MATI TOTAL", UsbForm.Nilai(f, "_gridUjiMati", "Kategori"));
+            Assert.Contains(UsbForm.Grid(f, "_gridUjiMati"), r => r.P == "→" && r.N.StartsWith("⚡") && r.N.Contains("SHORT SETELAH CHARGER"));
         }
         finally { UsbForm.Tutup(f); }
     }

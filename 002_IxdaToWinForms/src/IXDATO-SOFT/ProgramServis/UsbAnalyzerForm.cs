@@ -124,7 +124,6 @@ namespace ZALDELIA.ProgramServis
         {
             string merk = _cmbMerkHp.SelectedItem?.ToString() ?? "";
             string type = _cmbTypeHp.SelectedItem?.ToString() ?? "";
-            if (!_hpMenyala) { AnalisaPengisianDayaMati(vMeas, aMeas, merk, type); return; } // profil arus MATI TOTAL tidak butuh merk/spek
 
             if (merk == "(pilih merk...)" || merk == "Lainnya" || string.IsNullOrEmpty(merk) ||
                 type == "(pilih type...)" || type == "Lainnya" || string.IsNullOrEmpty(type))
