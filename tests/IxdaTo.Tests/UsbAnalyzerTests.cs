@@ -389,6 +389,8 @@ public class UsbAnalyzerAwanTests : IDisposable
             new StringContent($$"""{"items":[{"jenis":"hp","merk":"Pusat{{g}}","type":"P1"}]}""", Encoding.UTF8, "application/json"));
         AmsAccount.LinkedToStore = true;
         await AmsAccount.SignUpAsync("usb" + g + "@toko.id", "rahasia1");
+        // Tarikan paksa program sendiri: katalog pusat masuk sekarang, tidak bergantung jeda 10 menit tarikan test lain.
+        Assert.True(await KatalogHostinger.TarikAsync(paksa: true));
         LocalMerkTypeCatalog.UpsertLocal("SMARTPHONE", "Samsung", "Galaxy A52");
         AmsNota.Select(nota, new LocalServisRecord { Jenis = "SMARTPHONE", Merk = "Samsung", Type = "Galaxy A52", Kondisi = "MENYALA" });
 
