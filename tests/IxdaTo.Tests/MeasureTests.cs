@@ -86,7 +86,6 @@ public class MeasureTests : IDisposable
         OscilloscopeTab tab = null!;
         var form = Ui.Show(() => Host(tab = new OscilloscopeTab(dm)));
         var run = F<Button>(tab, "_btnRun");
-        Assert.False(Ui.Run(() => run.Enabled)); // belum Connect: Run/Single/Simpan mati
         Ui.Run(() => F<TextBox>(tab, "_txtHost").Text = dev.Host);
         Ui.Click(tab, "Connect");
         Ui.WaitFor(() => F<Button>(tab, "_btnConnect").Text == "Disconnect", "scope tersambung");

@@ -127,7 +127,6 @@ public sealed class OscilloscopeTab : UserControl
 
         RefreshPorts();
         RefreshModeVisibility();
-        _btnRun.Enabled = _btnSingle.Enabled = _btnSave.Enabled = false;
     }
 
     private void RefreshModeVisibility()
