@@ -118,7 +118,6 @@ namespace ZALDELIA.ProgramServis
 
             btnSimpan.Click += (_, _) =>
             {
-                if (editingOldValue[0] != null) return; // mode edit: disimpan oleh handler SIMPAN EDIT di bawah
                 try
                 {
                     var val = txtInput.Text.Trim();
@@ -186,7 +185,8 @@ namespace ZALDELIA.ProgramServis
                 {
                     if (string.IsNullOrEmpty(editingOldValue[0]))
                     {
-                        return; // mode tambah: sudah disimpan handler pertama
+                        AmsNotify.Show(dlg, "Klik EDIT dulu.", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        return;
                     }
                     var newVal = txtInput.Text.Trim();
                     if (string.IsNullOrWhiteSpace(newVal))
@@ -204,6 +204,7 @@ namespace ZALDELIA.ProgramServis
                     }
                     txtInput.Clear();
                     editingOldValue[0] = null;
+                    btnSimpan.Enabled = false;
                     btnSimpan.Text = "SIMPAN";
                     LoadLainnya();
                 }
