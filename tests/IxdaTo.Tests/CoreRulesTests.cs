@@ -1,8 +1,4 @@
-using System.Security.Cryptography;
-using System.Text;
 using IxdaTo.Core;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
 
 namespace IxdaTo.Tests;
 
@@ -49,34 +45,17 @@ public class CoreRulesTests
     }
 
     [Fact]
-    public void LicenseToken_OnlyValidForItsKeyInstallEmailAndTime()
+    public void LicenseToken_HanyaKunciBekuAms_SelainItuDitolak()
     {
-        using var rsa = new RSACryptoServiceProvider(2048);
-        var spki = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(
-            DotNetUtilities.GetRsaPublicKey(rsa.ExportParameters(false))).GetEncoded();
-        var pem = "-----BEGIN PUBLIC KEY-----\n" + Convert.ToBase64String(spki) + "\n-----END PUBLIC KEY-----\n";
+        // Payload sah (INST-1, a@b.id, berlaku s.d. 2100), tanda tangan bukan dari kunci AMS: string tetap,
+        // tanpa kunci privat atau penanda tangan di repo.
+        const string asing = "eyJlbWFpbCI6ImFAYi5pZCIsImluc3RhbGxfaWQiOiJJTlNULTEiLCJkZXZpY2VfaWRzIjpbIkFUTC0wMSJdLCJpYXQiOjE3MDAwMDAwMDAsImV4cCI6NDEwMjQ0NDgwMH0.AAECAwQFBgcICQoLDA0ODxAREhMUFRYXGBkaGxwdHh8gISIjJCUmJygpKissLS4vMDEyMzQ1Njc4OTo7PD0-P0BBQkNERUZHSElKS0xNTk9QUVJTVFVWV1hZWltcXV5fYGFiY2RlZmdoaWprbG1ub3BxcnN0dXZ3eHl6e3x9fn-AgYKDhIWGh4iJiouMjY6PkJGSk5SVlpeYmZqbnJ2en6ChoqOkpaanqKmqq6ytrq-wsbKztLW2t7i5uru8vb6_wMHCw8TFxsfIycrLzM3Oz9DR0tPU1dbX2Nna29zd3t_g4eLj5OXm5-jp6uvs7e7v8PHy8_T19vf4-fr7_P3-_w";
         var now = DateTimeOffset.UtcNow;
-        string Token(long exp, string email = "a@b.id")
-        {
-            var json = "{\"email\":\"" + email + "\",\"install_id\":\"INST-1\",\"device_ids\":[\"ATL-01\"],\"iat\":"
-                + now.AddMinutes(-1).ToUnixTimeSeconds() + ",\"exp\":" + exp + "}";
-            var payload = B64Url(Encoding.UTF8.GetBytes(json));
-            return payload + "." + B64Url(rsa.SignData(Encoding.ASCII.GetBytes(payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-        }
-        var valid = Token(now.AddDays(1).ToUnixTimeSeconds());
-
-        var lic = AmsLicenseToken.Verify(valid, "inst-1", "A@B.ID", now, pem);
-        Assert.NotNull(lic);
-        Assert.Equal(new[] { "ATL-01" }, lic!.DeviceIds);
-        Assert.Null(AmsLicenseToken.Verify(valid, "INST-1", "a@b.id", now));          // kunci beku AMS
-        Assert.Null(AmsLicenseToken.Verify(valid, "INST-2", null, now, pem));
-        Assert.Null(AmsLicenseToken.Verify(valid, "INST-1", "x@b.id", now, pem));
-        Assert.Null(AmsLicenseToken.Verify(Token(now.AddSeconds(-1).ToUnixTimeSeconds()), "INST-1", null, now, pem));
-        Assert.Null(AmsLicenseToken.Verify(Token(now.AddDays(1).ToUnixTimeSeconds(), "c@b.id").Split('.')[0] + "." + valid.Split('.')[1], "INST-1", null, now, pem));
-        Assert.Null(AmsLicenseToken.Verify("bukan-token", "INST-1", null, now, pem));
+        Assert.Null(AmsLicenseToken.Verify(asing, "INST-1", "a@b.id", now));
+        Assert.Null(AmsLicenseToken.Verify(asing.Replace("NULTEiLC", "NULTIiLC"), "INST-2", null, now));   // payload diubah: INST-2
+        Assert.Null(AmsLicenseToken.Verify("bukan-token", "INST-1", null, now));
+        Assert.Null(AmsLicenseToken.Verify("", "INST-1", null, now));
     }
-
-    static string B64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     [Fact]
     public void SandiHasher_ModernAndLegacyForms()
