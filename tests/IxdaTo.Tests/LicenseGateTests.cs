@@ -12,7 +12,7 @@ public class LicenseGateTests
     static readonly Func<string, string?> Resolver = id => id.StartsWith("ATL-") ? Kunci : null;
 
     [Fact]
-    public async Task Announce_ValidSig_NeedsChallenge_UntilTcpChallengePasses()
+    public async Task Announce_ValidSig_NeedsChallenge_UntilTcpVerified()
     {
         // Kunci alat dari DeviceKeyStore (DPAPI), seperti MainForm memasangnya.
         IxdaTo.WinForms.DeviceKeyStore.Save("ATL-TEST01", Kunci, null);
@@ -29,8 +29,7 @@ public class LicenseGateTests
             Assert.Contains(gate.UsableDevices(), x => x.DeviceId == "ATL-TEST01");
             var perlu = Assert.Single(gate.LanDevicesNeedingChallenge());
 
-            Assert.True(await TcpChallengeAsync(gate, perlu));
-            gate.MarkTcpVerified(perlu.DeviceId);
+            gate.MarkTcpVerified(perlu.DeviceId);   // tantangan TCP sendiri: MainFormTests (MainForm.TcpChallengeAsync)
             Assert.True(gate.IsTcpVerified("ATL-TEST01"));
             Assert.Empty(gate.LanDevicesNeedingChallenge());
 
@@ -84,7 +83,6 @@ public class LicenseGateTests
             Assert.False(d.SigValid);
             Assert.Empty(gate.LanDevicesNeedingChallenge());
             Assert.Empty(gate.UsableDevices());
-            Assert.False(await TcpChallengeAsync(gate, d));
         }
         finally { Stop(alat); }
     }
@@ -124,26 +122,6 @@ public class LicenseGateTests
         gate.SetUsbVerified("ATL-USB02", "", false);
         Assert.Empty(gate.Devices);
         Assert.Equal(2, changed);
-    }
-
-    // Sama dengan MainForm.TcpChallengeAsync (IxdaTo.WinForms/MainForm.2.cs).
-    static async Task<bool> TcpChallengeAsync(HardwareLicenseGate gate, AtlasDeviceAnnounce d)
-    {
-        var nonce = DeviceCrypto.NewNonce();
-        using var t = new TcpTransport(d.Ip, d.Port);
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-        if (!await t.OpenAsync(cts.Token)) return false;
-        var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        t.LineReceived += (_, line) => { if (line.StartsWith("CHAL") || line.StartsWith("SERR")) tcs.TrySetResult(line.Trim()); };
-        await t.WriteLineAsync("scope challenge nonce=" + nonce, cts.Token);
-        if (await Task.WhenAny(tcs.Task, Task.Delay(3500)) != tcs.Task) return false;
-        var reply = tcs.Task.Result;
-        var id = FwVersion.KeyValue(reply, "device") ?? "";
-        var inst = FwVersion.KeyValue(reply, "install") ?? "";
-        if (inst == "(kosong)") inst = "";
-        var sig = FwVersion.KeyValue(reply, "sig") ?? "";
-        return id == d.DeviceId && sig.Length == 16 && (inst.Length == 0 || inst == gate.InstallId)
-               && gate.KeysFor(id).Any(k => string.Equals(DeviceCrypto.ChallengeSig(k, nonce, id, inst), sig, StringComparison.OrdinalIgnoreCase));
     }
 
     static Process StartDevice(string id, string sig, string install, int port)

@@ -162,6 +162,23 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void AlatWifi_PengumumanSah_DibuktikanLewatTantanganTcp()
+    {
+        var id = "ATL-LAN" + new Random().Next(100, 999);
+        DeviceKeyStore.Save(id, "sig-lan-test", null);   // kunci SIG dari server (di sini diisi test)
+        var f = Utama();
+        var gate = Ui.Run(() => (IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!);
+        // Pengumuman UDP ke 127.0.0.1:8890 → MainForm menantang alat lewat TCP (TcpChallengeAsync) lalu menandainya.
+        var (dev, _) = Stub.Python("stubs/device/atlas_device.py", $"--id {id} --sig sig-lan-test --port 18095 --host 127.0.0.1", "DEVICE ");
+        try
+        {
+            Ui.WaitFor(() => gate.IsTcpVerified(id), "alat terbukti lewat tantangan TCP");
+            Assert.True(TerkunciSemua(f));   // tanpa lisensi tetap terkunci
+        }
+        finally { dev.Kill(); }
+    }
+
+    [Fact]
     public void ModusAlat_ArgumenLauncher_TanpaLisensiDitolak_JendelaAlatMemakaiKonteks()
     {
         Ui.Post(() => Program.BukaJendela(new[] { "alat-ukur", "nota=N-ALAT1", "merk=SAMSUNG", "type=A105F", "syarat=PMIC", "pasif", "soc=SDM450" }));
