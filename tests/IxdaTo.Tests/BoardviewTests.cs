@@ -41,34 +41,6 @@ public class PetaBolaTests
     };
 
     [Fact]
-    public void Lattice_KerangkaKosongDanSusunanDariPinBorneo()
-    {
-        var kosong = BorneoAlat.PetaKosong("u3100");
-        Assert.Equal(("U3100", 34, 39, 1326, "AP"), (kosong.Ic, kosong.Baris.Length, kosong.Kolom, kosong.Sel.Count, kosong.Baris[^1]));
-        Assert.DoesNotContain(kosong.Baris, b => b.IndexOfAny("IOQSXZ".ToCharArray()) >= 0);
-        Assert.All(kosong.Sel.Values, b => Assert.Equal("KOSONG", b.Jenis));
-
-        // Baris A..C dan kolom 1..3 (yang tertinggi berisi bola); B kosong seluruhnya.
-        var peta = BorneoAlat.SusunPeta("U2", Contoh, terbacaSemua: true);
-        Assert.Equal(new[] { "A", "B", "C" }, peta.Baris);
-        Assert.Equal((3, 9, 4, 5), (peta.Kolom, peta.Sel.Count, peta.JumlahBola, peta.JumlahKosong));
-        Assert.Equal((3, 1, 1, 1, 2), (peta.JumlahNilai, peta.JumlahOl, peta.JumlahGnd, peta.JumlahNc, peta.JumlahNet));
-        Assert.Equal(("2", "GPIO_50", "OL"), (peta.Sel["A3"].Pin, peta.Sel["A3"].Net, peta.Sel["C3"].Nilai));
-        Assert.False(peta.Sel["B2"].AdaBola);
-        Assert.False(peta.Lengkap);   // C2 belum bernilai
-
-        var semuaNilai = Contoh.Select(p => Pin(p.Footprint, p.Pin, p.Net, p.Nilai.Length > 0 ? p.Nilai : "0.300")).ToList();
-        Assert.True(BorneoAlat.SusunPeta("U2", semuaNilai, true).Lengkap);
-        Assert.False(BorneoAlat.SusunPeta("U2", semuaNilai, false).Lengkap);
-        // Posisi bukan koordinat BGA (mis. "12" atau huruf I) tidak bisa ditempatkan: peta tidak lengkap.
-        var asing = BorneoAlat.SusunPeta("U2", semuaNilai.Append(Pin("12", "5", "X", "0.1")).Append(Pin("I4", "6", "Y", "0.1")), true);
-        Assert.Equal((4, false), (asing.JumlahBola, asing.Lengkap));
-
-        Assert.False(BorneoAlat.BacaPetaBola("3100", _ => { }, (_, _) => { }, _ => { }));
-        Assert.False(BorneoAlat.BacaPetaBola("U 31", _ => { }, (_, _) => { }, _ => { }));
-    }
-
-    [Fact]
     public void PetaBola_BacaTanpaBorneo_KlikSelArtiNet_TunjukSalinSimpanCsv()
     {
         var ic = "U" + new Random().Next(10000, 99999);

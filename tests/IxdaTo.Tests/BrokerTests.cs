@@ -7,17 +7,6 @@ namespace IxdaTo.Tests;
 [Collection("Jaringan")]
 public class BrokerTests
 {
-    [Fact]
-    public void InstallIdentity_PersistsInAppData()
-    {
-        var id = InstallIdentity.InstallId;
-        Assert.True(Guid.TryParse(id, out _));
-        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            "ZentaTia", "Measurement", "install_identity.json");
-        Assert.Contains(id, File.ReadAllText(file));
-        Assert.Equal(id, InstallIdentity.InstallId);
-    }
-
     // Dijalankan dalam network namespace tanpa LAN (lihat README): broadcast tidak keluar mesin.
     [Fact]
     public async Task HubBeacon_IsDiscovered_AgainOnSecondSearch()

@@ -218,13 +218,7 @@ public class HargaPasarTests
         var noAi = GoogleMarketPriceExtract.ParseFromPageText("Hasil toko: unit baru Rp3.000.000, unit bekas Rp2.000.000 murah");
         Assert.Equal((2_850_000d, 3_150_000d, 1_900_000d, 2_100_000d), (noAi.BaruMin, noAi.BaruMax, noAi.BekasMin, noAi.BekasMax));
         Assert.False(GoogleMarketPriceExtract.ParseFromPageText("kosong").HasAny);
-    }
-
-    [Fact]
-    public void GooglePageText_ShortAiOverviewDoesNotThrow()
-    {
-        var r = GoogleMarketPriceExtract.ParseFromPageText("Hasil: AI Overview harga baru Rp2.000.000");   // < 80 karakter setelahnya
-        Assert.True(r.BaruMin > 0);
+        Assert.True(GoogleMarketPriceExtract.ParseFromPageText("Hasil: AI Overview harga baru Rp2.000.000").BaruMin > 0);   // < 80 karakter setelahnya
     }
 
     [Fact]

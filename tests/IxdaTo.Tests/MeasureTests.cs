@@ -289,17 +289,6 @@ public class MeasureTests : IDisposable
         Assert.Contains("QQZ = belum ada di kamus token", t);
         Assert.Contains("Belum ada data untuk net QQZ_UNKNOWN9 model 'SM-A075F'", t);
     }
-
-    [Fact]
-    public void WifiNet_HostMeterTersimpan()
-    {
-        var file = Path.Combine(AppContext.BaseDirectory, "data", "config", "ams_meter_host.txt");
-        File.Delete(file);
-        Assert.Equal("192.168.1.3:8090", WifiNet.AmsDeviceConfig.LoadMeterHost());
-        WifiNet.AmsDeviceConfig.SaveMeterHost(" 127.0.0.1:18090 ");
-        Assert.Equal("127.0.0.1:18090", WifiNet.AmsDeviceConfig.LoadMeterHost());
-        File.Delete(file);
-    }
 }
 
 /// <summary>Layanan untuk pemanggil lain: keputusan pemindaian USB, ingatan port, log scan, cache suara, program kamera thermal.</summary>

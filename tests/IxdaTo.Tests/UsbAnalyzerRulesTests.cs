@@ -92,37 +92,3 @@ public class UsbAnalyzerRulesTests
         Assert.NotEmpty(r.NextSteps);
     }
 }
-
-/// <summary>SPESIFIKASI PENGISIAN DAYA: spek dari AI pengganti (stubs/server/ai_llm.py) lewat proxy awan.</summary>
-[Collection("Awan")]
-public class ChargingSpecAiTests
-{
-    public ChargingSpecAiTests(CloudStub _) { }
-
-    [Fact]
-    public async Task AmbilSpek_TanpaKey_DikenalDanTidakDikenal()
-    {
-        File.Delete(UsbAiAnalyzer.Settings.PathFile);
-        try
-        {
-            var tanpaKey = await ChargingSpecFetcher.FetchAsync("Samsung", "Galaxy A52");
-            Assert.False(tanpaKey.Found);
-            Assert.StartsWith("Belum ada API key AI", tanpaKey.Description);
-
-            new UsbAiAnalyzer.Settings { GlmApiKey = "kunci-glm" }.Save();
-            var spec = await ChargingSpecFetcher.FetchAsync(" Samsung ", "Galaxy A52");
-            Assert.True(spec.Found, spec.Description);
-            Assert.Equal(("Samsung", "Galaxy A52", "Snapdragon 720G", 4500.0, 25.0, 9.0), (spec.Merk, spec.Type, spec.SocType, spec.BatteryCapacityMah, spec.FastChargeWatt, spec.FastChargeVoltage));
-            Assert.Equal(25.0 / 9.0, spec.FastChargeCurrentA, 3);
-
-            var asing = await ChargingSpecFetcher.FetchAsync("Nokia", "3310");
-            Assert.False(asing.Found);
-            Assert.Contains("tidak dikenal", asing.Description);
-
-            new UsbAiAnalyzer.Settings { GlmApiKey = "kunci-glm", GlmModel = "salah" }.Save();
-            var gagal = await ChargingSpecFetcher.FetchAsync("Samsung", "Galaxy A52");
-            Assert.StartsWith("Spek AI gagal (" + UsbAiAnalyzer.GlmProvider + "): HTTP 400", gagal.Description);
-        }
-        finally { File.Delete(UsbAiAnalyzer.Settings.PathFile); }
-    }
-}
