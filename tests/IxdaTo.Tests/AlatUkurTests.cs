@@ -134,6 +134,21 @@ public class AlatUkurTests : IDisposable
     }
 
     [Fact]
+    public void Buzzer_BacaanDiodaRendah_BunyiBerjedaTanpaMemutarCore()
+    {
+        new AsistenShortSetting { Aktif = false, Suara = false, Buzzer = true, AmbangDiodeMv = 200 }.Save();
+        using var dev = new DeviceStub("--meter \"text=0.012 fn=DIODE auto=0\"");
+        var tab = Open(new DeviceManager(), dev.Host);
+        Connect(tab);
+        Ui.WaitFor(() => F<bool>(tab, "_buzActive"), "buzzer berbunyi");
+        var cpu = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime;
+        Thread.Sleep(2000);
+        // Tiap beep memakan durasinya (80 ms): loop buzzer tidak memutar satu core penuh selama bacaan rendah.
+        var pakai = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - cpu;
+        Assert.True(F<bool>(tab, "_buzActive") && pakai < TimeSpan.FromMilliseconds(800), "CPU " + pakai.TotalMilliseconds + " ms dalam 2 s");
+    }
+
+    [Fact]
     public void SyaratPasif_TanpaMeterDitahan()
     {
         new AsistenShortSetting { Aktif = false, Suara = false, Buzzer = false }.Save();

@@ -168,6 +168,14 @@ public sealed class AlatUkurTab : UserControl
         try { Console.Beep(1800, 140); Console.Beep(1800, 140); } catch { }
     }
 
+    // Di luar Windows Console.Beep(hz, ms) hanya lonceng konsol yang langsung kembali (loop buzzer memutar satu core penuh):
+    // seperti beep narator, di luar Windows lonceng konsol lalu tunggu durasinya.
+    private static void Beep(int hz, int ms)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) Console.Beep(hz, ms);
+        else { Console.Beep(); Thread.Sleep(ms); }
+    }
+
     public AlatUkurTab(DeviceManager deviceManager)
     {
         _deviceManager = deviceManager;
@@ -719,7 +727,7 @@ public sealed class AlatUkurTab : UserControl
             try
             {
                 while (DateTime.Now < _buzUntil && !IsDisposed)
-                    Console.Beep(2600, 80);
+                    Beep(2600, 80);
             }
             catch { }
             finally { _buzActive = false; }
