@@ -113,8 +113,13 @@ public class AlatUkurTests : IDisposable
         var warn = F<Panel>(tab, "_warnCard");
         Ui.WaitFor(() => warn.Visible, "kartu BATAS BAWAH");
         Assert.StartsWith("Mode DIODE aktif.", Ui.Run(() => F<Label>(tab, "_warnText").Text));
-        Ui.Click(tab, "LANJUTKAN");
+        // GANTI AMBANG: kedua batas baru tersimpan (ohm 3, dioda 250)
+        Ui.Click(tab, "GANTI AMBANG");
+        var dlg = UsbForm.Dialog<Form>(x => x.Text == "Ganti batas bawah");
+        Ui.Run(() => { var n = dlg.Controls.OfType<NumericUpDown>().ToList(); n[0].Value = 3; n[1].Value = 250; return 0; });
+        Ui.Click(dlg, "Simpan");
         Ui.WaitFor(() => !F<Panel>(tab, "_askOverlay").Visible, "overlay tertutup");
+        Assert.Equal((3.0, 250.0), (AsistenShortSetting.Load().AmbangOhm, AsistenShortSetting.Load().AmbangDiodeMv));
 
         // Ambang di bar asisten tersimpan di pustaka_jalur_setting.json
         Ui.Run(() => F<NumericUpDown>(tab, "_numD").Value = 300);

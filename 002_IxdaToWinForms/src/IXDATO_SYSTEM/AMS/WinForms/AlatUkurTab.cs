@@ -784,8 +784,8 @@ public sealed class AlatUkurTab : UserControl
             _asSet.AmbangOhm = (double)numO.Value;
             _asSet.AmbangDiodeMv = (double)numD.Value;
             _asSet.Save();
-            if (_numO != null) _numO.Value = (decimal)Math.Clamp(_asSet.AmbangOhm, 0, 1000);
-            if (_numD != null) _numD.Value = (decimal)Math.Clamp(_asSet.AmbangDiodeMv, 0, 3000);
+            if (_numO != null) _numO.Value = numO.Value; // ValueChanged menyimpan ulang: nilai dialog, bukan _asSet yang ikut tertimpa
+            if (_numD != null) _numD.Value = numD.Value;
             Log($"[ASISTEN] ambang diganti — dioda {_asSet.AmbangDiodeMv} mV, ohm {_asSet.AmbangOhm} Ω.");
         }
         CloseWarnCard();
