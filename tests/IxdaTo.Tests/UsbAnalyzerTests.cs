@@ -210,7 +210,12 @@ public class UsbAnalyzerTests
             Ui.WaitFor(() => Teks(f, "_lblSumberState") == "M3005D TERHUBUNG", "M3005D tersambung");
             Ui.WaitFor(() => Teks(f, "_lblVoltage") != "—", "psu_v di kartu");
             Assert.InRange(UsbForm.Angka(Teks(f, "_lblVoltage")), 18.97, 19.03);
-            Assert.Equal(("0.0 mA", "—"), (Teks(f, "_lblCurrent"), Teks(f, "_lblShunt"))); // arus PSU: tidak ada input (lihat laporan)
+            // Arus diketik dari display M3005D di strip sumber: kartu arus dan daya psu_v × arus.
+            var arus = Ui.Find<NumericUpDown>(UsbForm.F<Panel>(f, "_psuStrip"), _ => true);
+            Ui.Run(() => arus.Value = 1.35M);
+            Ui.WaitFor(() => Teks(f, "_lblCurrent") == "1.350 A", "arus PSU diketik");
+            Assert.Equal("—", Teks(f, "_lblShunt"));
+            Assert.InRange(UsbForm.Angka(Teks(f, "_lblPower")), 25.6, 25.7);
             Assert.Matches(@"^psu_v 1[89]\.\d\d V masuk", Teks(f, "_lblSumberNote"));
             Ui.WaitFor(() => Teks(psu, "_lblI") == "1.350 A", "panel POWER SUPPLY");
             Assert.Equal(2, PsuEspListener.OwnerCount);

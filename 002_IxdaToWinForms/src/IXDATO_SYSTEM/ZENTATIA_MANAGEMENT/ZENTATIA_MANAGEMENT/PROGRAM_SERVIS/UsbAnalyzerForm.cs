@@ -131,7 +131,13 @@ namespace ZALDELIA.ProgramServis
             };
             _psuStrip.Controls.Add(chkSuara);
 
-            _lblSumberNote.AutoSize = false; _lblSumberNote.Location = new Point(610, 9);
+            // Arus M3005D tidak dikirim ESP: teknisi mengetiknya dari display PSU (daya = psu_v × arus ini).
+            _psuStrip.Controls.Add(new Label { AutoSize = true, Location = new Point(610, 10), Text = "ARUS PSU (A):", ForeColor = Color.White });
+            var numArusPsu = new NumericUpDown { Location = new Point(712, 7), Width = 70, DecimalPlaces = 3, Increment = 0.01M, Maximum = 5 };
+            numArusPsu.ValueChanged += (_, __) => _psuCurrentA = (double)numArusPsu.Value;
+            _psuStrip.Controls.Add(numArusPsu);
+
+            _lblSumberNote.AutoSize = false; _lblSumberNote.Location = new Point(792, 9);
             _lblSumberNote.Size = new Size(520, 18);
             _lblSumberNote.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             _lblSumberNote.Font = new Font("Segoe UI", 8f);
