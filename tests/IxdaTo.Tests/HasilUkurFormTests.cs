@@ -221,5 +221,16 @@ public class HasilUkurFormTests : IDisposable
         Assert.True(s.Pasif);
     }
 
+    [Fact]
+    public void SesiBitmap_TanpaKamera_NilaiMeterTampil_MulaiPengukuranBerjalan()
+    {
+        // syarat=cpu pasif: sesi BITMAP seperti AlatUkurTab membuatnya (kamera ada di jendela TABEL PIN).
+        Baca("0.452", "V", "DIODE");
+        var f = Ui.Show(() => new HasilUkurForm(new HasilUkurSession { Jenis = "HP", Merk = "Samsung", Tipe = "A10", Mode = "PASIF", DariBitmap = true }, null));
+        Ui.WaitFor(() => Teks(f, "_lblNilai") == "0.452 V  (DIODE)", "nilai meter tampil", 5000);
+        Ui.Click(f, "▶ MULAI PENGUKURAN");
+        Ui.WaitFor(() => Teks(f, "_lblSiap") == "● BELUM SIAP — hubungkan singkat probe (+) dan (−)", "pengukuran berjalan", 5000);
+    }
+
     static string Teks2(Form f, string label) => Ui.Run(() => ((Control)f.GetType().GetField(label, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f)!).Text);
 }

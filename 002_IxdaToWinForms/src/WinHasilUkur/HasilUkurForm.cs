@@ -446,6 +446,7 @@ public sealed class HasilUkurForm : Form
 			if (dariBitmap)
 			{
 				_lblSiap.Text = "● pengukuran nonaktif — tekan MULAI PENGUKURAN · kamera ada di jendela TABEL PIN";
+				_tmr.Start(); // tanpa kamera tidak ada pembuka kamera yang memulai timer (nilai meter, MULAI PENGUKURAN)
 				return;
 			}
 			await OpenCameraAsync();
