@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Windows.Forms;
 using IxdaTo.WinForms;
+using ZALDELIA;
 using ZENTATIA_MANAGEMENT;
 
 namespace IxdaTo.Tests;
@@ -26,7 +27,7 @@ public class HasilUkurFormTests : IDisposable
 
     public void Dispose()
     {
-        Ui.Run(() => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f is HasilUkurForm or HasilUkurSetupForm or ZoomFotoForm or HasilUkurListForm).ToList()) f.Close(); return 0; });
+        Ui.Run(() => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f is HasilUkurForm or HasilUkurSetupForm or ZoomFotoForm or HasilUkurListForm or HasilUkurPasifForm).ToList()) f.Close(); return 0; });
         File.Delete(KameraCfg);
         Baca("----", "", "");
     }
@@ -230,6 +231,24 @@ public class HasilUkurFormTests : IDisposable
         Ui.WaitFor(() => Teks(f, "_lblNilai") == "0.452 V  (DIODE)", "nilai meter tampil", 5000);
         Ui.Click(f, "▶ MULAI PENGUKURAN");
         Ui.WaitFor(() => Teks(f, "_lblSiap") == "● BELUM SIAP — hubungkan singkat probe (+) dan (−)", "pengukuran berjalan", 5000);
+    }
+
+    [Fact]
+    public void TabelPin_BacaBorneoIsiPinNetAcuan()
+    {
+        var f = Ui.Show(() => new HasilUkurPasifForm());
+        var info = (Label)Ui.Field(f, "_lblInfo")!;
+        Ui.Run(() => ((ComboBox)Ui.Field(f, "_cmbIc")!).Text = "U2");
+        Ui.Click(f, "▶ BACA TABEL PIN DARI BORNEO (BITMAP)");
+        Ui.WaitFor(() => info.Text.StartsWith("BORNEO SCHEMATIC belum terbuka"), "Borneo tidak ada");
+
+        // Hasil bacaan Borneo masuk lewat callback selesai yang dipanggil BorneoAlat.
+        var peta = BorneoAlat.SusunPeta("U2", [new PinBorneo { Footprint = "A1", Pin = "1", Net = "GND", Nilai = "0.000" }, new PinBorneo { Footprint = "A3", Pin = "2", Net = "GPIO_50", Nilai = "0.452" }], true);
+        Ui.Run(() => typeof(HasilUkurPasifForm).GetMethod("TabelDariBorneo", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(f, [peta]));
+        var grid = (DataGridView)Ui.Field(f, "_grid")!;
+        Assert.Equal(["1/GND/0.000", "2/GPIO_50/0.452"], Ui.Run(() => grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow)
+            .Select(r => $"{r.Cells["pin"].Value}/{r.Cells["net"].Value}/{r.Cells["ref"].Value}").ToArray()));
+        Assert.StartsWith("U2: 2 pin terbaca dari Borneo", Ui.Run(() => info.Text));
     }
 
     static string Teks2(Form f, string label) => Ui.Run(() => ((Control)f.GetType().GetField(label, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f)!).Text);

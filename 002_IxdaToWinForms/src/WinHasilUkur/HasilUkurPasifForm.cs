@@ -147,11 +147,25 @@ public sealed class HasilUkurPasifForm : Form
 
 	private void BacaDariBorneo()
 	{
-		// Tabel pin dibaca dari jendela BITMAP Borneo Schematics (program Windows).
-		_lblInfo.Text = BorneoTitikFokus.Terbuka()
-			? "tabel pin BITMAP tidak terbaca dari Borneo — isi pin dan dioda acuan di tabel"
-			: "BORNEO SCHEMATIC belum terbuka — buka dokumen BITMAP VALUE SANWA CD800A dulu, atau isi pin di tabel";
+		// Tabel pin dibaca dari tabel PARTS Borneo Schematics (program Windows) lewat BorneoAlat, seperti PETA BOLA.
 		_lblInfo.ForeColor = Color.FromArgb(255, 210, 120);
+		if (!ZALDELIA.BorneoAlat.BacaPetaBola(_cmbIc.Text, _ => { }, (ok, peta) => BeginInvoke(() => TabelDariBorneo(ok ? peta : null)), _ => { }))
+			_lblInfo.Text = "isi kode IC dulu (mis. U3100)";
+	}
+
+	private void TabelDariBorneo(ZALDELIA.PetaBolaHasil? peta)
+	{
+		if (peta == null)
+		{
+			_lblInfo.Text = BorneoTitikFokus.Terbuka()
+				? "tabel pin BITMAP tidak terbaca dari Borneo — isi pin dan dioda acuan di tabel"
+				: "BORNEO SCHEMATIC belum terbuka — buka dokumen BITMAP VALUE SANWA CD800A dulu, atau isi pin di tabel";
+			return;
+		}
+		_grid.Rows.Clear();
+		foreach (var bola in peta.Sel.Values.Where(b => b.AdaBola))
+			_grid.Rows.Add(bola.Pin, bola.Net, bola.Nilai);
+		_lblInfo.Text = $"{peta.Ic}: {peta.JumlahBola} pin terbaca dari Borneo — tempelkan probe, lalu CATAT";
 	}
 
 	private void CatatPin()
