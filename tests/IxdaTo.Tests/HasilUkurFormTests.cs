@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using IxdaTo.WinForms;
 using ZALDELIA;
+using ZALDELIA.Forms;
 using ZENTATIA_MANAGEMENT;
 
 namespace IxdaTo.Tests;
@@ -234,7 +235,7 @@ public class HasilUkurFormTests : IDisposable
     }
 
     [Fact]
-    public void TabelPin_BacaBorneoIsiPinNetAcuan()
+    public void TabelPin_BacaBorneoIsiPinNetAcuan_PetaBolaDenganIc()
     {
         var f = Ui.Show(() => new HasilUkurPasifForm());
         var info = (Label)Ui.Field(f, "_lblInfo")!;
@@ -249,6 +250,11 @@ public class HasilUkurFormTests : IDisposable
         Assert.Equal(["1/GND/0.000", "2/GPIO_50/0.452"], Ui.Run(() => grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow)
             .Select(r => $"{r.Cells["pin"].Value}/{r.Cells["net"].Value}/{r.Cells["ref"].Value}").ToArray()));
         Assert.StartsWith("U2: 2 pin terbaca dari Borneo", Ui.Run(() => info.Text));
+
+        Ui.Click(f, "PETA BOLA");
+        var dlg = UsbForm.Dialog<BorneoPetaBolaForm>();
+        Assert.Equal("U2", Ui.Run(() => ((TextBox)Ui.Field(dlg, "_txtIc")!).Text));
+        Ui.Run(() => { dlg.Close(); return 0; });
     }
 
     static string Teks2(Form f, string label) => Ui.Run(() => ((Control)f.GetType().GetField(label, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f)!).Text);

@@ -51,6 +51,9 @@ public sealed class HasilUkurPasifForm : Form
 		var right = new Panel { Dock = DockStyle.Fill, Padding = new Padding(10) };
 		var icWrap = new Panel { Dock = DockStyle.Top, Height = 30, Padding = new Padding(0, 2, 0, 4) };
 		icWrap.Controls.Add(_cmbIc);
+		var btnPeta = new Button { Text = "PETA BOLA", Dock = DockStyle.Right, Width = 100, ForeColor = Color.White, BackColor = Color.FromArgb(0, 110, 120), FlatStyle = FlatStyle.Flat };
+		btnPeta.Click += (_, _) => BorneoPetaBolaForm.Buka(this, _cmbIc.Text);
+		icWrap.Controls.Add(btnPeta);
 		var lblIc = new Label { Text = "IC / KOMPONEN YANG DIUKUR (satu IC per pengukuran):", Dock = DockStyle.Top, Height = 22, ForeColor = Color.Silver };
 		var btnBaca = new Button { Text = "▶ BACA TABEL PIN DARI BORNEO (BITMAP)", Dock = DockStyle.Top, Height = 30, ForeColor = Color.White, BackColor = Color.FromArgb(0, 110, 120), FlatStyle = FlatStyle.Flat };
 		var btnCatat = new Button
