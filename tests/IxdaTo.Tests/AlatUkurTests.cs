@@ -113,8 +113,13 @@ public class AlatUkurTests : IDisposable
         var warn = F<Panel>(tab, "_warnCard");
         Ui.WaitFor(() => warn.Visible, "kartu BATAS BAWAH");
         Assert.StartsWith("Mode DIODE aktif.", Ui.Run(() => F<Label>(tab, "_warnText").Text));
-        Ui.Click(tab, "LANJUTKAN");
+        // GANTI AMBANG: kedua batas baru tersimpan (ohm 3, dioda 250)
+        Ui.Click(tab, "GANTI AMBANG");
+        var dlg = UsbForm.Dialog<Form>(x => x.Text == "Ganti batas bawah");
+        Ui.Run(() => { var n = dlg.Controls.OfType<NumericUpDown>().ToList(); n[0].Value = 3; n[1].Value = 250; return 0; });
+        Ui.Click(dlg, "Simpan");
         Ui.WaitFor(() => !F<Panel>(tab, "_askOverlay").Visible, "overlay tertutup");
+        Assert.Equal((3.0, 250.0), (AsistenShortSetting.Load().AmbangOhm, AsistenShortSetting.Load().AmbangDiodeMv));
 
         // Ambang di bar asisten tersimpan di pustaka_jalur_setting.json
         Ui.Run(() => F<NumericUpDown>(tab, "_numD").Value = 300);
@@ -131,6 +136,21 @@ public class AlatUkurTests : IDisposable
         Assert.Equal("ASISTEN — terhubung singkat: 0.012 V (DIODE)", Ui.Run(() => F<Label>(tab, "_lblAsistenTitle").Text));
         Ui.Click(tab, "Tutup");
         Ui.WaitFor(() => !card.Visible && !card.Controls.OfType<AsistenJalurForm>().Any(), "panel asisten tertutup");
+    }
+
+    [Fact]
+    public void Buzzer_BacaanDiodaRendah_BunyiBerjedaTanpaMemutarCore()
+    {
+        new AsistenShortSetting { Aktif = false, Suara = false, Buzzer = true, AmbangDiodeMv = 200 }.Save();
+        using var dev = new DeviceStub("--meter \"text=0.012 fn=DIODE auto=0\"");
+        var tab = Open(new DeviceManager(), dev.Host);
+        Connect(tab);
+        Ui.WaitFor(() => F<bool>(tab, "_buzActive"), "buzzer berbunyi");
+        var cpu = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime;
+        Thread.Sleep(2000);
+        // Tiap beep memakan durasinya (80 ms): loop buzzer tidak memutar satu core penuh selama bacaan rendah.
+        var pakai = System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - cpu;
+        Assert.True(F<bool>(tab, "_buzActive") && pakai < TimeSpan.FromMilliseconds(800), "CPU " + pakai.TotalMilliseconds + " ms dalam 2 s");
     }
 
     [Fact]

@@ -168,6 +168,14 @@ public sealed class AlatUkurTab : UserControl
         try { Console.Beep(1800, 140); Console.Beep(1800, 140); } catch { }
     }
 
+    // Di luar Windows Console.Beep(hz, ms) hanya lonceng konsol yang langsung kembali (loop buzzer memutar satu core penuh):
+    // seperti beep narator, di luar Windows lonceng konsol lalu tunggu durasinya.
+    private static void Beep(int hz, int ms)
+    {
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT) Console.Beep(hz, ms);
+        else { Console.Beep(); Thread.Sleep(ms); }
+    }
+
     public AlatUkurTab(DeviceManager deviceManager)
     {
         _deviceManager = deviceManager;
@@ -719,7 +727,7 @@ public sealed class AlatUkurTab : UserControl
             try
             {
                 while (DateTime.Now < _buzUntil && !IsDisposed)
-                    Console.Beep(2600, 80);
+                    Beep(2600, 80);
             }
             catch { }
             finally { _buzActive = false; }
@@ -776,8 +784,8 @@ public sealed class AlatUkurTab : UserControl
             _asSet.AmbangOhm = (double)numO.Value;
             _asSet.AmbangDiodeMv = (double)numD.Value;
             _asSet.Save();
-            if (_numO != null) _numO.Value = (decimal)Math.Clamp(_asSet.AmbangOhm, 0, 1000);
-            if (_numD != null) _numD.Value = (decimal)Math.Clamp(_asSet.AmbangDiodeMv, 0, 3000);
+            if (_numO != null) _numO.Value = numO.Value; // ValueChanged menyimpan ulang: nilai dialog, bukan _asSet yang ikut tertimpa
+            if (_numD != null) _numD.Value = numD.Value;
             Log($"[ASISTEN] ambang diganti — dioda {_asSet.AmbangDiodeMv} mV, ohm {_asSet.AmbangOhm} Ω.");
         }
         CloseWarnCard();
