@@ -432,6 +432,22 @@ public class NotaContextTests
         }
         finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.SelectDevice("", "", ""); }
     }
+
+    [Fact]
+    public void NotaBarUsbAnalyzer_JenisHpKatalog_DitawarkanDanKonteksHpDipakai()
+    {
+        LocalMerkTypeCatalog.UpsertLocal("HP", "Samsung", "Galaxy A12");   // katalog menamai ponsel "HP"
+        // Seperti tab USB ANALYZER jendela utama (HardwareTab, jenisOnly SMARTPHONE + LAPTOP).
+        var form = Ui.Show(() => { var f = new Form { Width = 1300 }; f.Controls.Add(new ZENTATIA_MANAGEMENT.Forms.AmsNotaBar(() => { }, new[] { "SMARTPHONE", "LAPTOP" })); return f; });
+        try
+        {
+            var bar = Ui.Run(() => form.Controls.OfType<ZENTATIA_MANAGEMENT.Forms.AmsNotaBar>().Single());
+            Assert.Contains("HP", Ui.Run(() => ((ComboBox)Ui.Field(bar, "_cmbJenis")!).Items.Cast<object>().ToList()));
+            AmsNota.SelectDevice("HP", "Samsung", "Galaxy A12");   // konteks yang didorong USB ANALYZER sendiri
+            Ui.WaitFor(() => ((Label)Ui.Field(bar, "_lblInfo")!).Text == "DEVICE: HP · Samsung Galaxy A12", "konteks HP dipakai");
+        }
+        finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.SelectDevice("", "", ""); }
+    }
 }
 
 [Collection("MsServis")]

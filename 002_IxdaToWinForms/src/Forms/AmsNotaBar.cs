@@ -207,7 +207,7 @@ public sealed class AmsNotaBar : Panel
     private bool BolehJenis(string jenis) =>
         _jenisOnly is not null
         && !string.IsNullOrWhiteSpace(jenis)
-        && _jenisOnly.Any(k => jenis.Contains(k, StringComparison.OrdinalIgnoreCase));
+        && _jenisOnly.Any(k => ZALDELIA.ProgramServis.OwnerDeviceLines.MatchesJenis(k, jenis));
 
     private void ReloadJenis()
     {
