@@ -105,6 +105,21 @@ public class ServisDbTests
         finally { File.Move(MsDb.FilePath + ".off", MsDb.FilePath); }
         Assert.True(MsServisDb.Available);
     }
+
+    [Fact]
+    public void NotaBar_DbMunculSetelahBarDibuat_DaftarDanLabelTerhubung()
+    {
+        File.Move(MsDb.FilePath, MsDb.FilePath + ".off");
+        ZENTATIA_MANAGEMENT.Forms.AmsNotaBar bar;
+        try { bar = Ui.Run(() => new ZENTATIA_MANAGEMENT.Forms.AmsNotaBar()); }
+        finally { File.Move(MsDb.FilePath + ".off", MsDb.FilePath); }
+        using (bar)
+        {
+            var cmb = (ComboBox)Ui.Field(bar, "_cmb")!;
+            Ui.Run(() => typeof(ComboBox).GetMethod("OnDropDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(cmb, new object[] { EventArgs.Empty }));
+            Assert.Equal((3, "terhubung MS"), Ui.Run(() => (cmb.Items.Count, ((Label)Ui.Field(bar, "_lblState")!).Text)));
+        }
+    }
 }
 
 // Katalog lokal satu berkas: sekoleksi dengan test awan yang juga menulisnya (tarik katalog management).

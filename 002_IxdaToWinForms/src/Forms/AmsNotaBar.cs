@@ -102,7 +102,6 @@ public sealed class AmsNotaBar : Panel
             _btnDetach.Click += (_, _) => onDetach();
             Controls.Add(_btnDetach);
         }
-        _lblState.Text = MsServisDb.Available ? "terhubung MS" : "MS tidak ditemukan";
         BuildDeviceRow();
         Controls.Add(_devRow);
 
@@ -341,6 +340,7 @@ public sealed class AmsNotaBar : Panel
     private void Fill(bool keepSelection)
     {
         var prev = _cmb.SelectedItem as NotaEntry;
+        _lblState.Text = MsServisDb.Available ? "terhubung MS" : "MS tidak ditemukan";
         _sync = true;
         try
         {
