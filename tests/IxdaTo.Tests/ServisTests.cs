@@ -286,6 +286,7 @@ public class ServisCloudTests
 
             Ui.Click(tab, "Hapus Chat");
             Ui.WaitFor(() => Chat() == "[Sistem] Chat dihapus.\n\n", "chat dihapus");
+            Assert.Equal(50, Ui.Run(() => chat.Top));   // kotak chat mulai di bawah header 50 px, baris pertamanya terlihat
 
             AmsAccount.Logout();
             Ui.Run(() => question.Text = "halo");

@@ -52,6 +52,7 @@ public sealed class AiAssistantTab : UserControl
         _rtbChat.ReadOnly = true;
         _rtbChat.BackColor = Color.FromArgb(12, 16, 24);
         Controls.Add(_rtbChat);
+        _rtbChat.BringToFront(); // Fill didock terakhir: di bawah header, tidak tertutup
 
         // ── Input Area ────────────────────────────────
         var pnlInput = new Panel { Dock = DockStyle.Bottom, Height = 80, Padding = new Padding(8), BackColor = Color.FromArgb(24, 28, 38) };
