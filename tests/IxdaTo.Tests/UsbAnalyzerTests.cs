@@ -150,6 +150,23 @@ public class UsbAnalyzerTests
     }
 
     [Fact]
+    public void NotaMerkTypeHurufLain_DipilihDariKatalog()
+    {
+        LocalMerkTypeCatalog.UpsertLocal("SMARTPHONE", "Samsung", "Galaxy A12");
+        var f = UsbForm.Buka();
+        try
+        {
+            var merk = UsbForm.F<ComboBox>(f, "_cmbMerkHp");
+            Ui.WaitFor(() => merk.Items.Contains("Samsung"), "daftar merk jenis ini");
+            // Nota / launcher dengan jenis yang sama, merk/type ditulis huruf besar (README: merk=SAMSUNG).
+            Ui.Run(() => { f.SetCaseContext("N-HURUF", "SAMSUNG", "GALAXY A12"); return 0; });
+            Ui.WaitFor(() => (string?)UsbForm.F<ComboBox>(f, "_cmbTypeHp").SelectedItem == "Galaxy A12", "type dari nota");
+            Assert.Equal("Samsung", Ui.Run(() => merk.SelectedItem));
+        }
+        finally { UsbForm.Tutup(f); }
+    }
+
+    [Fact]
     public void Rekam15Detik_DenganOffsetKalibrasi_TulisFrameCsvMetadata()
     {
         var nota = "REK/" + Guid.NewGuid().ToString("N")[..6];

@@ -471,14 +471,14 @@ namespace ZALDELIA.ProgramServis
 
         private void TryApplyPendingMerkType()
         {
-            if (!string.IsNullOrEmpty(_pendingMerk) && _cmbMerkHp.Items.Contains(_pendingMerk))
+            if (!string.IsNullOrEmpty(_pendingMerk) && _cmbMerkHp.FindStringExact(_pendingMerk) >= 0)
             {
-                _cmbMerkHp.SelectedItem = _pendingMerk;
+                _cmbMerkHp.SelectedIndex = _cmbMerkHp.FindStringExact(_pendingMerk); // huruf besar/kecil nota boleh beda
                 _pendingMerk = "";
             }
-            if (!string.IsNullOrEmpty(_pendingType) && _cmbTypeHp.Items.Contains(_pendingType))
+            if (!string.IsNullOrEmpty(_pendingType) && _cmbTypeHp.FindStringExact(_pendingType) >= 0)
             {
-                _cmbTypeHp.SelectedItem = _pendingType;
+                _cmbTypeHp.SelectedIndex = _cmbTypeHp.FindStringExact(_pendingType);
                 _pendingType = "";
             }
         }

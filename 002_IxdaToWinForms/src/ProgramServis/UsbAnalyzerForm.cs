@@ -569,9 +569,9 @@ public sealed partial class UsbAnalyzerForm : Form
                 else
                     _cmbMerkHp.SelectedIndex = 0;
 
-                if (!string.IsNullOrEmpty(_pendingMerk) && _cmbMerkHp.Items.Contains(_pendingMerk))
+                if (!string.IsNullOrEmpty(_pendingMerk) && _cmbMerkHp.FindStringExact(_pendingMerk) >= 0)
                 {
-                    _cmbMerkHp.SelectedItem = _pendingMerk;
+                    _cmbMerkHp.SelectedIndex = _cmbMerkHp.FindStringExact(_pendingMerk);
                     _pendingMerk = "";
                 }
             }));
@@ -651,9 +651,9 @@ public sealed partial class UsbAnalyzerForm : Form
                 else
                     _cmbTypeHp.SelectedIndex = 0;
 
-                if (!string.IsNullOrEmpty(_pendingType) && _cmbTypeHp.Items.Contains(_pendingType))
+                if (!string.IsNullOrEmpty(_pendingType) && _cmbTypeHp.FindStringExact(_pendingType) >= 0)
                 {
-                    _cmbTypeHp.SelectedItem = _pendingType;
+                    _cmbTypeHp.SelectedIndex = _cmbTypeHp.FindStringExact(_pendingType);
                     _pendingType = "";
                 }
             }));
