@@ -9,8 +9,9 @@
 # `scope signal hz= duty= volt=` - dipakai test/operator untuk mengganti bacaan yang dikirim.
 # Kabel USB (--serial PATH): perintah yang sama lewat pty; PATH menjadi tautan ke pty itu (mis. /dev/ttyUSB9 ->
 # PATH agar SerialPort.GetPortNames melihatnya). Mono butuh stubs/serial/libptyshim.so (LD_PRELOAD) untuk membuka pty.
-# Di sana juga: `scope provision device= dsec= sig=` -> PROV_OK (alat --unprovisioned), `wifi scan` -> SCAN list=,
-# `wifi sta ssid= pass=` -> WIFI ssid= (password kosong = AUTH_FAIL di status).
+# Di sana juga: `scope provision device= dsec= sig=` -> PROV_OK (alat --unprovisioned; pengumuman memakai id itu),
+# `wifi scan` -> SCAN list= (jaringan --wifi), `wifi sta ssid= pass=` -> WIFI ssid=. Mulai: join ke --wifi pertama.
+# `status` -> mode=STA ip= ssid= sta_err= rssi=: join gagal tetap mode STA dengan ip=0.0.0.0 dan sta_err=NO_SSID|AUTH_FAIL.
 import argparse, base64, hashlib, hmac, ipaddress, math, os, socket, socketserver, struct, sys, threading, time
 
 ap = argparse.ArgumentParser(description="Pengganti alat ATLAS (loopback saja)")
@@ -30,12 +31,14 @@ ap.add_argument("--scope-volt", type=float, default=12.0, help="tegangan puncak 
 ap.add_argument("--scope-att", type=float, default=10.0, help="faktor atenuasi probe (3,3 V ADC x att = skala penuh)")
 ap.add_argument("--serial", default="", help="jalur tautan ke pty kabel USB (kosong = tanpa USB)")
 ap.add_argument("--unprovisioned", action="store_true", help="firmware generik tanpa identitas")
+ap.add_argument("--wifi", action="append", default=[], help="jaringan terlihat NAMA:PASSWORD:RSSI (boleh berulang)")
 args = ap.parse_args()
 if not ipaddress.IPv4Address(args.host).is_loopback:
     sys.exit("atlas_device.py: hanya loopback (127.0.0.1) yang diizinkan")
 
+nets = {n: (pw, int(r)) for n, pw, r in (w.rsplit(":", 2) for w in args.wifi or ["TOKO:toko1234:-48"])}
 state = {"install": args.install, "meter": None, "id": None if args.unprovisioned else args.id, "sig": args.sig,
-         "ssid": "TOKO", "sta_err": "-",
+         "ssid": next(iter(nets)), "sta_err": "-",
          "scope": {"hz": args.scope_hz, "duty": args.scope_duty, "volt": args.scope_volt}}
 lock = threading.Lock()
 clients = set()  # koneksi TCP yang menerima aliran METER
@@ -137,13 +140,17 @@ def reply(line):
         if cmd == "scope bindstatus":
             return f"BIND device={dev} install={bound or '(kosong)'} fw={args.fw}"
         if cmd == "status":
-            return f"STATUS mode=STA ip={args.host} ssid={state['ssid']} fw={args.fw} sta_err={state['sta_err']} rssi=-50"
+            ip = args.host if state["sta_err"] == "-" else "0.0.0.0"
+            rssi = nets.get(state["ssid"], ("", 0))[1]
+            return f"STATUS mode=STA ip={ip} ssid={state['ssid']} fw={args.fw} sta_err={state['sta_err']} rssi={rssi}"
         if cmd == "wifi scan":
-            return f"SCAN n=1 list=-48,6,02:00:00:00:00:01,{state['ssid'].encode().hex().upper()}"
+            return f"SCAN n={len(nets)} list=" + ";".join(f"{r},{(1, 6, 11)[i % 3]},02:00:00:00:00:{i + 1:02X},{n.encode().hex().upper()}"
+                                                         for i, (n, (_, r)) in enumerate(nets.items()))
         if cmd == "wifi sta":
-            state["sta_err"] = "AUTH_FAIL" if not kv.get("pass") else "-"
-            state["ssid"] = kv.get("ssid", state["ssid"]) if kv.get("pass") else state["ssid"]
-            return f"WIFI ssid={kv.get('ssid', '')}"
+            state["ssid"] = kv.get("ssid", "")
+            net = nets.get(state["ssid"])
+            state["sta_err"] = "NO_SSID" if net is None else "-" if kv.get("pass", "") == net[0] else "AUTH_FAIL"
+            return f"WIFI ssid={state['ssid']}"
         if cmd == "scope capture":
             try:
                 sr, n = int(kv.get("sr", "0")), int(kv.get("n", "0"))
@@ -208,10 +215,11 @@ def announce():
     with socket.socket(socket.AF_INET, socket.SOCK_DGRAM) as s:
         while True:
             with lock:
-                bound = state["install"]
-            sig = hmac16(state["sig"], f"{args.id}|{bound}")
-            msg = f"ANNOUNCE device={args.id} port={args.port} install={bound} sig={sig} name={name} fw={args.fw}"
-            s.sendto(msg.encode(), (args.host, args.announce_port))
+                bound, dev, secret = state["install"], state["id"], state["sig"]
+            if dev:  # tanpa identitas tidak ada yang diumumkan
+                sig = hmac16(secret, f"{dev}|{bound}")
+                msg = f"ANNOUNCE device={dev} port={args.port} install={bound} sig={sig} name={name} fw={args.fw}"
+                s.sendto(msg.encode(), (args.host, args.announce_port))
             time.sleep(1)
 
 

@@ -162,6 +162,44 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void AturWifiAlatUsb_PasswordSalah_DilaporkanGagal()
+    {
+        File.Delete(PortUsb);
+        using (var ln = System.Diagnostics.Process.Start("ln", "-s /tmp/atlas-ttyUSB9 " + PortUsb)!) { ln.WaitForExit(); Assert.Equal(0, ln.ExitCode); }
+        var f = Utama();
+        var id = "ATL-WIFI" + new Random().Next(100, 999);
+        DeviceKeyStore.Save(id, "sig-wifi", null);
+        var install = Ui.Run(() => ((IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!).InstallId);
+        // Sudah terikat ke PC ini: scan port hanya membuktikannya, lalu tidak mengirim perintah lagi ke port.
+        var (dev, _) = Stub.Python("stubs/device/atlas_device.py",
+            $"--id {id} --sig sig-wifi --install {install} --port 0 --announce-port 0 --serial /tmp/atlas-ttyUSB9 --wifi TOKO:benar123:-48", "DEVICE ");
+        try
+        {
+            Ui.WaitFor(() => ((TextBox)Ui.Field(f, "_txtDevices")!).Text.Contains(id), "alat terbukti lewat USB", 30000);
+            Ui.Run(() => Tabs(f).SelectedIndex = 13);
+            Ui.Click(f, "ATUR WIFI ALAT (USB)");
+            if (FirmwareFlashService.ListPorts().Length > 1)
+            {
+                var pilih = UsbForm.Dialog<Form>(d => d.Text == "Pilih Port Alat");
+                Ui.Run(() => pilih.Controls.OfType<ComboBox>().Single().SelectedItem = PortUsb);
+                Ui.Click(pilih, "Lanjut");
+            }
+            var wifi = UsbForm.Dialog<Form>(d => d.Text == "WiFi Toko");
+            Ui.Run(() => wifi.Controls.OfType<TextBox>().Single().Text = "salah");
+            Ui.Click(wifi, "Sambungkan");
+            var lagi = UsbForm.Dialog<Form>(d => d != wifi && d.Text == "WiFi Toko"
+                && d.Controls.OfType<Label>().Any(l => l.Text.StartsWith("Percobaan 1 gagal: Password WiFi salah (ditolak router) (sinyal -48 dBm)")));
+            Ui.Click(lagi, "Lewati");
+            Ui.WaitFor(() => ((TextBox)Ui.Field(f, "_txtWifi")!).Text.StartsWith("Alat belum join WiFi toko"), "dilaporkan gagal");
+        }
+        finally
+        {
+            dev.Kill();
+            File.Delete(PortUsb);
+        }
+    }
+
+    [Fact]
     public void ModusAlat_ArgumenLauncher_TanpaLisensiDitolak_JendelaAlatMemakaiKonteks()
     {
         Ui.Post(() => Program.BukaJendela(new[] { "alat-ukur", "nota=N-ALAT1", "merk=SAMSUNG", "type=A105F", "syarat=PMIC", "pasif", "soc=SDM450" }));

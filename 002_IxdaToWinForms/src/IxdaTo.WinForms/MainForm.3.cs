@@ -222,8 +222,8 @@ public partial class MainForm : Form
                             if (_btnWifiUse != null) _btnWifiUse.Enabled = true;
                             WifiNet.AmsDeviceConfig.SaveMeterHost(_wifiFoundHost);
                             _alatUkur?.SetMeterHost(_wifiFoundHost);
+                            return true;   // mode=STA tanpa IP = join belum jadi / gagal: baca sta_err
                         }
-                        return true;
                     }
                     var err = Core.FwVersion.KeyValue(st, "sta_err");
                     if (!string.IsNullOrEmpty(err) && err != "-")
