@@ -105,6 +105,21 @@ public class ServisDbTests
         finally { File.Move(MsDb.FilePath + ".off", MsDb.FilePath); }
         Assert.True(MsServisDb.Available);
     }
+
+    [Fact]
+    public void NotaBar_DbMunculSetelahBarDibuat_DaftarDanLabelTerhubung()
+    {
+        File.Move(MsDb.FilePath, MsDb.FilePath + ".off");
+        ZENTATIA_MANAGEMENT.Forms.AmsNotaBar bar;
+        try { bar = Ui.Run(() => new ZENTATIA_MANAGEMENT.Forms.AmsNotaBar()); }
+        finally { File.Move(MsDb.FilePath + ".off", MsDb.FilePath); }
+        using (bar)
+        {
+            var cmb = (ComboBox)Ui.Field(bar, "_cmb")!;
+            Ui.Run(() => typeof(ComboBox).GetMethod("OnDropDown", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(cmb, new object[] { EventArgs.Empty }));
+            Assert.Equal((3, "terhubung MS"), Ui.Run(() => (cmb.Items.Count, ((Label)Ui.Field(bar, "_lblState")!).Text)));
+        }
+    }
 }
 
 // Katalog lokal satu berkas: sekoleksi dengan test awan yang juga menulisnya (tarik katalog management).
@@ -271,6 +286,7 @@ public class ServisCloudTests
 
             Ui.Click(tab, "Hapus Chat");
             Ui.WaitFor(() => Chat() == "[Sistem] Chat dihapus.\n\n", "chat dihapus");
+            Assert.Equal(50, Ui.Run(() => chat.Top));   // kotak chat mulai di bawah header 50 px, baris pertamanya terlihat
 
             AmsAccount.Logout();
             Ui.Run(() => question.Text = "halo");
@@ -429,6 +445,22 @@ public class NotaContextTests
             Ui.Run(() => cJenis.SelectedItem = jenis + "2");   // ganti jenis: MERK/TYPE jenis lama dikosongkan
             Assert.Equal((jenis + "2", "", "", "MENYALA"), Dev(AmsNota.ManualDevice));
             Ui.WaitFor(() => cMerk.Items.Cast<string>().SequenceEqual(new[] { "Asus" }), "daftar MERK");
+        }
+        finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.SelectDevice("", "", ""); }
+    }
+
+    [Fact]
+    public void NotaBarUsbAnalyzer_JenisHpKatalog_DitawarkanDanKonteksHpDipakai()
+    {
+        LocalMerkTypeCatalog.UpsertLocal("HP", "Samsung", "Galaxy A12");   // katalog menamai ponsel "HP"
+        // Seperti tab USB ANALYZER jendela utama (HardwareTab, jenisOnly SMARTPHONE + LAPTOP).
+        var form = Ui.Show(() => { var f = new Form { Width = 1300 }; f.Controls.Add(new ZENTATIA_MANAGEMENT.Forms.AmsNotaBar(() => { }, new[] { "SMARTPHONE", "LAPTOP" })); return f; });
+        try
+        {
+            var bar = Ui.Run(() => form.Controls.OfType<ZENTATIA_MANAGEMENT.Forms.AmsNotaBar>().Single());
+            Assert.Contains("HP", Ui.Run(() => ((ComboBox)Ui.Field(bar, "_cmbJenis")!).Items.Cast<object>().ToList()));
+            AmsNota.SelectDevice("HP", "Samsung", "Galaxy A12");   // konteks yang didorong USB ANALYZER sendiri
+            Ui.WaitFor(() => ((Label)Ui.Field(bar, "_lblInfo")!).Text == "DEVICE: HP · Samsung Galaxy A12", "konteks HP dipakai");
         }
         finally { Ui.Run(() => { form.Close(); return 0; }); AmsNota.SelectDevice("", "", ""); }
     }

@@ -102,7 +102,6 @@ public sealed class AmsNotaBar : Panel
             _btnDetach.Click += (_, _) => onDetach();
             Controls.Add(_btnDetach);
         }
-        _lblState.Text = MsServisDb.Available ? "terhubung MS" : "MS tidak ditemukan";
         BuildDeviceRow();
         Controls.Add(_devRow);
 
@@ -207,7 +206,7 @@ public sealed class AmsNotaBar : Panel
     private bool BolehJenis(string jenis) =>
         _jenisOnly is not null
         && !string.IsNullOrWhiteSpace(jenis)
-        && _jenisOnly.Any(k => jenis.Contains(k, StringComparison.OrdinalIgnoreCase));
+        && _jenisOnly.Any(k => ZALDELIA.ProgramServis.OwnerDeviceLines.MatchesJenis(k, jenis));
 
     private void ReloadJenis()
     {
@@ -341,6 +340,7 @@ public sealed class AmsNotaBar : Panel
     private void Fill(bool keepSelection)
     {
         var prev = _cmb.SelectedItem as NotaEntry;
+        _lblState.Text = MsServisDb.Available ? "terhubung MS" : "MS tidak ditemukan";
         _sync = true;
         try
         {
