@@ -32,8 +32,10 @@ public class MainFormTests : IDisposable
 
     public void Dispose()
     {
-        if (_utama == null) return;
-        var f = _utama;
+        if (_utama != null) Tutup(_utama);
+    }
+
+    internal static void Tutup(MainForm f) =>
         Ui.Run(() =>
         {
             // Form tertanam (PSU, USB ANALYZER, REKAM VIDEO) melepas port/kamera saat ditutup.
@@ -45,7 +47,6 @@ public class MainFormTests : IDisposable
             f.Dispose();
             return 0;
         });
-    }
 
     /// <summary>Konteks launcher kembali ke awal proses (statis, dibaca form lain).</summary>
     static void KosongkanKonteks()
@@ -55,8 +56,8 @@ public class MainFormTests : IDisposable
         AmsToolContext.SyaratPasif = false;
     }
 
-    static string Status(MainForm f) => Ui.Run(() => ((Label)Ui.Field(f, "_statusLabel")!).Text);
-    static TabControl Tabs(MainForm f) => (TabControl)Ui.Field(f, "_tabs")!;
+    internal static string Status(MainForm f) => Ui.Run(() => ((Label)Ui.Field(f, "_statusLabel")!).Text);
+    internal static TabControl Tabs(MainForm f) => (TabControl)Ui.Field(f, "_tabs")!;
 
     /// <summary>Overlay TERKUNCI tampil di tiap tab hardware (Visible hanya benar untuk tab yang sedang dipilih).</summary>
     static bool TerkunciSemua(MainForm f) => Ui.Run(() =>
@@ -127,6 +128,34 @@ public class MainFormTests : IDisposable
         Ui.Click(sbr, "KEMBALIKAN KE TAB");
         Ui.WaitFor(() => isi.Parent == sbr, "SBR kembali");
         Ui.Run(() => { AmsNota.Select(""); return 0; });
+    }
+
+    /// <summary>Menu tarik-turun yang sedang tampil (Mono mencatat setiap ToolStrip di ToolStripManager).</summary>
+    static ContextMenuStrip? MenuTampil() => Ui.Run(() => ((List<WeakReference>)typeof(ToolStripManager)
+        .GetField("toolstrips", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!)
+        .Select(w => w.Target).OfType<ContextMenuStrip>().LastOrDefault(m => m.Visible));
+
+    [Fact]
+    public void TanpaLisensiDanSaatKunci_SplitDanJendelaTerpisahTidakMembukaTabHardware()
+    {
+        var f = Utama();
+        // SBR dilepas; "SPLIT L/R ▾" di jendelanya tidak menawarkan tab hardware yang terkunci.
+        Ui.Run(() => Tabs(f).SelectedIndex = 11);
+        Ui.Click(f, "⧉ LEPAS");
+        var sbr = (Form)null!;
+        Ui.WaitFor(() => (sbr = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "AMS — SBR")!) != null, "jendela SBR");
+        Ui.Click(sbr, "⫶ SPLIT L/R ▾");
+        Ui.WaitFor(() => MenuTampil() != null, "menu split");
+        Assert.Equal(new[] { "(tidak ada tab lain yang bisa digabung)" }, Ui.Run(() => MenuTampil()!.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray()));
+        Ui.Run(() => { MenuTampil()!.Close(); return 0; });
+
+        // KUNCI: hanya BUKA yang bekerja — SPLIT L/R lalu ⇄ TUKAR tidak membuat panel baru, jendela SBR ikut terkunci.
+        Ui.Click(f, "KUNCI");
+        Ui.WaitFor(() => Ui.Field(f, "_lockScreen") != null, "layar kunci");
+        Ui.Click(f, "SPLIT L/R");
+        Ui.Click(f, "⇄ TUKAR");
+        Assert.Null(Ui.Field(f, "_tabsRight"));
+        Assert.False(Ui.Run(() => sbr.Enabled));
     }
 
     [Fact]

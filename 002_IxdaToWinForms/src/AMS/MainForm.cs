@@ -94,8 +94,8 @@ public partial class MainForm : Form
         _lockScreen.Resize += (_, _) => { card.Left = Math.Max(0, (_lockScreen.ClientSize.Width - card.Width) / 2); card.Top = Math.Max(0, (_lockScreen.ClientSize.Height - card.Height) / 2); };
         Controls.Add(_lockScreen);
         _lockScreen.BringToFront();
-        _tabs.Enabled = false;
-        _statusLabel.Enabled = false;
+        foreach (Control c in Controls) c.Enabled = c == _lockScreen;   // tab/split, strip atas (SPLIT, TUKAR, SANDI), status: hanya BUKA
+        foreach (var ff in _floatCtx.Keys) ff.Enabled = false;          // jendela tab terpisah ikut terkunci
         _lockPass.Focus();
     }
     private async Task TryUnlockAsync()
@@ -117,8 +117,8 @@ public partial class MainForm : Form
             AmsNotify.Show(this, "Sandi/password salah.", "Terkunci", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        _tabs.Enabled = true;
-        _statusLabel.Enabled = true;
+        foreach (Control c in Controls) c.Enabled = true;
+        foreach (var ff in _floatCtx.Keys) ff.Enabled = true;
         if (_lockScreen != null)
         {
             Controls.Remove(_lockScreen);

@@ -194,6 +194,7 @@ public partial class MainForm : Form
         foreach (var t in _hwTabRefs)
         {
             if (t.Holder.Parent == split.Panel1 || t.Holder.Parent == split.Panel2) continue;
+            if (!_gate.IsUnlocked && _lockOverlays.Any(o => o.Parent == t.Page)) continue;   // tab hardware terkunci tidak bisa ditarik ke split
             anyDetached = true;
             var detached = _floatTabs.TryGetValue(t.Holder, out var ff) && !ff.IsDisposed;
             var item = new ToolStripMenuItem(t.Title + (detached ? "  (terlepas)" : ""));
@@ -204,7 +205,7 @@ public partial class MainForm : Form
                 PullTabIntoSplit(floatForm, split, btnPlus, title, false));
             menu.Items.Add(item);
         }
-        if (!anyDetached && leftHolder == null)
+        if (!anyDetached && rightHolder == null)
             menu.Items.Add("(tidak ada tab lain yang bisa digabung)").Enabled = false;
         var parent = anchor as Control ?? btnPlus;
         menu.Show(parent, new Point(0, parent.Height));
@@ -382,6 +383,8 @@ public partial class MainForm : Form
     private void ApplyGate(bool unlocked)
     {
         foreach (var o in _lockOverlays) o.Visible = !unlocked;
+        // Terkunci lagi: jendela terpisah yang memuat tab hardware ditutup, tabnya kembali ke bawah overlay.
+        if (!unlocked) foreach (var t in _hwTabRefs) if (_lockOverlays.Any(o => o.Parent == t.Page) && _floatTabs.TryGetValue(t.Holder, out var ff)) ff.Close();
         _statusLabel.Text = unlocked
             ? "Alat ATLAS terdeteksi — fitur hardware aktif."
             : "Siap. Menunggu alat ukur ATLAS di LAN...";
