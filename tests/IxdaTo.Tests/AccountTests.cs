@@ -117,20 +117,23 @@ public class AccountTests
     public void SandiForm_SetTwiceMin4_VerifyThreeTriesThenAbort()
     {
         var installId = Guid.NewGuid().ToString();
-        var set = Ui.Show(() => new SandiForm(SandiForm.Mode.Set, installId));
+        var set = Ui.Run(() => new SandiForm(SandiForm.Mode.Set, installId));
+        Ui.Post(() => set.ShowDialog());   // modal seperti tombol SANDI
+        Ui.WaitFor(() => set.Visible, "dialog sandi");
         var pass = (TextBox)Ui.Field(set, "_pass")!;
         var pass2 = (TextBox)Ui.Field(set, "_pass2")!;
         Ui.Run(() => { pass.Text = "abc"; pass2.Text = "abc"; return 0; });
         Ui.Click(set, "SIMPAN");
         Assert.Contains("Sandi minimal 4 karakter.", Ui.AnswerNotify());
+        Assert.True(Ui.Run(() => set.Visible));   // ditolak → dialog tetap terbuka
         Ui.Run(() => { pass.Text = "kunci99"; pass2.Text = "kunci98"; return 0; });
         Ui.Click(set, "SIMPAN");
         Assert.Contains("Konfirmasi sandi tidak sama.", Ui.AnswerNotify());
         Assert.False(AmsAccount.HasSandi(installId));
         Ui.Run(() => { pass.Text = "kunci99"; pass2.Text = "kunci99"; return 0; });
         Ui.Click(set, "SIMPAN");
-        Ui.WaitFor(() => AmsAccount.HasSandi(installId), "sandi tersimpan");
-        Ui.Run(() => { set.Close(); return 0; });
+        Ui.WaitFor(() => !set.Visible, "sandi tersimpan");
+        Assert.Equal(DialogResult.OK, Ui.Run(() => set.DialogResult));
         Assert.True(AmsAccount.VerifySandi(installId, "kunci99"));
 
         var verify = Ui.Show(() => new SandiForm(SandiForm.Mode.Verify, installId));

@@ -33,7 +33,7 @@ public sealed class SandiForm : Form
             _pass2.UseSystemPasswordChar = true;
             Controls.Add(lblP2); Controls.Add(_pass2);
         }
-        var ok = new Button { Text = _mode == Mode.Verify ? "BUKA" : "SIMPAN", DialogResult = DialogResult.OK, Left = 150, Top = ClientSize.Height - 42, Width = 90 };
+        var ok = new Button { Text = _mode == Mode.Verify ? "BUKA" : "SIMPAN", Left = 150, Top = ClientSize.Height - 42, Width = 90 };
         ok.Click += OnOk;
         var cancel = new Button { Text = _mode == Mode.Verify ? "Keluar" : "Batal", DialogResult = DialogResult.Cancel, Left = 250, Top = ClientSize.Height - 42, Width = 90 };
         Controls.Add(lbl); Controls.Add(lblP); Controls.Add(_pass); Controls.Add(ok); Controls.Add(cancel);
@@ -60,6 +60,7 @@ public sealed class SandiForm : Form
                     AmsNotify.Show(this, $"Sandi salah. Sisa percobaan: {AttemptsLeft}×", "Sandi", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
+            else DialogResult = DialogResult.OK;   // OK hanya bila benar: Mono menutup dialog modal begitu DialogResult diisi
             return;
         }
         // Set / Recover: validasi lalu simpan.
@@ -77,5 +78,6 @@ public sealed class SandiForm : Form
             return;
         }
         AmsAccount.SaveSandi(_installId, _pass.Text);
+        DialogResult = DialogResult.OK;
     }
 }
