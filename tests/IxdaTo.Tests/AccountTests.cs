@@ -68,18 +68,74 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task LoginDialog_WrongPasswordRefused_BukaTerbatasGivesLimitedMode()
+    public async Task LoginDialog_WrongPasswordRefused_BukaTerbatasAtOtpStepKeepsNoSession()
     {
         var email = NewEmail();
         await AmsAccount.SignUpAsync(email, "benar123");
+        await _cloud.GetAsync("/stub/verify?email=" + email);
+        await AmsAccount.ActivateAmsAccountAsync();
+        AmsAccount.Logout();
         var form = Ui.Show(() => new AmsLoginForm(email, Guid.NewGuid().ToString()));
         var status = (Label)Ui.Field(form, "_lblStatus")!;
-        Ui.Run(() => { ((TextBox)Ui.Field(form, "_txtPass")!).Text = "salah999"; return 0; });
+        var pass = (TextBox)Ui.Field(form, "_txtPass")!;
+        Ui.Run(() => { pass.Text = "salah999"; return 0; });
         Ui.Click(form, "LOGIN");
         Ui.WaitFor(() => status.Text == "Email atau password salah.", "password salah");
+        Ui.Run(() => { pass.Text = "benar123"; return 0; });
+        Ui.Click(form, "LOGIN");
+        Ui.WaitFor(() => ((TextBox)Ui.Field(form, "_txtOtp")!).Visible, "tahap OTP");
         Ui.Click(form, "Buka Terbatas");
         Ui.WaitFor(() => form.IsDisposed || !form.Visible, "dialog ditutup");
         Assert.Equal(DialogResult.Ignore, Ui.Run(() => form.DialogResult));
+        // Login yang dibatalkan (di tahap OTP) tidak meninggalkan sesi tersimpan.
+        Assert.False(AmsAccount.LoggedIn);
+        Assert.False(await AmsAccount.TryRestoreAsync());
+    }
+
+    [Fact]
+    public async Task Mulai_SesiTersimpanDenganSandi_SalahSekaliTetapTerbuka_CekUlangMenyebutPenolakanServer()
+    {
+        // Login + OTP untuk Install ID PC ini, lalu sandi pemilik; berkas install dikembalikan sesudahnya.
+        var install = IxdaTo.Core.InstallIdentity.InstallId;
+        var berkas = Path.Combine(ZENTATIA_MANAGEMENT.AppDataPaths.Root, "ams_install.json");
+        var isiLama = File.Exists(berkas) ? File.ReadAllText(berkas) : null;
+        var email = NewEmail();
+        await AmsAccount.SignUpAsync(email, "benar123");
+        await _cloud.GetAsync("/stub/verify?email=" + email);
+        await AmsAccount.ActivateAmsAccountAsync();
+        await AmsAccount.RequestOtpAsync(email, install);
+        await AmsAccount.VerifyOtpAsync(email, install, await OtpFor(email));
+        AmsAccount.SaveSandi(install, "4321");
+        var f = (MainForm)Ui.Run(() => Program.BukaJendela(Array.Empty<string>())!);
+        try
+        {
+            var teks = new List<string>();
+            Ui.Run(() => { var l = (Label)Ui.Field(f, "_statusLabel")!; l.TextChanged += (_, _) => teks.Add(l.Text); return 0; });
+            Ui.Post(() => f.Show());
+            // Sesi tersimpan pun meminta sandi; satu sandi salah tidak menutup AMS.
+            var sandi = (Form)null!;
+            Ui.WaitFor(() => (sandi = Application.OpenForms.OfType<SandiForm>().FirstOrDefault(x => x.Visible)!) != null, "sandi diminta");
+            var pass = (TextBox)Ui.Field(sandi, "_pass")!;
+            Ui.Run(() => pass.Text = "1111");
+            Ui.Click(sandi, "BUKA");
+            Assert.Contains("Sisa percobaan: 2×", Ui.AnswerNotify());
+            Assert.True(Ui.Run(() => sandi.Visible));
+            Ui.Run(() => pass.Text = "4321");
+            Ui.Click(sandi, "BUKA");
+            Ui.WaitFor(() => teks.Contains($"Login sebagai {email}."), "sesi tersimpan dipakai");
+
+            // CEK ULANG sesudah login + OTP menyebut alasan penolakan server lisensi.
+            var overlay = (List<Panel>)Ui.Field(f, "_lockOverlays")!;
+            Ui.Run(() => MainFormTests.Tabs(f).SelectedIndex = 4);
+            Ui.Click(overlay[4], "CEK ULANG");
+            Ui.WaitFor(() => teks.Contains("Masih terkunci: Lisensi ditolak: server lisensi pengganti tidak menerbitkan token."), "alasan server");
+        }
+        finally
+        {
+            MainFormTests.Tutup(f);
+            AmsAccount.Logout();
+            if (isiLama == null) File.Delete(berkas); else File.WriteAllText(berkas, isiLama);
+        }
     }
 
     [Fact]

@@ -273,7 +273,9 @@ public partial class MainForm : Form
         ApplyGate(_gate.IsUnlocked);
         if (!_gate.IsUnlocked)
             _statusLabel.Text = _gate.License == null
-                ? "Masih terkunci: token aktivasi belum ada/kedaluwarsa — login online + OTP."
+                ? (AmsAccount.LoggedIn && AmsAccount.IsActivated(_gate.InstallId) && AmsAccount.LicenseRefusal is { } alasan
+                    ? "Masih terkunci: " + alasan   // sudah login + OTP: alasan dari server lisensi
+                    : "Masih terkunci: token aktivasi belum ada/kedaluwarsa — login online + OTP.")
                 : "Masih terkunci: alat ATLAS milik akun ini belum terdeteksi (USB/WiFi).";
     }
     /// <summary>Muat ulang lisensi (lokal; server jika sempat) + kunci per alat.

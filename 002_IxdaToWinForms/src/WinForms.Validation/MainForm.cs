@@ -85,6 +85,12 @@ public partial class MainForm : Form
     {
         var installId = _hub.Options.InstallId;
         var activatedEmail = AmsAccount.StoredActivationEmail(installId);
+        if (AmsAccount.HasSandi(installId))
+        {
+            // Sandi pemilik diminta setiap AMS dibuka (sesi tersimpan, offline, atau dialog login).
+            using var vf = new SandiForm(SandiForm.Mode.Verify, installId);
+            if (vf.ShowDialog(this) != DialogResult.OK) { Close(); return; }       // sandi gagal → keluar
+        }
         // 1. Sesi login → status dari server.
         if (await AmsAccount.TryRestoreAsync())   // otomatis refresh sesi yang kedaluwarsa (tanpa klik LOG IN)
         {
@@ -123,13 +129,7 @@ public partial class MainForm : Form
                 await RefreshLicenseAndKeysAsync();
                 VerifyDevicesWithEmailAsync();                                            // langsung dapat status
                 _statusLabel.Text = $"Aktivasi OK — {AmsAccount.Email}. Flash firmware ke perangkat untuk mulai pengukuran.";
-                if (AmsAccount.HasSandi(installId))
-                {
-                    // Sandi sudah ada → verifikasi dulu sebelum pakai aplikasi.
-                    using var vf = new SandiForm(SandiForm.Mode.Verify, installId);
-                    if (vf.ShowDialog(this) != DialogResult.OK) { Close(); return; }       // sandi gagal → keluar
-                }
-                else if (AmsNotify.Show(this,
+                if (!AmsAccount.HasSandi(installId) && AmsNotify.Show(this,
                          "Atur sandi keamanan pemilik sekarang?\n\nSandi ini diminta setiap AMS dibuka — melindungi alat\nkalau ada yang mencoba memakai tanpa izin Anda.",
                          "Sandi Keamanan", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {

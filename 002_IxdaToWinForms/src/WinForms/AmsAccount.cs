@@ -202,9 +202,13 @@ public static class AmsAccount
             ? AmsLicenseToken.Verify(token, installId, email, DateTimeOffset.UtcNow)
             : null;
 
+    /// <summary>Alasan penolakan server pada RefreshLicenseAsync terakhir (null bila tidak ditolak).</summary>
+    public static string? LicenseRefusal { get; private set; }
+
     /// <summary>Ambil token lisensi baru dari server; disimpan hanya bila sah. Gagal → null.</summary>
     public static async Task<AmsLicense?> RefreshLicenseAsync(string installId)
     {
+        LicenseRefusal = null;
         try
         {
             var r = await CallAsync<JsonElement>(HttpMethod.Post, "/license", new { installId });
@@ -213,7 +217,7 @@ public static class AmsAccount
             if (lic != null) UpdateInstall(installId, st => st.LicenseToken = token);
             return lic;
         }
-        catch { return null; }
+        catch (Exception ex) { LicenseRefusal = ex.Message; return null; }
     }
 
     // ---- Alat ---------------------------------------------------------------

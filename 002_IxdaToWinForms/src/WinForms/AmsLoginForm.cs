@@ -126,6 +126,7 @@ public sealed class AmsLoginForm : Form
 
         Controls.Add(root);
         AcceptButton = _btnLogin;
+        FormClosed += (_, _) => { if (DialogResult != DialogResult.OK) AmsAccount.Logout(); };   // login yang dibatalkan tidak menyimpan sesi
     }
 
     private void ShowOtpStage()
