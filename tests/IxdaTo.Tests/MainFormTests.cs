@@ -159,7 +159,7 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void ScanUsb_AlatPengganti_DibuktikanLaluDiikat()
+    public void ScanUsb_AlatPengganti_DibuktikanLaluDiikat_AlatLainDiPortItuMenggantikanBuktinya()
     {
         // Port USB alat pengganti hanya selama test ini (DETEKSI HP di USB ANALYZER memindai port yang sama).
         File.Delete(PortUsb);
@@ -172,8 +172,8 @@ public class MainFormTests : IDisposable
             var f = Utama();
             var devices = (TextBox)Ui.Field(f, "_txtDevices")!;
             Ui.WaitFor(() => devices.Text.Contains(PortUsb + "  via USB  alat ATLAS (ALAT UKUR)"), "port USB terdeteksi", 30000);
-            Ui.WaitFor(() => devices.Text.Contains(id) && devices.Text.Contains(id + "  :0  BELUM TERIKAT"), "alat terbukti lewat USB", 30000);
-            // Alat yang belum terikat diikat ke Install ID PC ini.
+            // Alat yang belum terikat diikat ke Install ID PC ini; panel langsung menyebutnya terikat.
+            Ui.WaitFor(() => devices.Text.Contains(id + "  :0  TERIKAT — MENUNGGU VERIFIKASI EMAIL"), "alat terbukti lalu terikat lewat USB", 30000);
             var install = Ui.Run(() => ((IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!).InstallId);
             // Perintah ikat dari scan bisa masih berjalan (jawaban BIND_OK-nya terbaca probe ini): tanya sampai terikat.
             var status = "";
@@ -182,6 +182,18 @@ public class MainFormTests : IDisposable
             Assert.Equal($"BIND device={id} install={install} fw=2.2.0", status);
             // Tanpa lisensi + login, alat yang terbukti pun tidak membuka tab hardware.
             Assert.True(TerkunciSemua(f));
+
+            // Alat lain di port yang sama (Scan Ulang): bukti alat pertama tidak berlaku lagi; port hilang → tidak ada bukti USB.
+            dev.Kill(); dev.WaitForExit();
+            DeviceKeyStore.Save(id + "B", "sig-usb-test", null);
+            (dev, _) = Stub.Python("stubs/device/atlas_device.py", $"--id {id}B --sig sig-usb-test --port 0 --announce-port 0 --serial /tmp/atlas-ttyUSB9", "DEVICE ");
+            Ui.Run(() => Tabs(f).SelectedIndex = 13);
+            Ui.Click(f, "Scan Ulang");
+            Ui.WaitFor(() => devices.Text.Contains(id + "B  :0  TERIKAT"), "alat kedua terbukti lewat USB", 30000);
+            var gate = (IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!;
+            Assert.DoesNotContain(gate.Devices, d => d.DeviceId == id);
+            File.Delete(PortUsb);
+            Ui.WaitFor(() => !gate.Devices.Any(d => d.UsbVerified), "port hilang", 15000);
         }
         finally
         {

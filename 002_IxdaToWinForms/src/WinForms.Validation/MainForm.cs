@@ -311,8 +311,9 @@ public partial class MainForm : Form
             _gate.SetUsbVerified(id, inst, true);
             await EnsureOwnershipAsync(id);
             // Alat belum terikat ke install mana pun → ikat ke install ini.
-            if (string.IsNullOrEmpty(inst))
-                await FirmwareFlashService.SendCommandAsync(port, "scope bind install=" + _gate.InstallId, "BIND_OK", 4000);
+            if (string.IsNullOrEmpty(inst)
+                && await FirmwareFlashService.SendCommandAsync(port, "scope bind install=" + _gate.InstallId, "BIND_OK", 4000) != null)
+                _gate.SetUsbVerified(id, _gate.InstallId, true);   // BIND_OK → panel perangkat langsung TERIKAT
             await VerifyDevicesWithEmailAsync();
         }
         catch { }
@@ -370,6 +371,9 @@ public partial class MainForm : Form
                     _usbTrack.Remove(p);
                     _portRetries.Remove(p);
                     UsbPortHistory.Record(p, line);
+                    // Bukti USB milik alat yang kini menjawab di port ini: alat sebelumnya di port yang sama tidak terbukti lagi.
+                    if (_usbDevices.TryGetValue(p, out var lama) && lama != IxdaTo.Core.FwVersion.KeyValue(line, "device"))
+                    { _gate.SetUsbVerified(lama, "", false); _usbDevices.Remove(p); }
                     UsbScanLog.Line($"{p} BIND device={IxdaTo.Core.FwVersion.KeyValue(line, "device")} fw={IxdaTo.Core.FwVersion.FromStatusLine(line)} chip={track?.Chip ?? "-"}");
                     BeginInvoke(() => { UserControl? h; if (HardwareTabForPort(p, out h)) SetDetectedPort(h, p); });
                     if (line.Contains("UNPROVISIONED", StringComparison.OrdinalIgnoreCase))
