@@ -38,8 +38,9 @@ public class MainFormTests : IDisposable
     internal static void Tutup(MainForm f) =>
         Ui.Run(() =>
         {
-            // Form tertanam (PSU, USB ANALYZER, REKAM VIDEO) melepas port/kamera saat ditutup.
-            foreach (var t in f.Controls.Cast<Control>().SelectMany(Semua).OfType<Form>().ToList()) t.Close();
+            // Form tertanam (PSU, POWER SEQUENCE, USB ANALYZER, REKAM VIDEO) melepas port/kamera saat ditutup; di tab yang
+            // belum pernah tampil Mono baru memanggil FormClosed bila handle-nya sudah dibuat (POWER SEQUENCE memegang UDP 8888).
+            foreach (var t in f.Controls.Cast<Control>().SelectMany(Semua).OfType<Form>().ToList()) { _ = t.Handle; t.Close(); }
             typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
                 .Invoke(f, new object[] { new FormClosingEventArgs(CloseReason.UserClosing, false) });
             foreach (var x in Application.OpenForms.Cast<Form>().Where(x => x.Text.StartsWith("AMS — ")).ToList()) x.Dispose();
