@@ -32,12 +32,15 @@ public class MainFormTests : IDisposable
 
     public void Dispose()
     {
-        if (_utama == null) return;
-        var f = _utama;
+        if (_utama != null) Tutup(_utama);
+    }
+
+    internal static void Tutup(MainForm f) =>
         Ui.Run(() =>
         {
-            // Form tertanam (PSU, USB ANALYZER, REKAM VIDEO) melepas port/kamera saat ditutup.
-            foreach (var t in f.Controls.Cast<Control>().SelectMany(Semua).OfType<Form>().ToList()) t.Close();
+            // Form tertanam (PSU, POWER SEQUENCE, USB ANALYZER, REKAM VIDEO) melepas port/kamera saat ditutup; di tab yang
+            // belum pernah tampil Mono baru memanggil FormClosed bila handle-nya sudah dibuat (POWER SEQUENCE memegang UDP 8888).
+            foreach (var t in f.Controls.Cast<Control>().SelectMany(Semua).OfType<Form>().ToList()) { _ = t.Handle; t.Close(); }
             typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
                 .Invoke(f, new object[] { new FormClosingEventArgs(CloseReason.UserClosing, false) });
             foreach (var x in Application.OpenForms.Cast<Form>().Where(x => x.Text.StartsWith("AMS — ")).ToList()) x.Dispose();
@@ -45,7 +48,6 @@ public class MainFormTests : IDisposable
             f.Dispose();
             return 0;
         });
-    }
 
     /// <summary>Konteks launcher kembali ke awal proses (statis, dibaca form lain).</summary>
     static void KosongkanKonteks()
@@ -55,8 +57,8 @@ public class MainFormTests : IDisposable
         AmsToolContext.SyaratPasif = false;
     }
 
-    static string Status(MainForm f) => Ui.Run(() => ((Label)Ui.Field(f, "_statusLabel")!).Text);
-    static TabControl Tabs(MainForm f) => (TabControl)Ui.Field(f, "_tabs")!;
+    internal static string Status(MainForm f) => Ui.Run(() => ((Label)Ui.Field(f, "_statusLabel")!).Text);
+    internal static TabControl Tabs(MainForm f) => (TabControl)Ui.Field(f, "_tabs")!;
 
     /// <summary>Overlay TERKUNCI tampil di tiap tab hardware (Visible hanya benar untuk tab yang sedang dipilih).</summary>
     static bool TerkunciSemua(MainForm f) => Ui.Run(() =>
@@ -129,8 +131,36 @@ public class MainFormTests : IDisposable
         Ui.Run(() => { AmsNota.Select(""); return 0; });
     }
 
+    /// <summary>Menu tarik-turun yang sedang tampil (Mono mencatat setiap ToolStrip di ToolStripManager).</summary>
+    static ContextMenuStrip? MenuTampil() => Ui.Run(() => ((List<WeakReference>)typeof(ToolStripManager)
+        .GetField("toolstrips", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!)
+        .Select(w => w.Target).OfType<ContextMenuStrip>().LastOrDefault(m => m.Visible));
+
     [Fact]
-    public void ScanUsb_AlatPengganti_DibuktikanLaluDiikat()
+    public void TanpaLisensiDanSaatKunci_SplitDanJendelaTerpisahTidakMembukaTabHardware()
+    {
+        var f = Utama();
+        // SBR dilepas; "SPLIT L/R ▾" di jendelanya tidak menawarkan tab hardware yang terkunci.
+        Ui.Run(() => Tabs(f).SelectedIndex = 11);
+        Ui.Click(f, "⧉ LEPAS");
+        var sbr = (Form)null!;
+        Ui.WaitFor(() => (sbr = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Text == "AMS — SBR")!) != null, "jendela SBR");
+        Ui.Click(sbr, "⫶ SPLIT L/R ▾");
+        Ui.WaitFor(() => MenuTampil() != null, "menu split");
+        Assert.Equal(new[] { "(tidak ada tab lain yang bisa digabung)" }, Ui.Run(() => MenuTampil()!.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray()));
+        Ui.Run(() => { MenuTampil()!.Close(); return 0; });
+
+        // KUNCI: hanya BUKA yang bekerja — SPLIT L/R lalu ⇄ TUKAR tidak membuat panel baru, jendela SBR ikut terkunci.
+        Ui.Click(f, "KUNCI");
+        Ui.WaitFor(() => Ui.Field(f, "_lockScreen") != null, "layar kunci");
+        Ui.Click(f, "SPLIT L/R");
+        Ui.Click(f, "⇄ TUKAR");
+        Assert.Null(Ui.Field(f, "_tabsRight"));
+        Assert.False(Ui.Run(() => sbr.Enabled));
+    }
+
+    [Fact]
+    public void ScanUsb_AlatPengganti_DibuktikanLaluDiikat_AlatLainDiPortItuMenggantikanBuktinya()
     {
         // Port USB alat pengganti hanya selama test ini (DETEKSI HP di USB ANALYZER memindai port yang sama).
         File.Delete(PortUsb);
@@ -143,8 +173,8 @@ public class MainFormTests : IDisposable
             var f = Utama();
             var devices = (TextBox)Ui.Field(f, "_txtDevices")!;
             Ui.WaitFor(() => devices.Text.Contains(PortUsb + "  via USB  alat ATLAS (ALAT UKUR)"), "port USB terdeteksi", 30000);
-            Ui.WaitFor(() => devices.Text.Contains(id) && devices.Text.Contains(id + "  :0  BELUM TERIKAT"), "alat terbukti lewat USB", 30000);
-            // Alat yang belum terikat diikat ke Install ID PC ini.
+            // Alat yang belum terikat diikat ke Install ID PC ini; panel langsung menyebutnya terikat.
+            Ui.WaitFor(() => devices.Text.Contains(id + "  :0  TERIKAT — MENUNGGU VERIFIKASI EMAIL"), "alat terbukti lalu terikat lewat USB", 30000);
             var install = Ui.Run(() => ((IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!).InstallId);
             // Perintah ikat dari scan bisa masih berjalan (jawaban BIND_OK-nya terbaca probe ini): tanya sampai terikat.
             var status = "";
@@ -153,6 +183,18 @@ public class MainFormTests : IDisposable
             Assert.Equal($"BIND device={id} install={install} fw=2.2.0", status);
             // Tanpa lisensi + login, alat yang terbukti pun tidak membuka tab hardware.
             Assert.True(TerkunciSemua(f));
+
+            // Alat lain di port yang sama (Scan Ulang): bukti alat pertama tidak berlaku lagi; port hilang → tidak ada bukti USB.
+            dev.Kill(); dev.WaitForExit();
+            DeviceKeyStore.Save(id + "B", "sig-usb-test", null);
+            (dev, _) = Stub.Python("stubs/device/atlas_device.py", $"--id {id}B --sig sig-usb-test --port 0 --announce-port 0 --serial /tmp/atlas-ttyUSB9", "DEVICE ");
+            Ui.Run(() => Tabs(f).SelectedIndex = 13);
+            Ui.Click(f, "Scan Ulang");
+            Ui.WaitFor(() => devices.Text.Contains(id + "B  :0  TERIKAT"), "alat kedua terbukti lewat USB", 30000);
+            var gate = (IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!;
+            Assert.DoesNotContain(gate.Devices, d => d.DeviceId == id);
+            File.Delete(PortUsb);
+            Ui.WaitFor(() => !gate.Devices.Any(d => d.UsbVerified), "port hilang", 15000);
         }
         finally
         {

@@ -94,8 +94,8 @@ public partial class MainForm : Form
         _lockScreen.Resize += (_, _) => { card.Left = Math.Max(0, (_lockScreen.ClientSize.Width - card.Width) / 2); card.Top = Math.Max(0, (_lockScreen.ClientSize.Height - card.Height) / 2); };
         Controls.Add(_lockScreen);
         _lockScreen.BringToFront();
-        _tabs.Enabled = false;
-        _statusLabel.Enabled = false;
+        foreach (Control c in Controls) c.Enabled = c == _lockScreen;   // tab/split, strip atas (SPLIT, TUKAR, SANDI), status: hanya BUKA
+        foreach (var ff in _floatCtx.Keys) ff.Enabled = false;          // jendela tab terpisah ikut terkunci
         _lockPass.Focus();
     }
     private async Task TryUnlockAsync()
@@ -117,8 +117,8 @@ public partial class MainForm : Form
             AmsNotify.Show(this, "Sandi/password salah.", "Terkunci", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        _tabs.Enabled = true;
-        _statusLabel.Enabled = true;
+        foreach (Control c in Controls) c.Enabled = true;
+        foreach (var ff in _floatCtx.Keys) ff.Enabled = true;
         if (_lockScreen != null)
         {
             Controls.Remove(_lockScreen);
@@ -273,7 +273,9 @@ public partial class MainForm : Form
         ApplyGate(_gate.IsUnlocked);
         if (!_gate.IsUnlocked)
             _statusLabel.Text = _gate.License == null
-                ? "Masih terkunci: token aktivasi belum ada/kedaluwarsa — login online + OTP."
+                ? (AmsAccount.LoggedIn && AmsAccount.IsActivated(_gate.InstallId) && AmsAccount.LicenseRefusal is { } alasan
+                    ? "Masih terkunci: " + alasan   // sudah login + OTP: alasan dari server lisensi
+                    : "Masih terkunci: token aktivasi belum ada/kedaluwarsa — login online + OTP.")
                 : "Masih terkunci: alat ATLAS milik akun ini belum terdeteksi (USB/WiFi).";
     }
     /// <summary>Muat ulang lisensi (lokal; server jika sempat) + kunci per alat.

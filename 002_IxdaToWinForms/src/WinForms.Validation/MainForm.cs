@@ -85,6 +85,12 @@ public partial class MainForm : Form
     {
         var installId = _hub.Options.InstallId;
         var activatedEmail = AmsAccount.StoredActivationEmail(installId);
+        if (AmsAccount.HasSandi(installId))
+        {
+            // Sandi pemilik diminta setiap AMS dibuka (sesi tersimpan, offline, atau dialog login).
+            using var vf = new SandiForm(SandiForm.Mode.Verify, installId);
+            if (vf.ShowDialog(this) != DialogResult.OK) { Close(); return; }       // sandi gagal → keluar
+        }
         // 1. Sesi login → status dari server.
         if (await AmsAccount.TryRestoreAsync())   // otomatis refresh sesi yang kedaluwarsa (tanpa klik LOG IN)
         {
@@ -123,13 +129,7 @@ public partial class MainForm : Form
                 await RefreshLicenseAndKeysAsync();
                 VerifyDevicesWithEmailAsync();                                            // langsung dapat status
                 _statusLabel.Text = $"Aktivasi OK — {AmsAccount.Email}. Flash firmware ke perangkat untuk mulai pengukuran.";
-                if (AmsAccount.HasSandi(installId))
-                {
-                    // Sandi sudah ada → verifikasi dulu sebelum pakai aplikasi.
-                    using var vf = new SandiForm(SandiForm.Mode.Verify, installId);
-                    if (vf.ShowDialog(this) != DialogResult.OK) { Close(); return; }       // sandi gagal → keluar
-                }
-                else if (AmsNotify.Show(this,
+                if (!AmsAccount.HasSandi(installId) && AmsNotify.Show(this,
                          "Atur sandi keamanan pemilik sekarang?\n\nSandi ini diminta setiap AMS dibuka — melindungi alat\nkalau ada yang mencoba memakai tanpa izin Anda.",
                          "Sandi Keamanan", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
@@ -311,8 +311,9 @@ public partial class MainForm : Form
             _gate.SetUsbVerified(id, inst, true);
             await EnsureOwnershipAsync(id);
             // Alat belum terikat ke install mana pun → ikat ke install ini.
-            if (string.IsNullOrEmpty(inst))
-                await FirmwareFlashService.SendCommandAsync(port, "scope bind install=" + _gate.InstallId, "BIND_OK", 4000);
+            if (string.IsNullOrEmpty(inst)
+                && await FirmwareFlashService.SendCommandAsync(port, "scope bind install=" + _gate.InstallId, "BIND_OK", 4000) != null)
+                _gate.SetUsbVerified(id, _gate.InstallId, true);   // BIND_OK → panel perangkat langsung TERIKAT
             await VerifyDevicesWithEmailAsync();
         }
         catch { }
@@ -370,6 +371,9 @@ public partial class MainForm : Form
                     _usbTrack.Remove(p);
                     _portRetries.Remove(p);
                     UsbPortHistory.Record(p, line);
+                    // Bukti USB milik alat yang kini menjawab di port ini: alat sebelumnya di port yang sama tidak terbukti lagi.
+                    if (_usbDevices.TryGetValue(p, out var lama) && lama != IxdaTo.Core.FwVersion.KeyValue(line, "device"))
+                    { _gate.SetUsbVerified(lama, "", false); _usbDevices.Remove(p); }
                     UsbScanLog.Line($"{p} BIND device={IxdaTo.Core.FwVersion.KeyValue(line, "device")} fw={IxdaTo.Core.FwVersion.FromStatusLine(line)} chip={track?.Chip ?? "-"}");
                     BeginInvoke(() => { UserControl? h; if (HardwareTabForPort(p, out h)) SetDetectedPort(h, p); });
                     if (line.Contains("UNPROVISIONED", StringComparison.OrdinalIgnoreCase))
