@@ -168,14 +168,6 @@ public sealed class AlatUkurTab : UserControl
         try { Console.Beep(1800, 140); Console.Beep(1800, 140); } catch { }
     }
 
-    // Di luar Windows Console.Beep(hz, ms) hanya lonceng konsol yang langsung kembali (loop buzzer memutar satu core penuh):
-    // seperti beep narator, di luar Windows lonceng konsol lalu tunggu durasinya.
-    private static void Beep(int hz, int ms)
-    {
-        if (Environment.OSVersion.Platform == PlatformID.Win32NT) Console.Beep(hz, ms);
-        else { Console.Beep(); Thread.Sleep(ms); }
-    }
-
     public AlatUkurTab(DeviceManager deviceManager)
     {
         _deviceManager = deviceManager;
@@ -727,7 +719,9 @@ public sealed class AlatUkurTab : UserControl
             try
             {
                 while (DateTime.Now < _buzUntil && !IsDisposed)
-                    Beep(2600, 80);
+                    // Di luar Windows Console.Beep(hz, ms) langsung kembali (loop memutar satu core): lonceng lalu tunggu durasinya.
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT) Console.Beep(2600, 80);
+                    else { Console.Beep(); Thread.Sleep(80); }
             }
             catch { }
             finally { _buzActive = false; }
