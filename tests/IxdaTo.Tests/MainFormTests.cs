@@ -137,9 +137,27 @@ public class MainFormTests : IDisposable
         .Select(w => w.Target).OfType<ContextMenuStrip>().LastOrDefault(m => m.Visible));
 
     [Fact]
-    public void TanpaLisensiDanSaatKunci_SplitDanJendelaTerpisahTidakMembukaTabHardware()
+    public void TanpaLisensiDanSaatKunci_KeyboardSplitDanJendelaTerpisahTidakMembukaTabHardware()
     {
         var f = Utama();
+        // Tombol Tab dari kepala tab tidak masuk ke kontrol di bawah overlay TERKUNCI (tiap tab hardware).
+        var overlay = (List<Panel>)Ui.Field(f, "_lockOverlays")!;
+        var isi = Ui.Run(() => ((List<(string Title, TabPage Page, Panel Holder)>)Ui.Field(f, "_hwTabRefs")!)
+            .Where(t => overlay.Any(o => o.Parent == t.Page)).Select(t => t.Holder).ToList());
+        var tombol = typeof(Form).GetMethod("ProcessDialogKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        var fokus = Ui.Run(() => Enumerable.Range(0, 8).SelectMany(i =>
+        {
+            Tabs(f).SelectedIndex = i;
+            f.ActiveControl = Tabs(f);
+            return Enumerable.Range(0, 30).Select(_ => { tombol.Invoke(f, new object[] { Keys.Tab }); return f.ActiveControl; }).ToList();
+        }).ToList());
+        Assert.Contains(fokus, c => c is Button { Text: "CEK ULANG" });
+        Assert.DoesNotContain(fokus, c => isi.Any(h => h.Contains(c)));
+        // Gerbang terbuka (GateChanged → ApplyGate(true)): isi tab bisa dipakai lagi; terkunci lagi: nonaktif lagi.
+        var gerbang = typeof(MainForm).GetMethod("ApplyGate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        Assert.True(Ui.Run(() => { gerbang.Invoke(f, new object[] { true }); return isi.All(h => h.Enabled); }));
+        Assert.True(Ui.Run(() => { gerbang.Invoke(f, new object[] { false }); return isi.All(h => !h.Enabled); }));
+
         // SBR dilepas; "SPLIT L/R ▾" di jendelanya tidak menawarkan tab hardware yang terkunci.
         Ui.Run(() => Tabs(f).SelectedIndex = 11);
         Ui.Click(f, "⧉ LEPAS");

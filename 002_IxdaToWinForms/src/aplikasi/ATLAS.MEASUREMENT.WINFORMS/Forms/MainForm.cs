@@ -383,8 +383,13 @@ public partial class MainForm : Form
     private void ApplyGate(bool unlocked)
     {
         foreach (var o in _lockOverlays) o.Visible = !unlocked;
-        // Terkunci lagi: jendela terpisah yang memuat tab hardware ditutup, tabnya kembali ke bawah overlay.
-        if (!unlocked) foreach (var t in _hwTabRefs) if (_lockOverlays.Any(o => o.Parent == t.Page) && _floatTabs.TryGetValue(t.Holder, out var ff)) ff.Close();
+        // Terkunci lagi: jendela terpisah yang memuat tab hardware ditutup, tabnya kembali ke bawah overlay;
+        // isinya ikut nonaktif agar keyboard (Tab/Spasi) tidak sampai ke kontrol di bawah overlay.
+        foreach (var t in _hwTabRefs.Where(t => _lockOverlays.Any(o => o.Parent == t.Page)))
+        {
+            if (!unlocked && _floatTabs.TryGetValue(t.Holder, out var ff)) ff.Close();
+            t.Holder.Enabled = unlocked;
+        }
         _statusLabel.Text = unlocked
             ? "Alat ATLAS terdeteksi — fitur hardware aktif."
             : "Siap. Menunggu alat ukur ATLAS di LAN...";
