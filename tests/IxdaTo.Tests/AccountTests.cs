@@ -93,7 +93,7 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task Mulai_SesiTersimpanDenganSandi_SalahSekaliTetapTerbuka_CekUlangMenyebutPenolakanServer()
+    public async Task Mulai_SesiTersimpanDenganSandi_SalahSekaliTetapTerbuka_CekUlangMenyebutPenolakanServer_TanpaServerTetapLogin()
     {
         // Login + OTP untuk Install ID PC ini, lalu sandi pemilik; berkas install dikembalikan sesudahnya.
         var install = IxdaTo.Core.InstallIdentity.InstallId;
@@ -129,10 +129,26 @@ public class AccountTests
             Ui.Run(() => MainFormTests.Tabs(f).SelectedIndex = 4);
             Ui.Click(overlay[4], "CEK ULANG");
             Ui.WaitFor(() => teks.Contains("Masih terkunci: Lisensi ditolak: server lisensi pengganti tidak menerbitkan token."), "alasan server");
+            MainFormTests.Tutup(f);
+
+            // Mulai lagi saat internet toko putus: sesi tersimpan yang masih berlaku tetap dipakai (tombol LOGOUT).
+            _cloud.Putus(() =>
+            {
+                f = (MainForm)Ui.Run(() => Program.BukaJendela(Array.Empty<string>())!);
+                teks.Clear();
+                Ui.Run(() => { var l = (Label)Ui.Field(f, "_statusLabel")!; l.TextChanged += (_, _) => teks.Add(l.Text); return 0; });
+                Ui.Post(() => f.Show());
+                Ui.WaitFor(() => (sandi = Application.OpenForms.OfType<SandiForm>().FirstOrDefault(x => x.Visible)!) != null, "sandi diminta lagi");
+                Ui.Run(() => ((TextBox)Ui.Field(sandi, "_pass")!).Text = "4321");
+                Ui.Click(sandi, "BUKA");
+                Ui.WaitFor(() => teks.Contains($"Login sebagai {email}."), "sesi tersimpan dipakai tanpa server");
+                Assert.Equal("LOGOUT", Ui.Run(() => ((Button)Ui.Field(f, "_btnLogin")!).Text));
+                Assert.True(AmsAccount.LoggedIn);
+            });
         }
         finally
         {
-            MainFormTests.Tutup(f);
+            if (!f.IsDisposed) MainFormTests.Tutup(f);
             AmsAccount.Logout();
             if (isiLama == null) File.Delete(berkas); else File.WriteAllText(berkas, isiLama);
         }

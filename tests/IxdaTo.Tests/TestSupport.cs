@@ -107,14 +107,15 @@ public static class Stub
 /// <summary>Server awan ATLAS pengganti (stubs/server/atlas_stub.py) sebagai proxy HTTPS untuk test.</summary>
 public sealed class CloudStub : IDisposable
 {
-    readonly Process _proc;
+    Process _proc;
+    readonly string _proxy;
+    static readonly string State = Path.Combine(Path.GetTempPath(), "ixdato-stub-test");
     public HttpClient Http { get; }
 
     public CloudStub()
     {
-        var state = Path.Combine(Path.GetTempPath(), "ixdato-stub-test");
-        (_proc, var ready) = Stub.Python("stubs/server/atlas_stub.py", $"--port 0 --state \"{state}\"", "STUB ");
-        var proxy = ready.Split(' ')[1].Split('=')[1];
+        (_proc, var ready) = Stub.Python("stubs/server/atlas_stub.py", $"--port 0 --state \"{State}\"", "STUB ");
+        var proxy = _proxy = ready.Split(' ')[1].Split('=')[1];
         // Seperti README: program mencapai stub lewat https_proxy (dibaca HttpClient Mono saat kirim pertama).
         Environment.SetEnvironmentVariable("https_proxy", proxy);
         Http = new HttpClient();
@@ -125,6 +126,15 @@ public sealed class CloudStub : IDisposable
     public async Task PostAsync(string path, string json) =>
         (await Http.PostAsync("https://ams-api.example/api/ams" + path,
             new StringContent(json, System.Text.Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+
+    /// <summary>Internet toko putus selama <paramref name="body"/>: stub berhenti, lalu mulai lagi di port yang sama (data di memorinya hilang).</summary>
+    public void Putus(Action body)
+    {
+        _proc.Kill();
+        _proc.WaitForExit();
+        try { body(); }
+        finally { (_proc, _) = Stub.Python("stubs/server/atlas_stub.py", $"--port {new Uri(_proxy).Port} --state \"{State}\"", "STUB "); }
+    }
 
     public void Dispose()
     {

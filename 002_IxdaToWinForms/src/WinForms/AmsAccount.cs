@@ -154,7 +154,12 @@ public static class AmsAccount
 
     // ---- Akun AMS dan aktivasi install (OTP) ---------------------------------
 
-    public static Task<AccountStatus?> GetAccountStatusAsync() => CallAsync<AccountStatus>(HttpMethod.Get, "/account");
+    /// <summary>Status akun AMS. Server tak terjangkau → null (belum diketahui).</summary>
+    public static async Task<AccountStatus?> GetAccountStatusAsync()
+    {
+        try { return await CallAsync<AccountStatus>(HttpMethod.Get, "/account"); }
+        catch (InvalidOperationException ex) when (ex.InnerException is HttpRequestException) { return null; }
+    }
 
     public static Task ActivateAmsAccountAsync() => CallAsync<JsonElement>(HttpMethod.Post, "/account/activate", new { });
 
