@@ -178,6 +178,26 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void BarNotaTabLain_PrinterTetapSepertiDipilih_HpMengaturModeUsbAnalyzer()
+    {
+        var f = Utama();
+        var mode = (ComboBox)Ui.Field(Ui.Field(f, "_usbForm")!, "_cmbModeHp")!;
+        try
+        {
+            Ui.Run(() => mode.SelectedIndex = 0);   // analyzer MENYALA
+            // Bar nota tab lain memilih device (AmsNotaBar → AmsNota.SelectDevice): printer tidak dipakai USB ANALYZER.
+            Ui.Run(() => { AmsNota.SelectDevice("PRINTER", "Epson", "L3110", "MATI TOTAL"); return 0; });
+            Thread.Sleep(300);
+            var d = AmsNota.ManualDevice;
+            Assert.Equal(("PRINTER", "Epson", "L3110", "MATI TOTAL"), (d.Jenis, d.Merk, d.Type, d.Kondisi));
+            // HP MATI TOTAL: mode analyzer ikut nota.
+            Ui.Run(() => { AmsNota.SelectDevice("SMARTPHONE", "Samsung", "Galaxy A12", "MATI TOTAL"); return 0; });
+            Ui.WaitFor(() => mode.SelectedIndex == 1 && !(bool)Ui.Field(Ui.Field(f, "_usbForm")!, "_hpMenyala")!, "mode MATI TOTAL");
+        }
+        finally { Ui.Run(() => { AmsNota.SelectDevice("", "", "", ""); return 0; }); }
+    }
+
+    [Fact]
     public void ScanUsb_AlatPengganti_DibuktikanLaluDiikat_AlatLainDiPortItuMenggantikanBuktinya()
     {
         // Port USB alat pengganti hanya selama test ini (DETEKSI HP di USB ANALYZER memindai port yang sama).
