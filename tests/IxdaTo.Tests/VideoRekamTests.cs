@@ -165,7 +165,18 @@ public class VideoRekamTests : IDisposable
         Ui.WaitFor(() => Status(f) == "Rekaman dihapus.", "dihapus");
         Assert.False(File.Exists(quad));
         Assert.Empty(f.RecordedPaths);
+        Ui.Click(f, "TUTUP");   // di dalam tab: tidak ada yang berubah
+        Assert.False(Ui.Run(() => f.IsDisposed || !f.Visible));
         Ui.Run(() => { ((Form)f.Parent!).Close(); return 0; });
+    }
+
+    [Fact]
+    public void JendelaSendiri_TutupMenutupJendela()
+    {
+        var f = Ui.Run(() => VideoRekamServisForm.OpenStandalone());
+        Ui.WaitFor(() => F<bool>(f, "_daftarSumberSiap"), "daftar sumber");
+        Ui.Click(f, "TUTUP");
+        Ui.WaitFor(() => f.IsDisposed, "jendela REKAM tertutup");
     }
 
     [Fact]
