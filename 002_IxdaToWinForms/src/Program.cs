@@ -36,7 +36,14 @@ internal static class Program
                 "IXDATO SYSTEM", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return null;
         }
-        if (!string.IsNullOrWhiteSpace(AmsToolContext.ArgNota)) AmsNota.Select(AmsToolContext.ArgNota);
+        return BukaAlat(alat);
+    }
+
+    /// <summary>Jendela alat (di balik lisensi). Nota launcher dipilih bersama record DB servis-nya, seperti dari bar nota.</summary>
+    internal static Form BukaAlat(string alat)
+    {
+        var nota = AmsToolContext.ArgNota;
+        if (!string.IsNullOrWhiteSpace(nota)) AmsNota.Select(nota, LocalServisDb.FindForCase(null, nota));
         return alat switch
         {
             "alat-ukur" => ToolHostForm.AlatUkur(),

@@ -561,6 +561,28 @@ public class DokumentasiTests
 public class ServisLauncherTests
 {
     [Fact]
+    public void LauncherNotaSaja_JenisMerkTypeDariRecordDbServis()
+    {
+        _ = MsDb.FilePath;
+        LocalMerkTypeCatalog.UpsertLocal("LAPTOP", "Asus", "X441MA");
+        Program.BacaArgumen(new[] { "nota=MS-0002" });   // usb-analyzer nota=MS-0002, lisensi sudah lolos
+        var host = Ui.Show(() => Program.BukaAlat("usb-analyzer"));
+        try
+        {
+            var form = Ui.Run(() => Application.OpenForms.OfType<ZALDELIA.ProgramServis.UsbAnalyzerForm>().First(x => x.TopLevelControl == host));
+            ComboBox Cmb(string nama) => (ComboBox)Ui.Field(form, nama)!;
+            Ui.WaitFor(() => (string?)Cmb("_cmbTypeHp").SelectedItem == "X441MA", "type dari record nota");
+            Assert.Equal(("LAPTOP", "Asus"), Ui.Run(() => ((string)Cmb("_cmbJenisDevice").SelectedItem!, (string)Cmb("_cmbMerkHp").SelectedItem!)));
+        }
+        finally
+        {
+            Ui.Run(() => { host.Close(); return 0; });
+            AmsNota.Select("");
+            AmsToolContext.ArgNota = null!;
+        }
+    }
+
+    [Fact]
     public void Sbr_WritesNotaContextThenSaysNotInstalled_WhatsAppIsManajemenServisFeature()
     {
         bool? opened = null;
