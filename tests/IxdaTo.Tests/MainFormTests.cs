@@ -182,6 +182,7 @@ public class MainFormTests : IDisposable
     {
         var f = Utama();
         var mode = (ComboBox)Ui.Field(Ui.Field(f, "_usbForm")!, "_cmbModeHp")!;
+        var awal = AmsNota.ManualDevice;
         try
         {
             Ui.Run(() => mode.SelectedIndex = 0);   // analyzer MENYALA
@@ -194,7 +195,7 @@ public class MainFormTests : IDisposable
             Ui.Run(() => { AmsNota.SelectDevice("SMARTPHONE", "Samsung", "Galaxy A12", "MATI TOTAL"); return 0; });
             Ui.WaitFor(() => mode.SelectedIndex == 1 && !(bool)Ui.Field(Ui.Field(f, "_usbForm")!, "_hpMenyala")!, "mode MATI TOTAL");
         }
-        finally { Ui.Run(() => { AmsNota.SelectDevice("", "", "", ""); return 0; }); }
+        finally { Ui.Run(() => { AmsNota.SelectDevice(awal.Jenis, awal.Merk, awal.Type, awal.Kondisi); return 0; }); }
     }
 
     [Fact]
@@ -316,7 +317,7 @@ public class MainFormTests : IDisposable
     [Fact]
     public void JendelaAlat_JudulSyaratDanNotaKeUsbAnalyzer()
     {
-        Program.BacaArgumen(new[] { "syarat=lcd", "pasif", "merk=XIAOMI", "type=M2006" });
+        Program.BacaArgumen(new[] { "syarat=lcd", "pasif", "merk=UJI-LAUNCHER", "type=M2006" });
         var alat = Ui.Show(() => ToolHostForm.AlatUkur());
         var usb = Ui.Show(() => ToolHostForm.UsbAnalyzer());
         try
@@ -324,7 +325,7 @@ public class MainFormTests : IDisposable
             Assert.Equal("ALAT UKUR — SYARAT KERJA LCD (PASIF) · IXDATO SYSTEM", Ui.Run(() => alat.Text));
             Ui.Run(() => { AmsNota.Select("N-USB-ALAT"); return 0; });
             var form = Ui.Run(() => Application.OpenForms.OfType<ZALDELIA.ProgramServis.UsbAnalyzerForm>().First(x => x.TopLevelControl == usb));
-            Assert.Equal(("N-USB-ALAT", "XIAOMI", "M2006"), Ui.Run(() =>
+            Assert.Equal(("N-USB-ALAT", "UJI-LAUNCHER", "M2006"), Ui.Run(() =>
                 ((string)Ui.Field(form, "_serviceNota")!, (string)Ui.Field(form, "_pendingMerk")!, (string)Ui.Field(form, "_pendingType")!)));
         }
         finally
