@@ -38,11 +38,17 @@ public class MainFormTests : IDisposable
     internal static void Tutup(MainForm f) =>
         Ui.Run(() =>
         {
-            // Form tertanam (PSU, POWER SEQUENCE, USB ANALYZER, REKAM VIDEO) melepas port/kamera saat ditutup; di tab yang
-            // belum pernah tampil Mono baru memanggil FormClosed bila handle-nya sudah dibuat (POWER SEQUENCE memegang UDP 8888).
-            foreach (var t in f.Controls.Cast<Control>().SelectMany(Semua).OfType<Form>().ToList()) { _ = t.Handle; t.Close(); }
-            typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                .Invoke(f, new object[] { new FormClosingEventArgs(CloseReason.UserClosing, false) });
+            // Form tertanam (PSU, POWER SEQUENCE, USB ANALYZER, REKAM VIDEO) melepas port/kamera saat ditutup; Mono tidak
+            // menutup form tertanam lewat Close (POWER SEQUENCE tetap memegang UDP 8888, dan Mono membuka soket itu dengan
+            // SO_REUSEPORT: test UDP berikutnya kehilangan paket ke soket tersisa). Jalankan penutupannya seperti saat ditutup.
+            var menutup = typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            var tertutup = typeof(Form).GetMethod("OnFormClosed", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            foreach (var t in f.Controls.Cast<Control>().SelectMany(Semua).OfType<Form>().ToList())
+            {
+                menutup.Invoke(t, new object[] { new FormClosingEventArgs(CloseReason.UserClosing, false) });
+                tertutup.Invoke(t, new object[] { new FormClosedEventArgs(CloseReason.UserClosing) });
+            }
+            menutup.Invoke(f, new object[] { new FormClosingEventArgs(CloseReason.UserClosing, false) });
             foreach (var x in Application.OpenForms.Cast<Form>().Where(x => x.Text.StartsWith("AMS — ")).ToList()) x.Dispose();
             f.Hide();
             f.Dispose();
@@ -103,7 +109,7 @@ public class MainFormTests : IDisposable
         // Mulai ulang: halaman PERANGKAT dibangun setelah teks dimuat, jadi kotaknya berisi teks tersimpan.
         var baru = Ui.Run(() => new MainForm());
         try { Assert.Equal(teks, Ui.Run(() => ((TextBox)Ui.Field(baru, "_txtTickerSet")!).Text)); }
-        finally { Ui.Run(() => { baru.Dispose(); return 0; }); }
+        finally { Tutup(baru); }
     }
 
     [Fact]
