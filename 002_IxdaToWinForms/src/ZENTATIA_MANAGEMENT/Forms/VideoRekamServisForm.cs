@@ -207,7 +207,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
 
             _btnTutup.Text = "TUTUP";
             _btnTutup.DialogResult = DialogResult.Cancel;
-            _btnTutup.Click += (_, _) => { if (TopLevel && !Modal) Close(); };   // jendela sendiri (Show): Cancel hanya menutup dialog modal
+            _btnTutup.Click += (_, _) => { if (TopLevel) Close(); };   // jendela sendiri (Show): DialogResult.Cancel saja hanya menutup dialog modal
             _btnTutup.FlatStyle = FlatStyle.Flat;
             _btnTutup.Size = new Size(90, 34);
             _btnTutup.Margin = new Padding(0, 2, 0, 2);
