@@ -93,7 +93,7 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task Mulai_SesiTersimpanDenganSandi_SalahSekaliTetapTerbuka_CekUlangMenyebutPenolakanServer_TanpaServerTetapLogin()
+    public async Task Mulai_SesiTersimpanDenganSandi_SalahSekaliTetapTerbuka_CekUlangMenyebutPenolakanServer_TanpaServerTetapLogin_TokenDitolakMintaLogin()
     {
         // Login + OTP untuk Install ID PC ini, lalu sandi pemilik; berkas install dikembalikan sesudahnya.
         var install = IxdaTo.Core.InstallIdentity.InstallId;
@@ -145,6 +145,19 @@ public class AccountTests
                 Assert.Equal("LOGOUT", Ui.Run(() => ((Button)Ui.Field(f, "_btnLogin")!).Text));
                 Assert.True(AmsAccount.LoggedIn);
             });
+
+            // Server yang kembali tidak mengenal token lagi (401 "login ulang"): sesi tersimpan dibuang, dialog login muncul.
+            MainFormTests.Tutup(f);
+            f = (MainForm)Ui.Run(() => Program.BukaJendela(Array.Empty<string>())!);
+            Ui.Post(() => f.Show());
+            Ui.WaitFor(() => (sandi = Application.OpenForms.OfType<SandiForm>().FirstOrDefault(x => x.Visible)!) != null, "sandi diminta sekali lagi");
+            Ui.Run(() => ((TextBox)Ui.Field(sandi, "_pass")!).Text = "4321");
+            Ui.Click(sandi, "BUKA");
+            var login = (Form)null!;
+            Ui.WaitFor(() => (login = Application.OpenForms.OfType<AmsLoginForm>().FirstOrDefault(x => x.Visible)!) != null, "dialog login");
+            Assert.False(AmsAccount.LoggedIn);
+            Ui.Click(login, "Buka Terbatas");
+            Ui.WaitFor(() => MainFormTests.Status(f).StartsWith("Mode terbatas"), "modus terbatas");
         }
         finally
         {
@@ -217,6 +230,7 @@ public class AccountTests
             Assert.Contains(i > 0 ? $"Sisa percobaan: {i}×" : "Sandi salah 3× — AMS ditutup.", Ui.AnswerNotify());
         }
         Ui.WaitFor(() => verify.DialogResult == DialogResult.Abort, "Abort");
+        Ui.Run(() => { verify.Close(); return 0; });   // tampil tanpa modal: tidak tertutup sendiri (test sandi lain mencari dialog yang tampil)
         AmsAccount.ClearSandi(installId);
         Assert.False(AmsAccount.HasSandi(installId));
     }

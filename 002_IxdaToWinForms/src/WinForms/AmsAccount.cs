@@ -289,6 +289,7 @@ public static class AmsAccount
         using var req = await RequestAsync(method, path, body, auth, ct);
         using var res = await SendAsync(req, HttpCompletionOption.ResponseContentRead, ct);
         if (res.StatusCode == HttpStatusCode.NotFound) return default;
+        if (auth && res.StatusCode == HttpStatusCode.Unauthorized) Logout();   // token ditolak ("login ulang"): sesi tersimpan dibuang
         if (!res.IsSuccessStatusCode) await ThrowErrorAsync(res);
         var text = await res.Content.ReadAsStringAsync();
         return JsonSerializer.Deserialize<T>(text.Length > 0 ? text : "{}", Json);
