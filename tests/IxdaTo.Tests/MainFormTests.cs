@@ -184,10 +184,14 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void BarNotaTabLain_PrinterTetapSepertiDipilih_HpMengaturModeUsbAnalyzer()
+    public void BarNotaTabLain_PrinterTetapSepertiDipilih_HpMengaturModeUsbAnalyzer_AnalyzerIkutTanpaMendorongBalik()
     {
+        _ = MsDb.FilePath;
+        LocalMerkTypeCatalog.UpsertLocal("LAPTOP", "Asus", "X441MA");
         var f = Utama();
-        var mode = (ComboBox)Ui.Field(Ui.Field(f, "_usbForm")!, "_cmbModeHp")!;
+        ComboBox Cmb(string nama) => (ComboBox)Ui.Field(Ui.Field(f, "_usbForm")!, nama)!;
+        var mode = Cmb("_cmbModeHp");
+        string Dev() { var d = AmsNota.ManualDevice; return $"{d.Jenis} · {d.Merk} · {d.Type} · {d.Kondisi}"; }
         var awal = AmsNota.ManualDevice;
         try
         {
@@ -200,8 +204,22 @@ public class MainFormTests : IDisposable
             // HP MATI TOTAL: mode analyzer ikut nota.
             Ui.Run(() => { AmsNota.SelectDevice("SMARTPHONE", "Samsung", "Galaxy A12", "MATI TOTAL"); return 0; });
             Ui.WaitFor(() => mode.SelectedIndex == 1 && !(bool)Ui.Field(Ui.Field(f, "_usbForm")!, "_hpMenyala")!, "mode MATI TOTAL");
+
+            // Jenis lain sekaligus merk/type/kondisi: analyzer ikut (katalognya memuat ulang merk) tanpa menimpa device bersama.
+            Ui.Run(() => { AmsNota.SelectDevice("LAPTOP", "Asus", "X441MA", "MENYALA"); return 0; });
+            Ui.WaitFor(() => (string?)Cmb("_cmbTypeHp").SelectedItem == "X441MA" && mode.SelectedIndex == 0, "analyzer ikut LAPTOP");
+            Assert.Equal("LAPTOP · Asus · X441MA · MENYALA", Dev());
+            // Device teknisi sendiri tetap saat nota dipilih di tab lain (muncul lagi di "— tanpa nota —").
+            Ui.Run(() => { AmsNota.SelectDevice("HP", "Zeta", "Z1", "MENYALA"); return 0; });
+            Ui.WaitFor(() => (string?)Cmb("_cmbTypeHp").SelectedItem == "(pilih type...)", "analyzer ikut HP");
+            Ui.Run(() => { AmsNota.Select("MS-0002", LocalServisDb.FindForCase(null, "MS-0002")); return 0; });
+            Ui.WaitFor(() => (string?)Cmb("_cmbTypeHp").SelectedItem == "X441MA", "analyzer ikut nota");
+            Assert.Equal("HP · Zeta · Z1 · MENYALA", Dev());
+            // Pilihan di combo analyzer sendiri tetap mengatur device bersama.
+            Ui.Run(() => mode.SelectedIndex = 1);
+            Assert.Equal("LAPTOP · Asus · X441MA · MATI TOTAL", Dev());
         }
-        finally { Ui.Run(() => { AmsNota.SelectDevice(awal.Jenis, awal.Merk, awal.Type, awal.Kondisi); return 0; }); }
+        finally { Ui.Run(() => { AmsNota.Select(""); AmsNota.SelectDevice(awal.Jenis, awal.Merk, awal.Type, awal.Kondisi); return 0; }); }
     }
 
     [Fact]

@@ -150,7 +150,7 @@ public class UsbAnalyzerTests
     }
 
     [Fact]
-    public void NotaMerkTypeHurufLain_DipilihDariKatalog()
+    public void NotaMerkTypeHurufLain_DipilihDariKatalog_MerkLuarKatalogTidakDitimpa()
     {
         LocalMerkTypeCatalog.UpsertLocal("SMARTPHONE", "Samsung", "Galaxy A12");
         var f = UsbForm.Buka();
@@ -158,12 +158,16 @@ public class UsbAnalyzerTests
         {
             var merk = UsbForm.F<ComboBox>(f, "_cmbMerkHp");
             Ui.WaitFor(() => merk.Items.Contains("Samsung"), "daftar merk jenis ini");
+            // Merk dari tab lain di luar katalog analyzer: daftar merk yang disegarkan (combo dimasuki) tidak menimpanya.
+            Ui.Run(() => { AmsNota.SelectDevice("SMARTPHONE", "Zeta", "Z1"); f.SetCaseContext("", "Zeta", "Z1"); return merk.Focus(); });
+            Thread.Sleep(500);
+            Assert.Equal(("(pilih merk...)", "Zeta", "Z1"), Ui.Run(() => ((string?)merk.SelectedItem, AmsNota.ManualDevice.Merk, AmsNota.ManualDevice.Type)));
             // Nota / launcher dengan jenis yang sama, merk/type ditulis huruf besar (README: merk=SAMSUNG).
             Ui.Run(() => { f.SetCaseContext("N-HURUF", "SAMSUNG", "GALAXY A12"); return 0; });
             Ui.WaitFor(() => (string?)UsbForm.F<ComboBox>(f, "_cmbTypeHp").SelectedItem == "Galaxy A12", "type dari nota");
             Assert.Equal("Samsung", Ui.Run(() => merk.SelectedItem));
         }
-        finally { UsbForm.Tutup(f); }
+        finally { UsbForm.Tutup(f); AmsNota.SelectDevice("", "", ""); }
     }
 
     [Fact]

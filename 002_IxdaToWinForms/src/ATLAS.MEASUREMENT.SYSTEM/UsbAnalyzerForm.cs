@@ -183,6 +183,12 @@ namespace ZALDELIA.ProgramServis
         public void SetCaseContext(string? nota, string? merk, string? type, bool autoToggleOn = false,
             UsbAiAnalyzer.DeviceSpecContext? deviceSpec = null)
         {
+            TanpaDorongBalik(() => TerapkanKonteks(nota, merk, type, autoToggleOn, deviceSpec));   // konteks tab lain diikuti
+        }
+
+        private void TerapkanKonteks(string? nota, string? merk, string? type, bool autoToggleOn,
+            UsbAiAnalyzer.DeviceSpecContext? deviceSpec)
+        {
             _serviceNota = (nota ?? "").Trim();
             _pendingMerk = (merk ?? "").Trim();
             _pendingType = (type ?? "").Trim();

@@ -42,6 +42,7 @@ public sealed partial class UsbAnalyzerForm : Form
 
     private void PushDeviceContext()
     {
+        if (_tanpaDorong.Value) return;
         try
         {
             AmsNota.SelectDevice(
@@ -51,6 +52,15 @@ public sealed partial class UsbAnalyzerForm : Form
                 _cmbModeHp.SelectedItem?.ToString() ?? "");
         }
         catch { }
+    }
+
+    /// <summary>Pilihan combo oleh program di dalam <paramref name="aksi"/> (dan di muat katalog yang dimulainya) tidak didorong ke nota.</summary>
+    private void TanpaDorongBalik(Action aksi)
+    {
+        var sebelum = _tanpaDorong.Value;
+        _tanpaDorong.Value = true;
+        try { aksi(); }
+        finally { _tanpaDorong.Value = sebelum; }
     }
 
     private void ReloadDetailKondisiItems(bool preserveSelection)

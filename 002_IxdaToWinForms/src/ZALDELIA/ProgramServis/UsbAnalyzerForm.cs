@@ -78,6 +78,8 @@ namespace ZALDELIA.ProgramServis
         private string _serviceNota = "";
         private string _pendingMerk = "";
         private string _pendingType = "";
+        // Konteks tab lain diikuti / daftar merk-type disegarkan (juga muat katalog yang dimulainya): tidak didorong balik ke nota.
+        private readonly AsyncLocal<bool> _tanpaDorong = new();
         private UsbAiAnalyzer.DeviceSpecContext _deviceSpec = new();
         private readonly Label _lblServiceNota = new();
 
@@ -647,7 +649,7 @@ namespace ZALDELIA.ProgramServis
             LoadMerkDropdownAsync();
             // Freshness: reload merk & type HP tiap form tampil, debounce 30 dtk.
             var lastMerkReload = DateTime.MinValue;
-            VisibleChanged += (_, _) => {
+            VisibleChanged += (_, _) => TanpaDorongBalik(() => {
                 if (!Visible) return;
                 if ((DateTime.Now - lastMerkReload).TotalSeconds < 30) return;
                 LoadMerkDropdownAsync();
@@ -656,9 +658,9 @@ namespace ZALDELIA.ProgramServis
                     && !string.Equals(m, "Lainnya", StringComparison.OrdinalIgnoreCase))
                     LoadTypeDropdownAsync();
                 lastMerkReload = DateTime.Now;
-            };
+            });
             // Refresh saat user klik dropdown merk.
-            _cmbMerkHp.Enter += (_, _) => LoadMerkDropdownAsync();
+            _cmbMerkHp.Enter += (_, _) => TanpaDorongBalik(() => LoadMerkDropdownAsync());
 
             // Terapkan dropdown diagnosa agar selalu berada di balik OFF dulu
             UpdateDiagControlsEnabled();
