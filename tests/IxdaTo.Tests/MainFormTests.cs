@@ -113,13 +113,15 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void Nota_DidorongKeUsbAnalyzerDanRekamVideo_TabBisaSplitDanDilepas()
+    public void Nota_DidorongKeUsbAnalyzerRekamVideoDanPanelPsu_TabBisaSplitDanDilepas()
     {
         var f = Utama();
         var nota = "N-UTAMA-" + Guid.NewGuid().ToString("N")[..5];
         Ui.Run(() => { AmsNota.Select(nota); return 0; });
         Assert.Equal(nota, Ui.Run(() => (string)Ui.Field(Ui.Field(f, "_usbForm")!, "_serviceNota")!));
         Assert.Equal(nota, Ui.Run(() => (string)Ui.Field(Ui.Field(f, "_rekamForm")!, "_nota")!));
+        var psu = Ui.Run(() => Semua(Tabs(f).TabPages[1]).OfType<ZENTATIA_MANAGEMENT.Forms.PsuM3005DForm>().Single());
+        Assert.Equal("NOTA: " + nota, Ui.Run(() => ((Label)Ui.Field(psu, "_lblNota")!).Text));
 
         Ui.Click(f, "SPLIT L/R");
         Ui.WaitFor(() => Ui.Field(f, "_tabsRight") is TabControl { Parent: not null }, "panel kanan");

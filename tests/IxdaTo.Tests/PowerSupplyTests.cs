@@ -39,7 +39,10 @@ public class PowerSupplyTests
     {
         Ui.Run(() => { foreach (var x in Application.OpenForms.OfType<PsuM3005DForm>().ToList()) x.Close(); return 0; });
         using var esp = new EspStub("--scenario psu --psu-v 19.0 --psu-i 1.35 --cmd-port 0");
+        ZENTATIA_MANAGEMENT.AmsNota.Select("L-0203");   // nota aktif bersama (launcher power-supply nota=L-0203)
         var psu = Ui.Show(() => new PsuM3005DForm());
+        Assert.Equal("NOTA: L-0203", Teks(psu, "_lblNota"));
+        Ui.Run(() => { ZENTATIA_MANAGEMENT.AmsNota.Select(""); return 0; });
         Ui.WaitFor(() => Teks(psu, "_lblI") == "1.350 A", "psu_i dari ESP");
         Assert.InRange(Angka(Teks(psu, "_lblV")), 18.97, 19.03);
         Assert.InRange(Angka(Teks(psu, "_lblP")), 25.6, 25.7);

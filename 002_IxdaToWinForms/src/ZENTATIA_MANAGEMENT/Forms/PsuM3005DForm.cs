@@ -62,13 +62,15 @@ public sealed class PsuM3005DForm : Form
         Controls.Add(_lblStatus);
         Controls.Add(kartu);
         Controls.Add(top);
-        SelectNota("");
+        SelectNota(AmsNota.Current);
+        AmsNota.Changed += IkutNotaAktif;   // nota aktif bersama (bar nota di tab mana pun, launcher nota=)
 
         _timer.Tick += (_, _) => Segarkan();
         Load += (_, _) => MulaiDengar();
         FormClosed += (_, _) =>
         {
             _timer.Stop();
+            AmsNota.Changed -= IkutNotaAktif;
             if (_mendengar) PsuEspListener.Stop(this);
             _mendengar = false;
             if (ReferenceEquals(_current, this)) _current = null;
@@ -111,6 +113,8 @@ public sealed class PsuM3005DForm : Form
         _lblNota.Text = _nota.Length > 0 ? "NOTA: " + _nota : "(tanpa nota)";
         Text = StoreDisplayName.WithStore(_nota.Length > 0 ? "POWER SUPPLY M3005D - " + _nota : "POWER SUPPLY — M3005D");
     }
+
+    void IkutNotaAktif(object? sender, EventArgs e) => SelectNota(AmsNota.Current);
 
     void MulaiDengar()
     {
