@@ -231,7 +231,7 @@ namespace ZALDELIA.ProgramServis
             {
                 var targetIdx = cond == "MATI TOTAL" ? 1 : 0;
                 if (_cmbModeHp.SelectedIndex != targetIdx)
-                    SetModeAndDetail(targetIdx == 0, "");   // mode dari nota: device analyzer tidak didorong balik ke nota
+                    _cmbModeHp.SelectedIndex = targetIdx;
             }
 
             TryApplyPendingMerkType();
