@@ -176,13 +176,23 @@ public class MainFormTests : IDisposable
         Assert.Equal(new[] { "(tidak ada tab lain yang bisa digabung)" }, Ui.Run(() => MenuTampil()!.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray()));
         Ui.Run(() => { MenuTampil()!.Close(); return 0; });
 
-        // KUNCI: hanya BUKA yang bekerja — SPLIT L/R lalu ⇄ TUKAR tidak membuat panel baru, jendela SBR ikut terkunci.
+        // KUNCI tanpa sandi dan tanpa login tidak mengunci: tidak ada yang bisa membukanya lagi.
         Ui.Click(f, "KUNCI");
-        Ui.WaitFor(() => Ui.Field(f, "_lockScreen") != null, "layar kunci");
-        Ui.Click(f, "SPLIT L/R");
-        Ui.Click(f, "⇄ TUKAR");
-        Assert.Null(Ui.Field(f, "_tabsRight"));
-        Assert.False(Ui.Run(() => sbr.Enabled));
+        Assert.Null(Ui.Field(f, "_lockScreen"));
+        Assert.Equal("Login atau atur sandi keamanan dulu sebelum mengunci.", Status(f));
+        // KUNCI dengan sandi: hanya BUKA yang bekerja — SPLIT L/R lalu ⇄ TUKAR tidak membuat panel baru, jendela SBR ikut terkunci.
+        var install = Ui.Run(() => ((IxdaTo.Core.HardwareLicenseGate)Ui.Field(f, "_gate")!).InstallId);
+        AmsAccount.SaveSandi(install, "4321");
+        try
+        {
+            Ui.Click(f, "KUNCI");
+            Ui.WaitFor(() => Ui.Field(f, "_lockScreen") != null, "layar kunci");
+            Ui.Click(f, "SPLIT L/R");
+            Ui.Click(f, "⇄ TUKAR");
+            Assert.Null(Ui.Field(f, "_tabsRight"));
+            Assert.False(Ui.Run(() => sbr.Enabled));
+        }
+        finally { AmsAccount.ClearSandi(install); }
     }
 
     [Fact]
@@ -315,6 +325,20 @@ public class MainFormTests : IDisposable
                 && d.Controls.OfType<Label>().Any(l => l.Text.StartsWith("Percobaan 1 gagal: Password WiFi salah (ditolak router) (sinyal -48 dBm)")));
             Ui.Click(lagi, "Lewati");
             Ui.WaitFor(() => ((TextBox)Ui.Field(f, "_txtWifi")!).Text.StartsWith("Alat belum join WiFi toko"), "dilaporkan gagal");
+
+            // TEST SAMBUNGAN ke host tersimpan yang menolak koneksi: gagal, bukan "OK — … merespons".
+            var tutup = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            tutup.Start();
+            var port = ((System.Net.IPEndPoint)tutup.LocalEndpoint).Port;
+            tutup.Stop();
+            var hostLama = WifiNet.AmsDeviceConfig.LoadMeterHost();
+            WifiNet.AmsDeviceConfig.SaveMeterHost("127.0.0.1:" + port);
+            try
+            {
+                Ui.Click(f, "TEST SAMBUNGAN");
+                Ui.WaitFor(() => ((TextBox)Ui.Field(f, "_txtWifi")!).Text.StartsWith($"127.0.0.1:{port} gagal — "), "sambungan ditolak dilaporkan gagal");
+            }
+            finally { WifiNet.AmsDeviceConfig.SaveMeterHost(hostLama); }
         }
         finally
         {

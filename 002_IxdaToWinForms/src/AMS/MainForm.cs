@@ -79,6 +79,11 @@ public partial class MainForm : Form
     private void LockNow()
     {
         if (_lockScreen != null) return;
+        if (!AmsAccount.HasSandi(_hub.Options.InstallId) && AmsAccount.Email == null)
+        {
+            _statusLabel.Text = "Login atau atur sandi keamanan dulu sebelum mengunci.";
+            return;
+        }
         _lockScreen = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(20, 24, 40) };
 
         var card = new Panel { Size = new Size(340, 200), BackColor = Color.White };
