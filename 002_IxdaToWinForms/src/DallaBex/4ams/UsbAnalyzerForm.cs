@@ -120,6 +120,7 @@ namespace ZALDELIA.ProgramServis
             {
                 try
                 {
+                    if (!string.IsNullOrEmpty(editingOldValue[0])) return;
                     var val = txtInput.Text.Trim();
                     if (string.IsNullOrWhiteSpace(val))
                     {
@@ -204,7 +205,7 @@ namespace ZALDELIA.ProgramServis
                     }
                     txtInput.Clear();
                     editingOldValue[0] = null;
-                    btnSimpan.Enabled = false;
+                    btnSimpan.Enabled = true;
                     btnSimpan.Text = "SIMPAN";
                     LoadLainnya();
                 }
@@ -234,6 +235,7 @@ namespace ZALDELIA.ProgramServis
                     {
                         var toDel = LocalMerkTypeCatalog.LoadAllWithSource()
                             .Where(x => string.Equals(x.Merk?.Trim(), val, StringComparison.OrdinalIgnoreCase)
+                                        && string.Equals(x.Jenis, katalog, StringComparison.OrdinalIgnoreCase)
                                         && !IsProtectedSource(x.Source))
                             .ToList();
                         foreach (var u in toDel) LocalMerkTypeCatalog.DeleteLocal(u.Jenis, u.Merk, u.Type);
