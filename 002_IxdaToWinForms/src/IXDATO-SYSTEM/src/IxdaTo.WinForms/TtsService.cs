@@ -25,7 +25,7 @@ public static class TtsService
     private static Type? _sapiVoiceType;
     private static object? _sapiVoice;
 
-    // Serialisasi akses objek SpVoice: hanya satu thread yang menyentuhnya sekaligus.
+    // Serialisasi pembacaan SpVoice: hanya satu thread yang membaca sekaligus (Stop boleh memotong dari thread lain).
     private static readonly object _sapiLock = new();
 
     // Serialisasi pemutaran NAudio: hanya satu rekaman jawaban yang didengarkan sekaligus.
@@ -135,13 +135,10 @@ public static class TtsService
         {
             if (!_useEdgeTts && _sapiVoice != null && _sapiVoiceType != null)
             {
-                lock (_sapiLock)
-                {
-                    _sapiVoiceType.InvokeMember(
-                        "Speak",
-                        BindingFlags.InvokeMethod,
-                        null, _sapiVoice, new object[] { "", 1 });
-                }
+                _sapiVoiceType.InvokeMember(
+                    "Speak",
+                    BindingFlags.InvokeMethod,
+                    null, _sapiVoice, new object[] { "", 3 });
             }
         }
         catch { }
