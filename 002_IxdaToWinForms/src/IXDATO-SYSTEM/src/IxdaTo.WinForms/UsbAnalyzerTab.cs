@@ -143,11 +143,13 @@ public class UsbAnalyzerTab : UserControl
         }
         _device = new UsbAnalyzerDevice(transport, portKey, displayName);
 
-        _device.StatusChanged += (_, status) => Invoke(new Action(() => Log($"Status: {status}")));
-        _device.SnapshotReceived += (_, s) => Invoke(new Action(() => UpdateDisplay(s)));
+        _device.StatusChanged += (_, status) => InvokeIfAlive(() => Log($"Status: {status}"));
+        _device.SnapshotReceived += (_, s) => InvokeIfAlive(() => UpdateDisplay(s));
 
         Log($"Connecting via {_cmbMode.SelectedItem}...");
+        _btnConnect.Enabled = false;
         bool ok = await _device.ConnectAsync();
+        _btnConnect.Enabled = true;
         if (ok)
         {
             _deviceManager.Add(_device);
@@ -179,6 +181,14 @@ public class UsbAnalyzerTab : UserControl
 
         if (_cmbMode.SelectedItem?.ToString() == "UDP")
             _lblWifi.Text = $"WiFi: ESP online";
+    }
+
+    private void InvokeIfAlive(Action action)
+    {
+        if (IsDisposed || !IsHandleCreated) return;
+        try { Invoke(action); }
+        catch (ObjectDisposedException) { }
+        catch (InvalidOperationException) { }
     }
 
     private void Log(string message)
