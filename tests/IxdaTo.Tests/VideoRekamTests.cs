@@ -107,6 +107,11 @@ public class VideoRekamTests : IDisposable
         Jawab("LAYAR 1 — pilih sumber", "OK");
         var pv = F<PictureBox[]>(f, "_preview");
         Ui.WaitFor(() => pv[0].Image != null && pv[1].Image != null, "preview kamera + layar");
+        // LAYAR dipilih di sel yang sedang memakai kamera, pemilih dibatalkan: kamera sel itu tetap tertangkap.
+        var kamera = Ui.Run(() => F<OpenCvSharp.VideoCapture?[]>(f, "_caps")[0]);
+        Pilih(f, 0, "LAYAR 1");
+        Jawab("LAYAR 1 — pilih sumber", "Batal");
+        Assert.Equal(("● ON   KAMERA 1 (mikroskop.mp4)", true), Ui.Run(() => (Cmb(f, 0).SelectedItem.ToString(), ReferenceEquals(kamera, F<OpenCvSharp.VideoCapture?[]>(f, "_caps")[0]))));
 
         Ui.Run(() => F<TextBox>(f, "_txtCustomName").Text = "uji rekam 1");
         var q = Ui.Run(() => QuadviewPreviewForm.ShowFor(f, f));

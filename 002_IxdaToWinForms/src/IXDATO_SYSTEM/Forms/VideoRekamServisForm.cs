@@ -257,6 +257,20 @@ public sealed partial class VideoRekamServisForm : Form
     {
         if (_suppressSel[slot]) return;   // pengembalian programatik combobox
         if (_recording || !_camEnabled[slot]) return;
+        // Sumber layar: pemilih ditampilkan sebelum sumber lama dilepas.
+        CamItem? picked = null;
+        if (_cmbCam[slot].SelectedItem is CamItem pre && pre.Screen >= 0)
+        {
+            picked = PickScreenTarget(pre.Screen);
+            if (picked is null)
+            {
+                // Dialog dibatalkan — kembalikan combobox ke nilai sebelumnya tanpa memicu pemilihan ulang.
+                _suppressSel[slot] = true;
+                _cmbCam[slot].SelectedIndex = _prevSelIndex[slot];
+                _suppressSel[slot] = false;
+                return;
+            }
+        }
         try { _caps[slot]?.Release(); _caps[slot]?.Dispose(); } catch { }
         _caps[slot] = null;
         _camIndex[slot] = -1;
@@ -335,7 +349,6 @@ public sealed partial class VideoRekamServisForm : Form
         // Sumber layar: monitor penuh (Screen >= 0) atau pilihan dari pemilih jendela.
         if (item.Screen >= 0)
         {
-            var picked = PickScreenTarget(item.Screen);
             if (picked is null)
             {
                 // Dialog dibatalkan — kembalikan combobox ke nilai sebelumnya tanpa memicu pemilihan ulang.
