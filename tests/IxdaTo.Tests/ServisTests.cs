@@ -193,6 +193,17 @@ public class ServisRulesTests
         LocalMerkTypeCatalog.DeleteLocal(jenis, "Xiaomi", "Note 10");
         Assert.Equal(new[] { "A100" }, LocalMerkTypeCatalog.ListTypesForMerk("Samsung", jenis, onlyLainnyaManual: true));
         Assert.Equal(new[] { "Samsung", "Vivo" }, LocalMerkTypeCatalog.ListDistinctMerks(jenis));
+
+        // berkas katalog tak terbaca: menambah tidak menimpanya dengan daftar kosong (entri manual tetap ada)
+        var berkas = Path.Combine(AppDataPaths.Root, "MANAJEMEN SERVIS", "katalog", "master_merk_type_local.json");
+        var isi = File.ReadAllText(berkas);
+        File.WriteAllText(berkas, isi + "rusak");
+        try
+        {
+            LocalMerkTypeCatalog.UpsertLocal(jenis, "Oppo", "A5");
+            Assert.Equal(isi + "rusak", File.ReadAllText(berkas));
+        }
+        finally { File.WriteAllText(berkas, isi); }
     }
 }
 

@@ -119,6 +119,7 @@ public static class AtlasManagementApiClient
 public static class LocalMerkTypeCatalog
 {
     private static readonly object FileLock = new();
+    private static bool _lastLoadFailed;
 
     private static string FilePath
         => Path.Combine(AppDataPaths.Root, "MANAJEMEN SERVIS", "katalog", "master_merk_type_local.json");
@@ -139,17 +140,19 @@ public static class LocalMerkTypeCatalog
         lock (FileLock)   // tanpa kunci, baca saat tarik katalog sedang menulis berkas = katalog kosong
         try
         {
+            _lastLoadFailed = false;
             if (!File.Exists(FilePath)) return new List<Entry>();
             var json = File.ReadAllText(FilePath);
             return JsonSerializer.Deserialize<List<Entry>>(json) ?? new List<Entry>();
         }
-        catch { return new List<Entry>(); }
+        catch { _lastLoadFailed = true; return new List<Entry>(); }
     }
 
     private static void SaveAll(List<Entry> entries)
     {
         try
         {
+            if (_lastLoadFailed) return;
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             File.WriteAllText(FilePath, JsonSerializer.Serialize(entries));
         }
