@@ -123,11 +123,12 @@ public sealed class AsistenJalurForm : Form
                 var diff = _nilaiNow.Value - r.NilaiBase.Value;
                 var pct = Math.Abs(r.NilaiBase.Value) > 1e-12 ? diff / r.NilaiBase.Value * 100.0 : double.NaN;
                 var sign = double.IsNaN(pct) ? "n/a" : $"{pct:+0.0;-0.0;0}%";
-                var note = !double.IsNaN(pct) && pct < -30 ? "  -> jauh lebih rendah dari board normal, perlu dicek lebih lanjut (kemungkinan bocor/short)"
+                var note = double.IsNaN(pct) && Math.Abs(diff) > 1e-12 ? "  -> nilai normal mendekati nol, persentase tidak bisa dihitung; bandingkan nilainya langsung"
+                           : !double.IsNaN(pct) && pct < -30 ? "  -> jauh lebih rendah dari board normal, perlu dicek lebih lanjut (kemungkinan bocor/short)"
                            : !double.IsNaN(pct) && pct > 30 ? "  -> jauh lebih tinggi dari board normal, perlu dicek (kemungkinan jalur putus/komponen hilang)"
                            : "  → mendekati board normal";
                 W($"    Bandingkan: sekarang {BoardNormalDb.Fmt(_nilaiNow, _modeNow)} vs normal {BoardNormalDb.Fmt(r.NilaiBase, r.Mode)} = selisih {BoardNormalDb.Fmt(diff, r.Mode)} ({sign}){note}\n",
-                  Math.Abs(double.IsNaN(pct) ? 0 : pct) > 30 ? Color.FromArgb(255, 160, 120) : Color.FromArgb(160, 230, 180), false, 10F);
+                  (double.IsNaN(pct) ? Math.Abs(diff) > 1e-12 : Math.Abs(pct) > 30) ? Color.FromArgb(255, 160, 120) : Color.FromArgb(160, 230, 180), false, 10F);
             }
             else if (_nilaiNow.HasValue && !string.Equals(r.Mode, _modeNow, StringComparison.OrdinalIgnoreCase))
             {
