@@ -104,6 +104,11 @@ public class BoardNormalTests : IDisposable
             Assert.Equal((mode, expected, typed), (last.Mode, last.NilaiBase!.Value, last.NilaiTampil));
         }
         Assert.Equal(4, BoardNormalDb.Load().Count);
+
+        // berkas tak terbaca tidak ditimpa oleh simpanan berikutnya
+        File.WriteAllText(BoardNormalDb.DataPath, "{rusak");
+        Assert.ThrowsAny<JsonException>(() => BoardNormalDb.Add(Rec("SM-A075F", "VBAT")));
+        Assert.Equal("{rusak", File.ReadAllText(BoardNormalDb.DataPath));
     }
 
     [Fact]

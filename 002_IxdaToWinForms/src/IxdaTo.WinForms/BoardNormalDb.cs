@@ -35,6 +35,10 @@ public static class BoardNormalDb
         return [];
     }
 
+    /// <summary>Seperti Load, tetapi berkas yang tak terbaca melempar — jangan ditimpa daftar kosong.</summary>
+    public static List<BoardNormalRecord> LoadStrict()
+        => File.Exists(DataPath) ? JsonSerializer.Deserialize<List<BoardNormalRecord>>(File.ReadAllText(DataPath)) ?? [] : [];
+
     public static void Save(List<BoardNormalRecord> list)
     {
         // selalu ada cadangan – database ini harta laporan
@@ -48,7 +52,7 @@ public static class BoardNormalDb
     public static void Add(BoardNormalRecord r)
     {
         if (r.TanggalIso.Length == 0) r.TanggalIso = r.Tanggal.ToString("o");
-        var list = Load();
+        var list = LoadStrict();
         r.Status = Pending; // teknisi tidak bisa mengaku sudah diverifikasi
         r.TandaTangan = ""; r.DisetujuiOleh = ""; r.DisetujuiPada = "";
         list.Add(r);
