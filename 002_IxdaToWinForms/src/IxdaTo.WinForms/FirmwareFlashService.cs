@@ -152,6 +152,9 @@ public static class FirmwareFlashService
             var sb = new System.Text.StringBuilder();
             p.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (sb) sb.AppendLine(e.Data); };
             p.BeginErrorReadLine();
+            var killed = false;
+            using var killTimer = new System.Threading.Timer(_ => { killed = true; try { p.Kill(); } catch { } },
+                null, timeoutMs, System.Threading.Timeout.Infinite);
             string? line;
             while ((line = p.StandardOutput.ReadLine()) != null)
             {
@@ -159,7 +162,7 @@ public static class FirmwareFlashService
                 var m = Regex.Match(line, @"\((\d+) ?%\)");
                 if (m.Success) percent?.Report(int.Parse(m.Groups[1].Value));
             }
-            if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } return (-1, sb.ToString()); }
+            if (killed || !p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } return (-1, sb.ToString()); }
             return (p.ExitCode, sb.ToString());
         });
 }
