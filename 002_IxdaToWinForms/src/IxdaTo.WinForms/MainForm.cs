@@ -243,7 +243,10 @@ public partial class MainForm : Form
             using var tcp = new System.Net.Sockets.TcpClient();
             var connectTask = tcp.ConnectAsync(host, port);
             if (await Task.WhenAny(connectTask, Task.Delay(4000)) == connectTask)
+            {
+                await connectTask;
                 _txtWifi.Text = $"OK — {host}:{port} merespons.\r\n\r\nBuka tab ALAT UKUR lalu tekan Connect.";
+            }
             else
                 _txtWifi.Text =
                     $"{host}:{port} tidak merespons (timeout 4 dtk).\r\n\r\n" +
