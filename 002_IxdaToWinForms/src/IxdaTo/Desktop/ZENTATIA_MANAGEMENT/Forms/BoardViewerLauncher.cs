@@ -796,7 +796,17 @@ internal static class BoardViewerLauncher
         if (idx < 0)
         {
             idx = SendMessageStr(combo, CbFindStringExact, -1, q);
-            if (idx < 0) idx = SendMessageStr(combo, CbFindString, -1, q);
+            if (idx < 0)
+            {
+                idx = SendMessageStr(combo, CbFindString, -1, q);
+                if (idx >= 0)
+                {
+                    var sb = new StringBuilder(256);
+                    SendMessageSb(combo, CbGetLbText, idx, sb);
+                    var t = sb.ToString().Trim();
+                    if (t.Length > q.Length && char.IsDigit(t[q.Length])) idx = -1;
+                }
+            }
         }
 
         if (idx < 0)
