@@ -1136,6 +1136,7 @@ internal sealed class ThermalVendorClient : IDisposable
             bmp.Dispose();
             return null;
         }
+        var ditutupi = false;
         using (var g = Graphics.FromImage(bmp))
         {
             var hdc = g.GetHdc();
@@ -1147,15 +1148,19 @@ internal sealed class ThermalVendorClient : IDisposable
                 }
                 else if (!PrintWindow(hwnd, hdc, 2))
                 {
-                    if (TerTutupi(hwnd))
+                    ditutupi = TerTutupi(hwnd);
+                    if (!ditutupi)
                     {
-                        bmp.Dispose();
-                        return null;
+                        SalinDariLayar(hdc, r);
                     }
-                    SalinDariLayar(hdc, r);
                 }
             }
             finally { g.ReleaseHdc(hdc); }
+        }
+        if (ditutupi)
+        {
+            bmp.Dispose();
+            return null;
         }
         if (!tertanam && Seragam(bmp))
         {
