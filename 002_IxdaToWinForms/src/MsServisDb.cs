@@ -227,7 +227,7 @@ internal static class MsServisDb
                         SELECT * FROM servis_lokal
                         WHERE ($c <> '' AND cloud_doc_id = $c)
                            OR ($n <> '' AND (nomer_kasus = $n OR no_nota = $n OR no_nota LIKE '%' || $n || '%'))
-                        ORDER BY id DESC LIMIT 1;
+                        ORDER BY CASE WHEN ($c <> '' AND cloud_doc_id = $c) OR ($n <> '' AND (nomer_kasus = $n OR no_nota = $n)) THEN 0 ELSE 1 END, id DESC LIMIT 1;
                         """;
                     cmd.Parameters.AddWithValue("$c", trimmedDoc);
                     cmd.Parameters.AddWithValue("$n", trimmedKasus);

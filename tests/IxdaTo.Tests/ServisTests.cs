@@ -87,6 +87,11 @@ public class ServisDbTests
         Assert.Equal("MS-0003", LocalServisDb.FindForCase(null, "N-0003")?.NomerKasus); // no_nota LIKE
         Assert.Null(LocalServisDb.FindForCase(null, "MS-9999"));
         Assert.Null(LocalServisDb.FindForCase(" ", ""));
+        // nomor kasus yang juga bagian dari no_nota record lain yang lebih baru: record yang persis sama yang dipilih
+        void Sql(string q) { using var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = MsDb.FilePath }.ToString()); c.Open(); using var cmd = c.CreateCommand(); cmd.CommandText = q; cmd.ExecuteNonQuery(); }
+        Sql("INSERT INTO servis_lokal(cloud_doc_id, nomer_kasus, no_nota) VALUES ('doc-4', 'MS-0004', 'TOKO/MS-00012')");
+        try { Assert.Equal("MS-0001", LocalServisDb.FindForCase(null, "MS-0001")?.NomerKasus); }
+        finally { Sql("DELETE FROM servis_lokal WHERE cloud_doc_id = 'doc-4'"); }
 
         // Gabung payload: AMS tidak menulis ke DB MANAJEMEN SERVIS.
         Assert.True(LocalServisDb.TryMergePayloadFields("doc-1", "MS-0001", new() { ["estimasiPengerjaan"] = "5 hari" }));
