@@ -218,6 +218,7 @@ internal static class DevicePhotoReceiver
                         }
                         var name = _baseName + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ext;
                         var path = Path.Combine(_saveDir, name);
+                        if (body.Length < contentLength) return;
                         System.IO.File.WriteAllBytes(path, body.ToArray());
                         ReceivedPath = path;
                         try { PhotoArrived?.Invoke(path); } catch { }
@@ -441,9 +442,10 @@ function upload(f){
                     {
                         try
                         {
-                            _qr.Image?.Dispose();
                             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-                            _qr.Image = new System.Drawing.Bitmap(System.Drawing.Image.FromStream(fs));
+                            var bmp = new System.Drawing.Bitmap(System.Drawing.Image.FromStream(fs));
+                            _qr.Image?.Dispose();
+                            _qr.Image = bmp;
                         }
                         catch { }
                     }
