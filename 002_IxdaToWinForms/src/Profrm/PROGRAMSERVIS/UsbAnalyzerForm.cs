@@ -412,6 +412,9 @@ public sealed partial class UsbAnalyzerForm : Form
             maxC += _currentOffsetA;
             minP = minV * minC;
             maxP = maxV * maxC;
+            sumP += _voltageOffsetV * sumC + _currentOffsetA * sumV + packets * _voltageOffsetV * _currentOffsetA;
+            sumV += packets * _voltageOffsetV;
+            sumC += packets * _currentOffsetA;
         }
 
         _lblVoltage.Text = v > 0 ? v.ToString("F3", System.Globalization.CultureInfo.InvariantCulture) + " V" : "—";
