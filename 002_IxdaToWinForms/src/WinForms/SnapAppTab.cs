@@ -51,7 +51,9 @@ public sealed class SnapAppTab : UserControl
         if (_proses == null) return;
         _status.Text = "Menunggu jendela " + Path.GetFileName(exe) + "…";
         var p = _proses;
-        _jendela = await Task.Run(() => BoardViewerLauncher.WaitForMainWindow(p, 15000));
+        var jendela = await Task.Run(() => BoardViewerLauncher.WaitForMainWindow(p, 15000));
+        if (!ReferenceEquals(_proses, p)) return;
+        _jendela = jendela;
         if (_jendela == IntPtr.Zero)
         {
             _status.Text = p.HasExited
