@@ -47,6 +47,9 @@ public class HasilUkurTests
 
         File.WriteAllText(HasilUkurDb.DataPath, "{rusak");
         Assert.Empty(HasilUkurDb.Load());
+        // Berkas tak terbaca tidak ditimpa oleh simpanan berikutnya (rekaman lama dan .bak tetap).
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => HasilUkurDb.Add(new HasilUkurRecord { NamaTitik = "VBAT" }));
+        Assert.Equal("{rusak", File.ReadAllText(HasilUkurDb.DataPath));
     }
 
     [Fact]

@@ -85,7 +85,7 @@ public static class HasilUkurDb
 	{
 		lock (Kunci)
 		{
-			var list = Load();
+			var list = File.Exists(DataPath) ? JsonSerializer.Deserialize<List<HasilUkurRecord>>(File.ReadAllText(DataPath)) ?? [] : [];
 			// WaktuIso = kunci: dua simpanan dalam satu tick tetap berbeda.
 			var waktu = DateTime.Now;
 			if (r.WaktuIso.Length == 0 || list.Any(x => x.WaktuIso == r.WaktuIso))
