@@ -1675,7 +1675,8 @@ public sealed class HasilUkurForm : Form
 			if (!sudah.Any(s => s.Equals(nama, StringComparison.OrdinalIgnoreCase)))
 			{
 				_titikIdx = idx;
-				_cmbTitik.SelectedIndex = idx;
+				if (idx < _cmbTitik.Items.Count)
+					_cmbTitik.SelectedIndex = idx;
 				_txtTitik.Text = "";
 				_txtTitik.Enabled = false;
 				if (_pendingRow >= 0 && _pendingRow < _grid.Rows.Count)
@@ -1684,7 +1685,8 @@ public sealed class HasilUkurForm : Form
 			}
 		}
 		_titikIdx = (_titikIdx + 1 + _titikList.Count) % _titikList.Count;
-		_cmbTitik.SelectedIndex = _titikIdx;
+		if (_titikIdx < _cmbTitik.Items.Count)
+			_cmbTitik.SelectedIndex = _titikIdx;
 		_txtTitik.Enabled = false;
 	}
 
