@@ -40,6 +40,7 @@ public class KerusakanCatalogTests
         Assert.True(KerusakanHardcode.IsInterfaceOnlyKerusakanText("LCD;GANTI BATERAI"));
         Assert.True(KerusakanHardcode.IsGabunganKerusakanText("MATI TOTAL;LCD"));
         Assert.False(KerusakanHardcode.IsGabunganKerusakanText("MATI TOTAL;NO SIGNAL"));
+        Assert.True(KerusakanHardcode.IsGabunganKerusakanText("KAMERA DEPAN TIDAK BERFUNGSI;LCD"));   // kerusakan hardware laptop + interface
         Assert.True(KerusakanHardcode.NeedsServisMasukPengukuranText("1. NO SIGNAL"));
         Assert.True(KerusakanHardcode.HasImeiDeferredAtIntakeText("BUKA POLA"));
         Assert.False(KerusakanHardcode.ShouldEmphasizeImeiAtIntakeText("LCD"));

@@ -922,6 +922,7 @@ namespace ZALDELIA
         {
             if (HasInterfacePrefix(kerusakan)) return true;
             if (HasInterfacePrefix(keterangan)) return true;
+            if (IsLaptopHardware(NormalizeKerusakanLabel(kerusakan))) return false;
             if (IsSmartphoneInterface(kerusakan)) return true;
             if (IsLaptopInterface(kerusakan)) return true;
             return false;
