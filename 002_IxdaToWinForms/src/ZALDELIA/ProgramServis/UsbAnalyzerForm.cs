@@ -938,6 +938,7 @@ namespace ZALDELIA.ProgramServis
                 RefreshDisplay();
             };
             timer.Start();
+            FormClosed += (_, _) => { timer.Stop(); timer.Dispose(); };
 
             Load += (_, _) =>
             {
