@@ -560,6 +560,12 @@ public class DokumentasiTests
             Assert.Equal(before, File.ReadAllText(notaJson));
             Assert.Equal("LCD PECAH", Ui.Run(() => F<TextBox>("_txtKerusakan").Text));
 
+            // BARU: nota baru mulai kosong, tanpa data pelanggan nota sebelumnya.
+            Ui.Click(tab, "BARU");
+            Ui.WaitFor(() => nota.Text != a, "nota baru");
+            Assert.Equal(("", "", ""), Ui.Run(() => (F<TextBox>("_txtNama").Text, F<ComboBox>("_cmbMerk").Text, F<TextBox>("_txtKerusakan").Text)));
+            Assert.Equal(before, File.ReadAllText(notaJson));
+
             // Nota aktif bersama (AmsNota) ikut ke tab ini.
             AmsNota.Select("MS-0001", LocalServisDb.FindForCase(null, "MS-0001"));
             Ui.WaitFor(() => nota.Text == "MS-0001", "nota aktif ikut");

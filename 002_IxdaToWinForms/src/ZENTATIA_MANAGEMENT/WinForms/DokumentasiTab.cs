@@ -152,7 +152,19 @@ public sealed class DokumentasiTab : UserControl
         g04.Controls.Add(LblSm("Nota"), 0, 0); _txtNota.Dock = DockStyle.Fill;
         g04.Controls.Add(_txtNota, 1, 0);
         var btnNew = new Button { Text = "BARU", Dock = DockStyle.Fill, Height = 26 };
-        btnNew.Click += (_, _) => { _txtNota.Text = NewNota(); SaveServisRecord(); _txtNama.Focus(); };
+        btnNew.Click += (_, _) =>
+        {
+            var baru = NewNota();
+            _loading = true;
+            try
+            {
+                _txtNama.Clear(); _txtAlamat.Clear(); _txtWa.Clear();
+                _cmbJenis.Text = ""; _cmbMerk.Text = ""; _cmbTipe.Text = "";
+                _txtKerusakan.Clear();
+            }
+            finally { _loading = false; }
+            _txtNota.Text = baru; SaveServisRecord(); _txtNama.Focus();
+        };
         g04.Controls.Add(btnNew, 2, 0);
         g04.Controls.Add(LblSm("Kerusakan"), 3, 0); _txtKerusakan.Dock = DockStyle.Fill;
         g04.Controls.Add(_txtKerusakan, 4, 0);
@@ -471,7 +483,9 @@ public sealed class DokumentasiTab : UserControl
                 if (_isVideo && !doc.Caption.StartsWith("[VIDEO]")) doc.Caption = "[VIDEO] " + doc.Caption;
             }
 
-            var idx = ReadIndex();
+            var idx = File.Exists(_indexPath)
+                ? JsonSerializer.Deserialize<List<LocalDoc>>(File.ReadAllText(_indexPath)) ?? new()
+                : new List<LocalDoc>();
             idx.Add(new LocalDoc(doc.Id, doc.NotaId, doc.Stage, doc.Caption, doc.Timestamp, photoFile, _isVideo ? "video" : "foto"));
             File.WriteAllText(_indexPath, JsonSerializer.Serialize(idx));
             SaveServisRecord();
