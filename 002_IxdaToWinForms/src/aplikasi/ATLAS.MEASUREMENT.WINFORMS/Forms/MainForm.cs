@@ -250,6 +250,8 @@ public partial class MainForm : Form
         // Jejak tab: kembalikan placeholder ke tab asal
         if (src.Page != null)
         {
+            var oldPh = src.Page.Controls.OfType<Panel>().FirstOrDefault(c => c.Name == "detached-ph");
+            if (oldPh != null) { src.Page.Controls.Remove(oldPh); oldPh.Dispose(); }
             if (!src.Page.Controls.OfType<Panel>().Any(c => c.Name == "detached-ph"))
             {
                 var hold = src.Holder;
@@ -267,6 +269,8 @@ public partial class MainForm : Form
                     if (sp != null && _floatCtx.Values.Any(c => c.Split.Panel1 == sp || c.Split.Panel2 == sp))
                     {
                         var ctx = _floatCtx.Values.First(c => c.Split.Panel1 == sp || c.Split.Panel2 == sp);
+                        var other = sp == ctx.Split.Panel1 ? HolderIn(ctx.Split.Panel2) : null;
+                        if (other != null) { ctx.Split.Panel2.Controls.Remove(other); ctx.Split.Panel1.Controls.Add(other); }
                         ctx.Split.Panel2.Controls.Clear();
                         ctx.Split.Panel2.Controls.Add(ctx.BtnPlus);
                         ctx.Split.Panel2Collapsed = true;
