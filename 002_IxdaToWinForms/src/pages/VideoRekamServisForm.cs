@@ -84,12 +84,15 @@ namespace ZENTATIA_MANAGEMENT.Forms
         }
     }
 
+    static uint PwGiliran;   // giliran jendela berikutnya (hanya dipakai thread latar)
+
     static void PwLoop()
     {
         while (true)
         {
             PwKerja kerja = null;
             var basi = new List<IntPtr>();
+            var calon = new List<PwKerja>();
             long sekarang = Environment.TickCount64;
             lock (PwKunci)
             {
@@ -101,9 +104,14 @@ namespace ZENTATIA_MANAGEMENT.Forms
                         if (k.Siap != null) { k.Siap.Dispose(); k.Siap = null; }
                         basi.Add(k.Hwnd);
                     }
-                    else { kerja = k; kerja.Berjalan = true; break; }
+                    else calon.Add(k);
                 }
                 foreach (var hwnd in basi) PwPeta.Remove(hwnd);
+                if (calon.Count > 0)
+                {
+                    kerja = calon[(int)(PwGiliran++ % (uint)calon.Count)];
+                    kerja.Berjalan = true;
+                }
             }
             if (kerja == null) { Thread.Sleep(20); continue; }
 
