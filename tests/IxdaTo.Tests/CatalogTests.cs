@@ -378,6 +378,9 @@ public class PengukuranAwalSchemaTests
         Assert.False(m.ContainsKey("stdChargingCurrent"));
         var legacy = PengukuranAwalSchema.FromMap(new Dictionary<string, string> { ["chargingCurrentMin"] = "300" });
         Assert.Equal(("300", "300", ""), (legacy.StdCurrentMin, legacy.StdCurrentMax, legacy.FastCurrentMin));
+        // arus lama berikut satuannya: satuan lepas dari angka; teks yang bukan angka tetap utuh
+        var satuan = PengukuranAwalSchema.FromMap(new Dictionary<string, string> { ["stdChargingCurrent"] = "540–900 mA", ["fastChargingCurrent"] = "NA" });
+        Assert.Equal(("540", "900", "NA", "NA"), (satuan.StdCurrentMin, satuan.StdCurrentMax, satuan.FastCurrentMin, satuan.FastCurrentMax));
     }
 
     [Fact]

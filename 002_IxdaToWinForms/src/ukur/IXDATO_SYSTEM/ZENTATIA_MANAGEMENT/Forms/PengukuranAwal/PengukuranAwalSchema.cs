@@ -592,14 +592,23 @@ internal static class PengukuranAwalSchema
         }, StringSplitOptions.RemoveEmptyEntries);
         if (dash.Length >= 2)
         {
-            min = dash[0].Trim();
-            max = dash[1].Trim();
+            min = StripCurrentUnit(dash[0]);
+            max = StripCurrentUnit(dash[1]);
         }
         else
         {
-            min = s;
-            max = s;
+            min = StripCurrentUnit(s);
+            max = min;
         }
+    }
+
+    private static string StripCurrentUnit(string raw)
+    {
+        var t = (raw ?? "").Trim();
+        var num = t.EndsWith("mA", StringComparison.OrdinalIgnoreCase) ? t.Substring(0, t.Length - 2).Trim()
+            : t.EndsWith("A", StringComparison.OrdinalIgnoreCase) ? t.Substring(0, t.Length - 1).Trim()
+            : t;
+        return ParseNonNegative(num, out _) ? num : t;
     }
 
     public static readonly string[] FastVoltageOptions =
