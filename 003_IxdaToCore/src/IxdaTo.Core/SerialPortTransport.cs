@@ -11,7 +11,7 @@ public sealed class SerialPortTransport : IDeviceTransport, IDisposable
     private readonly string _portName;
     private readonly int _baudRate;
     private SerialPort? _serialPort;
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private Task? _readTask;
 
     public event EventHandler<string>? LineReceived;
@@ -38,7 +38,14 @@ public sealed class SerialPortTransport : IDeviceTransport, IDisposable
             };
             _serialPort.Open();
 
-            _readTask = Task.Run(ReadLoopAsync, _cts.Token);
+            if (_cts.IsCancellationRequested)
+            {
+                _cts.Dispose();
+                _cts = new CancellationTokenSource();
+            }
+
+            var token = _cts.Token;
+            _readTask = Task.Run(() => ReadLoopAsync(token), token);
             return Task.FromResult(true);
         }
         catch
@@ -72,10 +79,10 @@ public sealed class SerialPortTransport : IDeviceTransport, IDisposable
         return Task.CompletedTask;
     }
 
-    private async Task ReadLoopAsync()
+    private async Task ReadLoopAsync(CancellationToken token)
     {
         var buffer = new List<char>();
-        while (!_cts.Token.IsCancellationRequested && (_serialPort?.IsOpen ?? false))
+        while (!token.IsCancellationRequested && (_serialPort?.IsOpen ?? false))
         {
             try
             {
@@ -99,7 +106,7 @@ public sealed class SerialPortTransport : IDeviceTransport, IDisposable
             }
             catch (TimeoutException)
             {
-                await Task.Delay(10, _cts.Token).ConfigureAwait(false);
+                await Task.Delay(10, token).ConfigureAwait(false);
             }
             catch
             {
