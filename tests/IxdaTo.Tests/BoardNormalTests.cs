@@ -164,6 +164,14 @@ public class BoardNormalTests : IDisposable
         var stored = BoardNormalDb.Load().Single(r => r.Id == forged.Id);
         Assert.Equal((BoardNormalDb.Pending, "", ""), (stored.Status, stored.TandaTangan, stored.DisetujuiOleh));
         Assert.Equal(4, Statuses(form).Length);
+
+        // berkas data tak terbaca: impor tidak menimpanya dengan daftar kosong
+        Ui.Run(() => { form.Close(); File.WriteAllText(BoardNormalDb.DataPath, "{rusak"); return 0; });
+        form = OpenDataForm();
+        Ui.Click(form, "Impor JSON/CSV");
+        AnswerFileDialog(json, "Open");
+        Ui.AnswerNotify();
+        Assert.Equal("{rusak", File.ReadAllText(BoardNormalDb.DataPath));
     }
 
     [Fact]

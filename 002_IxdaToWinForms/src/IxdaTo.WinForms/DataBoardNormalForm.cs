@@ -211,6 +211,7 @@ public sealed class DataBoardNormalForm : Form
         {
             UseWaitCursor = true;
             var (gotList, invalid) = await BoardNormalSync.FetchVerifiedAsync();
+            if (_data.Count == 0) _data = BoardNormalDb.LoadStrict();   // berkas tak terbaca: jangan ditimpa daftar kosong
             var (add, upd) = BoardNormalDb.Merge(_data, gotList);
             BoardNormalDb.Save(_data);
             Fill();
@@ -237,6 +238,7 @@ public sealed class DataBoardNormalForm : Form
         try
         {
             var list = dlg.FileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase) ? BoardNormalDb.ImportCsv(dlg.FileName) : BoardNormalDb.ImportJson(dlg.FileName);
+            if (_data.Count == 0) _data = BoardNormalDb.LoadStrict();   // berkas tak terbaca: jangan ditimpa daftar kosong
             var (add, upd) = BoardNormalDb.Merge(_data, list);
             BoardNormalDb.Save(_data);
             Fill();
