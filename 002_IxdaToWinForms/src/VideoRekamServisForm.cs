@@ -365,17 +365,9 @@ namespace ZENTATIA_MANAGEMENT.Forms
                 Directory.CreateDirectory(dir);
                 var path = Path.Combine(dir,
                     string.Join("_", docKey.Split(Path.GetInvalidFileNameChars())) + ".json");
-                List<Dictionary<string, string>> items;
-                try
-                {
-                    items = !File.Exists(path)
-                        ? new List<Dictionary<string, string>>()
-                        : JsonSerializer.Deserialize<List<Dictionary<string, string>>>(File.ReadAllText(path)) ?? new();
-                }
-                catch
-                {
-                    items = new List<Dictionary<string, string>>();
-                }
+                var items = !File.Exists(path)
+                    ? new List<Dictionary<string, string>>()
+                    : JsonSerializer.Deserialize<List<Dictionary<string, string>>>(File.ReadAllText(path)) ?? new();
 
                 foreach (var p in RecordedPaths)
                 {
