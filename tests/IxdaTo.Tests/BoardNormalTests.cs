@@ -104,6 +104,11 @@ public class BoardNormalTests : IDisposable
             Assert.Equal((mode, expected, typed), (last.Mode, last.NilaiBase!.Value, last.NilaiTampil));
         }
         Assert.Equal(4, BoardNormalDb.Load().Count);
+
+        // berkas tak terbaca tidak ditimpa oleh simpanan berikutnya
+        File.WriteAllText(BoardNormalDb.DataPath, "{rusak");
+        Assert.ThrowsAny<JsonException>(() => BoardNormalDb.Add(Rec("SM-A075F", "VBAT")));
+        Assert.Equal("{rusak", File.ReadAllText(BoardNormalDb.DataPath));
     }
 
     [Fact]
@@ -159,6 +164,14 @@ public class BoardNormalTests : IDisposable
         var stored = BoardNormalDb.Load().Single(r => r.Id == forged.Id);
         Assert.Equal((BoardNormalDb.Pending, "", ""), (stored.Status, stored.TandaTangan, stored.DisetujuiOleh));
         Assert.Equal(4, Statuses(form).Length);
+
+        // berkas data tak terbaca: impor tidak menimpanya dengan daftar kosong
+        Ui.Run(() => { form.Close(); File.WriteAllText(BoardNormalDb.DataPath, "{rusak"); return 0; });
+        form = OpenDataForm();
+        Ui.Click(form, "Impor JSON/CSV");
+        AnswerFileDialog(json, "Open");
+        Ui.AnswerNotify();
+        Assert.Equal("{rusak", File.ReadAllText(BoardNormalDb.DataPath));
     }
 
     [Fact]

@@ -40,6 +40,7 @@ public class KerusakanCatalogTests
         Assert.True(KerusakanHardcode.IsInterfaceOnlyKerusakanText("LCD;GANTI BATERAI"));
         Assert.True(KerusakanHardcode.IsGabunganKerusakanText("MATI TOTAL;LCD"));
         Assert.False(KerusakanHardcode.IsGabunganKerusakanText("MATI TOTAL;NO SIGNAL"));
+        Assert.True(KerusakanHardcode.IsGabunganKerusakanText("KAMERA DEPAN TIDAK BERFUNGSI;LCD"));   // kerusakan hardware laptop + interface
         Assert.True(KerusakanHardcode.NeedsServisMasukPengukuranText("1. NO SIGNAL"));
         Assert.True(KerusakanHardcode.HasImeiDeferredAtIntakeText("BUKA POLA"));
         Assert.False(KerusakanHardcode.ShouldEmphasizeImeiAtIntakeText("LCD"));
@@ -377,6 +378,9 @@ public class PengukuranAwalSchemaTests
         Assert.False(m.ContainsKey("stdChargingCurrent"));
         var legacy = PengukuranAwalSchema.FromMap(new Dictionary<string, string> { ["chargingCurrentMin"] = "300" });
         Assert.Equal(("300", "300", ""), (legacy.StdCurrentMin, legacy.StdCurrentMax, legacy.FastCurrentMin));
+        // arus lama berikut satuannya: satuan lepas dari angka; teks yang bukan angka tetap utuh
+        var satuan = PengukuranAwalSchema.FromMap(new Dictionary<string, string> { ["stdChargingCurrent"] = "540–900 mA", ["fastChargingCurrent"] = "NA" });
+        Assert.Equal(("540", "900", "NA", "NA"), (satuan.StdCurrentMin, satuan.StdCurrentMax, satuan.FastCurrentMin, satuan.FastCurrentMax));
     }
 
     [Fact]

@@ -87,6 +87,11 @@ public class ServisDbTests
         Assert.Equal("MS-0003", LocalServisDb.FindForCase(null, "N-0003")?.NomerKasus); // no_nota LIKE
         Assert.Null(LocalServisDb.FindForCase(null, "MS-9999"));
         Assert.Null(LocalServisDb.FindForCase(" ", ""));
+        // nomor kasus yang juga bagian dari no_nota record lain yang lebih baru: record yang persis sama yang dipilih
+        void Sql(string q) { using var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = MsDb.FilePath }.ToString()); c.Open(); using var cmd = c.CreateCommand(); cmd.CommandText = q; cmd.ExecuteNonQuery(); }
+        Sql("INSERT INTO servis_lokal(cloud_doc_id, nomer_kasus, no_nota) VALUES ('doc-4', 'MS-0004', 'TOKO/MS-00012')");
+        try { Assert.Equal("MS-0001", LocalServisDb.FindForCase(null, "MS-0001")?.NomerKasus); }
+        finally { Sql("DELETE FROM servis_lokal WHERE cloud_doc_id = 'doc-4'"); }
 
         // Gabung payload: AMS tidak menulis ke DB MANAJEMEN SERVIS.
         Assert.True(LocalServisDb.TryMergePayloadFields("doc-1", "MS-0001", new() { ["estimasiPengerjaan"] = "5 hari" }));
@@ -193,6 +198,17 @@ public class ServisRulesTests
         LocalMerkTypeCatalog.DeleteLocal(jenis, "Xiaomi", "Note 10");
         Assert.Equal(new[] { "A100" }, LocalMerkTypeCatalog.ListTypesForMerk("Samsung", jenis, onlyLainnyaManual: true));
         Assert.Equal(new[] { "Samsung", "Vivo" }, LocalMerkTypeCatalog.ListDistinctMerks(jenis));
+
+        // berkas katalog tak terbaca: menambah tidak menimpanya dengan daftar kosong (entri manual tetap ada)
+        var berkas = Path.Combine(AppDataPaths.Root, "MANAJEMEN SERVIS", "katalog", "master_merk_type_local.json");
+        var isi = File.ReadAllText(berkas);
+        File.WriteAllText(berkas, isi + "rusak");
+        try
+        {
+            LocalMerkTypeCatalog.UpsertLocal(jenis, "Oppo", "A5");
+            Assert.Equal(isi + "rusak", File.ReadAllText(berkas));
+        }
+        finally { File.WriteAllText(berkas, isi); }
     }
 }
 
@@ -543,6 +559,12 @@ public class DokumentasiTests
             });
             Assert.Equal(before, File.ReadAllText(notaJson));
             Assert.Equal("LCD PECAH", Ui.Run(() => F<TextBox>("_txtKerusakan").Text));
+
+            // BARU: nota baru mulai kosong, tanpa data pelanggan nota sebelumnya.
+            Ui.Click(tab, "BARU");
+            Ui.WaitFor(() => nota.Text != a, "nota baru");
+            Assert.Equal(("", "", ""), Ui.Run(() => (F<TextBox>("_txtNama").Text, F<ComboBox>("_cmbMerk").Text, F<TextBox>("_txtKerusakan").Text)));
+            Assert.Equal(before, File.ReadAllText(notaJson));
 
             // Nota aktif bersama (AmsNota) ikut ke tab ini.
             AmsNota.Select("MS-0001", LocalServisDb.FindForCase(null, "MS-0001"));
