@@ -26,18 +26,18 @@ namespace ZALDELIA.ProgramServis
                 {
                     var elapsed = (DateTime.Now - windowStart).TotalSeconds;
                     var idle = latest == DateTime.MinValue ? 99.0 : (DateTime.Now - latest).TotalSeconds;
-                    if (elapsed >= 5 && idle < 3 && count > 0)
+                    if (elapsed >= AiMinSampleSeconds && idle < 3 && count > 0)
                     {
                         return true;
                     }
 
-                    var waitLeft = Math.Max(0, 5 - elapsed);
+                    var waitLeft = Math.Max(0, AiMinSampleSeconds - elapsed);
                     _lblAiStatus.Text = idle >= 3
                         ? "Menunggu data USB hidup..."
-                        : $"Pembacaan V/I: {elapsed:F1}s / min {5.0:F0}s (maks window {AiMaxSampleSeconds:F0}s)";
+                        : $"Pembacaan V/I: {elapsed:F1}s / min {AiMinSampleSeconds:F0}s (maks window {AiMaxSampleSeconds:F0}s)";
                     _txtAiResult.Text = $"⏳ Mengumpulkan pembacaan arus & tegangan...\n\n" +
                         $"Sudah: {elapsed:F1} detik\n" +
-                        $"Minimal: {5.0:F0} detik\n" +
+                        $"Minimal: {AiMinSampleSeconds:F0} detik\n" +
                         $"Window AI: maks {AiMaxSampleSeconds:F0} detik\n" +
                         (waitLeft > 0 ? $"Sisa tunggu: ~{waitLeft:F1}s" : "Hampir siap...");
                     FitAiResultSection();
@@ -99,18 +99,18 @@ namespace ZALDELIA.ProgramServis
                 return;
 
             var normalized = KerusakanHardcode.NormalizeKerusakanLabel(_selectedKerusakan);
-            var condEnum = AmsNota.KondisiEfektif(AmsNota.EffectiveDevice());
+            var kondisi = AmsNota.KondisiEfektif(AmsNota.EffectiveDevice());
             bool actualOn;
             string efektif;
 
-            if (condEnum == "MATI TOTAL")
+            if (kondisi == "MATI TOTAL")
             {
                 actualOn = false;
                 efektif = normalized.Contains("SHORT", StringComparison.OrdinalIgnoreCase)
                     ? "SHORT SETELAH CHARGER"
                     : "TIDAK SHORT";
             }
-            else if (condEnum == "MENYALA")
+            else if (kondisi == "MENYALA")
             {
                 actualOn = true;
                 if (normalized.Contains("NO CHARGING", StringComparison.OrdinalIgnoreCase))

@@ -657,36 +657,36 @@ internal sealed class BorneoPetaBolaForm : Form
         }
 
         var belumAda = arti.Kepanjangan.Length == 0;
-        var arti1 = belumAda ? "Belum ada di kamus AMS" : arti.Kepanjangan;
-        var daptar = new List<string>();
+        var kepanjangan = belumAda ? "Belum ada di kamus AMS" : arti.Kepanjangan;
+        var daftar = new List<string>();
         if (arti.Penjelasan.Length > 0)
         {
-            daptar.Add(arti.Penjelasan);
+            daftar.Add(arti.Penjelasan);
         }
         if (arti.DariAi)
         {
             var sumber = "Jawaban AI";
             if (arti.Sumber.Length > 0) sumber += " " + arti.Sumber;
             if (arti.Waktu.Length > 0) sumber += " (" + arti.Waktu + ")";
-            daptar.Add(sumber + " yang sudah tersimpan — belum diverifikasi manual.");
+            daftar.Add(sumber + " yang sudah tersimpan — belum diverifikasi manual.");
         }
         else if (arti.Pola)
         {
-            daptar.Add("Disusun dari pola nama NET — arti ini dugaan, belum tentu resmi.");
+            daftar.Add("Disusun dari pola nama NET — arti ini dugaan, belum tentu resmi.");
         }
         var nilai = NetKamus.NilaiDioda(bola.Nilai);
         if (nilai.Length > 0)
         {
-            daptar.Add(nilai);
+            daftar.Add(nilai);
         }
-        var isi = string.Join(" ", daptar);
+        var isi = string.Join(" ", daftar);
         if (isi.Length == 0)
         {
             isi = "NET ini belum ada di kamus AMS. Klik TANYA AI untuk mencari kepanjangannya; jawabannya disimpan agar berikutnya terbaca offline.";
         }
-        _lblKepanjangan.Text = arti1;
+        _lblKepanjangan.Text = kepanjangan;
         _txtPenjelasan.Text = isi;
-        TampilNotif(bola.Net.Length > 0 ? bola.Net : kaki, arti1, isi, belumAda && bola.Jenis == "NET" && bola.Net.Length > 0);
+        TampilNotif(bola.Net.Length > 0 ? bola.Net : kaki, kepanjangan, isi, belumAda && bola.Jenis == "NET" && bola.Net.Length > 0);
     }
 
     private bool _sedangAi;
@@ -1122,9 +1122,9 @@ internal sealed class BorneoPetaBolaForm : Form
                     peta.Sel.TryGetValue(kaki, out var bola);
                     var jenis = bola?.Jenis ?? "KOSONG";
                     var nilai = bola?.Nilai ?? "";
-                    var isNilai = nilai.Equals("OL", StringComparison.OrdinalIgnoreCase);
+                    var isOl = nilai.Equals("OL", StringComparison.OrdinalIgnoreCase);
                     var kotak = new Rectangle(x, y, SelL, SelT);
-                    var kuas = nilai.Length > 0 ? (isNilai ? kuasOl : kuasNilai)
+                    var kuas = nilai.Length > 0 ? (isOl ? kuasOl : kuasNilai)
                         : jenis switch
                         {
                             "NET" => kuasNet,
@@ -1136,7 +1136,7 @@ internal sealed class BorneoPetaBolaForm : Form
                     g.DrawRectangle(penGaris, kotak);
                     if (nilai.Length > 0)
                     {
-                        Teks(g, nilai, font, kotak, isNilai ? Color.FromArgb(150, 90, 10) : Color.FromArgb(20, 95, 55));
+                        Teks(g, nilai, font, kotak, isOl ? Color.FromArgb(150, 90, 10) : Color.FromArgb(20, 95, 55));
                     }
                     else if (jenis == "NET")
                     {

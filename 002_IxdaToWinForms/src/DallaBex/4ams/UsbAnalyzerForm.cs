@@ -11,7 +11,7 @@ namespace ZALDELIA.ProgramServis
     public sealed partial class UsbAnalyzerForm : Form
     {
         /// <summary>Dialog Add/Edit Merk / Type — CRUD LOKAL (lainnya-manual), tidak nyentuh DB Hostinger.</summary>
-        private static void TampilkanDialogLainnyaManual(UsbAnalyzerForm bva, string katalog, string? parentMerk, bool isMerk)
+        private static void TampilkanDialogLainnyaManual(UsbAnalyzerForm form, string katalog, string? parentMerk, bool isMerk)
         {
             string judul = isMerk ? "Kelola Merek Lainnya" : $"Kelola Type untuk merk '{parentMerk}'";
             string cari = isMerk ? "cari merek (contoh: SAMSUNG)" : "cari type (contoh: GALAXY S25 ULTRA)";
@@ -273,9 +273,9 @@ namespace ZALDELIA.ProgramServis
             {
                 try
                 {
-                    bva.LoadMerkDropdownAsync();
+                    form.LoadMerkDropdownAsync();
                     if (!isMerk && !string.IsNullOrEmpty(parentMerk))
-                        bva.LoadTypeDropdownAsync();
+                        form.LoadTypeDropdownAsync();
                 }
                 catch { }
             };

@@ -51,7 +51,7 @@ namespace ZALDELIA.ProgramServis
                 if (spec.Found)
                 {
                     _gridSpek.Rows.Add("HP", merk + " " + type);
-                    string consoleSoc = !string.IsNullOrWhiteSpace(spec.SocType)
+                    string socSpek = !string.IsNullOrWhiteSpace(spec.SocType)
                         ? spec.SocType.Trim()
                         : (_deviceSpec.SocType ?? "").Trim();
                     if (!string.IsNullOrWhiteSpace(spec.SocType))
@@ -64,8 +64,8 @@ namespace ZALDELIA.ProgramServis
                                 ? spec.SocType.Trim()
                                 : _deviceSpec.ChipsetDetail;
                     }
-                    if (!string.IsNullOrWhiteSpace(consoleSoc))
-                        _gridSpek.Rows.Add("SoC", consoleSoc);
+                    if (!string.IsNullOrWhiteSpace(socSpek))
+                        _gridSpek.Rows.Add("SoC", socSpek);
                     if (spec.BatteryCapacityMah > 0)
                         _gridSpek.Rows.Add("Baterai", $"{spec.BatteryCapacityMah:F0} mAh");
                     if (spec.StandardWatt > 0)
@@ -282,12 +282,12 @@ namespace ZALDELIA.ProgramServis
 
                 if (measuredWatt > 0)
                 {
-                    double thirdScenarioRatio = specWatt > 0 ? (measuredWatt / specWatt) : 0;
+                    double wattRatio = specWatt > 0 ? (measuredWatt / specWatt) : 0;
                     string statusText;
                     Color statusColor;
-                    if (thirdScenarioRatio >= 0.8) { statusText = "Pengisian MAKSIMAL (fast charge)"; statusColor = Color.FromArgb(80, 255, 140); }
-                    else if (thirdScenarioRatio >= 0.5) { statusText = "Pengisian BAIK"; statusColor = Color.FromArgb(80, 255, 140); }
-                    else if (thirdScenarioRatio >= 0.2) { statusText = "Pengisian LAMBAT"; statusColor = Color.FromArgb(230, 140, 40); }
+                    if (wattRatio >= 0.8) { statusText = "Pengisian MAKSIMAL (fast charge)"; statusColor = Color.FromArgb(80, 255, 140); }
+                    else if (wattRatio >= 0.5) { statusText = "Pengisian BAIK"; statusColor = Color.FromArgb(80, 255, 140); }
+                    else if (wattRatio >= 0.2) { statusText = "Pengisian LAMBAT"; statusColor = Color.FromArgb(230, 140, 40); }
                     else { statusText = "Pengisian SANGAT LAMBAT"; statusColor = Color.FromArgb(220, 60, 60); }
                     _gridUji.Rows.Add("Status", statusText);
                     _gridUji.Rows[_gridUji.Rows.Count - 1].DefaultCellStyle.ForeColor = statusColor;
@@ -341,8 +341,7 @@ namespace ZALDELIA.ProgramServis
                 foreach (string step in diag.NextSteps)
                     _gridUjiMati.Rows.Add("→", step);
             }
-            string conclusion = diag.Title;
-            _gridUjiMati.Rows.Add("Kesimpulan", conclusion);
+            _gridUjiMati.Rows.Add("Kesimpulan", diag.Title);
             _gridUjiMati.Rows[_gridUjiMati.Rows.Count - 1].DefaultCellStyle.ForeColor = UsbCurrentDiagnosis.GetColor(diag.Color);
 
             FitDiagGridSection(_gridUjiMati, _pnlUjiMatiHost);
@@ -436,7 +435,7 @@ namespace ZALDELIA.ProgramServis
                 if (history.Count > keepCount)
                     history = history.Skip(history.Count - keepCount).ToList();
 
-                double pww = v * c;
+                double watt = v * c;
                 _btnAiAnalisa.Text = "ANALISA...";
 
                 await EnsureChargingSpecForSelectionAsync(merk, type);
@@ -451,8 +450,8 @@ namespace ZALDELIA.ProgramServis
                     $"HP: {merk} {type} ({kondisiHp})\n" +
                     specSummary + "\nSumber: " + (string.IsNullOrWhiteSpace(deviceSpec.Source) ? "merk+type USB Analyzer" : deviceSpec.Source) +
                     "\nNota: " + (string.IsNullOrWhiteSpace(_serviceNota) ? "(tidak dipakai / standalone)" : _serviceNota) + "\n" +
-                    $"Window: {Math.Max(5.0, windowSec):F1}–{AiMaxSampleSeconds:F0} dtk\n" +
-                    $"V: {v:F2}V  A: {c:F3}A  P: {pww:F2}W\n" +
+                    $"Window: {Math.Max(AiMinSampleSeconds, windowSec):F1}–{AiMaxSampleSeconds:F0} dtk\n" +
+                    $"V: {v:F2}V  A: {c:F3}A  P: {watt:F2}W\n" +
                     $"History: {history.Count} sampel";
                 FitAiResultSection();
 

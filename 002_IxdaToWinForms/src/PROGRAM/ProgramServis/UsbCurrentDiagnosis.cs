@@ -284,7 +284,7 @@ public static class UsbCurrentDiagnosis
         // ── >25W = Berlebih ──
         if (powerW > 25)
         {
-            var r = new Result
+            return new Result
             {
                 Category = "OVER CURRENT — DAYA BERLEBIH",
                 Title = $"Daya {powerW:F1}W ({mA:F0}mA × {voltageV:F1}V) ⚠",
@@ -303,13 +303,12 @@ public static class UsbCurrentDiagnosis
                 Color = "red",
                 IsStuck = isStuck
             };
-            return r;
         }
 
         // ── <50mA = FakeCharging (ikon ada, arus tidak masuk) ──
         if (mA < 50)
         {
-            var r = new Result
+            return new Result
             {
                 Category = "FAKE CHARGING — ARUS TIDAK MASUK",
                 Title = $"Arus {mA:F0}mA · {powerW:F1}W — fake charging",
@@ -329,7 +328,6 @@ public static class UsbCurrentDiagnosis
                 Color = "red",
                 IsStuck = isStuck
             };
-            return r;
         }
 
         // ── 50-200mA = Charging Lambat/Rendah ──
@@ -353,7 +351,7 @@ public static class UsbCurrentDiagnosis
                 specNextSteps.Insert(0, $"⚠ Real {powerW:F1}W vs AI standar {spec.StandardWatt:F0}W → jauh lebih rendah");
             }
 
-            var r = new Result
+            return new Result
             {
                 Category = "CHARGING LAMBAT — ARUS RENDAH",
                 Title = $"Arus {mA:F0}mA · {powerW:F1}W — charging lambat",
@@ -363,7 +361,6 @@ public static class UsbCurrentDiagnosis
                 Color = "orange",
                 IsStuck = isStuck
             };
-            return r;
         }
 
         // ── 200-500mA = Normal Charging ──
@@ -395,7 +392,7 @@ public static class UsbCurrentDiagnosis
                 }
             }
 
-            var r = new Result
+            return new Result
             {
                 Category = "CHARGING STANDAR — NORMAL",
                 Title = $"Arus {mA:F0}mA · {powerW:F1}W — charging standar",
@@ -405,7 +402,6 @@ public static class UsbCurrentDiagnosis
                 Color = "green",
                 IsStuck = isStuck
             };
-            return r;
         }
 
         // ── 500-3000mA = Fast Charging ──
@@ -443,7 +439,7 @@ public static class UsbCurrentDiagnosis
                 }
             }
 
-            var r = new Result
+            return new Result
             {
                 Category = "FAST CHARGING AKTIF — NORMAL",
                 Title = $"Arus {mA:F0}mA · {powerW:F1}W — fast charging",
@@ -454,12 +450,11 @@ public static class UsbCurrentDiagnosis
                 Color = "green",
                 IsStuck = isStuck
             };
-            return r;
         }
 
         // ── >3000mA = Arus Tinggi dengan V=5V ──
-        string powerNote2 = $"Daya {powerW:F1}W ({mA:F0}mA × {voltageV:F1}V).\n";
-        string desc = "Arus > 3A — fast charging dengan arus tinggi.\n" + powerNote2 + "Arus tinggi normal untuk fast charge jika daya masih wajar.";
+        string powerNote = $"Daya {powerW:F1}W ({mA:F0}mA × {voltageV:F1}V).\n";
+        string desc = "Arus > 3A — fast charging dengan arus tinggi.\n" + powerNote + "Arus tinggi normal untuk fast charge jika daya masih wajar.";
         var nextSteps = new List<string>
         {
             "✅ Fast charging arus tinggi",
@@ -474,7 +469,7 @@ public static class UsbCurrentDiagnosis
             nextSteps.Insert(0, $"ℹ Real {powerW:F1}W vs AI fast {spec.FastChargeWatt:F0}W");
         }
 
-        var r2 = new Result
+        return new Result
         {
             Category = "FAST CHARGING ARUS TINGGI",
             Title = $"Arus {mA:F0}mA · {powerW:F1}W — fast charge arus tinggi",
@@ -483,7 +478,6 @@ public static class UsbCurrentDiagnosis
             Color = "blue",
             IsStuck = isStuck
         };
-        return r2;
     }
 
     // =========================

@@ -93,14 +93,14 @@ public static class HargaPasarKisaran
 
         if (baruMin <= 0 || baruMax <= 0)
         {
-            var unitPrices = list
+            var newPrices = list
                 .Select(x => x.NewPrice)
                 .Where(p => p > 0)
                 .ToList();
-            if (unitPrices.Count > 0)
+            if (newPrices.Count > 0)
             {
-                if (baruMin <= 0) baruMin = unitPrices.Min();
-                if (baruMax <= 0) baruMax = unitPrices.Max();
+                if (baruMin <= 0) baruMin = newPrices.Min();
+                if (baruMax <= 0) baruMax = newPrices.Max();
             }
         }
 
@@ -207,8 +207,8 @@ public static class HargaPasarKisaran
 
         if (mode == "model")
         {
-            var storesAll = FilterVariants(source, jenis, merk, type, null, null);
-            return FromVariants(storesAll, sourceLabel + "-model");
+            var allVariants = FilterVariants(source, jenis, merk, type, null, null);
+            return FromVariants(allVariants, sourceLabel + "-model");
         }
 
         bool hasSpec = ram.Length > 0 && rom.Length > 0;
@@ -228,8 +228,8 @@ public static class HargaPasarKisaran
                 return null;
         }
 
-        var stores = FilterVariants(source, jenis, merk, type, null, null);
-        return FromVariants(stores, sourceLabel + "-model");
+        var variants = FilterVariants(source, jenis, merk, type, null, null);
+        return FromVariants(variants, sourceLabel + "-model");
     }
 
     /// <summary>Skor spek untuk urutan RAM/ROM: nilai numerik GB, bukan teks.</summary>

@@ -93,7 +93,7 @@ namespace ZALDELIA.ProgramServis
                 {
                     int yPos = top + (gh * i / 5);
                     double val = dynMaxC * (5 - i) / 5.0;
-                    g.DrawString($"{val:F1}{unit}", labelFont, labelBrush, (float)(left + gw + 6), (float)(yPos - 7));
+                    g.DrawString($"{val:F1}{unit}", labelFont, labelBrush, left + gw + 6, yPos - 7);
                 }
 
                 g.DrawString("Waktu →", labelFont, labelBrush, left + gw / 2 - 25, top + gh + 10);
@@ -356,13 +356,13 @@ namespace ZALDELIA.ProgramServis
                 if (!string.IsNullOrEmpty(kerusakanStr))
                 {
                     string bestUsb = null;
-                    string firstProd = null;
+                    string firstPart = null;
                     try
                     {
                         foreach (string p in KerusakanHardcode.SplitKerusakanParts(kerusakanStr))
                         {
                             if (string.IsNullOrWhiteSpace(p)) continue;
-                            if (firstProd == null) firstProd = p;
+                            if (firstPart == null) firstPart = p;
                             if (KerusakanHardcode.IsUsbAnalyzerRelated(p))
                             {
                                 bestUsb = p;
@@ -370,9 +370,8 @@ namespace ZALDELIA.ProgramServis
                             }
                         }
                     }
-                    catch { firstProd = kerusakanStr; }
-                    string pick = bestUsb ?? firstProd ?? kerusakanStr;
-                    existing.SetKerusakan(pick);
+                    catch { firstPart = kerusakanStr; }
+                    existing.SetKerusakan(bestUsb ?? firstPart ?? kerusakanStr);
                 }
 
                 File.AppendAllText(logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Form {(isNew ? "created" : "reused")}, Size={existing.Size}, Nota={n}\n");
