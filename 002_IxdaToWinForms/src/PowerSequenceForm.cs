@@ -102,10 +102,10 @@ namespace ZALDELIA.Forms
             _btnCompare.Click += (_, _) => ToggleCompareRecord();
             p1.Controls.Add(_btnCompare, 0, 4);
 
-            var btnSave = new Button { Text = "BUKA FOLDER LIBRARY", Dock = DockStyle.Fill };
-            StyleBtn(btnSave, Color.FromArgb(40, 60, 90), Color.FromArgb(80, 120, 170));
-            btnSave.Click += (_, _) => { try { System.Diagnostics.Process.Start("explorer.exe", PowerSequenceLibrary.RootDir); } catch { /* best-effort */ } };
-            p1.Controls.Add(btnSave, 0, 5);
+            var btnFolder = new Button { Text = "BUKA FOLDER LIBRARY", Dock = DockStyle.Fill };
+            StyleBtn(btnFolder, Color.FromArgb(40, 60, 90), Color.FromArgb(80, 120, 170));
+            btnFolder.Click += (_, _) => { try { System.Diagnostics.Process.Start("explorer.exe", PowerSequenceLibrary.RootDir); } catch { /* best-effort */ } };
+            p1.Controls.Add(btnFolder, 0, 5);
 
             _lblStatus.Dock = DockStyle.Fill; _lblStatus.ForeColor = Color.FromArgb(140, 150, 170); _lblStatus.Font = new Font("Segoe UI", 8f);
             _lblStatus.Text = "Library: " + PowerSequenceLibrary.RootDir;
@@ -300,7 +300,7 @@ namespace ZALDELIA.Forms
             {
                 _gridDev.Rows[i].Cells[1].Value = b.ToString("0.000") + " A"; _gridDev.Rows[i].Cells[2].Value = s.ToString("0.000") + " A";
                 _gridDev.Rows[i].Cells[3].Value = (dev >= 0 ? "+" : "") + dev.ToString("0") + "%";
-                _gridDev.Rows[i].Cells[3].Style.ForeColor = Math.Abs(dev) > 40 ? Color.FromArgb(255, 90, 90) : Color.FromArgb(80, 255, 140);
+                _gridDev.Rows[i].Cells[3].Style.ForeColor = Math.Abs(dev) > AmbangDeviasiPct ? Color.FromArgb(255, 90, 90) : Color.FromArgb(80, 255, 140);
             }
             Row(0, "IDLE rata2", _baseline!.Stats.IdleAvgA, suspect.Stats.IdleAvgA, cmp.IdleDevPct);
             Row(1, "PEAK arus", _baseline.Stats.PeakA, suspect.Stats.PeakA, cmp.PeakDevPct);
@@ -394,8 +394,8 @@ namespace ZALDELIA.Forms
                 double vScale = NiceScale(V.Max(), new[] { 5.0, 10.0, 15.0, 20.0, 25.0, 30.0 });
                 double cScale = NiceScale(I.Max(), new[] { 0.5, 1.0, 1.5, 2.0, 3.0, 4.0, 5.0 });
                 using (var font = new Font("Segoe UI", 6.5f))
-                using (var brVL = new SolidBrush(Color.FromArgb(80, 255, 140)))
-                using (var brCL = new SolidBrush(Color.FromArgb(60, 180, 255)))
+                using (var brCurrentLbl = new SolidBrush(Color.FromArgb(80, 255, 140)))
+                using (var brVoltLbl = new SolidBrush(Color.FromArgb(60, 180, 255)))
                 {
                     string cFmt = cScale >= 2 ? "0.#" : "0.0##";
                     string vFmt = vScale >= 10 ? "0" : "0.#";
@@ -404,9 +404,9 @@ namespace ZALDELIA.Forms
                         float y = h - 4 - (h - 8) * step / 6;
                         string leftLbl = (cScale * step / 6.0).ToString(cFmt);   // arus pada skala kiri
                         string rightLbl = (vScale * step / 6.0).ToString(vFmt);  // tegangan pada skala kanan
-                        g.DrawString(leftLbl, font, brVL, 2, y - 7);
+                        g.DrawString(leftLbl, font, brCurrentLbl, 2, y - 7);
                         var sizeR = g.MeasureString(rightLbl, font);
-                        g.DrawString(rightLbl, font, brCL, w - sizeR.Width - 2, y - 7);
+                        g.DrawString(rightLbl, font, brVoltLbl, w - sizeR.Width - 2, y - 7);
                     }
                 }
                 using var pv = new Pen(Color.FromArgb(60, 180, 255), 1.5f); using var pc = new Pen(Color.FromArgb(80, 255, 140), 1.5f);

@@ -689,14 +689,14 @@ namespace ZALDELIA
         /// <summary>Cocok katalog: exact atau awalan khas (replace panel, LCD …).</summary>
         private static bool MatchesInterfaceCatalog(string bare, System.Collections.Generic.IReadOnlyList<string> catalog)
         {
-            foreach (string catalog2 in catalog)
+            foreach (string item in catalog)
             {
-                if (string.IsNullOrWhiteSpace(catalog2)) continue;
-                if (string.Equals(catalog2, bare, System.StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrWhiteSpace(item)) continue;
+                if (string.Equals(item, bare, System.StringComparison.OrdinalIgnoreCase))
                     return true;
-                if (bare.StartsWith(catalog2 + " ", System.StringComparison.OrdinalIgnoreCase)
-                    || bare.StartsWith(catalog2 + "/", System.StringComparison.OrdinalIgnoreCase)
-                    || bare.StartsWith(catalog2 + "-", System.StringComparison.OrdinalIgnoreCase))
+                if (bare.StartsWith(item + " ", System.StringComparison.OrdinalIgnoreCase)
+                    || bare.StartsWith(item + "/", System.StringComparison.OrdinalIgnoreCase)
+                    || bare.StartsWith(item + "-", System.StringComparison.OrdinalIgnoreCase))
                     return true;
             }
             return false;

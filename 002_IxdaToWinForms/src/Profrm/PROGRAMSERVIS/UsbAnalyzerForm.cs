@@ -60,7 +60,7 @@ public sealed partial class UsbAnalyzerForm : Form
             "Cek:\n" +
             "1. M3005D nyala dan keluarannya tersambung ke ADC ESP32-C3 (kanal psu_v).\n" +
             "2. ESP32-C3 hidup — mode UDP: satu WiFi/LAN dengan PC; mode serial: tertancap USB.\n" +
-            $"3. Port :{8888} — PC {pcIp}, pendengar aktif, {ownerCount} pemilik.\n" +
+            $"3. Port :{PsuEspListener.TelemetryPort} — PC {pcIp}, pendengar aktif, {ownerCount} pemilik.\n" +
             "   Paket psu terakhir diterima: " +
             (lastPkt == DateTime.MinValue ? "belum pernah" : lastPkt.ToString("HH:mm:ss")) + ".",
             Text,
@@ -231,7 +231,7 @@ public sealed partial class UsbAnalyzerForm : Form
                     if (!string.IsNullOrWhiteSpace(wifiIp))
                         _espCommandIp = wifiIp.Trim();
 
-                    var fw = root.TryGetProperty("firmware", out var fig) ? fig.GetString() ?? "" : "";
+                    var fw = root.TryGetProperty("firmware", out var fwEl) ? fwEl.GetString() ?? "" : "";
                     try
                     {
                         if (IsHandleCreated)

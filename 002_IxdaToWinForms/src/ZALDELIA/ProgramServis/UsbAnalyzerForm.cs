@@ -38,8 +38,8 @@ namespace ZALDELIA.ProgramServis
         private readonly Button _btnSaveV = new();
         private readonly Button _btnCancelV = new();
 
-        private readonly Queue<double> _voltageHistory = new(300);
-        private readonly Queue<double> _currentHistory = new(300);
+        private readonly Queue<double> _voltageHistory = new(MaxSamples);
+        private readonly Queue<double> _currentHistory = new(MaxSamples);
         private readonly object _lock = new();
 
         private DateTime _latestTime = DateTime.MinValue;
@@ -233,8 +233,8 @@ namespace ZALDELIA.ProgramServis
                 BackColor = Color.FromArgb(28, 36, 52),
                 Margin = new Padding(6, 0, 6, 0)
             };
-            var lblSV = new Label { AutoSize = false, Location = new Point(8,4), Size = new Size(MaxSamples,16), Font = new Font("Segoe UI",7.5f,FontStyle.Bold), ForeColor = Color.FromArgb(60,180,255), Text = "STATISTIK TEGANGAN (V)" };
-            _lblStatsV.AutoSize = false; _lblStatsV.Location = new Point(8,22); _lblStatsV.Size = new Size(MaxSamples,36);
+            var lblSV = new Label { AutoSize = false, Location = new Point(8,4), Size = new Size(300,16), Font = new Font("Segoe UI",7.5f,FontStyle.Bold), ForeColor = Color.FromArgb(60,180,255), Text = "STATISTIK TEGANGAN (V)" };
+            _lblStatsV.AutoSize = false; _lblStatsV.Location = new Point(8,22); _lblStatsV.Size = new Size(300,36);
             _lblStatsV.Font = new Font("Segoe UI",8.5f); _lblStatsV.ForeColor = Color.FromArgb(180,190,210);
             _lblStatsV.Text = "Min: —  Max: —  Avg: —";
             pnlStatsV.Controls.Add(lblSV); pnlStatsV.Controls.Add(_lblStatsV);
@@ -247,8 +247,8 @@ namespace ZALDELIA.ProgramServis
                 BackColor = Color.FromArgb(28, 36, 52),
                 Margin = new Padding(6, 0, 0, 0)
             };
-            var lblSC = new Label { AutoSize=false, Location=new Point(8,4), Size=new Size(MaxSamples,16), Font=new Font("Segoe UI",7.5f,FontStyle.Bold), ForeColor=Color.FromArgb(80,255,140), Text="STATISTIK ARUS (A)" };
-            _lblStatsC.AutoSize=false; _lblStatsC.Location=new Point(8,22); _lblStatsC.Size=new Size(MaxSamples,36);
+            var lblSC = new Label { AutoSize=false, Location=new Point(8,4), Size=new Size(300,16), Font=new Font("Segoe UI",7.5f,FontStyle.Bold), ForeColor=Color.FromArgb(80,255,140), Text="STATISTIK ARUS (A)" };
+            _lblStatsC.AutoSize=false; _lblStatsC.Location=new Point(8,22); _lblStatsC.Size=new Size(300,36);
             _lblStatsC.Font=new Font("Segoe UI",8.5f); _lblStatsC.ForeColor=Color.FromArgb(180,190,210);
             _lblStatsC.Text="Min: —  Max: —  Avg: —";
             pnlStatsC.Controls.Add(lblSC); pnlStatsC.Controls.Add(_lblStatsC);
@@ -261,8 +261,8 @@ namespace ZALDELIA.ProgramServis
                 BackColor = Color.FromArgb(28, 36, 52),
                 Margin = new Padding(6, 0, 0, 0)
             };
-            var lblSP = new Label { AutoSize=false, Location=new Point(8,4), Size=new Size(MaxSamples,16), Font=new Font("Segoe UI",7.5f,FontStyle.Bold), ForeColor=Color.FromArgb(255,180,60), Text="STATISTIK DAYA (W)" };
-            _lblStatsP.AutoSize=false; _lblStatsP.Location=new Point(8,22); _lblStatsP.Size=new Size(MaxSamples,36);
+            var lblSP = new Label { AutoSize=false, Location=new Point(8,4), Size=new Size(300,16), Font=new Font("Segoe UI",7.5f,FontStyle.Bold), ForeColor=Color.FromArgb(255,180,60), Text="STATISTIK DAYA (W)" };
+            _lblStatsP.AutoSize=false; _lblStatsP.Location=new Point(8,22); _lblStatsP.Size=new Size(300,36);
             _lblStatsP.Font=new Font("Segoe UI",8.5f); _lblStatsP.ForeColor=Color.FromArgb(180,190,210);
             _lblStatsP.Text="Min: —  Max: —  Avg: —";
             pnlStatsP.Controls.Add(lblSP); pnlStatsP.Controls.Add(_lblStatsP);
@@ -719,7 +719,7 @@ namespace ZALDELIA.ProgramServis
 
             // Panel kecil berisi baris MULAI | REKAM | Durasi | STOP | BERSIHKAN,
             // diposisikan di tengah pada kolom paling kanan bar.
-            var fs = new Panel
+            var pnlTombol = new Panel
             {
                 Dock = DockStyle.Fill,
                 BackColor = Color.FromArgb(24, 30, 42),
@@ -737,7 +737,7 @@ namespace ZALDELIA.ProgramServis
             };
             bar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
 
-            var hiStart = new FlowLayoutPanel
+            var flowTombol = new FlowLayoutPanel
             {
                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 Anchor = AnchorStyles.None, Dock = DockStyle.None,
@@ -785,13 +785,13 @@ namespace ZALDELIA.ProgramServis
             _btnClear.Margin = new Padding(12, 0, 12, 0);
             _btnClear.Click += (_, _) => ClearHistory();
 
-            hiStart.Controls.Add(_btnStart);
-            hiStart.Controls.Add(_btnRekam);
-            hiStart.Controls.Add(_cmbDurasiRekam);
-            hiStart.Controls.Add(_btnStop);
-            hiStart.Controls.Add(_btnClear);
-            bar.Controls.Add(hiStart, 0, 0);
-            fs.Controls.Add(bar);
+            flowTombol.Controls.Add(_btnStart);
+            flowTombol.Controls.Add(_btnRekam);
+            flowTombol.Controls.Add(_cmbDurasiRekam);
+            flowTombol.Controls.Add(_btnStop);
+            flowTombol.Controls.Add(_btnClear);
+            bar.Controls.Add(flowTombol, 0, 0);
+            pnlTombol.Controls.Add(bar);
 
             // ---- KALIBRASI I/V ----
             _trkCurrentOffset.Minimum = -100; _trkCurrentOffset.Maximum = 100; _trkCurrentOffset.Value = 0; _trkCurrentOffset.TickFrequency = 10;
@@ -870,7 +870,7 @@ namespace ZALDELIA.ProgramServis
             topRow.Controls.Add(_cmbMode, 3, 0);
             topRow.Controls.Add(_lblPort, 4, 0);
             topRow.Controls.Add(_cmbPort, 5, 0);
-            topRow.Controls.Add(fs, 6, 0);
+            topRow.Controls.Add(pnlTombol, 6, 0);
 
             // Baris 2: kalibrasi I/V
             var calTable = new TableLayoutPanel
