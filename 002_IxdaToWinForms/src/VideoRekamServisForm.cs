@@ -452,18 +452,18 @@ namespace ZENTATIA_MANAGEMENT.Forms
         public static string ComposeFileNameBase(
             string nota, string merk, string tipe, string kerusakan, string pemilik = null, string status = null)
         {
-            var notaPart = OH(nota, "NOTA");
-            var merkPart = OH(merk, "MERK");
-            var tipePart = OH(tipe, "TIPE");
-            var kerusakanPart = OH(kerusakan, "KERUSAKAN");
+            var notaPart = NilaiAtauLabel(nota, "NOTA");
+            var merkPart = NilaiAtauLabel(merk, "MERK");
+            var tipePart = NilaiAtauLabel(tipe, "TIPE");
+            var kerusakanPart = NilaiAtauLabel(kerusakan, "KERUSAKAN");
             var parts = new List<string> { notaPart };
             if (!string.IsNullOrWhiteSpace(pemilik))
-                parts.Add(OH((pemilik ?? "").Split(' ')[0], "PEMILIK"));
+                parts.Add(NilaiAtauLabel((pemilik ?? "").Split(' ')[0], "PEMILIK"));
             parts.Add(merkPart);
             parts.Add(tipePart);
             parts.Add(kerusakanPart);
             if (!string.IsNullOrWhiteSpace(status))
-                parts.Add(OH(status, "STATUS"));
+                parts.Add(NilaiAtauLabel(status, "STATUS"));
             var composed = string.Join("_", parts);
             return SanitizeFilePart(composed, 140);
         }
@@ -539,7 +539,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
             {
                 try
                 {
-                    var vw = new VideoWriter(path, codec, 15, new OpenCvSharp.Size(w, h), true);
+                    var vw = new VideoWriter(path, codec, RecordFps, new OpenCvSharp.Size(w, h), true);
                     if (vw.IsOpened()) return vw;
                     vw.Dispose();
                 }

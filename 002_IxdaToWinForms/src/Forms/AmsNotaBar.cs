@@ -154,7 +154,7 @@ public sealed class AmsNotaBar : Panel
         _cmbMerk.DropDown += (_, _) => ReloadMerk(keepText: true);
         _devRow.Controls.Add(_cmbMerk);
 
-        _cmbType = MkDeviceCmb(CmbX + 542, CmbMinW);
+        _cmbType = MkDeviceCmb(CmbX + 542, 200);
         _cmbType.TextChanged += (_, _) => PushDevice();
         _cmbType.DropDown += (_, _) => ReloadType(keepText: true);
         _devRow.Controls.Add(_cmbType);
@@ -175,7 +175,7 @@ public sealed class AmsNotaBar : Panel
         {
             _devRow.Controls.Add(new Label
             {
-                Text = text, Left = left, Top = 7, Width = RowH,
+                Text = text, Left = left, Top = 7, Width = 32,
                 ForeColor = Color.FromArgb(150, 165, 190),
                 Font = new Font("Segoe UI", 8f, FontStyle.Bold),
             });
@@ -256,7 +256,7 @@ public sealed class AmsNotaBar : Panel
         finally { _sync = was; }
     }
 
-    private string _key(AmsNota.DeviceContext d) => $"{d.Jenis}|{d.Kondisi}|{d.Merk}|{d.Type}";
+    private string DeviceKey(AmsNota.DeviceContext d) => $"{d.Jenis}|{d.Kondisi}|{d.Merk}|{d.Type}";
 
     /// <summary>Dorong pilihan device ke konteks bersama — semua tab ikut sinkron.</summary>
     private void PushDevice()
@@ -269,7 +269,7 @@ public sealed class AmsNotaBar : Panel
             Type = _cmbType.Text.Trim(),
             Kondisi = KondisiTerpilih(),
         };
-        _lastPush = _key(d);
+        _lastPush = DeviceKey(d);
         AmsNota.SelectDevice(d.Jenis, d.Merk, d.Type, d.Kondisi);
         UpdateInfo();
     }
@@ -278,7 +278,7 @@ public sealed class AmsNotaBar : Panel
     private void SyncDeviceRow()
     {
         var d = AmsNota.ManualDevice;
-        if (_key(d) == _lastPush) return;
+        if (DeviceKey(d) == _lastPush) return;
         _sync = true;
         try
         {
@@ -290,7 +290,7 @@ public sealed class AmsNotaBar : Panel
             _cmbMerk.Text = d.Merk;
             ReloadType(keepText: false);
             _cmbType.Text = d.Type;
-            _lastPush = _key(d);
+            _lastPush = DeviceKey(d);
         }
         finally { _sync = false; }
     }

@@ -352,8 +352,8 @@ public sealed partial class VideoRekamServisForm
         if (_susunGuard || _tblQuad == null) return;
         var grid = _tblQuad;
         _selAktif = Enumerable.Range(0, 4).Where(i => _chkSel[i].Checked).ToArray();
-        _takaranAktif = _selAktif.Length;
-        int n = _takaranAktif;
+        _jumlahSelAktif = _selAktif.Length;
+        int n = _jumlahSelAktif;
         int cols = n == 4 ? 2 : Math.Max(1, n);
         int rows = n == 4 ? 2 : 1;
         grid.SuspendLayout();
@@ -385,7 +385,7 @@ public sealed partial class VideoRekamServisForm
             _rasioTerpasang = true;
             grid.Resize += (_, _) =>
             {
-                if (_takaranAktif == 2 && grid.RowStyles.Count > 0) grid.RowStyles[0].Height = TinggiPita(grid, 2);
+                if (_jumlahSelAktif == 2 && grid.RowStyles.Count > 0) grid.RowStyles[0].Height = TinggiPita(grid, 2);
             };
         }
     }
@@ -464,7 +464,7 @@ public sealed partial class VideoRekamServisForm
     }
 
     /// <summary>Nilai terpotong, atau label pengganti (NOTA, MERK, …) kalau kosong.</summary>
-    private static string OH(string? value, string label)
+    private static string NilaiAtauLabel(string? value, string label)
     {
         var v = (value ?? "").Trim();
         return v.Length > 0 ? v : label;

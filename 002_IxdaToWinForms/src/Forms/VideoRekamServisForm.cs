@@ -35,7 +35,7 @@ public sealed partial class VideoRekamServisForm : Form
         // lalu tambal frame terakhir agar semua file rekaman panjangnya sama
         // dengan durasi di label.
         var elapsedSec = _recordSw.Elapsed.TotalSeconds;
-        var targetFrames = (int)Math.Round(elapsedSec * 15.0);
+        var targetFrames = (int)Math.Round(elapsedSec * RecordFps);
         _lblStatus.Text = "⏳ Menyelesaikan video…";
         await Task.Run(() =>
         {

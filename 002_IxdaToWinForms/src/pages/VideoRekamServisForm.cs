@@ -176,7 +176,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
         {
             var ci = new CURSORINFO { cbSize = Marshal.SizeOf<CURSORINFO>() };
             if (!GetCursorInfo(ref ci)) return;
-            if ((ci.flags & 1) == 0 || ci.hCursor == IntPtr.Zero) return;   // kursor tersembunyi
+            if ((ci.flags & CursorShowing) == 0 || ci.hCursor == IntPtr.Zero) return;   // kursor tersembunyi
             double x, y, skala;
             if (jendelaSumber != IntPtr.Zero)
             {
@@ -207,7 +207,6 @@ namespace ZENTATIA_MANAGEMENT.Forms
 
     static void GambarIkonKursor(Graphics g, IntPtr hKursor, double x, double y, double skala)
     {
-        const int DiNormal = 3;
         if (!GetIconInfo(hKursor, out var ii)) return;
         try
         {

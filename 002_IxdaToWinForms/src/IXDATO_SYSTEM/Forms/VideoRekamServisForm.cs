@@ -83,14 +83,14 @@ public sealed partial class VideoRekamServisForm : Form
         {
             cb.Items.Clear();
             cb.Items.Add("— tidak dipakai —");
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < CameraSlotCount; i++)
             {
                 int di = i < deviceIdx.Count ? deviceIdx[i] : -99;
                 cb.Items.Add(di >= 0
                     ? new CamItem(di, $"● ON   KAMERA {i + 1} ({names[di]})", -1, IntPtr.Zero, null)
                     : new CamItem(di, $"○ OFF  KAMERA {i + 1}", -1, IntPtr.Zero, null));
             }
-            for (int di = 3; di < deviceIdx.Count; di++)
+            for (int di = CameraSlotCount; di < deviceIdx.Count; di++)
                 cb.Items.Add(new CamItem(deviceIdx[di], "● ON   " + names[deviceIdx[di]], -1, IntPtr.Zero, null));
 
             // Semua monitor setelah kamera.
@@ -99,13 +99,13 @@ public sealed partial class VideoRekamServisForm : Form
                 cb.Items.Add(new CamItem(-1, $"LAYAR {++mon}", mon - 1, IntPtr.Zero, null));
 
             // Sumber virtual — selalu tersedia, walau tidak ada kamera fisik.
-            cb.Items.Add(new CamItem(-2, "USB ANALYZER (tegangan/arus)", -2, IntPtr.Zero, null));
-            cb.Items.Add(new CamItem(-6, "POWER SUPPLY (M3005D)", -6, IntPtr.Zero, null));
-            cb.Items.Add(new CamItem(-7, "MULTIMETER SANWA CD800a", -7, IntPtr.Zero, null));
-            cb.Items.Add(new CamItem(-9, "HASIL UKUR (form pengukuran)", -9, IntPtr.Zero, null));
+            cb.Items.Add(new CamItem(ScreenUsbAnalyzer, "USB ANALYZER (tegangan/arus)", ScreenUsbAnalyzer, IntPtr.Zero, null));
+            cb.Items.Add(new CamItem(ScreenPsu, "POWER SUPPLY (M3005D)", ScreenPsu, IntPtr.Zero, null));
+            cb.Items.Add(new CamItem(ScreenMeter, "MULTIMETER SANWA CD800a", ScreenMeter, IntPtr.Zero, null));
+            cb.Items.Add(new CamItem(ScreenHasilUkur, "HASIL UKUR (form pengukuran)", ScreenHasilUkur, IntPtr.Zero, null));
             cb.Items.Add(new CamItem(ScreenInjeksi, "INJEKSI TEGANGAN (kurva + angka run)", ScreenInjeksi, IntPtr.Zero, null));
             cb.Items.Add(new CamItem(ScreenThermalPane, "KAMERA THERMAL (panel AMS)", ScreenThermalPane, IntPtr.Zero, null));
-            cb.Items.Add(new CamItem(-5, "IXDATO SYSTEM (jendela ini)", -5, IntPtr.Zero, Process.GetCurrentProcess().ProcessName));
+            cb.Items.Add(new CamItem(ScreenProgram, "IXDATO SYSTEM (jendela ini)", ScreenProgram, IntPtr.Zero, Process.GetCurrentProcess().ProcessName));
         }
         _daftarSumberSiap = true;
 
@@ -128,7 +128,7 @@ public sealed partial class VideoRekamServisForm : Form
         // virtual semua sel mulai dari "tidak dipakai".
         for (int i = 0; i < 4; i++)
             _cmbCam[i].SelectedIndex = adaVirtual ? 0
-                : (i < deviceIdx.Count ? i + 1 : deviceIdx.Count < 3 ? deviceIdx.Count + 1 : 0);
+                : (i < deviceIdx.Count ? i + 1 : deviceIdx.Count < CameraSlotCount ? deviceIdx.Count + 1 : 0);
         _lblStatus.Text = adaVirtual ? "Sumber virtual siap — pilih sumber tiap sel di daftar."
             : deviceIdx.Count + " kamera terdeteksi — REKAM untuk mulai.";
         _btnStart.Enabled = true;
@@ -282,9 +282,9 @@ public sealed partial class VideoRekamServisForm : Form
         if (prevScreen == ScreenThermalPane) LepasSelThermal(slot);
         if (_cmbCam[slot].SelectedItem is not CamItem item) return;
         // Jendela tunggal — tangkap per-jendela.
-        if (item.Index == -4 || item.Screen == -4)
+        if (item.Index == ScreenWindow || item.Screen == ScreenWindow)
         {
-            _screenIdx[slot] = -4;
+            _screenIdx[slot] = ScreenWindow;
             _windowHwnd[slot] = item.Hwnd;
             _windowTitle[slot] = item.Label.StartsWith("JENDELA: ", StringComparison.Ordinal)
                 ? item.Label.Substring("JENDELA: ".Length) : item.Label;
@@ -292,24 +292,24 @@ public sealed partial class VideoRekamServisForm : Form
             return;
         }
         // Program — semua jendela milik proses itu.
-        if (item.Index == -5 || item.Screen == -5)
+        if (item.Index == ScreenProgram || item.Screen == ScreenProgram)
         {
-            _screenIdx[slot] = -5;
+            _screenIdx[slot] = ScreenProgram;
             _windowProc[slot] = item.Proc;
             _windowHwnd[slot] = IntPtr.Zero;
             if (!_timer.Enabled) _timer.Start();
             return;
         }
         // Sumber virtual — tanpa capture kamera.
-        if (item.Index == -7 || item.Screen == -7)
+        if (item.Index == ScreenMeter || item.Screen == ScreenMeter)
         {
-            _screenIdx[slot] = -7;
+            _screenIdx[slot] = ScreenMeter;
             if (!_timer.Enabled) _timer.Start();
             return;
         }
-        if (item.Index == -9 || item.Screen == -9)
+        if (item.Index == ScreenHasilUkur || item.Screen == ScreenHasilUkur)
         {
-            _screenIdx[slot] = -9;
+            _screenIdx[slot] = ScreenHasilUkur;
             if (!_timer.Enabled) _timer.Start();
             return;
         }
@@ -331,15 +331,15 @@ public sealed partial class VideoRekamServisForm : Form
             if (!_timer.Enabled) _timer.Start();
             return;
         }
-        if (item.Index == -6 || item.Screen == -6)
+        if (item.Index == ScreenPsu || item.Screen == ScreenPsu)
         {
-            _screenIdx[slot] = -6;
+            _screenIdx[slot] = ScreenPsu;
             if (!_timer.Enabled) _timer.Start();
             return;
         }
-        if (item.Index == -2 || item.Screen == -2)
+        if (item.Index == ScreenUsbAnalyzer || item.Screen == ScreenUsbAnalyzer)
         {
-            _screenIdx[slot] = -2;
+            _screenIdx[slot] = ScreenUsbAnalyzer;
             // Ikat ke nota yang sedang dibuka.
             OpenUsbAnalyzerBoundToOpenNota();
             if (!_timer.Enabled) _timer.Start();
@@ -357,17 +357,17 @@ public sealed partial class VideoRekamServisForm : Form
                 _suppressSel[slot] = false;
                 return;
             }
-            if (picked.Screen == -4)
+            if (picked.Screen == ScreenWindow)
             {
-                _screenIdx[slot] = -4;
+                _screenIdx[slot] = ScreenWindow;
                 _windowHwnd[slot] = picked.Hwnd;
                 _windowTitle[slot] = picked.Label.StartsWith("JENDELA: ", StringComparison.Ordinal)
                     ? picked.Label.Substring("JENDELA: ".Length) : picked.Label;
                 _windowProc[slot] = null;
             }
-            else if (picked.Screen == -5)
+            else if (picked.Screen == ScreenProgram)
             {
-                _screenIdx[slot] = -5;
+                _screenIdx[slot] = ScreenProgram;
                 _windowProc[slot] = picked.Proc;
                 _windowHwnd[slot] = IntPtr.Zero;
                 _windowTitle[slot] = null;
@@ -450,9 +450,9 @@ public sealed partial class VideoRekamServisForm : Form
             new(-1, $"LAYAR PENUH — seluruh monitor {screenIdx + 1}", screenIdx, IntPtr.Zero, null),
         };
         foreach (var (h, judul) in EnumTopWindows())
-            opsi.Add(new(-4, "JENDELA: " + judul, -4, h, null));
+            opsi.Add(new(ScreenWindow, "JENDELA: " + judul, ScreenWindow, h, null));
         foreach (var proc in EnumWindowProcesses())
-            opsi.Add(new(-5, "PROGRAM: " + proc, -5, IntPtr.Zero, proc));
+            opsi.Add(new(ScreenProgram, "PROGRAM: " + proc, ScreenProgram, IntPtr.Zero, proc));
         lb.Items.AddRange(opsi.Cast<object>().ToArray());
         lb.SelectedIndex = 0;
         var btns = new FlowLayoutPanel
@@ -508,7 +508,7 @@ public sealed partial class VideoRekamServisForm : Form
                     {
                         cap.Set(OpenCvSharp.VideoCaptureProperties.FrameWidth, CamW);
                         cap.Set(OpenCvSharp.VideoCaptureProperties.FrameHeight, CamH);
-                        cap.Set(OpenCvSharp.VideoCaptureProperties.Fps, 15);
+                        cap.Set(OpenCvSharp.VideoCaptureProperties.Fps, RecordFps);
                     }
                     catch { /* driver kadang menolak set property — frame read tetap utuh */ }
                 }
@@ -542,7 +542,7 @@ public sealed partial class VideoRekamServisForm : Form
         if (want)
         {
             // Sudah ada — cukup pastikan writer-nya ikut bila sedang merekam.
-            if (_asistenAutoSlot >= 0 && _screenIdx[_asistenAutoSlot] == -8)
+            if (_asistenAutoSlot >= 0 && _screenIdx[_asistenAutoSlot] == ScreenAsisten)
             {
                 if (_recording && !_recordPaused && _writers[_asistenAutoSlot] == null)
                     OpenAsistenWriter(_asistenAutoSlot);
@@ -555,7 +555,7 @@ public sealed partial class VideoRekamServisForm : Form
                 if (sibuk) continue;
                 _asistenAutoSlot = i;
                 _camEnabled[i] = true;
-                _screenIdx[i] = -8;
+                _screenIdx[i] = ScreenAsisten;
                 if (_recording && !_recordPaused) OpenAsistenWriter(i);
                 if (!_timer.Enabled) _timer.Start();
                 return;
@@ -568,7 +568,7 @@ public sealed partial class VideoRekamServisForm : Form
         {
             int slot = _asistenAutoSlot;
             _asistenAutoSlot = -1;
-            if (_screenIdx[slot] == -8)
+            if (_screenIdx[slot] == ScreenAsisten)
             {
                 _screenIdx[slot] = -1;
                 _camEnabled[slot] = false;

@@ -87,7 +87,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
             // Kisi 2 kolom berdampingan, sel 3 & 4 tidak dipakai.
             _quadCols = 2; _quadCellW = CamW; _quadCellH = CamH; _quadW = 1280; _quadH = CamH;
             for (int ci = 0; ci < 4; ci++) { _quadCellCol[ci] = ci < 2 ? ci : -1; _quadCellRow[ci] = ci < 2 ? 0 : -1; }
-            bool okHasil = PilihSumberSel(0, -9);
+            bool okHasil = PilihSumberSel(0, ScreenHasilUkur);
             bool okSchematic = PilihJendelaSel(1, "Borneo Schematics");
             var missSch = new System.Collections.Generic.List<string>();
             if (!okHasil) missSch.Add("HASIL UKUR");
@@ -112,10 +112,10 @@ namespace ZENTATIA_MANAGEMENT.Forms
             NyalakanSelTanpaKamera(slot);
             CamItem? dapat = null;
             foreach (var it in _cmbCam[slot].Items)
-                if (it is CamItem ci && ci.Screen == -4 && ci.Hwnd == h) { dapat = ci; break; }
+                if (it is CamItem ci && ci.Screen == ScreenWindow && ci.Hwnd == h) { dapat = ci; break; }
             if (dapat == null)
             {
-                dapat = new CamItem(-4, $"JENDELA: {(judul.Length > 60 ? judul[..57] + "..." : judul)}", -4, h, null);
+                dapat = new CamItem(ScreenWindow, $"JENDELA: {(judul.Length > 60 ? judul[..57] + "..." : judul)}", ScreenWindow, h, null);
                 _cmbCam[slot].Items.Add(dapat);
             }
             _cmbCam[slot].SelectedItem = dapat;

@@ -256,16 +256,16 @@ namespace ZENTATIA_MANAGEMENT.Forms
         /// tidak ada).</summary>
         private static System.Windows.Forms.Form? DialogMilikForm(System.Windows.Forms.Form induk)
         {
-            System.Windows.Forms.Form? sisaResize = null;
+            System.Windows.Forms.Form? popup = null;
             foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms)
             {
                 if (f.IsDisposed || !f.IsHandleCreated || !f.Visible || f.Owner != induk) continue;
                 // Popup ukur: SimpanUkurForm, ZoomFotoForm & HasilUkurListForm;
                 // yang terakhir ditemukan yang dipakai.
                 if (f is IxdaTo.WinForms.SimpanUkurForm || f is IxdaTo.WinForms.ZoomFotoForm || f is IxdaTo.WinForms.HasilUkurListForm)
-                    sisaResize = f;
+                    popup = f;
             }
-            return sisaResize;
+            return popup;
         }
 
         private static OpenCvSharp.Mat RenderTextFrame(int w, int h, string text)
@@ -387,7 +387,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
             var props = new DwmThumbnailProperties
             {
                 // RECTDESTINATION | OPACITY | VISIBLE | SOURCECLIENTAREAONLY
-                Flags = 0x1 | 0x4 | 0x8 | 0x10,
+                Flags = DwmTnpRectDest | DwmTnpOpacity | DwmTnpVisible | DwmTnpSrcClient,
                 Destination = new RECT { Left = (cw - dw) / 2, Top = (ch - dh) / 2, Right = (cw + dw) / 2, Bottom = (ch + dh) / 2 },
                 Source = srcRect,
                 Opacity = 255,
@@ -436,7 +436,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
                 if (pb == null || !pb.IsHandleCreated || !pb.Visible) return false;
                 var r = pb.RectangleToScreen(pb.ClientRectangle);
                 // Sel terlalu kecil dianggap tidak tampak.
-                if (r.Width < DwmTnpSrcClient || r.Height < DwmTnpSrcClient) return false;
+                if (r.Width < 16 || r.Height < 16) return false;
                 var hit = WindowFromPoint(new POINT { X = r.Left + r.Width / 2, Y = r.Top + r.Height / 2 });
                 if (hit == IntPtr.Zero) return false;
                 return hit == pb.Handle || IsChild(pb.Handle, hit);

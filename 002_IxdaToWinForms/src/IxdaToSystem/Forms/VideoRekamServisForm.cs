@@ -455,13 +455,13 @@ public sealed partial class VideoRekamServisForm : Form
             while (!muat && font >= 7f)
             {
                 lines = BungkusCaption(kata, maxTextW, font, out muat);
-                if (muat && (float)lines.Count * font * 1.24f > barH * 0.68f) muat = false; // tinggi teks maksimal 68% tinggi banner
+                if (muat && lines.Count * font * 1.24f > barH * 0.68f) muat = false; // tinggi teks maksimal 68% tinggi banner
                 if (!muat) font -= 0.5f;
             }
             if (!muat || lines.Count == 0) return null; // terlalu sempit walau 7pt → tanpa caption
 
             var lineH = font * 1.24f;
-            var textBlockH = (float)lines.Count * lineH;
+            var textBlockH = lines.Count * lineH;
             var bannerH = Math.Max(44, (int)Math.Round(Math.Min(barH, textBlockH + font * 1.1f)));
 
             using var bmp = new Bitmap(w, bannerH, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
@@ -522,7 +522,7 @@ public sealed partial class VideoRekamServisForm : Form
         return hasil;
     }
 
-    internal static (string path, bool diRemux) RemuxVideo(string inputPath, IReadOnlyList<string>? audioPaths)
+    internal static (string path, bool adaSuara) RemuxVideo(string inputPath, IReadOnlyList<string>? audioPaths)
     {
         try
         {
@@ -640,7 +640,7 @@ public sealed partial class VideoRekamServisForm : Form
             };
             using var p = Process.Start(psi);
             if (p == null) return false;
-            using var _cancelReg = token.Register(() => { try { p.Kill(true); } catch { } });
+            using var cancelReg = token.Register(() => { try { p.Kill(true); } catch { } });
             var timeoutMs = (int)Math.Clamp(180000 + new FileInfo(inputPath).Length / 1.048576e6 * 20000, 180000, 1800000);
             if (!p.WaitForExit(timeoutMs) || token.IsCancellationRequested)
             {

@@ -52,7 +52,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
         private readonly Control[] _cellHost = new Control[4]; // sel sumber tiap slot
         private readonly CheckBox[] _chkSel = new CheckBox[4];
         private int[] _selAktif = { 0, 1, 2, 3 }; // slot yang dicentang, urut sel
-        private int _takaranAktif = 4;
+        private int _jumlahSelAktif = 4;
         private readonly Label _lblStatus = new Label();
         private readonly Timer _timer = new Timer();
         private readonly VideoCapture[] _caps = new VideoCapture[4];
@@ -379,19 +379,19 @@ namespace ZENTATIA_MANAGEMENT.Forms
             layBottom.Controls.Add(flowTata, 0, 2);
             layBottom.SetColumnSpan(flowTata, 4);
 
-            FlowLayoutPanel flowFreshAudio = new FlowLayoutPanel
+            FlowLayoutPanel flowMikrofon = new FlowLayoutPanel
             {
                 Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false,
                 Margin = Padding.Empty, Padding = new Padding(0, 2, 0, 0)
             };
-            flowFreshAudio.Controls.Add(new Label { Text = "MIKROFON", AutoSize = true, Margin = new Padding(0, 8, 6, 0),
+            flowMikrofon.Controls.Add(new Label { Text = "MIKROFON", AutoSize = true, Margin = new Padding(0, 8, 6, 0),
                 Font = new Font("Segoe UI", 8f, FontStyle.Bold) });
-            flowFreshAudio.Controls.Add(_cmbSumberAudio);
-            flowFreshAudio.Controls.Add(_cmbMic);
-            flowFreshAudio.Controls.Add(_chkMonitor);
-            flowFreshAudio.Controls.Add(_lblMicMeter);
-            layBottom.Controls.Add(flowFreshAudio, 0, 3);
-            layBottom.SetColumnSpan(flowFreshAudio, 4);
+            flowMikrofon.Controls.Add(_cmbSumberAudio);
+            flowMikrofon.Controls.Add(_cmbMic);
+            flowMikrofon.Controls.Add(_chkMonitor);
+            flowMikrofon.Controls.Add(_lblMicMeter);
+            layBottom.Controls.Add(flowMikrofon, 0, 3);
+            layBottom.SetColumnSpan(flowMikrofon, 4);
 
             TableLayoutPanel grid = new TableLayoutPanel
             {

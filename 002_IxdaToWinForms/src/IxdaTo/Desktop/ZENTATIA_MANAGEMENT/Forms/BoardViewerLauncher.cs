@@ -121,8 +121,8 @@ internal static class BoardViewerLauncher
     {
         foreach (var baseDir in AppDirs())
         {
-            var dir = Path.Combine(baseDir, "BoardViewer", "BoardViewer.exe");
-            if (File.Exists(dir)) return dir;
+            var exe = Path.Combine(baseDir, "BoardViewer", "BoardViewer.exe");
+            if (File.Exists(exe)) return exe;
         }
         return null;
     }
@@ -255,9 +255,9 @@ internal static class BoardViewerLauncher
 
         if (ownedByHostForm)
         {
-            var decl = host.FindForm();
-            if (decl != null)
-                SetWindowLongPtr(hwnd, GwlHwndParent, decl.Handle);
+            var hostForm = host.FindForm();
+            if (hostForm != null)
+                SetWindowLongPtr(hwnd, GwlHwndParent, hostForm.Handle);
             OwnedDock = true;
         }
         else
@@ -439,8 +439,8 @@ internal static class BoardViewerLauncher
 
     static string? TryReadPartsComboSelection(IntPtr hwnd, List<string> debug)
     {
-        var (parts, _, combos) = TryReadBothCombos(hwnd);
-        debug.AddRange(combos);
+        var (parts, _, comboDebug) = TryReadBothCombos(hwnd);
+        debug.AddRange(comboDebug);
         if (!string.IsNullOrWhiteSpace(parts))
         {
             debug.Add($"[combo] return Parts: {parts}");
@@ -451,8 +451,8 @@ internal static class BoardViewerLauncher
 
     static string? TryReadNetsComboSelection(IntPtr hwnd, List<string> debug)
     {
-        var (_, nets, combos) = TryReadBothCombos(hwnd);
-        debug.AddRange(combos);
+        var (_, nets, comboDebug) = TryReadBothCombos(hwnd);
+        debug.AddRange(comboDebug);
         if (!string.IsNullOrWhiteSpace(nets))
         {
             debug.Add($"[combo] return Nets: {nets}");

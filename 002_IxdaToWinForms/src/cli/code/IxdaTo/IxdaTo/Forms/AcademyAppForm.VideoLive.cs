@@ -1,4 +1,4 @@
-using WinUIDrawing = System.Drawing;
+using Drawing = System.Drawing;
 
 namespace ZENTATIA_MANAGEMENT.Forms
 {
@@ -19,8 +19,8 @@ namespace ZENTATIA_MANAGEMENT.Forms
             MaximizeBox = false;
             MinimizeBox = false;
             ShowInTaskbar = false;
-            ClientSize = new WinUIDrawing.Size(560, 280);
-            Font = new WinUIDrawing.Font("Segoe UI", 9.5f);
+            ClientSize = new Drawing.Size(560, 280);
+            Font = new Drawing.Font("Segoe UI", 9.5f);
 
             var title = new Forms.Label
             {
@@ -28,8 +28,8 @@ namespace ZENTATIA_MANAGEMENT.Forms
                 Dock = Forms.DockStyle.Top,
                 Height = 36,
                 Padding = new Forms.Padding(12, 10, 12, 0),
-                Font = new WinUIDrawing.Font("Verdana", 10f, WinUIDrawing.FontStyle.Bold),
-                ForeColor = WinUIDrawing.Color.FromArgb(8, 43, 87),
+                Font = new Drawing.Font("Verdana", 10f, Drawing.FontStyle.Bold),
+                ForeColor = Drawing.Color.FromArgb(8, 43, 87),
                 Text = "LIVE — pilih salah satu opsi:"
             };
 
@@ -37,13 +37,13 @@ namespace ZENTATIA_MANAGEMENT.Forms
             _hint.Dock = Forms.DockStyle.Top;
             _hint.Height = 52;
             _hint.Padding = new Forms.Padding(12, 2, 12, 4);
-            _hint.ForeColor = WinUIDrawing.Color.DimGray;
+            _hint.ForeColor = Drawing.Color.DimGray;
             _hint.Text =
                 "1) STREAMING VIDEO SERVICE DATABASE CHAT — reuse sesi login yang sama.\n" +
                 "2) Live lewat sosial media lain (FB/YT/RTMP). BAGIKAN WA muncul setelah opsi 1.";
 
             _list.Dock = Forms.DockStyle.Fill;
-            _list.Font = new WinUIDrawing.Font("Consolas", 10.5f);
+            _list.Font = new Drawing.Font("Consolas", 10.5f);
             _list.IntegralHeight = false;
             _list.BorderStyle = Forms.BorderStyle.FixedSingle;
             _list.Items.Add("1. STREAMING VIDEO SERVICE DATABASE CHAT");
@@ -56,10 +56,10 @@ namespace ZENTATIA_MANAGEMENT.Forms
             {
                 Text = "MULAI",
                 DialogResult = Forms.DialogResult.None,
-                Size = new WinUIDrawing.Size(120, 34),
-                Font = new WinUIDrawing.Font("Verdana", 9f, WinUIDrawing.FontStyle.Bold),
-                BackColor = WinUIDrawing.Color.FromArgb(15, 76, 138),
-                ForeColor = WinUIDrawing.Color.White
+                Size = new Drawing.Size(120, 34),
+                Font = new Drawing.Font("Verdana", 9f, Drawing.FontStyle.Bold),
+                BackColor = Drawing.Color.FromArgb(15, 76, 138),
+                ForeColor = Drawing.Color.White
             };
             btnOk.FlatStyle = Forms.FlatStyle.Flat;
             btnOk.FlatAppearance.BorderSize = 0;
@@ -69,7 +69,7 @@ namespace ZENTATIA_MANAGEMENT.Forms
             {
                 Text = "Batal",
                 DialogResult = Forms.DialogResult.Cancel,
-                Size = new WinUIDrawing.Size(100, 34),
+                Size = new Drawing.Size(100, 34),
             };
             btnCancel.FlatStyle = Forms.FlatStyle.Flat;
             btnCancel.Anchor = Forms.AnchorStyles.Top | Forms.AnchorStyles.Right;
@@ -77,8 +77,8 @@ namespace ZENTATIA_MANAGEMENT.Forms
             bottom.Controls.Add(btnOk);
             bottom.Resize += (_, _) =>
             {
-                btnCancel.Location = new WinUIDrawing.Point(bottom.ClientSize.Width - btnCancel.Width - 12, 8);
-                btnOk.Location = new WinUIDrawing.Point(btnCancel.Left - btnOk.Width - 8, 8);
+                btnCancel.Location = new Drawing.Point(bottom.ClientSize.Width - btnCancel.Width - 12, 8);
+                btnOk.Location = new Drawing.Point(btnCancel.Left - btnOk.Width - 8, 8);
             };
 
             AcceptButton = btnOk;
@@ -91,8 +91,8 @@ namespace ZENTATIA_MANAGEMENT.Forms
 
             bottom.PerformLayout();
             var w = bottom.ClientSize.Width;
-            btnCancel.Location = new WinUIDrawing.Point(w - btnCancel.Width - 12, 8);
-            btnOk.Location = new WinUIDrawing.Point(btnCancel.Left - btnOk.Width - 8, 8);
+            btnCancel.Location = new Drawing.Point(w - btnCancel.Width - 12, 8);
+            btnOk.Location = new Drawing.Point(btnCancel.Left - btnOk.Width - 8, 8);
         }
 
         private void AcceptSelection()
