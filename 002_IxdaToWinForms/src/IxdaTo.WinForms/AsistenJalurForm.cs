@@ -24,9 +24,9 @@ public sealed class AsistenJalurForm : Form
     {
         _bacaan = bacaan;
         
-        var defaultValues = BoardNormalDb.FromReading(reading);
-        _modeNow = defaultValues.Item1;
-        _nilaiNow = defaultValues.Item2;
+        var bacaanNow = BoardNormalDb.FromReading(reading);
+        _modeNow = bacaanNow.Item1;
+        _nilaiNow = bacaanNow.Item2;
 
         // Konfigurasi Window
         Text = "Asisten Jalur - Bantu memahami hasil ukur";

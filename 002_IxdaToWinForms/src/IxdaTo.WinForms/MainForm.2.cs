@@ -184,9 +184,8 @@ public partial class MainForm : Form
             _usbTrack[port2] = new UsbPortTrack(null, DateTime.UtcNow.AddSeconds(8));
             RefreshDevicePanel();
             dlg.Close();
-            var csv = port2;
-            var cur = prov?.DeviceId ?? AmsAccount.StoredDeviceId(installId) ?? "";
-            await FinishWithWifiAsync(csv, cur, prov);
+            var deviceId = prov?.DeviceId ?? AmsAccount.StoredDeviceId(installId) ?? "";
+            await FinishWithWifiAsync(port2, deviceId, prov);
         }
         catch (Exception ex)
         {

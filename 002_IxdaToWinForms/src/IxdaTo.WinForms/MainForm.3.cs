@@ -229,20 +229,20 @@ public partial class MainForm : Form
                     if (!string.IsNullOrEmpty(err) && err != "-")
                     {
                         // FW melaporkan alasan gagal — ubah kode jadi kalimat: masalahnya apa, solusinya apa.
-                        string rs = Core.FwVersion.KeyValue(st, "rssi");
-                        string stc = Core.FwVersion.KeyValue(st, "sta_reason");
-                        string au = Core.FwVersion.KeyValue(st, "auth");
-                        string sig = int.TryParse(rs, out var rv) && rv != 0 ? $" (sinyal {rv} dBm)" : "";
+                        string rssi = Core.FwVersion.KeyValue(st, "rssi");
+                        string staReason = Core.FwVersion.KeyValue(st, "sta_reason");
+                        string auth = Core.FwVersion.KeyValue(st, "auth");
+                        string sig = int.TryParse(rssi, out var rv) && rv != 0 ? $" (sinyal {rv} dBm)" : "";
                         string msg = err switch
                         {
                             "NO_SSID" => "SSID tidak ditemukan oleh alat - nama salah, WiFi 5 GHz saja, atau terlalu jauh.",
                             "AUTH_FAIL" => "Password WiFi salah (ditolak router)" + sig + " — huruf besar/kecil harus persis, sekarang terlihat jadi cek langsung.",
-                            "WPA3" => "Keamanan WiFi tidak didukung (" + au + ") - ubah router ke WPA2-PSK atau WPA2/WPA3 campuran.",
+                            "WPA3" => "Keamanan WiFi tidak didukung (" + auth + ") - ubah router ke WPA2-PSK atau WPA2/WPA3 campuran.",
                             "WEAK" => "Sinyal terlalu lemah" + sig + " - dekatkan alat ke router.",
                             "REJECT" => "Router menolak koneksi (filter MAC / batas klien / isolasi)" + sig + ".",
                             _ => "Waktu habis saat menyambung" + sig + " - sinyal lemah atau router menolak."
                         };
-                        _lastWifiReason = msg + (string.IsNullOrEmpty(stc) || stc == "0" ? "" : " [kode " + stc + "]");
+                        _lastWifiReason = msg + (string.IsNullOrEmpty(staReason) || staReason == "0" ? "" : " [kode " + staReason + "]");
                         break;
                     }
                 }

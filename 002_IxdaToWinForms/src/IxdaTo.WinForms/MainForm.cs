@@ -233,8 +233,7 @@ public partial class MainForm : Form
     private async Task TestSambunganAsync()
     {
         if (_txtWifi == null) return;
-        string cfgHost = WifiNet.AmsDeviceConfig.LoadMeterHost();
-        string host = cfgHost; int port = 8090;
+        string host = WifiNet.AmsDeviceConfig.LoadMeterHost(); int port = WifiNet.AmsDevicePort;
         int idx = host.LastIndexOf(':');
         if (idx > 0 && int.TryParse(host[(idx + 1)..], out int p)) { port = p; host = host[..idx]; }
         _txtWifi.Text = $"Mengetes TCP {host}:{port}…";
@@ -268,7 +267,7 @@ public partial class MainForm : Form
             return;
         }
         var prog = new Progress<int>(n => _txtWifi.Text = $"Mencari perangkat AMS di subnet {local} port 8090… {n}/255");
-        var found = await WifiNet.FindDevicesOnLanAsync(8090, prog);
+        var found = await WifiNet.FindDevicesOnLanAsync(WifiNet.AmsDevicePort, prog);
 
         var sb = new StringBuilder();
         if (found.Count == 0)
@@ -290,7 +289,7 @@ public partial class MainForm : Form
             sb.AppendLine("Klik PAKAI IP DI ALAT UKUR untuk mengisi kotak host otomatis.");
 
             // Pakai yang pertama dan aktifkan tombol PAKAI IP DI ALAT UKUR
-            _wifiFoundHost = found[0]?.ToString() + ":" + 8090;
+            _wifiFoundHost = found[0]?.ToString() + ":" + WifiNet.AmsDevicePort;
             if (_btnWifiUse != null) _btnWifiUse.Enabled = true;
         }
         _txtWifi.Text = sb.ToString();

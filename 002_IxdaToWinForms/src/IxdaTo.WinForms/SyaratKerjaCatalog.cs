@@ -395,12 +395,12 @@ public static class SyaratKerjaCatalog
     /// </summary>
     public static string TitikBerikutnya(string mode, IEnumerable<string> sudahDiukur)
     {
-        var belanja = new HashSet<string>(
+        var terukur = new HashSet<string>(
             (sudahDiukur ?? Array.Empty<string>()).Select(x => (x ?? "").Trim()),
             StringComparer.OrdinalIgnoreCase);
         foreach (var t in Titik(mode))
         {
-            if (!belanja.Contains(t))
+            if (!terukur.Contains(t))
             {
                 return t;
             }

@@ -106,9 +106,9 @@ internal sealed class ThermalVendorClient : IDisposable
             string[] subfolder;
             try { subfolder = Directory.GetDirectories(drive + ":\\", "PCB*"); }
             catch { continue; }
-            foreach (var diri in subfolder)
+            foreach (var folder in subfolder)
             {
-                var exe = Path.Combine(diri, NamaExe);
+                var exe = Path.Combine(folder, NamaExe);
                 if (File.Exists(exe))
                 {
                     return exe;

@@ -177,9 +177,9 @@ public partial class MainForm : Form
         _tabs.TabPages.Add(HardwareTab("INJEKSI TEGANGAN", new InjeksiTeganganTab()));
         _tabs.TabPages.Add(HardwareTab("BOOST REGULATOR", new PlaceholderTab("BOOST REGULATOR", "Modul boost regulator belum aktif. Kontrol tegangan / arus akan ditambahkan.")));
         _tabs.TabPages.Add(HardwareTab("THERMAL KAMERA", new ThermalKameraTab()));
-        var sendiri = System.IO.Path.Combine(ZENTATIA_MANAGEMENT.AppDataPaths.Root, "ZENTATIA", "rekam_pengerjaan");
+        var folderRekam = System.IO.Path.Combine(ZENTATIA_MANAGEMENT.AppDataPaths.Root, "ZENTATIA", "rekam_pengerjaan");
         _rekamForm = new ZENTATIA_MANAGEMENT.Forms.VideoRekamServisForm(
-            sendiri, "rekam", null, null, null, null, null, null);
+            folderRekam, "rekam", null, null, null, null, null, null);
         _tabs.TabPages.Add(new TabPage("REKAM VIDEO") { Controls = { EmbedForm(_rekamForm) } });
         _tabs.TabPages.Add(new TabPage("DOKUMENTASI") { Controls = { new DokumentasiTab(_hub) } });
         _tabs.TabPages.Add(new TabPage("AI ASSISTANT") { Controls = { new AiAssistantTab() } });
@@ -396,7 +396,7 @@ public partial class MainForm : Form
                     {
                         // Port tidak menjawab → baca chip lewat esptool, lalu masa tenang sebelum probe ulang.
                         var chip = await FirmwareFlashService.DetectChipAsync(p, esptool, 15000);
-                        _usbTrack[p] = new UsbPortTrack(chip, DateTime.UtcNow.AddMilliseconds(8000));
+                        _usbTrack[p] = new UsbPortTrack(chip, DateTime.UtcNow.AddMilliseconds(UsbScanPolicy.QuietWindowMs));
                         UsbScanLog.Line($"{p} tidak menjawab → esptool chip_id = {chip ?? "(tanpa jawaban)"}; masa tenang 8000 ms lalu probe ulang");
                         continue;
                     }

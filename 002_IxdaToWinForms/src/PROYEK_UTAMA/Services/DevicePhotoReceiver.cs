@@ -156,12 +156,12 @@ internal static class DevicePhotoReceiver
                     client.SendTimeout = (_video == false) ? 15000 : 120000;
                     // baca header sampai CRLFCRLF
                     var hdr = new MemoryStream();
-                    var one = new byte[8192];
+                    var buffer = new byte[8192];
                     int read;
                     int hEnd = -1;
-                    while (hEnd < 0 && (read = ns.Read(one, 0, one.Length)) > 0)
+                    while (hEnd < 0 && (read = ns.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        hdr.Write(one, 0, read);
+                        hdr.Write(buffer, 0, read);
                         var arr = hdr.GetBuffer();
                         var len = (int)hdr.Length;
                         for (var i = 3; i < len; i++)
@@ -192,8 +192,8 @@ internal static class DevicePhotoReceiver
                     if (bodyStart > 0) body.Write(hdr.GetBuffer(), hEnd, bodyStart);
 
                     while (body.Length < contentLength &&
-                           (read = ns.Read(one, 0, (int)Math.Min(one.Length, contentLength - body.Length))) > 0)
-                    { body.Write(one, 0, read); }
+                           (read = ns.Read(buffer, 0, (int)Math.Min(buffer.Length, contentLength - body.Length))) > 0)
+                    { body.Write(buffer, 0, read); }
 
                     if (firstLine.StartsWith("GET ", StringComparison.OrdinalIgnoreCase))
                     {
@@ -432,7 +432,7 @@ function upload(f){
                 if (IsDisposed || !IsHandleCreated) return;
                 BeginInvoke(new Action(() =>
                 {
-                    var isVideo = _video == true || (_video == null && ServisDokStore_IsVideoExt(Path.GetExtension(path)));
+                    var isVideo = _video == true || (_video == null && IsVideoExt(Path.GetExtension(path)));
                     if (isVideo)
                     {
                         try { _qr.Image?.Dispose(); _qr.Image = null; } catch { }
@@ -466,7 +466,7 @@ function upload(f){
         }
     }
 
-    private static bool ServisDokStore_IsVideoExt(string ext)
+    private static bool IsVideoExt(string ext)
         => ext.Equals(".mp4", StringComparison.OrdinalIgnoreCase) ||
            ext.Equals(".webm", StringComparison.OrdinalIgnoreCase) ||
            ext.Equals(".mov", StringComparison.OrdinalIgnoreCase) ||

@@ -71,12 +71,12 @@ public sealed class ToolHostForm : Form
         // "ALAT UKUR" generik.
         if (AmsToolContext.AdaSyaratKerja)
         {
-            string sim = AmsToolContext.SyaratKerja;
-            string peran = SyaratKerjaCatalog.KomponenDari(sim) == null
+            string syarat = AmsToolContext.SyaratKerja;
+            string peran = SyaratKerjaCatalog.KomponenDari(syarat) == null
                 ? ""
                 : AmsToolContext.SyaratPasif ? " (PASIF)" : " (AKTIF)";
-            host.Text = $"ALAT UKUR — {SyaratKerjaCatalog.Judul(sim)}{peran} · IXDATO SYSTEM";
-            tab.SiapkanSyaratKerja(sim);
+            host.Text = $"ALAT UKUR — {SyaratKerjaCatalog.Judul(syarat)}{peran} · IXDATO SYSTEM";
+            tab.SiapkanSyaratKerja(syarat);
         }
 
         return host;

@@ -190,12 +190,12 @@ public sealed class AlatUkurTab : UserControl
         _cmbPort.SetBounds(x, 8, 90, 24);
         _cmbPort.DropDownStyle = ComboBoxStyle.DropDownList;
         x += 96;
-        var btnReport = new Button { Text = "Refresh COM", Width = 88, Height = 24, Left = x, Top = 8, ForeColor = Color.Black, BackColor = Color.FromArgb(230, 230, 235) };
+        var btnRefresh = new Button { Text = "Refresh COM", Width = 88, Height = 24, Left = x, Top = 8, ForeColor = Color.Black, BackColor = Color.FromArgb(230, 230, 235) };
         x += 94;
         var btnScan = new Button { Text = "SCAN ESP32", Width = 96, Height = 24, Left = x, Top = 8, ForeColor = Color.Black, BackColor = Color.FromArgb(140, 220, 255) };
         btnScan.Click += async (_, _) => await ScanEsp32Async();
         x += 102;
-        btnReport.Click += (_, _) => RefreshPorts();
+        btnRefresh.Click += (_, _) => RefreshPorts();
         _btnConnect.Text = "Connect";
         _btnConnect.ForeColor = Color.Black;
         _btnConnect.BackColor = Color.FromArgb(230, 230, 235);
@@ -227,7 +227,7 @@ public sealed class AlatUkurTab : UserControl
         _btnHasil.ForeColor = Color.Black;
         _btnHasil.BackColor = Color.FromArgb(140, 220, 255);
         _btnHasil.Click += (_, _) => BukaHasilUkurDiminta();
-        top.Controls.AddRange(new Control[] { _cmbMode, _txtHost, _cmbPort, btnReport, btnScan, _btnConnect, _btnHold, _btnSave, btnPustaka, _btnHasil });
+        top.Controls.AddRange(new Control[] { _cmbMode, _txtHost, _cmbPort, btnRefresh, btnScan, _btnConnect, _btnHold, _btnSave, btnPustaka, _btnHasil });
         foreach (var b in top.Controls.OfType<Button>()) DarkBtn(b);
 
         // Bar asisten ringkas — cek short-to-ground / resistansi rendah.
@@ -599,7 +599,7 @@ public sealed class AlatUkurTab : UserControl
     private async Task ScanEsp32Async()
     {
         var hostRaw = _txtHost.Text.Trim();
-        int port = 8090;
+        int port = WifiNet.AmsDevicePort;
         int p = hostRaw.LastIndexOf(':');
         if (p > 0 && int.TryParse(hostRaw[(p + 1)..], out var pn)) port = pn;
         Log($"Scan ESP32 di semua subnet (port {port})...");
@@ -662,7 +662,7 @@ public sealed class AlatUkurTab : UserControl
         else
         {
             var raw = _txtHost.Text.Trim();
-            int port = 8090;
+            int port = WifiNet.AmsDevicePort;
             if (raw.LastIndexOf(':') is int p && p > 0 && int.TryParse(raw[(p + 1)..], out var pn))
             { port = pn; raw = raw[..p]; }
             if (string.IsNullOrWhiteSpace(raw)) { Log("Isi IP ESP32."); return; }

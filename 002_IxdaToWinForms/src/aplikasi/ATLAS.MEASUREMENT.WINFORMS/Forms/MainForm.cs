@@ -207,7 +207,7 @@ public partial class MainForm : Form
         }
         if (!anyDetached && rightHolder == null)
             menu.Items.Add("(tidak ada tab lain yang bisa digabung)").Enabled = false;
-        var parent = anchor as Control ?? btnPlus;
+        var parent = anchor ?? btnPlus;
         menu.Show(parent, new Point(0, parent.Height));
     }
 
