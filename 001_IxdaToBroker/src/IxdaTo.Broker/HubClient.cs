@@ -92,9 +92,8 @@ public sealed class HubClient : IDisposable
                 .ConfigureAwait(false);
             response.EnsureSuccessStatusCode();
             
-            var info = await response.Content.ReadFromJsonAsync<HubInfo>(cancellationToken)
+            return await response.Content.ReadFromJsonAsync<HubInfo>(cancellationToken)
                 .ConfigureAwait(false);
-            return info;
         }
         catch
         {

@@ -25,12 +25,12 @@ public sealed class AiAssistantService : IDisposable
 
         _dataCache.Clear();
 
-        var hasRows = HasilUkurDb.Load().Select(r => new
+        var hasilRows = HasilUkurDb.Load().Select(r => new
         {
             r.WaktuIso, r.SesiJenis, r.SesiMerk, r.SesiTipe, r.SesiBagian,
             r.NotaId, r.NamaTitik, r.NilaiTeks, r.Unit, r.Fungsi, r.Nilai, r.ModeAmbil
         }).ToList();
-        _dataCache["hasil_ukur"] = hasRows;
+        _dataCache["hasil_ukur"] = hasilRows;
 
         var boardRows = BoardNormalDb.Load().Select(r =>
         {
@@ -104,9 +104,8 @@ public sealed class AiAssistantService : IDisposable
             }
 
             var json = await res.Content.ReadAsStringAsync();
-            var o = JsonDocument.Parse(json).RootElement;
-            o = o.GetProperty("answer");
-            return o.GetString() ?? "Maaf, tidak ada jawaban.";
+            var answer = JsonDocument.Parse(json).RootElement.GetProperty("answer");
+            return answer.GetString() ?? "Maaf, tidak ada jawaban.";
         }
         catch (Exception ex)
         {

@@ -19,7 +19,7 @@ public sealed class ClipTitikRekam
 	private readonly System.Windows.Forms.Timer _tmr = new() { Interval = (int)(1000 / Fps) };
 	private VideoWriter? _writer;
 	private OpenCvSharp.Size _ukuran;
-	private int _frame;
+	private int _jumlahFrame;
 
 	private ClipTitikRekam(HasilUkurForm host, string label)
 	{
@@ -63,7 +63,7 @@ public sealed class ClipTitikRekam
 		if (Aktif == this) Aktif = null;
 		var writer = _writer;
 		_writer = null;
-		if (!simpan || writer == null || _frame == 0)
+		if (!simpan || writer == null || _jumlahFrame == 0)
 		{
 			Tutup(writer, true);
 			Task.Run(() => selesai(null));
@@ -139,7 +139,7 @@ public sealed class ClipTitikRekam
 			for (int i = 0; i < kali; i++)
 			{
 				_writer.Write(mat);
-				_frame++;
+				_jumlahFrame++;
 			}
 		}
 		catch

@@ -1187,7 +1187,7 @@ public sealed class HasilUkurForm : Form
 				}
 				_lblStabil.Text = _rangeCount == 0
 					? $"mengukur {Math.Min(lama, JendelaUkur):0.0}s / {JendelaUkur:0}s — belum ada nilai..."
-					: $"mengukur {Math.Min(lama, JendelaUkur):0.0}s / {JendelaUkur:0}s — {_rangeText} {_rangeUnit}";
+					: $"mengukur {Math.Min(lama, JendelaUkur):0.0}s / {JendelaUkur:0}s — {RangeText} {_rangeUnit}";
 				_lblStabil.ForeColor = Color.FromArgb(120, 255, 160);
 				if (lama < JendelaUkur)
 					break;
@@ -1206,7 +1206,7 @@ public sealed class HasilUkurForm : Form
 				if (titik.Length == 0)
 				{
 					_phase = Phase.RangeHold;
-					_lblStabil.Text = _rangeText + " " + _rangeUnit + " terkunci — tulis nama titik ukur dulu";
+					_lblStabil.Text = RangeText + " " + _rangeUnit + " terkunci — tulis nama titik ukur dulu";
 					_lblStabil.ForeColor = Color.FromArgb(255, 210, 120);
 					if (_titikList.Count > 0)
 						_cmbTitik.Text = "Lainnya";
@@ -1803,7 +1803,7 @@ public sealed class HasilUkurForm : Form
 		row.Cells["titik"].Value = NamaTitikEfektif();
 	}
 
-	private string _rangeText
+	private string RangeText
 	{
 		get
 		{
@@ -1936,7 +1936,7 @@ public sealed class HasilUkurForm : Form
 
 	private void TawarkanSimpanRange(string titik)
 	{
-		string rentang = _rangeText;
+		string rentang = RangeText;
 		if (rentang.Length == 0)
 		{
 			BeginProbeWait(false);

@@ -677,14 +677,14 @@ public sealed class DatasheetSchematicTab : UserControl
                 return openForm;
             }
 
-            var ns = new SchematicBoardviewForm(null, null, null, null, false, datasheetMode)
+            var form = new SchematicBoardviewForm(null, null, null, null, false, datasheetMode)
             {
                 ShowInTaskbar = true,
                 Owner = null,
                 MinimizeBox = true
             };
-            ns.Show();
-            return ns;
+            form.Show();
+            return form;
         }
         catch (Exception ex)
         {

@@ -105,13 +105,13 @@ public sealed class OscilloscopeTab : UserControl
         // Measurement strip
         var meas = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = Color.FromArgb(14, 20, 32) };
         int mx = 16;
-        void AddLabel2(Label l, string name, Color c) { l.AutoSize = true; l.Top = 8; l.Left = mx;
+        void AddMeasureLabel(Label l, string name, Color c) { l.AutoSize = true; l.Top = 8; l.Left = mx;
             l.Font = new Font("Segoe UI", 11, FontStyle.Bold); l.ForeColor = c; l.Text = name + ": -"; meas.Controls.Add(l); mx += l.PreferredWidth + 28; }
-        AddLabel2(_lblFreq, "Freq", Color.FromArgb(80, 255, 140));
-        AddLabel2(_lblDuty, "Duty", Color.FromArgb(255, 200, 80));
-        AddLabel2(_lblVpp, "Vpp", Color.FromArgb(60, 180, 255));
-        AddLabel2(_lblVavg, "Vavg", Color.FromArgb(200, 200, 255));
-        AddLabel2(_lblRise, "Rise", Color.FromArgb(255, 140, 140));
+        AddMeasureLabel(_lblFreq, "Freq", Color.FromArgb(80, 255, 140));
+        AddMeasureLabel(_lblDuty, "Duty", Color.FromArgb(255, 200, 80));
+        AddMeasureLabel(_lblVpp, "Vpp", Color.FromArgb(60, 180, 255));
+        AddMeasureLabel(_lblVavg, "Vavg", Color.FromArgb(200, 200, 255));
+        AddMeasureLabel(_lblRise, "Rise", Color.FromArgb(255, 140, 140));
 
         // Waveform + log
         _view.Dock = DockStyle.Fill;
@@ -348,8 +348,8 @@ internal sealed class WaveformView : Control
 
         if (_frame == null || _count <= 0 || _frame.Samples.Length == 0) return;
 
-        double vPerPixel = h / (8.0 * _vPerDiv);
-        float triggerY = cy - (float)(_triggerV * vPerPixel);
+        double pxPerVolt = h / (8.0 * _vPerDiv);
+        float triggerY = cy - (float)(_triggerV * pxPerVolt);
         using var triggerPen = new Pen(Color.FromArgb(200, 180, 80), 1) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash };
         g.DrawLine(triggerPen, 0, triggerY, w, triggerY);
 
@@ -365,7 +365,7 @@ internal sealed class WaveformView : Control
         {
             double v = _frame.SampleToVolts(data[i]);
             float x = (i - _start) / (float)n * w;
-            float y = cy - (float)(v * vPerPixel);
+            float y = cy - (float)(v * pxPerVolt);
             y = Math.Clamp(y, 0, h);
             if (prevX.HasValue) g.DrawLine(waveformPen, prevX.Value, prevY!.Value, x, y);
             prevX = x; prevY = y;

@@ -7,9 +7,9 @@ public static class JalurTokenDict
 {
     public sealed record Line(string Token, string Teks, bool Dikenal);
 
-    public static int Count => _d.Count;
+    public static int Count => _kamus.Count;
 
-    private static readonly Dictionary<string, TokenInfo> _d = Build();
+    private static readonly Dictionary<string, TokenInfo> _kamus = Build();
 
     private const string Raw = """
 EMI|P|External Memory Interface (antarmuka memori eksternal MediaTek)|Bus/kontroler di SoC MediaTek yang terhubung ke DRAM (LPDDR3/4/4X/5). Net EMI_* biasanya jalur data/alamat/clock/kontrol antara SoC dan chip RAM (atau eMCP/uMCP).
@@ -316,7 +316,7 @@ RES|P|Resistor|Resistor.
         return d;
     }
 
-    public static TokenInfo? Get(string t) => _d.TryGetValue(t, out var v) ? v : null;
+    public static TokenInfo? Get(string t) => _kamus.TryGetValue(t, out var v) ? v : null;
 
     /// <summary>Belah nama konvensi: pemisah _ - &#46; spasi, dan batas CamelCase.</summary>
     public static List<string> Split(string net)
@@ -325,7 +325,7 @@ RES|P|Resistor|Resistor.
         foreach (var part in Regex.Split(net.Trim(), @"[_\-\.\s/#\[\]\(\)]+"))
         {
             if (part.Length == 0) continue;
-            if (_d.ContainsKey(part))
+            if (_kamus.ContainsKey(part))
             {
                 outList.Add(part.ToUpperInvariant());
                 continue;

@@ -39,8 +39,7 @@ public sealed class DokumentasiTab : UserControl
     public DokumentasiTab(MeasurementHub hub)
     {
         _hub = hub;
-        var localApp = AppDataPaths.Root;
-        _docDir = Path.Combine(localApp, "dokumentasi");
+        _docDir = Path.Combine(AppDataPaths.Root, "dokumentasi");
         _photoDir = Path.Combine(_docDir, "photos");
         _indexPath = Path.Combine(_docDir, "docs-index.json");
         Directory.CreateDirectory(_photoDir);
@@ -143,14 +142,14 @@ public sealed class DokumentasiTab : UserControl
         g2.Controls.Add(_txtWa, 5, 0);
         form.RowStyles.Add(new RowStyle(SizeType.Absolute, 30)); form.Controls.Add(g2, 0, 1);
 
-        var g04 = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5 };
-        g04.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 70));
-        g04.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 28));
-        g04.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 75));
-        g04.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 95));
-        g04.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 72));
-        g04.Controls.Add(LblSm("Nota"), 0, 0); _txtNota.Dock = DockStyle.Fill;
-        g04.Controls.Add(_txtNota, 1, 0);
+        var gNota = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5 };
+        gNota.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 70));
+        gNota.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 28));
+        gNota.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 75));
+        gNota.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 95));
+        gNota.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 72));
+        gNota.Controls.Add(LblSm("Nota"), 0, 0); _txtNota.Dock = DockStyle.Fill;
+        gNota.Controls.Add(_txtNota, 1, 0);
         var btnNew = new Button { Text = "BARU", Dock = DockStyle.Fill, Height = 26 };
         btnNew.Click += (_, _) =>
         {
@@ -165,10 +164,10 @@ public sealed class DokumentasiTab : UserControl
             finally { _loading = false; }
             _txtNota.Text = baru; SaveServisRecord(); _txtNama.Focus();
         };
-        g04.Controls.Add(btnNew, 2, 0);
-        g04.Controls.Add(LblSm("Kerusakan"), 3, 0); _txtKerusakan.Dock = DockStyle.Fill;
-        g04.Controls.Add(_txtKerusakan, 4, 0);
-        form.RowStyles.Add(new RowStyle(SizeType.Absolute, 30)); form.Controls.Add(g04, 0, 2);
+        gNota.Controls.Add(btnNew, 2, 0);
+        gNota.Controls.Add(LblSm("Kerusakan"), 3, 0); _txtKerusakan.Dock = DockStyle.Fill;
+        gNota.Controls.Add(_txtKerusakan, 4, 0);
+        form.RowStyles.Add(new RowStyle(SizeType.Absolute, 30)); form.Controls.Add(gNota, 0, 2);
 
         var g3 = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 5 };
         g3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 70)); g3.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 28)); g3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 75)); g3.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 95)); g3.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 72));
@@ -407,22 +406,22 @@ public sealed class DokumentasiTab : UserControl
     private void FillJenis()
     {
         var prev = _cmbJenis.Text;
-        var jenisr = _katalog.Select(k => k.Jenis).Where(x => x != "").Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x).ToList<string>();
-        if (jenisr.Count == 0) jenisr = new List<string> { "HP", "Tablet", "Laptop", "Jam", "Modem", "Lainnya" };
-        if (!jenisr.Contains("Lainnya", StringComparer.OrdinalIgnoreCase)) jenisr.Add("Lainnya");
+        var daftarJenis = _katalog.Select(k => k.Jenis).Where(x => x != "").Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x).ToList<string>();
+        if (daftarJenis.Count == 0) daftarJenis = new List<string> { "HP", "Tablet", "Laptop", "Jam", "Modem", "Lainnya" };
+        if (!daftarJenis.Contains("Lainnya", StringComparer.OrdinalIgnoreCase)) daftarJenis.Add("Lainnya");
 
         _cmbJenis.Items.Clear();
-        _cmbJenis.Items.AddRange(jenisr.Cast<object>().ToArray());
+        _cmbJenis.Items.AddRange(daftarJenis.Cast<object>().ToArray());
         _cmbJenis.Text = prev;
     }
 
     private void FillMerk()
     {
         var jenis = _cmbJenis.Text.Trim();
-        var merkr = _katalog.Where(k => jenis == "" || k.Jenis.Equals(jenis, StringComparison.OrdinalIgnoreCase)).Select(k => k.Merk).Where(x => x != "").Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x).ToList<string>();
+        var daftarMerk = _katalog.Where(k => jenis == "" || k.Jenis.Equals(jenis, StringComparison.OrdinalIgnoreCase)).Select(k => k.Merk).Where(x => x != "").Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x).ToList<string>();
         var prev = _cmbMerk.Text;
         _cmbMerk.Items.Clear();
-        _cmbMerk.Items.AddRange(merkr.Cast<object>().ToArray());
+        _cmbMerk.Items.AddRange(daftarMerk.Cast<object>().ToArray());
         _cmbMerk.Text = prev;
     }
 
@@ -430,14 +429,14 @@ public sealed class DokumentasiTab : UserControl
     {
         var jenis = _cmbJenis.Text.Trim();
         var merk = _cmbMerk.Text.Trim();
-        var tipr = _katalog
+        var daftarTipe = _katalog
             .Where(k => (jenis == "" || k.Jenis.Equals(jenis, StringComparison.OrdinalIgnoreCase))
                      && k.Merk.Equals(merk, StringComparison.OrdinalIgnoreCase))
             .Select(k => k.Type).Where(x => x != "").Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(x => x)
             .ToList<string>();
         var prev = _cmbTipe.Text;
         _cmbTipe.Items.Clear();
-        _cmbTipe.Items.AddRange(tipr.Cast<object>().ToArray());
+        _cmbTipe.Items.AddRange(daftarTipe.Cast<object>().ToArray());
         _cmbTipe.Text = prev;
     }
 
