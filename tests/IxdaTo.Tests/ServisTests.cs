@@ -27,7 +27,7 @@ public static class MsDb
         {
             conn.Open();
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = File.ReadAllText(Path.Combine(Stub.RepoRoot, "002_IxdaToWinForms/src/MsServisDb.schema.sql")) + """
+            cmd.CommandText = File.ReadAllText(Path.Combine(Stub.RepoRoot, "src/IxdaTo.WinForms/MsServisDb.schema.sql")) + """
                 INSERT INTO servis_lokal(cloud_doc_id, nomer_kasus, no_nota, jenis, merk, type, kerusakan, status, nama_pemilik, kondisi_device, payload_json)
                 VALUES ('doc-1', 'MS-0001', 'N-0001', 'HP', 'Samsung', 'Galaxy A12', 'MATI TOTAL', 'PROSES', 'Budi', '',
                         '{"estimasiPengerjaan":"2 hari","analisaItems":"[{\"nama\":\"IC power\"}]","estimasiBiaya":350000}');
