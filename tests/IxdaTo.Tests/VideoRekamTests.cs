@@ -111,7 +111,8 @@ public class VideoRekamTests : IDisposable
         var kamera = Ui.Run(() => F<OpenCvSharp.VideoCapture?[]>(f, "_caps")[0]);
         Pilih(f, 0, "LAYAR 1");
         Jawab("LAYAR 1 — pilih sumber", "Batal");
-        Assert.Equal(("● ON   KAMERA 1 (mikroskop.mp4)", true), Ui.Run(() => (Cmb(f, 0).SelectedItem.ToString(), ReferenceEquals(kamera, F<OpenCvSharp.VideoCapture?[]>(f, "_caps")[0]))));
+        Ui.WaitFor(() => Cmb(f, 0).SelectedItem.ToString() == "● ON   KAMERA 1 (mikroskop.mp4)", "sumber sel kembali");
+        Assert.Same(kamera, Ui.Run(() => F<OpenCvSharp.VideoCapture?[]>(f, "_caps")[0]));
 
         Ui.Run(() => F<TextBox>(f, "_txtCustomName").Text = "uji rekam 1");
         var q = Ui.Run(() => QuadviewPreviewForm.ShowFor(f, f));
