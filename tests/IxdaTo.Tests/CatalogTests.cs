@@ -225,7 +225,7 @@ public class HargaPasarTests
     [Fact]
     public void GoogleQueryUrlAndLocation()
     {
-        var spec = new GoogleMarketPriceExtract.DeviceSpecForSearch { Ram = "4 GB", Rom = "64 GB", Imei = "-", JenisLayar = "PLS LCD" };
+        var spec = new GoogleMarketPriceExtract.DeviceSpecForSearch { Ram = "4 GB", Rom = "64 GB", Imei = "356938035643809", JenisLayar = "PLS LCD", Usb = "-" };
         Assert.Equal("Samsung Galaxy A12 4 GB RAM 64 GB ROM PLS LCD harga baru bekas Bandung",
             GoogleMarketPriceExtract.BuildGoogleSearchQuery(" Samsung ", "Galaxy A12", "Bandung", spec));
         Assert.Equal("Oppo harga baru bekas Indonesia", GoogleMarketPriceExtract.BuildGoogleSearchQuery("Oppo", "", "indonesia"));

@@ -200,7 +200,6 @@ public static class GoogleMarketPriceExtract
             AddIfHasText(parts, spec.Usb, "USB");
             AddIfHasText(parts, spec.Konektivitas, "konektivitas");
             AddIfHasText(parts, spec.BentukDisplay);
-            AddIfHasText(parts, spec.Imei, "IMEI");
         }
 
         parts.Add("harga");
