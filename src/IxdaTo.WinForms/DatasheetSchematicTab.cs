@@ -466,7 +466,7 @@ public sealed class DatasheetSchematicTab : UserControl
 
             if (IsImage(tempPath, contentType))
             {
-                using var fs = new FileStream(tempPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                using var fs = SchematicBoardviewForm.BukaStreamGambar(tempPath);
                 using var img = Image.FromStream(fs);
                 DisposePreviewImage();
                 _pic.Image = new Bitmap(img);

@@ -284,9 +284,12 @@ public class DatasheetSchematicTests
 
             // Item baru di SERVICE DATABASE muncul sesudah MUAT ULANG.
             (await _cloud.Http.PostAsync("https://service.example/api/teknisi/media/datasheet/stub", new StringContent(
-                "{\"items\":[{\"kind\":\"datasheet\",\"category\":\"IC PD\",\"title\":\"SW3516\",\"url\":\"\"}]}", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
+                "{\"items\":[{\"kind\":\"datasheet\",\"category\":\"IC PD\",\"title\":\"SW3516\",\"url\":\"https://service.example/files/SW3516_pinout.webp\"}]}", Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
             Ui.Click(host, "MUAT ULANG");
             Ui.WaitFor(() => Simpul(tab).Contains("IC PD (1)"), "muat ulang mengambil lagi");
+            // WebP (tidak terbaca GDI+) tetap tampil di pratinjau.
+            Pilih(tab, "IC PD", "SW3516");
+            Ui.WaitFor(() => pic.Visible && hint.Text == "Pratinjau: SW3516", "pratinjau WebP");
         }
         finally
         {
@@ -323,6 +326,8 @@ public class DatasheetSchematicTests
             Ui.Click(ds!, "▶");
             Ui.WaitFor(() => status.Text == "PDF halaman 2 dari 2.", "halaman 2");
             Ui.Run(() => { ds!.LoadSchematicFile(Path.Combine(Berkas, "iPhone11_board.png")); return 0; });
+            Assert.Equal("Gambar: 320 × 200 px.", Ui.Run(() => status.Text));
+            Ui.Run(() => { ds!.LoadSchematicFile(Path.Combine(Berkas, "SW3516_pinout.webp")); return 0; });
             Assert.Equal("Gambar: 320 × 200 px.", Ui.Run(() => status.Text));
             Ui.Run(() => { ds!.Close(); return 0; });
         }

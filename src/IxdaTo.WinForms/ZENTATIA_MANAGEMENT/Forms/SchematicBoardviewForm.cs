@@ -191,13 +191,24 @@ internal sealed class SchematicBoardviewForm : Form
 
     private void BukaGambar(string path)
     {
-        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var fs = BukaStreamGambar(path);
         using var img = Image.FromStream(fs);
         _pdfPath = null;
         _pdfJumlah = 0;
         TampilkanBitmap(new Bitmap(img));
         AturHalaman();
         Status("Gambar: " + img.Width + " × " + img.Height + " px.", false);
+    }
+
+    /// <summary>Isi file gambar untuk Image.FromStream. GDI+ tidak bisa membaca WebP: WebP dibaca lewat OpenCV (libwebp) dan diberikan sebagai PNG.</summary>
+    internal static Stream BukaStreamGambar(string path)
+    {
+        var data = File.ReadAllBytes(path);
+        if (data.Length < 12 || System.Text.Encoding.ASCII.GetString(data, 8, 4) != "WEBP")
+            return new MemoryStream(data);
+        using var mat = OpenCvSharp.Cv2.ImDecode(data, OpenCvSharp.ImreadModes.Unchanged);
+        if (mat.Empty()) throw new ArgumentException("Gambar WebP tidak bisa dibaca.");
+        return new MemoryStream(mat.ToBytes(".png"));
     }
 
     private void BukaPdf(string path)
