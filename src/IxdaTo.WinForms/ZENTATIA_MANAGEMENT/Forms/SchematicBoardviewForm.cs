@@ -207,7 +207,6 @@ internal sealed class SchematicBoardviewForm : Form
         if (data.Length < 12 || System.Text.Encoding.ASCII.GetString(data, 8, 4) != "WEBP")
             return new MemoryStream(data);
         using var mat = OpenCvSharp.Cv2.ImDecode(data, OpenCvSharp.ImreadModes.Unchanged);
-        if (mat.Empty()) throw new ArgumentException("Gambar WebP tidak bisa dibaca.");
         return new MemoryStream(mat.ToBytes(".png"));
     }
 
